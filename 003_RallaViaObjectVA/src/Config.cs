@@ -1,0 +1,70 @@
+using Crypto      = RallaVia.IContext_Crypto;
+using IConfig4    = RallaVia.IContext_Config_4;
+using Config5     = RallaVia.IContext_Config_5;
+using IBackend4   = MireLin.Backend.IRemoteClient_v4;
+using IObjectVA   = MireLin.ObjectVA;
+using WS          = MireLin.Backend.V3.WebSocketServerClient;
+
+namespace RallaVia.ObjectVA;
+
+record Config() {
+
+  public static void Setup(IExpress app) {
+    var cfg = app.Service<IConfig4>();
+    {
+      var crypto = app.Get<Crypto.ISymmetric>();
+      // Only Primary.Password passes through this cipher; every other field is stored as given.
+      var wordy  = crypto.Symmetric(new Crypto.WIN64DPAPILM( "ObjectVA" ));
+           // Reads decrypt and writes encrypt, so callers see plain text; a null Primary stays
+           // null.
+           app.Use(
+        cfg.JSON("ObjectVAConfig", new IConfig4.Formatter<IObjectVA.Config>(null) {
+          R = (o, prop) =>
+            (prop with {
+              Primary = prop.Primary is null
+                      ? null
+                      : prop.Primary with {
+                        Password = wordy.Decrypt( prop.Primary.Password ),
+                      }
+            }),
+          W = (o, prop) =>
+            (prop with {
+              Primary = prop.Primary is null
+                      ? null
+                      : prop.Primary with {
+                        Password = wordy.Encrypt( prop.Primary.Password ),
+                      }
+            })
+        })
+      );
+    }
+
+    app.On<DeviceTerminated>(( _, e ) => {
+      var cloud = app.Context( e );
+      cloud.Cfg<IObjectVA.Config>().Drop( cloud );
+    });
+
+    app.On<HeartbeatReceived>(( _, e ) => {
+      var cloud = app.Context( e );
+      var cfg = cloud.Cfg<IObjectVA.Config>();
+      // A reply without objectva means the service is no longer assigned, so stored settings are
+      // discarded.
+      if (e.Data.Reply.srps?.objectva is null) {
+        cfg.Drop( cloud );
+      } else {
+        // Each heartbeat replaces stored settings with the reply's connection.
+        cfg.Save( 
+          cloud,
+          new IObjectVA.Config() {
+            Primary    = WS.Connection( e.Data.Reply.srps.objectva ),
+          }
+        );
+      }
+    });
+    app.On<ProgramScheduled>(( _, e ) => {
+      var cloud = app.Context( e );
+      cloud.Cfg<IObjectVA.Config>().Find( cloud );
+    });
+    
+  }
+}

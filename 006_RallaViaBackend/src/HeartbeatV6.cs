@@ -1,0 +1,6 @@
+namespace RallaVia.Backend;
+
+using static IBackend4;
+
+internal partial record HeartbeatV6: Heartbeat.IControl {
+}

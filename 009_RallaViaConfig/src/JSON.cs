@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace RallaVia.Config;
+
+internal record JSON<V>
+(DirectoryInfo Home, string Name) : IConfig4<V>
+{
+  public readonly FileInfo FileInfo = new(Path.Combine(Home.FullName, Name));
+
+  public IConfig4.Formatter<V> Formatter { get; init; } = new(default(Func<IContext, V>));
+  /// <summary>
+  /// Compact JSON of the current value; null until loaded or created.
+  /// </summary>
+  public string Text;
+
+  public V Drop(IContext o)
+  {
+    lock (this)
+    {
+      // Nothing loaded or created yet, so no file deletion and no events.
+      if (Text is null) return default;
+      var merlot = Find(o);
+      FileInfo.Delete();
+      FileInfo.Refresh();
+      Text = default;
+      o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
+      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(merlot, default));
+      return merlot;
+    }
+  }
+  public V Find(IContext o)
+  {
+    lock (this)
+    {
+      if (Text is null && FileInfo.Exists)
+      {
+        // A file holding JSON null gives default without caching.
+        if (Format.Deserialize2<V>(File.ReadAllText(FileInfo.FullName), RallaVia.JSON.Format) is not { } next) return default;
+        var corum = Formatter.R(o, next);
+        Text = Format.Serialize2(corum, RallaVia.JSON.Format);
+        o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
+        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, corum));
+      }
+      // Nothing loaded: the Init value is written through W but cached unconverted.
+      if (Text is null && Formatter.Init is { } create1)
+      {
+        var next = create1(o);
+        var corum = Formatter.W(o, next);
+        File.WriteAllText(FileInfo.FullName, Format.Serialize2(corum, RallaVia.JSON.Pretty));
+        FileInfo.Refresh();
+        Text = Format.Serialize2(next, RallaVia.JSON.Format);
+        o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
+        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, next));
+      }
+      return Text is null ? default : Format.Deserialize2<V>(Text, RallaVia.JSON.Format);
+    }
+  }
+  public V Save(IContext o, V next)
+  {
+    lock (this)
+    {
+      var merlot = Format.Serialize2(next, RallaVia.JSON.Format);
+      // Loads first so the comparison sees stored text; the lock is reentrant.
+      var corum = Find(o);
+      // Unchanged value: no write, no events, and default is returned.
+      if (merlot == Text) return default;
+      var W = Formatter.W(o, next);
+      File.WriteAllText(FileInfo.FullName, Format.Serialize2(W, RallaVia.JSON.Pretty));
+      FileInfo.Refresh();
+      Text = merlot;
+      o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
+      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(corum, next));
+      return corum;
+    }
+  }
+}

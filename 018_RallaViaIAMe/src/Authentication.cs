@@ -1,0 +1,8 @@
+namespace RallaVia.IAMe;
+
+using global::RallaVia.IAM;
+using global::RallaVia.IAM.CoreBackend;
+
+internal partial record Authentication
+{
+}

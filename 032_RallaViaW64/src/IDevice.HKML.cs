@@ -1,0 +1,28 @@
+using Microsoft.Win32;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace RallaVia.W64 {
+    /// <summary>
+    /// Reads from the machine-wide registry hive, with Name as the subkey path.
+    /// </summary>
+    internal record HKML : IDevice.Cursor {
+        public HKML (string Name) : base(Name) { }
+
+        public override IReadOnlyDictionary<string, object> List () {
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(Name);
+            return key?.GetValueNames()
+                .ToDictionary(k => k,v => v as object)
+                ?? new Dictionary<string, object>();
+        }
+
+        public override object Find (string key) {
+            using RegistryKey self = Registry.LocalMachine.OpenSubKey(Name);
+            // Returns null both when the subkey is missing and when the value is absent.
+            return self?.GetValue(key, null);
+        }
+
+        public override object Find (IDevice.ITEM key) =>
+            Find(key.Name);
+    }
+}

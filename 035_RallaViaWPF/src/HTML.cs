@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web;
+using IProgram;
+using IProgram.Skd;
+using IRepo;
+using V4;
+using Media = IProgram.Skd.Media;
+
+namespace RallaVia.WPF;
+
+// 天氣網頁
+record HTML {
+// 天氣網頁 繪製上下文
+public record DrawContext(View View, Playitem Play)
+ : IDrawContext<Media> {
+ public Task Paint(IContext o, Media media, IRepo.Media repo) {
+  var Url = WebView.Url(repo.Find(o, media).Info);
+  return Paint(o, Url);
+ }
+ public Task Paint(IContext o, Media media) {
+  // Without the weather argument, the page URL is looked up in the media repository and shown as
+  // is.
+  if (media.argument?.ContainsKey("WEATHER_ADDR_KEY") != true)
+  return Paint(o, media, o.Get<IRepo.Media>());
+  var T0 = media.Uri == null ? null : Common.TextRead(media.Uri.LocalPath);
+  if (T0 == null) throw new NotFound(o, 404) { Detail = "HTML not found" };
+  var T = T0;
+  // Files lacking the address placeholder also fall back to the repository URL.
+  if (!T.Contains("$WEATHER_ADDRESS$")) return Paint(o, media, o.Get<IRepo.Media>());
+  // 替換文本
+  var L = new List<Format> {
+   (o, temp) => {
+    // Settings are read on every formatting pass, so a redraw picks up changed values. A null
+    // config removes the placeholders.
+    var config =
+     o.Service<IConfig4<IBackend4.ApiV3EdgeDevOrganization>>().Find(o);
+    return temp          //
+     .Replace("$WEATHER_ADDRESS$", config?.weather_address) //
+     .Replace("$ORG_NAME$", config?.name) //
+     .Replace("$LATITUDE$", config?.latitude.ToString()) //
+     .Replace("$LONGITUDE$", config?.longitude.ToString());
+   }
+  };
+  return Paint(o, T, L);
+ }
+ // 以網址顯示於 WebView
+ public Task Paint(IContext o, Uri url) => View.Draw(o, canvas => {
+  // 網頁容器
+  var view = new WebView(url) { EventContext = o, };
+  Common.Draw(canvas, view);
+ });
+ // 替換文本並顯示於 WebView
+ public Task Paint(IContext o, string temp, IEnumerable<Format> list) {
+  var prev = list.Aggregate(temp, (html, format) => format(o, html));
+  return View.Draw(o, canvas => {
+   var view = new WebView(prev) { EventContext = o, };
+   // Each completed navigation subscribes once more, so every settings change causes exactly one
+   // redraw.
+   view.NavigationCompleted += (a, e) => {
+    // 等候組織配置更新
+    View.Layer.LocationChanged.Once(e => {
+     if (o.Cancelled()) return;
+     // Rebuild from the original template, because the placeholders are already gone from the
+     // shown text.
+     var next = list.Aggregate(temp, (html, format) => format(o, html));
+     // WebView must be touched on its own dispatcher thread.
+     view.Dispatcher.Invoke(() => view.NavigateToString(next));
+    });
+   };
+   Common.Draw(canvas, view);
+  });
+ }
+}
+// 文本格式化
+public delegate string Format(IContext o, string html);
+}
