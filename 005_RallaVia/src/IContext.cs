@@ -37,11 +37,10 @@ public partial interface IContext
     IContext<T> Context<T>(CloudEvent<T> e);
 
     /// <summary>
-    /// A fresh context of the app that carries this context's event; with a parent, under that
-    /// parent; with a token source, ended by it alone (work that must outlive the app's end).
+    /// A fresh context of the app that carries this context's event; with a token source, ended
+    /// by it alone (work that must outlive the app's end).
     /// </summary>
     IContext Next();
-    IContext Next(IContext parent);
     IContext Next(CancellationTokenSource cts);
     IContext<T> Next<T>(CloudEvent<T> e);
 
@@ -182,3 +181,12 @@ public partial interface IContext
 }
 
 public interface IContext<T> : IContext { }
+
+public static class IContextEx
+{
+    /// <summary>
+    /// A context under parent that carries o's event. An extension, so that Next(new()) picks the
+    /// token-source form.
+    /// </summary>
+    public static IContext Next(this IContext o, IContext parent) => ((IContext.Scope)o).Next(parent);
+}

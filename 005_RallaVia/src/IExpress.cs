@@ -250,3 +250,14 @@ public interface IExpress : IContext
         internal bool IsExiting => exiting;
     }
 }
+
+public static class IExpressEx
+{
+    /// <summary>
+    /// Registers a part, typed IComponent, under T. Extensions, so that a value that is both a T
+    /// and an IComponent picks the instance forms.
+    /// </summary>
+    public static void Use<T>(this IExpress app, IComponent c) => ((IExpress.App)app).Register(typeof(T), c);
+
+    public static void Service<T>(this IExpress app, IComponent c) => ((IExpress.App)app).Register(typeof(T), c);
+}

@@ -80,7 +80,7 @@ public partial interface IContext
 
         public IContext Next() => New(Root, Root, Event);
 
-        public IContext Next(IContext parent) => New(Root, (Scope)parent, Event);
+        internal IContext Next(IContext parent) => New(Root, (Scope)parent, Event);
 
         public IContext Next(CancellationTokenSource cts) => New(Root, null, Event, cts);
 
