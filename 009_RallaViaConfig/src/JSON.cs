@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace RallaVia.Config;
 
 internal record JSON<V>
-(DirectoryInfo Home, string Name) : IConfig4<V>
+(DirectoryInfo Home, string Name) : Config5.IElement<V>
 {
   public readonly FileInfo FileInfo = new(Path.Combine(Home.FullName, Name));
 
@@ -19,14 +19,15 @@ internal record JSON<V>
   {
     lock (this)
     {
-      // Nothing loaded or created yet, so no file deletion and no events.
-      if (Text is null) return default;
+      // Nothing stored, so no file deletion and no events.
+      if (Text is null && !FileInfo.Exists) return default;
       var merlot = Find(o);
       FileInfo.Delete();
       FileInfo.Refresh();
       Text = default;
       o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
       o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(merlot, default));
+      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(merlot, default));
       return merlot;
     }
   }
@@ -42,6 +43,7 @@ internal record JSON<V>
         Text = Format.Serialize2(corum, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
         o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, corum));
+        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, corum));
       }
       // Nothing loaded: the Init value is written through W but cached unconverted.
       if (Text is null && Formatter.Init is { } create1)
@@ -53,6 +55,7 @@ internal record JSON<V>
         Text = Format.Serialize2(next, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
         o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, next));
+        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, next));
       }
       return Text is null ? default : Format.Deserialize2<V>(Text, RallaVia.JSON.Format);
     }
@@ -72,6 +75,7 @@ internal record JSON<V>
       Text = merlot;
       o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
       o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(corum, next));
+      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(corum, next));
       return corum;
     }
   }

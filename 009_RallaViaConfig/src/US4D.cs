@@ -4,7 +4,7 @@ using System.IO.IsolatedStorage;
 namespace RallaVia.Config;
 
 internal record US4D<V>(string Name)
-: IConfig4<V>
+: Config5.IElement<V>
 {
   public readonly string File = Format.BASE64(Format.BYTE(Name));
 

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Google.Protobuf;
+
+namespace RallaVia.Config;
+
+/// <summary>
+/// A protobuf message kept as its binary form in a file, with the events of JSON&lt;V&gt;.
+/// </summary>
+internal record GRPC<V>
+(DirectoryInfo Home, string Name) : Config5.IElement<V> where V : IMessage<V>, new()
+{
+  public readonly FileInfo FileInfo = new(Path.Combine(Home.FullName, Name));
+
+  static readonly MessageParser<V> Parser = new(() => new V());
+  /// <summary>
+  /// Bytes of the current value; null until loaded.
+  /// </summary>
+  public byte[] Data;
+
+  public V Drop(IContext o)
+  {
+    lock (this)
+    {
+      // Nothing stored, so no file deletion and no events.
+      if (Data is null && !FileInfo.Exists) return default;
+      var merlot = Find(o);
+      FileInfo.Delete();
+      FileInfo.Refresh();
+      Data = default;
+      o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
+      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(merlot, default));
+      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(merlot, default));
+      return merlot;
+    }
+  }
+  public V Find(IContext o)
+  {
+    lock (this)
+    {
+      if (Data is null && FileInfo.Exists)
+      {
+        Data = File.ReadAllBytes(FileInfo.FullName);
+        var corum = Parser.ParseFrom(Data);
+        o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
+        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, corum));
+        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, corum));
+      }
+      return Data is null ? default : Parser.ParseFrom(Data);
+    }
+  }
+  public V Save(IContext o, V next)
+  {
+    lock (this)
+    {
+      var merlot = next.ToByteArray();
+      var corum = Find(o);
+      // Unchanged value: no write, no events, and default is returned.
+      if (Data is not null && merlot.AsSpan().SequenceEqual(Data)) return default;
+      File.WriteAllBytes(FileInfo.FullName, merlot);
+      FileInfo.Refresh();
+      Data = merlot;
+      o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
+      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(corum, next));
+      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(corum, next));
+      return corum;
+    }
+  }
+}

@@ -1,0 +1,116 @@
+using Google.Protobuf.WellKnownTypes;
+using RallaVia;
+
+namespace RallaVia.Tests;
+
+/// <summary>
+/// The settings stores live under Home(CNF), which these tests point at a folder of their own
+/// through XDG_DATA_HOME, so they run alone.
+/// </summary>
+[CollectionDefinition(nameof(SettingsTests), DisableParallelization = true)]
+public class SettingsCollection { }
+
+[Collection(nameof(SettingsTests))]
+public class SettingsTests : IDisposable
+{
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("settings").FullName;
+
+    public SettingsTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Directory.Delete(temp, true);
+    }
+
+    static IExpress.App App()
+    {
+        var app = new IExpress.App(IExpress.Default);
+        app.Use(Config.Component.V4);
+        return app;
+    }
+
+    static async Task Until(Func<bool> ok)
+    {
+        for (var i = 0; i < 500 && !ok(); i++)
+            await Task.Delay(10);
+        Assert.True(ok());
+    }
+
+    [Fact]
+    public void SavedValue_IsFoundByANewApp_OnTheSameFolder()
+    {
+        var url = new Uri("http://127.0.0.1:8080/");
+        var first = App();
+        first.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Save(first, new DeviceConnection(url));
+        first.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Save(first, new StringValue { Value = "patch" });
+
+        var next = App();
+        next.Use(next.Get<Config5.IControl>().JSON<DeviceConnection>("DeviceConnection"));
+        Assert.Equal(url, next.Cfg<DeviceConnection>().Find(next)?.RemoteUrl);
+        Assert.Equal("patch", next.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Find(next)?.Value);
+    }
+
+    [Fact]
+    public async Task Save_ReturnsThePrevious_AndRaisesBothEventsOnce_NotForAnEqualValue()
+    {
+        var app = App();
+        var updated = new List<(string?, string?)>();
+        var updated4 = new List<(string?, string?)>();
+        app.On<ConfigUpdated<DeviceInformation>>((_, e) => { lock (updated) updated.Add((e.Data.Prev?.ClientName, e.Data.Next?.ClientName)); });
+        app.On<Config4Updated<DeviceInformation>>((_, e) => { lock (updated4) updated4.Add((e.Data.Prev?.ClientName, e.Data.Next?.ClientName)); });
+        var store = app.Get<IConfig4>().JSON<DeviceInformation>("DeviceInformation");
+
+        var a = new DeviceInformation { ClientName = "a" };
+        Assert.Null(store.Save(app, a));
+        Assert.Null(store.Save(app, new DeviceInformation(a)));
+        Assert.Equal(a, store.Save(app, new DeviceInformation { ClientName = "b" }));
+
+        await Until(() => { lock (updated) lock (updated4) return updated.Count + updated4.Count >= 4; });
+        await Task.Delay(100);
+        Assert.Equal([(null, "a"), ("a", "b")], updated.Order());
+        Assert.Equal([(null, "a"), ("a", "b")], updated4.Order());
+    }
+
+    [Fact]
+    public async Task Drop_RemovesTheFile_EvenWhenNothingWasLoaded()
+    {
+        var url = new Uri("http://127.0.0.1:8080/");
+        var first = App();
+        first.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Save(first, new DeviceConnection(url));
+
+        var next = App();
+        var dropped = new TaskCompletionSource<ConfigUpdated<DeviceConnection>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        next.On<ConfigUpdated<DeviceConnection>>((_, e) => { if (e.Data.Next is null) dropped.TrySetResult(e.Data); });
+        Assert.Equal(url, next.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Drop(next)?.RemoteUrl);
+        Assert.False(File.Exists(Path.Combine(next.Home(IExpress.CNF).FullName, "DeviceConnection")));
+        Assert.Equal(url, (await dropped.Task.WaitAsync(TimeSpan.FromSeconds(5))).Prev?.RemoteUrl);
+        var last = App();
+        Assert.Null(last.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Find(last));
+    }
+
+    [Fact]
+    public void Variable_SetInTheEnvironment_IsWhatGetReturns_AndWhatStartSettles()
+    {
+        var version = Environment.GetEnvironmentVariable("RALLAVIA_VERSION");
+        Environment.SetEnvironmentVariable("RALLAVIA_VERSION", "9.8.7");
+        try
+        {
+            var app = new IExpress.App(IExpress.Default);
+            app.Use(Express.Component.V1);
+            var settled = new Dictionary<string, object?>();
+            app.On<ClientSettled>((_, e) => settled[e.Data.Key] = e.Data.Value);
+            app.Emit(new ClientInitializing());
+
+            Assert.Equal("9.8.7", app.Get(Variable.RALLAVIA_VERSION));
+            Assert.Equal("9.8.7", app.Get<Variable.ICache>().Get(IExpress.RALLAVIA_VERSION));
+            Assert.Equal("9.8.7", settled["VER"]);
+            Assert.Equal(Environment.ProcessId, settled["PID"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RALLAVIA_VERSION", version);
+        }
+    }
+}
