@@ -106,12 +106,12 @@ namespace RallaVia.UI3
         /// <summary>
         /// Used by idle page to trigger generating a license request key
         /// </summary>
-        public ICommand GenerateLicenseRequest { get; set; } = null!;
+        public System.Windows.Input.ICommand GenerateLicenseRequest { get; set; } = null!;
 
         /// <summary>
         /// Used by idle page to trigger importing a license key
         /// </summary>
-        public ICommand ImportLicense { get; set; } = null!;
+        public System.Windows.Input.ICommand ImportLicense { get; set; } = null!;
 
         /// <summary>
         /// Used by idle page to check if device is already activated and just recovering data

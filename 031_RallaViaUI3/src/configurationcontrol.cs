@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ZXing.Common;
 using ZXing.QrCode;
-using ZXing.Windows.Compatibility;
 
 using CommunityToolkit;
 using CommunityToolkit.Mvvm;
