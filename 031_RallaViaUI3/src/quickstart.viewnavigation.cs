@@ -49,7 +49,7 @@ public partial class ViewNavigation
         Loaded += (_, e) =>
         {
             var datactx = this.DataContext<ViewModel>();
-            datactx.Back += () =>
+            datactx.Back = () =>
             {
                 // Back from the first page exits the wizard; otherwise any pending wait is
                 // cleared.
@@ -59,7 +59,7 @@ public partial class ViewNavigation
                     datactx.CancelWait();
                 }
             };
-            datactx.Next += () =>
+            datactx.Next = () =>
             {
                 // Next from the last page finishes the wizard.
                 if (!Goto(CurrentIndex +1)) {
