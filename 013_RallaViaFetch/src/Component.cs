@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using IFetch = RallaVia.HTTP.IFetch;
 
 namespace RallaVia.Fetch;
 

@@ -1,0 +1,51 @@
+namespace RallaVia;
+
+/// <summary>
+/// A package found on the machine (service Software.IControl): its name, version and type, or the
+/// Code of why it is not there.
+/// </summary>
+public record Software
+{
+    public enum PKG { DOTNET, CURL, Client2x, KLite, VLC, PDFjs, WebView }
+
+    public enum Fail { NotFound }
+
+    public record Kind(string Key)
+    {
+        public static readonly Kind X86 = new("x86");
+        public static readonly Kind X64 = new("x64");
+    }
+
+    /// <summary>
+    /// Search registers a package's loader; Search(o) runs them (once each) and lists what they found.
+    /// </summary>
+    public interface IControl
+    {
+        void Search<V>(PKG g, IContext.LazyLoad<V> cb) where V : Software;
+        void Search(PKG g, IContext.LazyLoad<Software> cb);
+        void Search(PKG g, Func<IContext, Software> cb);
+        void Search(PKG g, Func<Software> cb);
+        IEnumerable<Software> Search(IContext o);
+        Software? Search(IContext o, PKG g);
+    }
+
+    public Software() { }
+
+    public Software(PKG name) => Name = name;
+
+    public Software(PKG name, object? version) : this(name) => Version = version;
+
+    public Software(PKG name, Fail code) : this(name) => Code = code;
+
+    public Software(string type, object? version)
+    {
+        Type = type;
+        Version = version;
+    }
+
+    public PKG? Name { get; init; }
+    public object? Version { get; init; }
+    public object? Type { get; init; }
+    public string? Arch { get; init; }
+    public Fail? Code { get; init; }
+}

@@ -1,0 +1,20 @@
+namespace RallaVia.Foundation;
+
+/// <summary>
+/// The framework services the other parts ask for; 007 App.cs registers it first.
+/// </summary>
+public record Component : IComponent
+{
+    public void Setup(IExpress app)
+    {
+        var crypto = new CryptoV1(app);
+        app.Service<Crypto.ISymmetric>(crypto);
+        app.Service(crypto.Symmetric(new Crypto.APIV3EDGEREG()));
+        app.Service(crypto.Symmetric(new Crypto.LOOKUPWHERETOGO()));
+        app.Service(crypto.Symmetric(new Crypto.APIV5EISUPDATE()));
+        app.Service(crypto.Symmetric(new Crypto.LICENSEFILE()));
+        app.Service<IPassedKey<MQTTPASSWORD>>(new CryptoV1.DPAPI<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
+
+        app.Service<HTTP.IFetch>(Fetch.Component.V4);
+    }
+}
