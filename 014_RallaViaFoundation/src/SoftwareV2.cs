@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using RallaVia.Device;
+using static RallaVia.Device;
 
-using ComponentEx = RallaVia.Foundation.IComponent;
+using ComponentEx = RallaVia.IComponent;
 
 namespace RallaVia.Foundation;
 using PKG = Software.PKG;

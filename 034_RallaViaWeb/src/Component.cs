@@ -7,7 +7,7 @@ namespace RallaVia.Web {
         public static readonly IComponent V4 = new V4();
     }
 
-    record V4 : IWeb, IComponent, IFinalize {
+    partial record V4 : IWeb, IComponent, IFinalize {
         public IContext? Running = null;
         public readonly Dictionary<Regex, IWeb.Handler<Task>> Dict = new();
         public void Delete(string pattern, IWeb.Handler<Task> cb) {
@@ -56,9 +56,9 @@ namespace RallaVia.Web {
                 listen.Prefixes.Add($"http://+:{port}/");
                 listen.Start();
                 o.Emit(new WebListening(port));
-                // Cancellation is only checked between requests.
+                // Cancellation also ends the wait for the next request, which frees the port.
                 while(!o.Cancelled()) {
-                    var ctx = await listen.GetContextAsync();
+                    var ctx = await listen.GetContextAsync().WaitAsync(o.Cancellation());
                     var res = ctx.Response;
                     var req = ctx.Request;
                     var method = req.HttpMethod.ToUpper();
@@ -147,8 +147,7 @@ namespace RallaVia.Web {
             return ver ?? string.Empty;
         }
         public void Setup(IExpress app) {
-            app.Service<IAM>(new Authorize());
-            app.Service<IWeb>(new HTTP());
+            app.Service<IWeb>(this);
             var devconf = app.Service<IConfig4>();
             app.Use(devconf.JSON<IWeb.Config>("WebConfig"));
             app.On<ClientInitializing>((_, e) => {
