@@ -8,7 +8,7 @@ namespace RallaVia;
 /// The HTTP parts: IFetch, the client every server call goes through, and Query and Reply, the
 /// request and response of the local web API (IWeb).
 /// </summary>
-public class HTTP
+public static class HTTP
 {
     /// <summary>
     /// Sends a request; the options below, set on the request, change how.

@@ -7,6 +7,8 @@ public record Component : IComponent
 {
     public void Setup(IExpress app)
     {
+        Variable.Read(app);
+
         var crypto = new CryptoV1(app);
         app.Service<Crypto.ISymmetric>(crypto);
         app.Service(crypto.Symmetric(new Crypto.APIV3EDGEREG()));
