@@ -92,6 +92,14 @@ public record Device {
     ProcessStartInfo Command(string name, string args);
 
     /// <summary>
+    /// Provides a process to run, with each argument as it is given.
+    /// </summary>
+    /// <param name="name">The variable name.</param>
+    /// <param name="args">The arguments.</param>
+    /// <returns>The process template.</returns>
+    ProcessStartInfo Command(string name, params string[] args);
+
+    /// <summary>
     /// Provides a process to run, invisibly.
     /// </summary>
     /// <param name="cmd">The command to run.</param>
@@ -217,6 +225,13 @@ public record Device {
     /// </summary>
     /// <returns>The percentage as an integer.</returns>
     uint Brightness(IContext o);
+
+    /// <summary>
+    /// Hands the brightness to a callback (an overlay) instead of the screen, or back to the screen with null.
+    /// </summary>
+    /// <param name="o">The context.</param>
+    /// <param name="with">The callback, or null.</param>
+    void Brightness(IContext o, Action<IContext, uint>? with);
 
     /// <summary>
     /// Represents a device methodology.
