@@ -6,13 +6,13 @@ namespace RallaVia.W64 {
     /// <summary>
     /// Reads from the machine-wide registry hive, with Name as the subkey path.
     /// </summary>
-    internal record HKML : IDevice.Cursor {
+    internal record HKML : Cursor {
         public HKML (string Name) : base(Name) { }
 
         public override IReadOnlyDictionary<string, object> List () {
             using RegistryKey key = Registry.LocalMachine.OpenSubKey(Name);
             return key?.GetValueNames()
-                .ToDictionary(k => k,v => v as object)
+                .ToDictionary(k => k,v => key.GetValue(v))
                 ?? new Dictionary<string, object>();
         }
 
@@ -22,7 +22,7 @@ namespace RallaVia.W64 {
             return self?.GetValue(key, null);
         }
 
-        public override object Find (IDevice.ITEM key) =>
+        public override object Find (Variable key) =>
             Find(key.Name);
     }
 }

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Management;
 
 namespace RallaVia.W64 {
-    internal record WMIC : IDevice.Cursor {
+    internal record WMIC : Cursor {
         public Dictionary<string, Func<object, object>> Format = new () {
             {
-                IDevice.ITEM.LastBootUpTime2RFC3339.With,
+                Device.LastBootUpTime.Name,
                 value => {
                     // The input has the form "yyyyMMddHHmmss.ffffff±UUU". In ".123456+060", the
                     // six digits are microseconds and "+060" is the offset in minutes, with its
@@ -46,11 +46,11 @@ namespace RallaVia.W64 {
             return null;
         }
 
-        public override object Find (IDevice.ITEM key) {
+        public override object Find (Variable key) {
             object value = Find(key.Name);
             // Null values skip formatting, and keys without a formatter return the raw value.
             if (value is null) return null;
-            return Format.TryGetValue(key.With, out var method)
+            return Format.TryGetValue(key.Name, out var method)
                 ? method(value)
                 : value;
         }

@@ -15,7 +15,7 @@ using WUApiLib;
 
 namespace RallaVia.W64;
 
-internal partial record V4 : IDevice
+internal partial record V4 : Device.IDesktop, IComponent, IFinalize
 {
     /// <summary>
     ///     Defines the power setting to detect the console display is on, off, or dimmed.
@@ -35,7 +35,7 @@ internal partial record V4 : IDevice
         // receives the earlier result, even if its criteria differ.
         if (QueryingWUA.IsCompleted)
         {
-            QueryingWUA = Task.Run(() =>
+            QueryingWUA = Task.Run<IEnumerable<object>>(() =>
             {
                 var ret = new List<object>();
                 var uses = new UpdateSession();
@@ -82,7 +82,7 @@ internal partial record V4 : IDevice
     }
 
     /// <inheritdoc />
-    public IDevice.HookProc ProcHook(IContext o)
+    public Device.IDesktop.HookProc ProcHook(IContext o)
     {
         return ProcessWinMsg;
 
@@ -109,7 +109,7 @@ internal partial record V4 : IDevice
                                     o.Emit(new MonitorOff());
                                     break;
                                 case (byte)MONITOR_DISPLAY_STATE.PowerMonitorOn:
-                                    o.Emit(new MonitorOn());
+                                    o.Emit(On());
                                     break;
                                 case (byte)MONITOR_DISPLAY_STATE.PowerMonitorDim:
                                     o.Emit(new MonitorDim());
@@ -142,7 +142,8 @@ internal partial record V4 : IDevice
         return new ProcessStartInfo
         {
             FileName = file.Exists ? file.FullName : file.Name,
-            Arguments = string.Join(' ', args),
+            // An argument with a space and no quotes of its own (a path) is quoted.
+            Arguments = string.Join(' ', args.Select(a => a.Contains(' ') && !a.Contains('"') ? Quote(a) : a)),
             StandardOutputEncoding = Console.OutputEncoding,
             StandardErrorEncoding = Console.OutputEncoding,
 
@@ -228,7 +229,7 @@ internal partial record V4 : IDevice
     }
 
     /// <inheritdoc />
-    public async Task<int> Launch(IContext o, IDevice.HTTP cmd)
+    public async Task<int> Launch(IContext o, HTTP cmd)
     {
         // -s -I asks curl for headers only, without progress output. The returned value is curl's
         // exit code, not the HTTP status.
@@ -239,7 +240,7 @@ internal partial record V4 : IDevice
     /// <inheritdoc />
     public async Task<int> Reboot(IContext o, string reason)
     {
-        var dev = o.Service<IDevice>();
+        var dev = o.Service<Device.IDesktop>();
         // The current boot id is stored before the command runs. After the restart Rebooted
         // compares it with the new boot id.
         Rebooting(o);
@@ -249,7 +250,7 @@ internal partial record V4 : IDevice
         // planned reason with major 4, minor 1.
         var shutdown = dev.Command("shutdown", new[] { "/r", "/t", "1", "/c", Quote(reason), "/f", "/d", "p:4:1" });
         var ret = await dev.Launch(o, shutdown);
-        o.Emit(new DeviceExiting());
+        o.Emit(new DeviceExiting(nameof(Reboot)));
 
         return ret;
     }
@@ -257,12 +258,12 @@ internal partial record V4 : IDevice
     /// <inheritdoc />
     public async Task<int> Shutdown(IContext o, string reason)
     {
-        var dev = o.Service<IDevice>();
+        var dev = o.Service<Device.IDesktop>();
         // Unlike Reboot, no boot id is saved here, so a later Rebooted does not count a shutdown.
         o.Emit(new DeviceShutdowning(reason));
         var shutdown = dev.Command("shutdown", new[] { "/s", "/t", "1", "/c", Quote(reason), "/f", "/d", "p:4:1" });
         var ret = await dev.Launch(o, shutdown);
-        o.Emit(new DeviceExiting());
+        o.Emit(new DeviceExiting(nameof(Shutdown)));
 
         return ret;
     }
@@ -309,26 +310,26 @@ internal partial record V4 : IDevice
     public bool RebootRequired(IContext o)
     {
         // True when the registry key lists any entries at all.
-        return Query(IDevice.HKLM.WindowsUpdate.Next("Auto Update").Next("RebootRequired")).List().Any();
+        return new HKML(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired").List().Any();
     }
 
     /// <inheritdoc />
-    public IDevice.Detection InputDetect(string name, TimeSpan delay)
+    public Device.IDesktop.Executable InputDetect(string name, TimeSpan delay)
     {
-        return new DetectInput(name, delay);
+        return new DetectInput(name, delay).Detect;
     }
 
     /// <inheritdoc />
-    public IDevice.Detection IdleDetect(string name, TimeSpan limit)
+    public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit)
     {
-        return new DetectIdle(name, limit);
+        return new DetectIdle(name, limit).Detect;
     }
 
     /// <summary>
     ///     Image format used for screenshots
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private static ImageFormat ImageFormat(IDevice.MIME mime)
+    private static ImageFormat ImageFormat(string mime)
     {
         // Always JPEG, whatever MIME type is requested.
         return System.Drawing.Imaging.ImageFormat.Jpeg;
@@ -340,6 +341,8 @@ internal partial record V4 : IDevice
         // The virtual screen spans all monitors, not only the primary one.
         var width = User32.GetSystemMetrics(User32.SystemMetric.SM_CXVIRTUALSCREEN);
         var height = User32.GetSystemMetrics(User32.SystemMetric.SM_CYVIRTUALSCREEN);
+        var left = User32.GetSystemMetrics(User32.SystemMetric.SM_XVIRTUALSCREEN);
+        var top = User32.GetSystemMetrics(User32.SystemMetric.SM_YVIRTUALSCREEN);
 
         // The desktop DC is taken only to check that this desktop can be captured, and it is
         // released at once.
@@ -353,7 +356,7 @@ internal partial record V4 : IDevice
 #pragma warning disable CA1416
         using (Graphics graph = Graphics.FromImage(bitmap))
         {
-            graph.CopyFromScreen(0, 0, 0, 0, bitmap.Size);
+            graph.CopyFromScreen(left, top, 0, 0, bitmap.Size);
         }
 #pragma warning restore CA1416
 
@@ -361,12 +364,25 @@ internal partial record V4 : IDevice
     }
 
     [SupportedOSPlatform("windows")]
-    private static Stream Screenshot(IDevice.MIME mime)
+    private static Stream Screenshot(string mime, Render.Encode? with)
     {
         Bitmap screenshot = Screenshot();
+        // MaxSide caps the longer side, keeping the aspect ratio.
+        if (with?.MaxSide is int max and > 0 && Math.Max(screenshot.Width, screenshot.Height) > max)
+        {
+            using var full = screenshot;
+            var scale = (double)max / Math.Max(full.Width, full.Height);
+            screenshot = new Bitmap(full, (int)(full.Width * scale), (int)(full.Height * scale));
+        }
         var stream = new MemoryStream();
 #pragma warning disable CA1416
-        screenshot.Save(stream, ImageFormat(mime));
+        if (with?.Quality is int quality and > 0)
+        {
+            using var args = new EncoderParameters(1);
+            args.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+            screenshot.Save(stream, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat(mime).Guid), args);
+        }
+        else screenshot.Save(stream, ImageFormat(mime));
 #pragma warning restore CA1416
         // Rewound so readers start at the first byte.
         stream.Seek(0, SeekOrigin.Begin);
@@ -375,10 +391,10 @@ internal partial record V4 : IDevice
     }
 
     /// <inheritdoc />
-    public Task<Stream> Screenshot(IContext o, IDevice.MIME format)
+    public Task<Stream> Screenshot(IContext o, string mimetype = "image/jpeg", Render.Encode? with = default)
     {
         // The same stream object is both emitted and returned, so the two share one read position.
-        Stream ms = Screenshot(format);
+        Stream ms = Screenshot(with?.MimeType ?? mimetype, with);
 
         o.Emit(new DeviceScreenshotted(ms));
         return Task.FromResult(ms);
@@ -434,7 +450,7 @@ internal partial record V4 : IDevice
         // it is raised as the last Win32 error.
         if (num == 0) Win32Error.ThrowLastError();
 
-        o.Emit(new MonitorOn());
+        o.Emit(On());
     }
 
     /// <inheritdoc />
@@ -504,37 +520,44 @@ internal partial record V4 : IDevice
     }
 
     /// <inheritdoc />
-    public IDevice.Cronjob Find(IDevice.CRON type)
+    public TIMER Find(CRON type)
     {
         var queries = new Dictionary<string, string>
         {
-            { IDevice.CRON.Reboot.Name, "/internal/v1/control/reboot?reason=signage-scheduled" },
-            { IDevice.CRON.MonitorOff.Name, "/internal/v1/control/monitor?power=off" },
-            { IDevice.CRON.MonitorOn.Name, "/internal/v1/control/monitor?power=on" },
-            { IDevice.CRON.PowerOff.Name, "/internal/v1/control/shutdown" }
+            { CRON.Reboot.Name, "/internal/v1/control/reboot?reason=signage-scheduled" },
+            { CRON.MonitorOff.Name, "/internal/v1/control/monitor?power=off" },
+            { CRON.MonitorOn.Name, "/internal/v1/control/monitor?power=on" },
+            { CRON.PowerOff.Name, "/internal/v1/control/shutdown" }
         };
 
         // A type without an entry in the table throws KeyNotFoundException.
         return new TIMER(type, queries[type.Name]);
     }
 
-    /// <inheritdoc />
-    public IDevice.Cursor Query(IDevice.WMIC type)
+    /// <summary>
+    ///     The WMI class of each table; CurrentVersion is read from the registry.
+    /// </summary>
+    private static readonly Dictionary<Variable, string> Tables = new()
     {
-        return new WMIC(type.Name);
-    }
+        { Device.OperatingSystem, "Win32_OperatingSystem" },
+        { Device.ComputerSystem, "Win32_ComputerSystem" },
+        { Device.BaseBoard, "Win32_BaseBoard" },
+        { Device.BIOS, "Win32_BIOS" },
+        { Device.CPU, "Win32_Processor" }
+    };
 
     /// <inheritdoc />
-    public IDevice.Cursor Query(IDevice.HKLM type)
+    public Variable.ICache Query(Variable table)
     {
-        return new HKML(type.Name);
+        if (table == Device.CurrentVersion) return new HKML(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        return new WMIC(Tables[table]);
     }
 
     /// <inheritdoc />
     public Task Final(IContext o)
     {
         // Shows the taskbar again so a hidden taskbar is not left behind when the app ends.
-        o.Service<IDevice>().Taskbar(o, true);
+        o.Service<Device.IDesktop>().Taskbar(o, true);
         return Task.CompletedTask;
     }
 
@@ -593,23 +616,23 @@ internal partial record V4 : IDevice
         app.On<DeviceTerminated>(async (_, e) =>
         {
             var ctx = app.Context(e);
-            var dev = ctx.Service<IDevice>();
+            var dev = this;
             // All four scheduled jobs are removed when the device terminates.
-            await dev.Find(IDevice.CRON.MonitorOff).Remove(ctx);
-            await dev.Find(IDevice.CRON.MonitorOn).Remove(ctx);
-            await dev.Find(IDevice.CRON.Reboot).Remove(ctx);
-            await dev.Find(IDevice.CRON.PowerOff).Remove(ctx);
+            await dev.Find(CRON.MonitorOff).Remove(ctx);
+            await dev.Find(CRON.MonitorOn).Remove(ctx);
+            await dev.Find(CRON.Reboot).Remove(ctx);
+            await dev.Find(CRON.PowerOff).Remove(ctx);
         });
         app.On<Config4Updated<IBackend4.ApiV3EdgeDevAttribute>>(async (_, e) =>
         {
             var ctx = app.Context(e);
-            var dev = ctx.Service<IDevice>();
+            var dev = this;
             var attr = e.Data.Next;
             // A null attribute set passes null schedules to every Update.
-            await dev.Find(IDevice.CRON.MonitorOff).Update(ctx, attr?.monitor_off_schedule);
-            await dev.Find(IDevice.CRON.MonitorOn).Update(ctx, attr?.monitor_on_schedule);
-            await dev.Find(IDevice.CRON.Reboot).Update(ctx, attr?.reboot_schedule);
-            await dev.Find(IDevice.CRON.PowerOff).Update(ctx, attr?.power_off_schedule);
+            await dev.Find(CRON.MonitorOff).Update(ctx, attr?.monitor_off_schedule);
+            await dev.Find(CRON.MonitorOn).Update(ctx, attr?.monitor_on_schedule);
+            await dev.Find(CRON.Reboot).Update(ctx, attr?.reboot_schedule);
+            await dev.Find(CRON.PowerOff).Update(ctx, attr?.power_off_schedule);
         });
         app.On<Config4Updated<IBackend4.ApiV3EdgeDevAttribute>>((_, e) =>
         {
@@ -621,7 +644,7 @@ internal partial record V4 : IDevice
             if (next == null || next.volume == null) return;
 
             var ctx = app.Context(e);
-            var dev = ctx.Service<IDevice>();
+            var dev = ctx.Service<Device.IDesktop>();
             var level = Convert.ToUInt32(next.volume);
 
             dev.Volume(ctx, level);
@@ -635,20 +658,10 @@ internal partial record V4 : IDevice
             if (next?.HideTaskbar == prev?.HideTaskbar) return;
 
             var ctx = app.Context(e);
-            var dev = ctx.Service<IDevice>();
+            var dev = ctx.Service<Device.IDesktop>();
             var visible = !(next?.HideTaskbar ?? false);
 
             dev.Taskbar(ctx, visible);
-        });
-        app.On<MonitorOff>(async (_, e) =>
-        {
-            var ctx = app.Context(e);
-            await ctx.Service<IHeartbeat>().Reply(ctx, new IHeartbeat.MonitorStatus(false));
-        });
-        app.On<MonitorOn>(async (_, e) =>
-        {
-            var ctx = app.Context(e);
-            await ctx.Service<IHeartbeat>().Reply(ctx, new IHeartbeat.MonitorStatus(true));
         });
         app.On<DeviceExiting>((_, _) =>
         {
