@@ -234,6 +234,13 @@ public record Device {
     void Brightness(IContext o, Action<IContext, uint>? with);
 
     /// <summary>
+    /// A request to launch: the method and the url.
+    /// </summary>
+    /// <param name="Method">The HTTP method.</param>
+    /// <param name="Url">The url.</param>
+    public record HTTP(string Method, string Url);
+
+    /// <summary>
     /// Represents a device methodology.
     /// </summary>
     /// <param name="o">The context.</param>

@@ -68,6 +68,37 @@ internal partial record V4
         o.Emit(new BrightnessChanged(Overlay is null ? "WmiMonitorBrightness" : nameof(Overlay), value));
     }
 
+    /// <summary>
+    ///     The running brightness schedule; a new one replaces it.
+    /// </summary>
+    private IContext? Dimming;
+
+    /// <summary>
+    ///     Follows the brightness schedule: the level of the slot of now, else the day's default, else full,
+    ///     until the slot ends or the next one begins, else until midnight.
+    /// </summary>
+    private void Schedule(IContext o, IBackend4.ApiV3EdgeDevAttributeScheduleCron? cron)
+    {
+        IContext run;
+        lock (this)
+        {
+            Dimming?.Cancel();
+            Dimming = null;
+            if (cron is null || cron.Empty) return;
+            Dimming = run = o.Context();
+        }
+
+        _ = run.Loop(async () =>
+        {
+            var now = DateTimeOffset.Now;
+            var date = cron.Date(now);
+            var slot = date?.Time(now);
+            Brightness(run, slot?.brightness ?? date?.default_brightness ?? 100);
+            var left = (slot ?? date?.Next(now))?.Left(now) ?? TimeSpan.Zero;
+            await run.Wait(left > TimeSpan.Zero ? left : now.Date.AddDays(1) - now.DateTime);
+        });
+    }
+
     /// <inheritdoc />
     public uint Brightness(IContext o)
     {

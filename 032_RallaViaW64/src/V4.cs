@@ -229,7 +229,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     }
 
     /// <inheritdoc />
-    public async Task<int> Launch(IContext o, HTTP cmd)
+    public async Task<int> Launch(IContext o, Device.IDesktop.HTTP cmd)
     {
         // -s -I asks curl for headers only, without progress output. The returned value is curl's
         // exit code, not the HTTP status.
@@ -564,8 +564,6 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     /// <inheritdoc />
     public void Setup(IExpress app)
     {
-        app.Service<IWeb>(new HTTP());
-
         SystemEvents.DisplaySettingsChanged += (_, _) =>
         {
             var width = User32.GetSystemMetrics(User32.SystemMetric.SM_CXVIRTUALSCREEN);
@@ -648,6 +646,11 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
             var level = Convert.ToUInt32(next.volume);
 
             dev.Volume(ctx, level);
+        });
+        app.On<Config4Updated<IBackend4.ApiV3EdgeDevAttribute>>((_, e) =>
+        {
+            // The brightness follows the schedule of the latest attributes.
+            Schedule(app.Context(e), e.Data.Next?.monitor_brightness_schedule);
         });
         app.On<Config4Updated<DevicePreference>>((_, e) =>
         {
