@@ -1,0 +1,2 @@
+DELETE FROM event_data
+WHERE julianday(at) < julianday(@before);

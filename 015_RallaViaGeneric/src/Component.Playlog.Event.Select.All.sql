@@ -1,0 +1,4 @@
+SELECT id, at, type, name, data
+FROM event_data
+WHERE julianday(at) BETWEEN julianday(@query_begin) AND julianday(@query_end)
+ORDER BY julianday(at);

@@ -1,0 +1,2 @@
+DELETE FROM play_logs
+WHERE julianday(start_at) < julianday(@before);

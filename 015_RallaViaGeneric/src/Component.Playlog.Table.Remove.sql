@@ -1,0 +1,2 @@
+DROP TABLE IF EXISTS play_logs;
+DROP TABLE IF EXISTS event_data;
