@@ -1,0 +1,62 @@
+// Stands in for the licence server (RALLAVIA_LICSRVURL, POST /license/generator?serialnumber=..&product=..
+// with the machine credential as the multipart field "file"). It refuses every request with the JSON error
+// body the player reads (application/json, "description"), so no licence is ever issued here.
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace RallaVia.Stubs.Licence;
+
+public sealed class LicenceServer : IDisposable
+{
+    readonly HttpListener listener = new();
+    int requests;
+
+    /// <summary>
+    /// Listens on 127.0.0.1 at the given port, or at a free one.
+    /// </summary>
+    public LicenceServer(int port = 0)
+    {
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        Url = new Uri($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add(Url.ToString());
+        listener.Start();
+        _ = Task.Run(Serve);
+    }
+
+    /// <summary>
+    /// The value for RALLAVIA_LICSRVURL.
+    /// </summary>
+    public Uri Url { get; }
+
+    /// <summary>
+    /// The requests refused so far.
+    /// </summary>
+    public int Requests => Volatile.Read(ref requests);
+
+    async Task Serve()
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await listener.GetContextAsync(); }
+            catch (Exception) { return; }
+            using (var body = new StreamReader(ctx.Request.InputStream))
+                await body.ReadToEndAsync();
+            Interlocked.Increment(ref requests);
+            var reply = Encoding.UTF8.GetBytes("{\"result\":0,\"description\":\"licence refused\"}");
+            ctx.Response.StatusCode = 200;
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(reply);
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose() => listener.Close();
+}
