@@ -1,15 +1,8 @@
-using Config5;
+using static RallaVia.Config5;
 using RallaVia;
 using RallaVia.Playstats;
 using System.Runtime.Versioning;
-using WebSocket;
-using Printer;
 using RallaVia.Watchdog;
-using WebHook;
-using License;
-using Interaction;
-using Playlog4;
-using Health;
 
 namespace RallaVia.Generic;
 
@@ -21,11 +14,12 @@ public record Component : IComponent
         var control = ((IContext)app).Get<Config5.IControl>();
         app.Use<License.IControl>(new LicenseV3());
         app.Use<Interaction.IControl>(new InteractionV3());
-        app.Use<RallaVia.Watchdog.IControl>(new Watchdog.Watchdog());
+        app.Use<RallaVia.Watchdog.IControl>(Watchdog.Component.V4);
         app.Use<Health.ICounter>(new HealthV2());
         app.Use<Sensor.ICache>(new SensorV3());
         app.Use<WebHook.IListen>(new WebHookV1());
         app.Use<Printer.ICollect>(new PrinterV1());
+        app.Service<IDatabase.SQLite>(new SQLite());
         app.Use<Playlog4.IControl>(new PlaylogV4());
         app.Use<WebSocket.IContrl>(new WebSocketV1());
         // Export job settings are read once here from "PlaystatsExport" and passed into the cache

@@ -17,7 +17,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Reflection;
 using System.Threading.Tasks;
 
-using Program;
+using static RallaVia.Program;
 using System.Threading;
 
 namespace RallaVia.Generic
@@ -248,32 +248,32 @@ namespace RallaVia.Generic
             var progIdParam = cmd.CreateParameter();
             progIdParam.ParameterName = "@prog_id";
             progIdParam.DbType = DbType.UInt64;
-            progIdParam.Value = record.prog_id;
+            progIdParam.Value = (object?)record.prog_id ?? DBNull.Value;
             cmd.Parameters.Add(progIdParam);
             var progNameParam = cmd.CreateParameter();
             progNameParam.ParameterName = "@prog_name";
             progNameParam.DbType = DbType.String;
-            progNameParam.Value = record.prog_name;
+            progNameParam.Value = (object?)record.prog_name ?? DBNull.Value;
             cmd.Parameters.Add(progNameParam);
             var projIdParam = cmd.CreateParameter();
             projIdParam.ParameterName = "@proj_id";
             projIdParam.DbType = DbType.UInt64;
-            projIdParam.Value = record.proj_id;
+            projIdParam.Value = (object?)record.proj_id ?? DBNull.Value;
             cmd.Parameters.Add(projIdParam);
             var projNameParam = cmd.CreateParameter();
             projNameParam.ParameterName = "@proj_name";
             projNameParam.DbType = DbType.String;
-            projNameParam.Value = record.proj_name;
+            projNameParam.Value = (object?)record.proj_name ?? DBNull.Value;
             cmd.Parameters.Add(projNameParam);
             var projTypeParam = cmd.CreateParameter();
             projTypeParam.ParameterName = "@proj_type";
             projTypeParam.DbType = DbType.Int32;
-            projTypeParam.Value = record.proj_type;
+            projTypeParam.Value = (object?)record.proj_type ?? DBNull.Value;
             cmd.Parameters.Add(projTypeParam);
             var scheExidParam = cmd.CreateParameter();
             scheExidParam.ParameterName = "@sche_exid";
             scheExidParam.DbType = DbType.String;
-            scheExidParam.Value = record.sche_exid;
+            scheExidParam.Value = (object?)record.sche_exid ?? DBNull.Value;
             cmd.Parameters.Add(scheExidParam);
             return cmd;
         }
@@ -291,28 +291,28 @@ namespace RallaVia.Generic
             var parentIdParam = cmd.CreateParameter();
             parentIdParam.ParameterName = "@parent_id";
             parentIdParam.DbType = DbType.String;
-            parentIdParam.Value = record.parent_id;
+            parentIdParam.Value = (object?)record.parent_id ?? DBNull.Value;
             cmd.Parameters.Add(parentIdParam);
             var mediaIdParam = cmd.CreateParameter();
             mediaIdParam.ParameterName = "@media_id";
             mediaIdParam.DbType = DbType.UInt64;
-            mediaIdParam.Value = record.media_id;
+            mediaIdParam.Value = (object?)record.media_id ?? DBNull.Value;
             cmd.Parameters.Add(mediaIdParam);
             var mediaNameParam = cmd.CreateParameter();
             mediaNameParam.ParameterName = "@media_name";
             mediaNameParam.DbType = DbType.String;
-            mediaNameParam.Value = record.media_name;
+            mediaNameParam.Value = (object?)record.media_name ?? DBNull.Value;
             cmd.Parameters.Add(mediaNameParam);
             var mediaTypeParam = cmd.CreateParameter();
             mediaTypeParam.ParameterName = "@media_type";
             mediaTypeParam.DbType = DbType.Int32;
-            mediaTypeParam.Value = record.media_type;
+            mediaTypeParam.Value = (object?)record.media_type ?? DBNull.Value;
             cmd.Parameters.Add(mediaTypeParam);
             var mediaInfoParam = cmd.CreateParameter();
             mediaInfoParam.ParameterName = "@media_info";
             mediaInfoParam.DbType = DbType.String;
             // A null media_info is bound as null. Otherwise it is serialised to JSON text.
-            mediaInfoParam.Value = record.media_info == null ? null : JSON.Into(record.media_info, JSON.TEXT);
+            mediaInfoParam.Value = record.media_info == null ? (object)DBNull.Value : JSON.Into(record.media_info, JSON.TEXT);
             cmd.Parameters.Add(mediaInfoParam);
             return cmd;
         }
@@ -362,7 +362,7 @@ namespace RallaVia.Generic
             dataParam.ParameterName = "@data";
             dataParam.DbType = DbType.String;
             // A null data value is bound as null rather than serialised to JSON text.
-            dataParam.Value = record.data == null ? null : JSON.Into(record.data, JSON.TEXT);
+            dataParam.Value = record.data == null ? (object)DBNull.Value : JSON.Into(record.data, JSON.TEXT);
             cmd.Parameters.Add(dataParam);
             return cmd;
         }
@@ -388,7 +388,7 @@ namespace RallaVia.Generic
             var correlationIdParam = cmd.CreateParameter();
             correlationIdParam.ParameterName = "@correlation_id";
             correlationIdParam.DbType = DbType.String;
-            correlationIdParam.Value = record.correlation_id;
+            correlationIdParam.Value = (object?)record.correlation_id ?? DBNull.Value;
             cmd.Parameters.Add(correlationIdParam);
             var startAtParam = cmd.CreateParameter();
             startAtParam.ParameterName = "@start_at";

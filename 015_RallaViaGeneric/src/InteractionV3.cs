@@ -1,9 +1,6 @@
 #pragma warning disable CA2255
 #pragma warning disable IDE1006
 using System.Collections.Concurrent;
-using IProgram.Skd;
-using Nanoid;
-using Web;
 
 namespace RallaVia.Generic;
 
@@ -50,7 +47,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
     public void Evaluate(IContext o, Sensor.ICache a) =>
         Evaluate(o,
             new Sensor.Batch(
-                Nanoid.Nanoid.Alphabet(12),
+                Nanoid.Alphabet(12),
                 a.Get()));
 
     public void Evaluate(IContext o, Sensor.Batch a)

@@ -163,7 +163,7 @@ record LicenseV3 :IComponent,License.IControl
             if (ver == null)
                 return null;
 
-            return new Software(Software.PKG.Client2x, ver);
+            return new Software(Software.PKG.Client2x, ver.ToString());
         });
 
         app.On<ClientInitializing>(async (_, e) =>
@@ -484,7 +484,7 @@ record LicenseV3 :IComponent,License.IControl
             var win = env == null ? null : Format.Timeval(env); 
 
             if (win != null)
-                return Format.Max(win.Value, TimeSpan.FromDays(15));
+                return win.Value < TimeSpan.FromDays(15) ? win.Value : TimeSpan.FromDays(15);
 
             var edc = o.Cfg<IBackend4.ApiV3EdgeDevProperty>().Find(o);
             var bgp = edc?.offline_grace_period;

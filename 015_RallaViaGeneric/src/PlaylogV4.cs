@@ -2,11 +2,10 @@
 
 namespace RallaVia.Generic;
 
-using Database;
+using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
-using Sensor = IPlayer.Feature.Control.Skd;
 
 /// <summary>
 /// Represents a hook for playlog.
@@ -202,12 +201,14 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
             if (string.IsNullOrEmpty(prog.PlayId))
                 return;
 
-            o = o.Exiting() ? o.Next(new()) : o; /// reset context for shutdown tasks.
+            var exiting = o.Exiting();
+
+            o = exiting ? o.Next(new()) : o; /// reset context for shutdown tasks.
 
             var db = await o.Get<Playlog4.IControl>().Conn(o);
             // During shutdown every program end is recorded as a forced end, even when a trigger
             // is attached.
-            var reason = o.Exiting() ? new Playlog.Reason(Playlog.Reason.ByForceEnd, e.Time) : (e.Data.On is not null ? (Playlog.Reason)new(Playlog.Reason.ByEventEnd, e.Time) { evt = new(e.Data.On.Base.Id) { at = e.Time, type = e.Data.On.Base.Elem.Schema.on.type ?? String.Empty, name = e.Data.On.Base.Elem.Schema.on.evt, data = e.Data.On.Value } } : new(Playlog.Reason.ByEnd, e.Time));
+            var reason = exiting ? new Playlog.Reason(Playlog.Reason.ByForceEnd, e.Time) : (e.Data.On is not null ? (Playlog.Reason)new(Playlog.Reason.ByEventEnd, e.Time) { evt = new(e.Data.On.Base.Id) { at = e.Time, type = e.Data.On.Base.Elem.Schema.on.type ?? String.Empty, name = e.Data.On.Base.Elem.Schema.on.evt, data = e.Data.On.Value } } : new(Playlog.Reason.ByEnd, e.Time));
             var rec = new Playlog.Record(prog.PlayId) { end_reason = reason };
 
             await Global.Transaction(db, Lock, async tx =>
@@ -614,7 +615,7 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
         {
             return DbConn.Then(async () =>
             {
-                var db = await o.Get<IStore>().Db("playlog").Connect(o);
+                var db = await o.Get<IDatabase.SQLite>().Db("playlog").Connect(o);
 
                 // On first connection the database is vacuumed and the tables are created before
                 // any query uses them.

@@ -1,7 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Interaction = IProgram.Skd.Interaction;
+using Interaction = RallaVia.IProgram.Skd.Interaction;
 
 namespace RallaVia.Generic;
 
@@ -223,7 +223,7 @@ HTTPAPI()
 					var tmp = Build(json, o.Event.Time) ?? throw new InvalidFormat(o) { Detail = "malformed json body" };
 					data = tmp;
 				}
-				var control = o.Get<Interaction.IControl>();
+				var control = o.Get<RallaVia.Interaction.IControl>();
 				// Accept filters the values; if it rejects them all, the request fails and the
 				// cache is left unchanged.
 				var value = control.Accept(data);
@@ -251,7 +251,7 @@ HTTPAPI()
 				var resetIsEnabled = req.QueryString("reset") == "1";
 
 				var data = Build(req.QueryStrings(), o.Event.Time) ?? throw new InvalidFormat(o) { Detail = "malformed querystring" };
-				var control = o.Get<Interaction.IControl>();
+				var control = o.Get<RallaVia.Interaction.IControl>();
 				var value = control.Accept(data);
 				if (!value.Any()) { throw new InvalidFormat(o) { Detail = "all sensor data is incorrect" }; }
 

@@ -19,6 +19,11 @@ internal interface IExporter {
     public DateTimeOffset End { get; init; } = DateTimeOffset.MinValue;
   }
 
+  /// <summary>The stored export state (config "PlaystatsExport"): the last exported job.</summary>
+  record JobModel {
+    public Job Last { get; init; } = new();
+  }
+
   /// <summary>Represents the queue of exporting jobs.</summary>
   record JobQueue {
     static readonly string JobName = "PlaystatsExport";
@@ -110,9 +115,9 @@ internal interface IExporter {
 
   record JobKeeper {
 
-    static IConfig4<Value> Open(IContext o) {
+    static IConfig4<JobModel> Open(IContext o) {
       const string File = "PlaystatsExport";
-      return o.Service<IConfig4>().JSON<Value>(File);
+      return o.Service<IConfig4>().JSON<JobModel>(File);
     }
 
     /// <summary>Next job or null if none are there yet.</summary>
@@ -145,7 +150,7 @@ internal interface IExporter {
     public Job? Save(IContext o, Job next) {
       lock (this) {
         var last = DateTimeOffset.Now.Date;  // today's first instant
-        var val2 = new Value { Last = next };
+        var val2 = new JobModel { Last = next };
         var val1 = Open(o).Save(o, val2);
         return val1?.Last;
       }
@@ -172,10 +177,6 @@ internal interface IExporter {
       await Wait(o);
       // After waiting it searches again, so a day that is still not due leads to another wait.
       return await Next(o);
-    }
-
-    public record Value {
-      public Job Last { get; init; } = new();
     }
   }
 }

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace RallaVia.Watchdog;
 
-internal record V4 : IWatchdog4, IComponent, IFinalize
+internal record V4 : IWatchdog4, IControl, IComponent, IFinalize
 {
     static readonly string TaskName = $@"RallaVia\Watchdog";
 
@@ -47,25 +47,27 @@ internal record V4 : IWatchdog4, IComponent, IFinalize
 
         File.WriteAllText(path.FullName, xml);
 
-        var os = o.Service<IDevice>();
+        var os = o.Service<Device.IDesktop>();
         // One fixed task name with /F, so the logon task replaces the every-minute task.
-        await os.Launch(o, os.Command("schtasks", "/Create", "/XML", path.FullName,
+        await os.Launch(o, os.Command("schtasks", ["/Create", "/XML", path.FullName,
             "/TN", TaskName,
-            "/F"));
+            "/F"]));
 
         o.Emit(new Watchdog4Activated(typeof(V).Name));
     }
 
     public async Task Remove(IContext o, string reason)
     {
-        var os = o.Service<IDevice>();
+        var os = o.Service<Device.IDesktop>();
         ForceRemoved = true;
-        await os.Launch(o, os.Command("schtasks", "/Delete",
+        await os.Launch(o, os.Command("schtasks", ["/Delete",
             "/TN", TaskName,
-            "/F"));
+            "/F"]));
 
         o.Emit(new Watchdog4Deactivated(reason));
     }
+
+    public Task Deactive(IContext o, string reason) => Remove(o, reason);
 
     public Task Final(IContext o)
     {
