@@ -163,7 +163,7 @@ record LicenseV3 :IComponent,License.IControl
             if (ver == null)
                 return null;
 
-            return new Software(Software.PKG.Client2x, ver.ToString());
+            return new Software(Software.PKG.Client2x, ver);
         });
 
         app.On<ClientInitializing>(async (_, e) =>
