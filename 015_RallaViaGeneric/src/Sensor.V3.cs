@@ -1,9 +1,10 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Interaction = RallaVia.IProgram.Skd.Interaction;
 
 namespace RallaVia.Generic;
+
+using Interaction = IProgram.Skd.Interaction;
 
 internal
 record SensorV3 : IComponent, Sensor.ICache
