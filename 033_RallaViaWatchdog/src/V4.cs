@@ -49,9 +49,9 @@ internal record V4 : IWatchdog4, IControl, IComponent, IFinalize
 
         var os = o.Service<Device.IDesktop>();
         // One fixed task name with /F, so the logon task replaces the every-minute task.
-        await os.Launch(o, os.Command("schtasks", ["/Create", "/XML", path.FullName,
+        await os.Launch(o, os.Command("schtasks", "/Create", "/XML", path.FullName,
             "/TN", TaskName,
-            "/F"]));
+            "/F"));
 
         o.Emit(new Watchdog4Activated(typeof(V).Name));
     }
@@ -60,9 +60,9 @@ internal record V4 : IWatchdog4, IControl, IComponent, IFinalize
     {
         var os = o.Service<Device.IDesktop>();
         ForceRemoved = true;
-        await os.Launch(o, os.Command("schtasks", ["/Delete",
+        await os.Launch(o, os.Command("schtasks", "/Delete",
             "/TN", TaskName,
-            "/F"]));
+            "/F"));
 
         o.Emit(new Watchdog4Deactivated(reason));
     }
