@@ -17,7 +17,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Reflection;
 using System.Threading.Tasks;
 
-using static RallaVia.Program;
+using RallaVia.Program;
 using System.Threading;
 
 namespace RallaVia.Generic
