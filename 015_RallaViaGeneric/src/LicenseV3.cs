@@ -328,10 +328,10 @@ record LicenseV3 :IComponent,License.IControl
             Toleration.Set(o.Next())?.Cancel();
             o.Emit(new LicensePostponed(c));
                    
-            await Toleration
+            await (Toleration
                  .Get()?
                  .Wait(t)
-                  ?? Task.CompletedTask;
+                  ?? Task.CompletedTask);
                    
             o.Emit(new LicenseRequired());
         });
