@@ -5,9 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace RallaVia.Stubs.Licence;
+namespace RallaVia.Stubs;
 
-public sealed class LicenceServer : IDisposable
+public sealed class Licence : IDisposable
 {
     readonly HttpListener listener = new();
     int requests;
@@ -15,7 +15,7 @@ public sealed class LicenceServer : IDisposable
     /// <summary>
     /// Listens on 127.0.0.1 at the given port, or at a free one.
     /// </summary>
-    public LicenceServer(int port = 0)
+    public Licence(int port = 0)
     {
         if (port == 0)
         {
