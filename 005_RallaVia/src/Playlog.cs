@@ -127,3 +127,7 @@ public record PlaylogCleaned(long Count, string Table)
 public record PlaylogEnabled(string? Reason);
 
 public record PlaylogDisabled(string? Reason);
+
+public record PlaystatsWaiting(TimeSpan Wait, string Reason);
+
+public record PlaystatsExported(DateTimeOffset Day, string File);

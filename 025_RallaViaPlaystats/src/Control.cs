@@ -62,7 +62,3 @@ internal record Control(Cache Keeper) : IControl, IComponent {
     app.On<ClientInitializing>((_, e) => Enable(app.Context(e)));
   }
 }
-
-public record PlaystatsWaiting(TimeSpan Wait, string Reason);
-
-public record PlaystatsExported(DateTimeOffset Day, string File);
