@@ -1,4 +1,4 @@
-using IBackend4;
+using static RallaVia.IBackend4;
 
 namespace RallaVia;
 

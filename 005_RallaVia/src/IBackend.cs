@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Nanoid;
 using Channel = System.Threading.Channels.Channel;
 namespace RallaVia;
 

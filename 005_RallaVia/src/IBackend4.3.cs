@@ -8,7 +8,7 @@ namespace RallaVia
         /// <summary>
         /// Represents a current playing standalone device's program information.
         /// </summary>
-        public record ApiV3EdgeDevCurrentPlaying
+        public partial record ApiV3EdgeDevCurrentPlaying
         {
             /// <summary>
             /// The status of the scheduled program. Possible values: 0 = Stopped; 1 = Starting; 2 = Started; 3 = Ending; 4 = Ended.

@@ -110,7 +110,7 @@ namespace RallaVia {
 	}
 
 	public partial interface IBackend4 {
-		public record ApiV3EdgeDevAttributeScheduleCron {
+		public partial record ApiV3EdgeDevAttributeScheduleCron {
 			public IBackend4.ApiV3EdgeDevAttributeScheduleDate? all { get; init; }
 			public IBackend4.ApiV3EdgeDevAttributeScheduleDate? sun { get; init; }
 			public IBackend4.ApiV3EdgeDevAttributeScheduleDate? mon { get; init; }

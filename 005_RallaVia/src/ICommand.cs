@@ -1,4 +1,4 @@
-using static IBackend4;
+using static RallaVia.IBackend4;
 
 namespace RallaVia;
 public interface ICommand

@@ -1,0 +1,12 @@
+using static RallaVia.IBackend4;
+
+namespace RallaVia;
+
+/// <summary>
+/// Registers the device at the CMS (027 Registration.V4).
+/// </summary>
+public interface IRegistration
+{
+    Task<ApiV3EdgeRegistration> Register(IContext o);
+    Task<bool> Registered(IContext o);
+}

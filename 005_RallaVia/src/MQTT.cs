@@ -1,0 +1,16 @@
+using static RallaVia.IBackend4;
+
+namespace RallaVia.MQTT;
+
+/// <summary>
+/// The device's MQTT session with the CMS broker (006 Backend.MQTTv2).
+/// </summary>
+public interface IClient
+{
+    Task Connect(IContext o, ApiV3EdgeRegistration a);
+    /// <summary>
+    /// Connects with the stored registration.
+    /// </summary>
+    Task Connect(IContext o);
+    void Close(IContext o);
+}

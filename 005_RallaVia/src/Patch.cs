@@ -1,0 +1,10 @@
+namespace RallaVia.Patch;
+
+/// <summary>
+/// Installs an update package from an OTA task (006 Backend.PatchV3).
+/// </summary>
+public interface IControl
+{
+    Task Launch(IContext o, Dispatch.IRecord a);
+    void Cancel(IContext o);
+}
