@@ -1,4 +1,4 @@
-using static RallaVia.Backend.IBackend4;
+using static RallaVia.IBackend4;
 
 namespace RallaVia.Backend;
 
@@ -348,7 +348,7 @@ record DispatchV5 : IComponent, Dispatch.IControl
                 cb = cb.ContinueWith(_ =>
                 {
                     return Send(o, 0, 1);
-                });
+                }).Unwrap();
                 // An unfinished previous task is reported as failed with "superseded" through a
                 // separate record under Name + ".bak", so its failure does not overwrite the new
                 // task saved under Name.
@@ -357,12 +357,12 @@ record DispatchV5 : IComponent, Dispatch.IControl
                     cb = cb.ContinueWith(_ =>
                     {
                         return new Record(Name + ".bak") { Value = prev }.Fail(o, Dispatch.Code.ExceptionCaught, "superseded");
-                    });
+                    }).Unwrap();
                 }
                 return cb.ContinueWith(_ =>
                 {
                     return Emit(o);
-                });
+                }).Unwrap();
             }
         }
 
