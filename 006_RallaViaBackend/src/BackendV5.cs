@@ -1,4 +1,4 @@
-using Config5;
+using static RallaVia.Config5;
 
 namespace RallaVia.Backend;
 

@@ -7,12 +7,10 @@ using System.Threading.Tasks;
 namespace RallaVia.Backend;
 
 using static IBackend4;
-using static Event;
 using static Exception;
 using static Format;
 using static IBackend;
 using static IContext;
-using static Roundup;
 
 internal partial record HeartbeatV6: IComponent {
   readonly Atomic<ApiV3EdgeDevQuery> Cache = new(null);

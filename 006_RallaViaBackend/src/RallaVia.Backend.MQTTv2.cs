@@ -2,7 +2,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Text.Json;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
 
@@ -16,23 +15,23 @@ record MQTTv2 : IComponent, MQTT.IClient
     {
         public IContext? Running;
 
-        private MqttClientSubscribeOptions Subscription(IContext a, MqttFactory mqtt)
+        private MqttClientSubscribeOptions Subscription(IContext a, MqttClientFactory mqtt)
         {
             MqttClientSubscribeOptionsBuilder b = mqtt.CreateSubscribeOptionsBuilder();
             string root = Conn.mqtt_topic_root;
             // The device's own topic plus the shared broadcast topic, both exactly-once.
-            return b.WithTopicFilter(new()
+            return b.WithTopicFilter(new MqttTopicFilter()
             {
                 QualityOfServiceLevel = MqttQualityOfServiceLevel.ExactlyOnce,
                 Topic = $"{root}/dev/{Conn.id}",
-            }).WithTopicFilter(new()
+            }).WithTopicFilter(new MqttTopicFilter()
             {
                 QualityOfServiceLevel = MqttQualityOfServiceLevel.ExactlyOnce,
                 Topic = $"{root}/dev",
             }).Build();
         }
         
-        private MqttClientOptions Connection(IContext o, MqttFactory mqtt)
+        private MqttClientOptions Connection(IContext o, MqttClientFactory mqtt)
         {
             DeviceInformation? device = o.Cfg<DeviceInformation>().Find(o);
             DeviceConnection? cloud = o.Cfg<DeviceConnection>().Find(o);
@@ -43,6 +42,7 @@ record MQTTv2 : IComponent, MQTT.IClient
             // reports this device offline whether the link drops abruptly or is closed on purpose.
             return mqtt.CreateClientOptionsBuilder()
                        .WithTcpServer(host, port)
+                       .WithProtocolVersion(MQTTnet.Formatter.MqttProtocolVersion.V311)
                        .WithKeepAlivePeriod(TimeSpan.FromMinutes(1))
                        .WithCredentials(Conn.mqtt_username, Conn.mqtt_password)
                        .WithClientId($"{Conn.id}")
@@ -56,7 +56,7 @@ record MQTTv2 : IComponent, MQTT.IClient
                            Name = device?.ClientName,
                            Secret = Conn.access_code,
                        }))
-                       .WithTlsOptions(new()
+                       .WithTlsOptions(new MqttClientTlsOptions()
                        {
                            UseTls = Conn.mqtt_secure,
                            CertificateValidationHandler = (e) =>
@@ -76,13 +76,13 @@ record MQTTv2 : IComponent, MQTT.IClient
                        }).Build();
         }
         
-        private IMqttClient Client(IContext o, MqttFactory mqtt)
+        private IMqttClient Client(IContext o, MqttClientFactory mqtt)
         {
             MqttClientSubscribeOptions subs = Subscription(o, mqtt);
             IMqttClient conn = mqtt.CreateMqttClient();
             conn.ApplicationMessageReceivedAsync += Handle<MqttApplicationMessageReceivedEventArgs>(o, e =>
             {
-                IBackend4.ApiV3MQTTNotify? msg = JSON.Into<IBackend4.ApiV3MQTTNotify>(Format.UTF8(e.ApplicationMessage.PayloadSegment));
+                IBackend4.ApiV3MQTTNotify? msg = JSON.Into<IBackend4.ApiV3MQTTNotify>(Format.UTF8(e.ApplicationMessage.Payload));
                 // Only the per-device topic contains "/dev/"; the bare "{root}/dev" topic is the
                 // broadcast one, marked true rather than false.
                 if (msg != null)
@@ -90,7 +90,7 @@ record MQTTv2 : IComponent, MQTT.IClient
             });
             conn.DisconnectedAsync += Handle<MqttClientDisconnectedEventArgs>(o, e =>
             {
-                if (e.Exception != null && conn.IsConnected)
+                if (e.Exception != null && e.ClientWasConnected)
                     o.Emit(e.Exception);
                 o.Emit(new MQTTDisconnected());
                 // An unexpected drop cancels this attempt with a failure so the waiting attempt
@@ -219,12 +219,15 @@ record MQTTv2 : IComponent, MQTT.IClient
                 // settings are read again every time.
                 IContext o = a.Next();
                 await o.Get<License.IControl>().Validate(o);
-                var mqtt = new MqttFactory();
+                var mqtt = new MqttClientFactory();
                 MqttClientOptions opts = Connection(o, mqtt);
                 IMqttClient conn = Client(o, mqtt);
                 try
                 {
-                    await conn.ConnectAsync(opts, o.Cancellation());
+                    MqttClientConnectResult res = await conn.ConnectAsync(opts, o.Cancellation());
+                    // A refused connection fails the attempt, so that the loop retries.
+                    if (res.ResultCode != MqttClientConnectResultCode.Success)
+                        throw new OperationFailed(o, 502) { Detail = $"broker refused: {res.ResultCode} {res.ReasonString}" };
                     await Wait(o);
                     await Close(o, conn);
                 }

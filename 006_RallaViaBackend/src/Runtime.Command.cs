@@ -119,7 +119,7 @@ namespace RallaVia.Backend {
                     Quality = 50,
                     MaxSide = 400
                 };
-                using var jpg = await desktop.Screenshot(o, codec);
+                using var jpg = await desktop.Screenshot(o, codec.MimeType, codec);
                 await http.Fetch(o, new(jpg) {
                     type = codec.MimeType,
                     filename = "small_screenshot.jpg",
@@ -130,7 +130,7 @@ namespace RallaVia.Backend {
                 var http = o.Get<IBackend4>();
                 var desktop = o.Get<Device.IDesktop>();
                 var codec = new Render.Encode("image/jpeg");
-                using var jpg = await desktop.Screenshot(o, codec);
+                using var jpg = await desktop.Screenshot(o, codec.MimeType, codec);
                 await http.Fetch(o, new(jpg) {
                     type = codec.MimeType,
                     filename = "screenshot.jpg",

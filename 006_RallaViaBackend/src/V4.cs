@@ -2,6 +2,7 @@ namespace RallaVia.Backend;
 
 //! the implements on ignition version is 4 for about appshell to cloud api
 
+using System.Net;
 using System.Net.WebSockets;
 
 [Obsolete]
@@ -42,7 +43,7 @@ internal record V4 : IBackend4
                 }, JSON.TEXT))
             }),
         };
-        req.Options.Set(HTTP.IFetch.Job, nameof(ApiOperatorDeviceWhereToGo));
+        req.Options.Set(HTTP.IFetch.Job, "ApiOperatorDeviceWhereToGo");
         using var res = await http.Fetch(o, req);
         var bin = await res.Content.ReadAsStringAsync(o.Cancellation());
         if (!res.IsSuccessStatusCode)
@@ -88,7 +89,7 @@ internal record V4 : IBackend4
                 }, JSON.TEXT))
             }),
         };
-        req.Options.Set(HTTP.IFetch.Job, nameof(ApiOperatorDeviceOk));
+        req.Options.Set(HTTP.IFetch.Job, "ApiOperatorDeviceOk");
         using var res = await http.Fetch(o, req);
         var bin = await res.Content.ReadAsStringAsync(o.Cancellation());
         if (!res.IsSuccessStatusCode)
@@ -168,7 +169,7 @@ internal record V4 : IBackend4
             new { query.device_id }
             ),
         };
-        req.Options.Set(HTTP.IFetch.Job, nameof(ApiV5eisInfo));
+        req.Options.Set(HTTP.IFetch.Job, "ApiV5eisInfo");
         using var res = await http.Fetch(o, req);
         var bin = await res.Content.ReadAsStringAsync(o.Cancellation());
         if (!res.IsSuccessStatusCode)
@@ -206,7 +207,7 @@ internal record V4 : IBackend4
                 JSON.Into(query.license_content, JSON.TEXT)),
             }),
         };
-        req.Options.Set(HTTP.IFetch.Job, nameof(ApiV5eisUpdate));
+        req.Options.Set(HTTP.IFetch.Job, "ApiV5eisUpdate");
         using var res = await http.Fetch(o, req);
         var bin = await res.Content.ReadAsStringAsync(o.Cancellation());
         if (!res.IsSuccessStatusCode)
@@ -261,7 +262,7 @@ internal record V4 : IBackend4
         // Registration asks the fetch layer for a five second retry delay; the other calls in this
         // type leave the default.
         req.Options.Set(HTTP.IFetch.Retrydelay, TimeSpan.FromSeconds(5));
-        req.Options.Set(HTTP.IFetch.Job, nameof(ApiV3EdgeRegister));
+        req.Options.Set(HTTP.IFetch.Job, "ApiV3EdgeRegister");
         using var res = await http.Fetch(o, req);
         var bin = await res.Content.ReadAsStringAsync(o.Cancellation());
         // The Conflict event is emitted before the status check, so listeners are notified even
