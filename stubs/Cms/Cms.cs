@@ -31,6 +31,8 @@ public class Cms : IAsyncDisposable
     public string TopicRoot { get; set; } = "scms";
     public string MqttUsername { get; set; } = "device";
     public string MqttPassword { get; set; } = "device-secret";
+    /// <summary>The broker refuses every connection while set.</summary>
+    public bool Refuse { get; set; }
 
     public Uri Url { get; private set; } = null!;
     public int MqttPort { get; private set; }
@@ -61,7 +63,7 @@ public class Cms : IAsyncDisposable
             .Build());
         broker.ValidatingConnectionAsync += e =>
         {
-            if (e.UserName != MqttUsername || e.Password != MqttPassword)
+            if (Refuse || e.UserName != MqttUsername || e.Password != MqttPassword)
                 e.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
             return Task.CompletedTask;
         };
