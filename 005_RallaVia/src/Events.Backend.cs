@@ -43,5 +43,3 @@ public record PatchScheduled();
 public record PatchRebooting();
 public record PatchFinalized();
 public record PatchCanceled();
-
-public record DownloadCleaned();
