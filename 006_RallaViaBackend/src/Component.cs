@@ -7,7 +7,7 @@ public record Component : IComponent
         // BackendV5 is registered as a plain component with no control interface of its own.
         app.Use<IBackend4>(new V4());
         app.Use((IComponent)new BackendV5());
-        app.Use<RallaVia.Registration.IControl>(new Registration());
+        app.Use<RallaVia.Registration.IControl>(new Registration.V4());
         app.Use<Heartbeat.IControl>(new HeartbeatV6());
         app.Use<RallaVia.Command.IControl>(new Command());
         app.Use<MQTT.IClient>(new MQTTv2());

@@ -104,7 +104,7 @@ namespace RallaVia.Backend {
                 // upload log.
                 var day = (cmd.log_date is { } date ? Format.RFC3339(date) : null) ?? DateTimeOffset.Now;
                 using var zip = await o.Get<Log.IExport>().Zip(o, day);
-                await o.Get<IBackend4>().Fetch(o, new(zip) {
+                await o.Get<IBackend4>().Fetch(o, new IBackend4.ApiV3EdgeDevUploadQuery(zip) {
                     type = "application/zip",
                     filename = $"log.{day.Date:yyyy-MM-dd}.zip",
                 });
@@ -120,7 +120,7 @@ namespace RallaVia.Backend {
                     MaxSide = 400
                 };
                 using var jpg = await desktop.Screenshot(o, codec.MimeType, codec);
-                await http.Fetch(o, new(jpg) {
+                await http.Fetch(o, new IBackend4.ApiV3EdgeDevUploadQuery(jpg) {
                     type = codec.MimeType,
                     filename = "small_screenshot.jpg",
                 });
@@ -131,7 +131,7 @@ namespace RallaVia.Backend {
                 var desktop = o.Get<Device.IDesktop>();
                 var codec = new Render.Encode("image/jpeg");
                 using var jpg = await desktop.Screenshot(o, codec.MimeType, codec);
-                await http.Fetch(o, new(jpg) {
+                await http.Fetch(o, new IBackend4.ApiV3EdgeDevUploadQuery(jpg) {
                     type = codec.MimeType,
                     filename = "screenshot.jpg",
                 });

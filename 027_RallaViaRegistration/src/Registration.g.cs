@@ -75,7 +75,7 @@ internal record Config : IComponent
   }
 }
 
-internal record V4 : IRegistration, IComponent
+internal record V4 : IControl, IComponent
 {
   private static async Task<ApiV3EdgeRegistration> Register(IContext o, DeviceInformation info, TimeSpan retry)
   {
