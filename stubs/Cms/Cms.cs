@@ -187,6 +187,8 @@ public class Cms : IAsyncDisposable
                     },
                 });
         }
+        if (!path.StartsWith("/api/v3/edge/"))
+            return (404, null);
         if (access != AccessCode)
             return (401, null);
         if (method == "PATCH" && path == dev)
