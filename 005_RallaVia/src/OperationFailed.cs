@@ -17,6 +17,8 @@ public class OperationFailed : Exception
     public OperationFailed(IContext o, int statusCode, Exception inner)
         : this(o, statusCode, inner.Message, inner) { }
 
+    public OperationFailed(IContext o, System.Net.HttpStatusCode status) : this(o, (int)status) { }
+
     public IContext Context { get; }
     public int Status { get; set; }
     public string? Title { get; set; }
@@ -24,7 +26,8 @@ public class OperationFailed : Exception
     public string? Instance { get; set; }
     public object? Reason { get; set; }
     public TimeSpan? Retrydelay { get; set; }
-    public string Type => GetType().Name;
+    public string Type { get => type ?? GetType().Name; set => type = value; }
+    string? type;
 
     public OperationFailed OP(string? detail = null)
     {

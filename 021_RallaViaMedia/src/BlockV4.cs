@@ -3,8 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 
-using IProgram.Skd;
-using Variable = RallaVia.Program.Context.Variable;
+using static RallaVia.IProgram.Skd;
+using Variable = RallaVia.Variable;
 
 namespace RallaVia.Media;
 

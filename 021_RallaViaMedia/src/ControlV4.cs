@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace RallaVia.Media;
 
-using IProgram;
+using static IProgram;
 
 /// <summary>
 /// Every public entry point takes lock(this), so state changes from sensor events, license events

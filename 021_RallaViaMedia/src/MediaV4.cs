@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using static RallaVia.Program;
-using static IRepo;
-using static IProgram;
+using RallaVia.Program;
+using static RallaVia.IRepo;
+using static RallaVia.IProgram;
 namespace RallaVia.Media;
 record MediaV4(IProgram.Skd.Media Schema) : IMedia
 {
@@ -17,8 +17,8 @@ record MediaV4(IProgram.Skd.Media Schema) : IMedia
     public Uri File => Exist ? Uri! : throw new FileNotFoundException("missing", Uri?.LocalPath);
     public bool Exist => System.IO.File.Exists(Uri?.LocalPath);
     public bool Corrupted() { lock (this) return Corruption ?? false; }
-    public bool Retryable() => Type switch { Program.Media.HTML => true,
-                                             Program.Media.YouTube => true,
+    public bool Retryable() => Type switch { Program.Media.Html => true,
+                                             Program.Media.Youtube => true,
                                              Program.Media.WebMedia => true,
                                              Program.Media.Weather => true,
                                              Program.Media.Zip => true,

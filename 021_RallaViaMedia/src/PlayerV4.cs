@@ -33,7 +33,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 			// bytes already cached (each file's Size) subtracted from the requirement.
 			var  cached = files.Aggregate((ulong)0, static (size, file) => size + file.Size);
 
-			if (!repo.Available(o, need - cached))
+			if (!repo.Available(o, need > cached ? need - cached : 0))
 				throw new NotAvailable(o, 409) { Detail = "not enough space to download program", Status = 11104 };
 		}
 

@@ -1,15 +1,12 @@
 using RallaVia.Interaction;
 using RallaVia.Render;
-using RallaVia.Sensor;
-using RallaVia.Device;
+using static RallaVia.Sensor;
 using RallaVia.Block;
-using RallaVia.Http;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using IProgram = RallaVia.Program;
 
 #nullable enable
 

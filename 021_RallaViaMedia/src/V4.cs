@@ -1,11 +1,11 @@
-using IProgram;
+using static RallaVia.IProgram;
 
 using System.Runtime.CompilerServices;
 
 namespace RallaVia.Media;
 
 using Interaction;
-using Sensor;
+using static Sensor;
 internal record ScheduleV4 : Program.ISchedule
 {
   #region Primitive
@@ -90,6 +90,7 @@ internal record ScheduleV4 : Program.ISchedule
   #region Func
 
   public DateTimeOffset? StartAt =>
+    StartDate == DateTime.MaxValue || StartTime == TimeSpan.MaxValue ? null :
     new DateTimeOffset(StartDate).Add(StartTime);
 
 

@@ -154,7 +154,7 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
         };
         // Curl's own --retry covers transient failures; Retryable only counts restarts after range
         // or checksum errors.
-        return Fetch(o, new(args));
+        return Fetch(o, new Retryable(args));
     }
 
     /// <param name="o">logging context</param>
