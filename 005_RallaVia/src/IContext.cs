@@ -95,6 +95,12 @@ public partial interface IContext
             }
         }
 
+        public bool Set(T v, out T prev)
+        {
+            prev = Set(v);
+            return true;
+        }
+
         public static implicit operator T(Atomic<T> a) => a.Get();
     }
 

@@ -8,6 +8,17 @@ namespace RallaVia;
 /// </summary>
 public interface IProgram
 {
+    /// <summary>
+    /// Data the player keeps for itself: a table row a sensor value or a block shows.
+    /// </summary>
+    public interface Local
+    {
+        public interface Message
+        {
+            public record Row(IDictionary<string, object> Dict);
+        }
+    }
+
     public class Skd
     {
         public List<Media> media_list { get; set; } = new();

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 namespace RallaVia.Media;
 
 using Interaction;
-using static Sensor;
 internal record ScheduleV4 : Program.ISchedule
 {
   #region Primitive
