@@ -4,7 +4,7 @@ namespace RallaVia;
 /// The local stores of downloaded files: Media (schedule media and other downloads) and OTA
 /// (update packages).
 /// </summary>
-public interface IRepo
+public partial interface IRepo
 {
     public interface Media
     {
