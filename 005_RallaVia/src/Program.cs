@@ -5,7 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Timer = RallaVia.Utility.Timer;
 namespace RallaVia;
 
 public interface IProgram4
@@ -118,7 +117,7 @@ public interface IProgram4
         /// Record equality compares Value by reference, so two triggers with equal sensor data in
         /// different sequences are not equal.
         /// </summary>
-        public record Trigger(IProgram.Skd.Interaction Action, string Id, IEnumerable<Sensor.Data> Value);
+        public record Trigger(IProgram.Skd.Interaction Action, string Id, IEnumerable<Sensor.Value> Value);
 
         #region  Fields
 

@@ -54,8 +54,8 @@ internal record ControlV4: Program.IControl, IComponent
     {
         lock(this)
         {
-            // Nothing to drop when playback never started or is already cancelled.
-            if(running?.Cancelled()??true) return;
+            // Nothing more to drop when playback never started or is already cancelled (locked).
+            if(running?.Cancelled()??true) { Schedule = null; return; }
 
             Stop(o);
             triggered.Set(null);
@@ -73,7 +73,6 @@ internal record ControlV4: Program.IControl, IComponent
         {
             // Already locked, so there is nothing more to do.
             if(!(locking?.Cancelled()??true)) return;
-            if(running?.Cancelled()??true) return;
 
             // The lock context is created before Stop, so a later Back can detect that a lock is
             // active.

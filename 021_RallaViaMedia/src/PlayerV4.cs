@@ -336,6 +336,8 @@ internal record PlayerV4 : IComponent, Player.IControl
 			Player.IControl.ProgramMinimize,	static (o, v) => {});
 		iam.Authorize(
 			Player.IControl.ResumePlaying,		static (o, v) => {});
+		iam.Authorize(
+			Player.IControl.ResumePlayingRPC,	static (o, v) => {});
 
 		http.Get(Player.IControl.ProgramSchedule,
 		async  (o, req, res) =>

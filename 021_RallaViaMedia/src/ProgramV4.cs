@@ -291,6 +291,13 @@ namespace RallaVia.Media
             return Dict.Values;
         }
 
+        /// <summary>
+        /// A program is itself: the renderer finds its scene by it while PlayId and the bindings
+        /// change.
+        /// </summary>
+        public virtual bool Equals(ProgramV4? other) => ReferenceEquals(this, other);
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+
         public void Deconstruct(out IProgram.Skd.Program Schema, out Program.ISource Root)
         {
             Schema = this.Schema;
