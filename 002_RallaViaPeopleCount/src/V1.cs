@@ -5,16 +5,10 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Web;
-using Command;
-using Configuration;
-using Interaction;
-using Security;
 
 namespace RallaVia.PeopleCount;
 
 #region Ports
-using Error;
-using Query;
 
 internal record V1 : IPeopleCount
 {

@@ -1,9 +1,9 @@
-using Crypto      = RallaVia.IContext_Crypto;
-using IConfig4    = RallaVia.IContext_Config_4;
-using Config5     = RallaVia.IContext_Config_5;
-using IBackend4   = MireLin.Backend.IRemoteClient_v4;
-using IObjectVA   = MireLin.ObjectVA;
-using WS          = MireLin.Backend.V3.WebSocketServerClient;
+using Crypto      = RallaVia.Crypto;
+using IConfig4    = RallaVia.IConfig4;
+using Config5     = RallaVia.Config5;
+using IBackend4   = RallaVia.IBackend4;
+using IObjectVA   = RallaVia.IObjectVA;
+using WS          = RallaVia.WS;
 
 namespace RallaVia.ObjectVA;
 

@@ -262,7 +262,7 @@ namespace RallaVia.ObjectVA
                 }
 
                 // analytic data from ObjectVA camera EP
-                if (detect?.inference != null && detect.inference.objects.Any())
+                if (detect?.inference?.objects != null && detect.inference.objects.Any())
                 {
                     o.Emit(new ObjectVADetected(detect.inference.objects));
                     return;

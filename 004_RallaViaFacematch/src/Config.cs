@@ -1,6 +1,6 @@
 namespace RallaVia.Facematch;
 
-using Crypto;
+using static RallaVia.Crypto;
 using static IConfig4.Formatter<IFacematch.Config>;
 
 record Config

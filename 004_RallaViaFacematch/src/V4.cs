@@ -440,7 +440,7 @@ namespace RallaVia.Facematch
             try {
                 // The call goes through the registered IFacematch service rather than this
                 // instance.
-                IFacematch.ApiSourceAllReply sources = await o.Service<IFacematch>().Fetch(o, new(conn));
+                IFacematch.ApiSourceAllReply sources = await o.Service<IFacematch>().Fetch(o, new IFacematch.ApiSourceAllQuery(conn));
 
                 return new(IBackend4.ApiV3EdgeDevSrpName.Facematch)
                 {

@@ -52,7 +52,7 @@ public static class Format
 
     public static TimeSpan Max(TimeSpan a, TimeSpan b) => a > b ? a : b;
 
-    public static bool Blank(string? s) => string.IsNullOrWhiteSpace(s);
+    public static bool Blank(this string? s) => string.IsNullOrWhiteSpace(s);
 
     public static bool Bool(string? s)
         => s?.Trim().ToLowerInvariant() is "1" or "true" or "yes" or "on";

@@ -50,7 +50,11 @@ public interface Config5
 {
     public interface IElement<V> : IConfig4<V> { }
 
-    public record Hook<V>(Func<IContext, V>? Init) : IConfig4.Formatter<V>(Init);
+    public record Hook<V>(Func<IContext, V>? Init) : IConfig4.Formatter<V>(Init)
+    {
+        public Func<IContext, V, V> BeforeWrite { get => W; init => W = value; }
+        public Func<IContext, V, V> AfterRead { get => R; init => R = value; }
+    }
 
     public interface IControl
     {

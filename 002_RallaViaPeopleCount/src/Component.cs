@@ -1,0 +1,6 @@
+namespace RallaVia.PeopleCount;
+
+public record Component
+{
+    public static readonly IComponent V1 = new V1();
+}

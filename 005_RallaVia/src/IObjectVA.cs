@@ -1,0 +1,110 @@
+using System.Text.Json.Serialization;
+
+namespace RallaVia;
+
+/// <summary>
+/// The object-VA service: the HTTP calls of the object-VA server, the labels it detects, and the
+/// websocket link its settings open (Apply) and end (Close).
+/// </summary>
+public interface IObjectVA : IComponent
+{
+    public record Config
+    {
+        public Connection? Primary { get; init; }
+    }
+
+    public record Connection
+    {
+        public Uri ServerUri { get; init; } = default!;
+        public Uri? WebSocket { get; init; }
+        public string? ServerSSO { get; init; }
+        public string Username { get; init; } = string.Empty;
+        public string Password { get; init; } = string.Empty;
+    }
+
+    public record ApiUserWebLoginQuery(Connection Conn);
+    public record ApiServerInfoQuery(Connection Conn);
+    public record ApiSourceAllQuery(Connection Conn);
+
+    public record ApiUserWebLoginReply
+    {
+        public string? sessionId { get; init; }
+        [JsonIgnore]
+        public SSO? SSO { get; init; }
+
+        public ApiUserWebLoginReply() { }
+        public ApiUserWebLoginReply(SSO sso) => SSO = sso;
+    }
+
+    public record ApiServerInfoReply
+    {
+        public string? text { get; set; }
+    }
+
+    public record ApiSourceAllReply
+    {
+        public bool? result { get; init; }
+        public string? message { get; init; }
+        public IEnumerable<Source> content { get; init; } = [];
+    }
+
+    public record Source
+    {
+        public string? objectId { get; init; }
+        public string? name { get; init; }
+    }
+
+    public record Reply
+    {
+        public int? statusCode { get; init; }
+        public string? message { get; init; }
+    }
+
+    /// <summary>
+    /// What the inference end point sends.
+    /// </summary>
+    public record Detection : Reply
+    {
+        public Inference? inference { get; init; }
+    }
+
+    public record Inference
+    {
+        public IEnumerable<Object>? objects { get; init; }
+    }
+
+    public record Object
+    {
+        public string? label { get; init; }
+        public string? sourceId { get; init; }
+    }
+
+    /// <summary>
+    /// What the camera end point sends: the traffic of each tag a camera sees.
+    /// </summary>
+    public record Camera
+    {
+        public string? sourceId { get; init; }
+        public IEnumerable<Tag>? tags { get; init; }
+    }
+
+    public record Tag
+    {
+        public string? name { get; init; }
+        public Count? count { get; init; }
+    }
+
+    public record Count
+    {
+        public uint? traffic { get; init; }
+    }
+
+    Task<ApiUserWebLoginReply> Fetch(IContext o, ApiUserWebLoginQuery query);
+    Task<ApiServerInfoReply> Fetch(IContext o, ApiServerInfoQuery query);
+    Task<ApiSourceAllReply> Fetch(IContext o, ApiSourceAllQuery query);
+    Task<string> Version(IContext o, Connection conn);
+    Task<string> Token(IContext o, Connection conn);
+    Task Notify(IContext o, IEnumerable<Object> detected);
+    Task Apply(IContext o, Config conf);
+    Task Close(IContext o);
+}

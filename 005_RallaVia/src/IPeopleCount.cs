@@ -1,0 +1,105 @@
+using System.Text.Json.Serialization;
+
+namespace RallaVia;
+
+/// <summary>
+/// The people-count service: the HTTP calls of the people-count server, the counts it sends, and
+/// the websocket link its settings open (Apply) and end (Close).
+/// </summary>
+public interface IPeopleCount : IComponent
+{
+    /// <summary>
+    /// The sensor the counts feed: its type and output names.
+    /// </summary>
+    public static class Sensor
+    {
+        public const string TypeName = "PeopleCount";
+
+        public static class Traffic
+        {
+            public const string Output = nameof(Traffic);
+        }
+    }
+
+    public record Config
+    {
+        public Connection? Primary { get; init; }
+    }
+
+    public record Connection
+    {
+        public Uri ServerUri { get; init; } = default!;
+        public Uri? WebSocket { get; init; }
+        public string? ServerSSO { get; init; }
+        public string Username { get; init; } = string.Empty;
+        public string Password { get; init; } = string.Empty;
+    }
+
+    public record ApiUserWebLoginQuery(Connection Conn);
+    public record ApiServerInfoQuery(Connection Conn);
+    public record ApiSourceCameraQuery(Connection Conn);
+
+    public record ApiUserWebLoginReply
+    {
+        public string? sessionId { get; init; }
+        [JsonIgnore]
+        public SSO? SSO { get; init; }
+
+        public ApiUserWebLoginReply() { }
+        public ApiUserWebLoginReply(SSO sso) => SSO = sso;
+    }
+
+    public record ApiServerInfoReply
+    {
+        public string? text { get; set; }
+    }
+
+    public record ApiSourceCameraReply
+    {
+        public IEnumerable<Camera> results { get; init; } = [];
+    }
+
+    public record Camera
+    {
+        public string? objectId { get; init; }
+        public string? name { get; init; }
+        public IEnumerable<Area>? detectAreas { get; init; }
+    }
+
+    public record Area
+    {
+        public string? objectId { get; init; }
+        public string? name { get; init; }
+        public string? type { get; init; }
+    }
+
+    public record Reply
+    {
+        public int? statusCode { get; init; }
+        public string? message { get; init; }
+    }
+
+    public record ApiDNNDetection
+    {
+        public IEnumerable<ApiDNNDetectionArea>? areas { get; init; }
+    }
+
+    public record ApiDNNDetectionArea
+    {
+        public string? name { get; init; }
+        public ApiDNNDetectionCount? count { get; init; }
+    }
+
+    public record ApiDNNDetectionCount
+    {
+        public uint? traffic { get; init; }
+    }
+
+    Task<ApiUserWebLoginReply> Fetch(IContext o, ApiUserWebLoginQuery query);
+    Task<ApiSourceCameraReply> Fetch(IContext o, ApiSourceCameraQuery query);
+    Task<ApiServerInfoReply> Fetch(IContext o, ApiServerInfoQuery query);
+    Task<string> Version(IContext o, Connection conn);
+    Task<string> Token(IContext o, Connection conn);
+    Task Apply(IContext o, Config conf);
+    Task Close(IContext o);
+}

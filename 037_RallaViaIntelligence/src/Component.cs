@@ -1,0 +1,6 @@
+namespace RallaVia.Intelligence;
+
+public record Component
+{
+    public static readonly IComponent V2 = new V2();
+}
