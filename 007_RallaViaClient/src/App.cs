@@ -1,6 +1,5 @@
-using ColorVisionHideLink;
-using Render = RallaVia.Graphics.Control;
-using License = RallaVia.Media.License;
+using Render = RallaVia.Render;
+using License = RallaVia.License;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows;
@@ -10,14 +9,14 @@ using System.Windows.Interop;
 using RallaVia.UI3;
 using RallaVia.Client.UI3;
 using System.Windows.Threading;
-using Device = RallaVia.Backend.Device;
+using Device = RallaVia.Device;
 using Vanara.PInvoke;
 
 namespace RallaVia.Client;
 
 public static class App
 {
-  public class RelayCommand : ICommand
+  public class RelayCommand : System.Windows.Input.ICommand
   {
     public event EventHandler? CanExecuteChanged;
 

@@ -11,9 +11,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using IProgram.Skd;
-using Render;
-using static IProgram.Skd.U;
+using static RallaVia.IProgram.Skd;
+using RallaVia.Render;
 
 namespace RallaVia.Drawing
 {
@@ -41,8 +40,8 @@ namespace RallaVia.Drawing
             // It drops to z-index 0 so the next item's z-index 1 view paints above it.
             animate.Completed += (_, e) =>
             {
-                canvas.Children.RemoveRange(1, canvas.Children.Count);
-                Panel.SetZIndex(view, 0);
+                canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
+                System.Windows.Controls.Panel.SetZIndex(view, 0);
             };
 
             if (item.Effect == Program.Effect.ZoomIn)
@@ -90,7 +89,7 @@ namespace RallaVia.Drawing
 
             view.Height = canvas.Height;
             view.Width = canvas.Width;
-            Panel.SetZIndex(view, 1);
+            System.Windows.Controls.Panel.SetZIndex(view, 1);
             canvas.Children.Insert(0, view);
         }
 
@@ -106,12 +105,12 @@ namespace RallaVia.Drawing
             if (canvas.Children.Contains(elem)) return;
             elem.Loaded += (_, e) =>
             {
-                canvas.Children.RemoveRange(1, canvas.Children.Count);
-                Panel.SetZIndex(elem, 0);
+                canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
+                System.Windows.Controls.Panel.SetZIndex(elem, 0);
             };
             elem.Height = canvas.Height;
             elem.Width = canvas.Width;
-            Panel.SetZIndex(elem, -1);
+            System.Windows.Controls.Panel.SetZIndex(elem, -1);
             canvas.Children.Insert(0, elem);
         }
 
@@ -121,12 +120,12 @@ namespace RallaVia.Drawing
             // The old content stays visible until the page has finished navigating.
             elem.NavigationCompleted += (_, e) =>
             {
-                canvas.Children.RemoveRange(1, canvas.Children.Count);
-                Panel.SetZIndex(elem, 0);
+                canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
+                System.Windows.Controls.Panel.SetZIndex(elem, 0);
             };
             elem.Height = canvas.Height;
             elem.Width = canvas.Width;
-            Panel.SetZIndex(elem, -1);
+            System.Windows.Controls.Panel.SetZIndex(elem, -1);
             canvas.Children.Insert(0, elem);
         }
 
@@ -309,7 +308,7 @@ namespace RallaVia.Drawing
         
         public static void Apply(this Block.IButton btn, IContext o, Border view)
         {
-            void oc(object _, Text e) => e.Apply(o, view);
+            void oc(object? _, Render.Text e) => e.Apply(o, view);
             // Handlers are attached on Loaded and removed on Unloaded, so the button holds no
             // reference to a removed view, and a reloaded view subscribes again.
             view.Unloaded += (_, e) => { btn.Unchecked -= oc; btn.Checked -= oc; };

@@ -9,13 +9,12 @@ using System.Windows.Input;
 
 namespace RallaVia.Drawing
 {
-    using IBackend4;
+    using static IBackend4;
     using Microsoft.Web.WebView2.Core;
     using System.Diagnostics;
     using Web;
     using Command;
     using Program;
-    using IContext = Render.IContext;
     using static WPF;
 
     /// <summary>
@@ -95,13 +94,13 @@ namespace RallaVia.Drawing
         }
 
 
-        public Task Draw(IExpress.IContext o, Func<Canvas, Task> cb)
+        public Task Draw(IContext o, Func<Canvas, Task> cb)
             => WPF.Draw(o, (Window _) => cb(Canvas));
 
         /// <summary>
         /// Wraps a synchronous callback so it can share the Task-based overload.
         /// </summary>
-        public Task Draw(IExpress.IContext o, Action<Canvas> cb)
+        public Task Draw(IContext o, Action<Canvas> cb)
             => Draw(o, (Canvas a) =>
             {
                 cb(a);
@@ -111,13 +110,13 @@ namespace RallaVia.Drawing
         /// <summary>
         /// Clears the content but leaves the window's visibility unchanged.
         /// </summary>
-        public Task Stop(IExpress.IContext o)
+        public Task Stop(IContext o)
             => Draw(o, (Canvas a) =>
             {
                 a.Children.Clear();
             });
 
-        public Task Show(IExpress.IContext o) => WPF.Draw(o, () =>
+        public Task Show(IContext o) => WPF.Draw(o, () =>
         {
             var window = Self.MainWindow;
             // The early return keeps RenderEnabled from being emitted again when the window is
@@ -127,7 +126,7 @@ namespace RallaVia.Drawing
             o.Emit<RenderEnabled>(new());
         });
 
-        public Task Hide(IExpress.IContext o) => WPF.Draw(o, () =>
+        public Task Hide(IContext o) => WPF.Draw(o, () =>
         {
             var window = Self.MainWindow;
             if (window!.Visibility != Visibility.Visible) return;
@@ -137,17 +136,17 @@ namespace RallaVia.Drawing
             o.Emit<RenderDisabled>(new RenderDisabled(null));
         });
 
-        public Task Lock(IExpress.IContext o) => WPF.Draw(o, async (Window window) =>
-        {
+        /// <summary>
+        /// Holds what is shown until o ends (a pause).
+        /// </summary>
+        public Task Lock(IContext o) => o.Wait();
 
-        });
-
-        static void Setup(IExpress.IExpress app, Web.IListen http)
+        static void Setup(IExpress app, Web.IListen http)
         {
         }
 
 
-        public void Setup(IExpress.IExpress app)
+        public void Setup(IExpress app)
         {
             Setup(app, app.Get<Web.IListen>());
 
@@ -225,24 +224,25 @@ namespace RallaVia.Drawing
             });
 
 
-            app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.ClearBrowserCache, async (IExpress.IContext o, IBackend4.ApiV3MQTTDevCommand cmd) => await WPF.Draw(o, async () =>
+            app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.ClearBrowserCache, async (IContext o, IBackend4.ApiV3MQTTDevCommand cmd) => await WPF.Draw(o, async () =>
             {
                 var wlib = WebView.Lib.Load(o);
                 var coreEnv = await wlib.Core.Load(o);
                 // A controller on the main window is created only to reach its profile, which
-                // holds the browsing data being cleared.
+                // holds the browsing data being cleared, and is closed afterwards.
                 var coreCtx = coreEnv.CreateCoreWebView2ControllerOptions();
 
                 var interop = new System.Windows.Interop.WindowInteropHelper(Self!.MainWindow);
                 var coreCtl = await coreEnv.CreateCoreWebView2ControllerAsync(interop.Handle, coreCtx);
 
                 await coreCtl.CoreWebView2.Profile.ClearBrowsingDataAsync();
+                coreCtl.Close();
                 o.Emit<BrowserCleared>(new());
             }));
 
 
 
-            app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.RestartWebviewGraphicProcess, (IExpress.IContext o, IBackend4.ApiV3MQTTDevCommand cmd) => WPF.Draw(o, async () =>
+            app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.RestartWebviewGraphicProcess, (IContext o, IBackend4.ApiV3MQTTDevCommand cmd) => WPF.Draw(o, async () =>
             {
 
 

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using static RallaVia.Common;
+using static RallaVia.Drawing.Common;
 using System.Runtime;
 using RallaVia.Render;
 
@@ -44,13 +44,13 @@ internal record Copy
           var brush = new VisualBrush
           {
             Visual = visual,
-            Stretch = Stretch.None
+            Stretch = System.Windows.Media.Stretch.None
           };
           var rect = new Rectangle
           {
             Fill = brush
           };
-          Draw(canvas, rect);
+          Common.Draw(canvas, rect);
         };
       });
     }
@@ -58,7 +58,7 @@ internal record Copy
     public Render.IElement<Program.IContent> Block(IContext o)
     {
       var id = View.Block.Link;
-      if (id == null) throw new NotFound(o, "mirror target not found");
+      if (id == null) throw new NotFound(o) { Detail = "mirror target not found" };
       return View.Current.Find(id);
     }
   }

@@ -7,15 +7,15 @@ using Microsoft.Win32;
 
 using WPFMedia = System.Windows.Media;
 
-using Program;
-using PROGRAM = IProgram.Skd.Program;
+using RallaVia.Program;
+using PROGRAM = RallaVia.IProgram.Skd.Program;
 using Proc = System.Diagnostics.Process;
 using DateTime = System.DateTime;
 using MediaElement = System.Windows.Controls.MediaElement;
 using System.Windows;
 using System.Threading.Tasks;
 
-using IProgram.Skd;
+using static RallaVia.IProgram.Skd;
 
 namespace RallaVia.Drawing;
 

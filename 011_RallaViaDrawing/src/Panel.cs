@@ -5,19 +5,20 @@ using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 
 using Controls = System.Windows.Controls;
-using Media = System.Windows.Media;
 using Animation = System.Windows.Media.Animation;
 using WWW = System.Windows;
 
-using IProgram.Skd;
-using Program;
+using static RallaVia.IProgram.Skd;
+using RallaVia.Program;
 using DateTime = System.DateTime;
 using Microsoft.Win32;
-using PROGRAM = IProgram.Skd.Program;
+using PROGRAM = RallaVia.IProgram.Skd.Program;
 using System.Windows.Media;
 
 
 namespace RallaVia.Drawing;
+
+using Media = System.Windows.Media;
 
 internal record Panel(Control Control, Program.IElement Self) : Scene(Control, Self) {
   override public Task Draw(IContext o, Func<Controls.Canvas, Task> cb) {

@@ -1,4 +1,4 @@
-using IProgram.Skd;
+using static RallaVia.IProgram.Skd;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-using IProgram.Skd;
+using static RallaVia.IProgram.Skd;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

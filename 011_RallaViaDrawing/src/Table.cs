@@ -14,17 +14,13 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Block;
-using Block.Then.Show;
-using IProgram.Local.Message;
+using static IProgram.Local.Message;
 using Interaction;
-using Program.Skd;
-using Render;
-using Sensor;
 using Orientation = System.Windows.Controls.Orientation;
 
 internal record Table
 {
-    public record DrawContext(View View) : IContent
+    public record DrawContext(View View) : Render.IContent
     {
         private DataGridTemplateColumn Column(IProgram.Skd.Block.Variable va)
         {
@@ -286,7 +282,7 @@ internal record Table
                         return item.Value;
                     }
 
-                    return WPF.Bitmap(val, new() { w = icon.width ?? 16 }) ?? new object();
+                    return WPF.Bitmap(val, new Render.Size<int>() { w = icon.width ?? 16 }) ?? new object();
                 }
 
                 return item.Value;

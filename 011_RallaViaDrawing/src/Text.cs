@@ -49,7 +49,7 @@ internal record Text(string Content) {
             PlayLoop = item.Schema.duration == -1,
             PlayOnce = item.Schema.duration == 0,
             Effect = item.Effect,
-            Speed = item.Schema.speed.GetValueOrDefault(1),
+            Speed = (uint)item.Schema.speed.GetValueOrDefault(1),
         });
 
         public Task Paint(IContext o, DataContext datactx) {
@@ -80,7 +80,7 @@ internal record Text(string Content) {
                     // ActualHeight from layout.
                     elem.SizeChanged += (_, e) => datactx.Animate(o, port);
                     break;
-                case not Program.Effect.NONE:
+                case not Program.Effect.None:
                     elem.SizeChanged += (_, e) => datactx.Animate(o, elem);
                     break;
                 }
@@ -100,7 +100,7 @@ internal record Text(string Content) {
         public void Animate(IContext o, TextBlock elem)
         {
             if (o.Cancelled()) return;
-            if (Effect == Program.Effect.NONE) return;
+            if (Effect == Program.Effect.None) return;
             if (Effect == Program.Effect.TweetSlide) return;
             // SizeChanged can fire many times. Once a transform is set, this check stops the
             // scroll from restarting.
@@ -126,7 +126,7 @@ internal record Text(string Content) {
                 anim.Completed += (_, e) => o.Cancel();
             }
             switch (Effect) {
-            case Program.Effect.ScrollTB:
+            case Program.Effect.ScrollUp:
                 // The text starts just below the block and ends just above it, so it travels its
                 // own height plus the block height.
                 anim.Duration = Duration(elem.ActualHeight + Text.RenderSize.Height);
@@ -136,25 +136,25 @@ internal record Text(string Content) {
                 anim.To = -elem.ActualHeight;
                 transform.BeginAnimation(TranslateTransform.YProperty, anim.Frozen());
                 break;
-            case Program.Effect.ScrollBT:
+            case Program.Effect.ScrollDown:
                 anim.Duration = Duration(elem.ActualHeight + Text.RenderSize.Height);
                 anim.From = transform.Y = -elem.ActualHeight;
                 anim.To = Text.RenderSize.Height;
                 transform.BeginAnimation(TranslateTransform.YProperty, anim.Frozen());
                 break;
-            case Program.Effect.ScrollBarRL:
+            case Program.Effect.ScrollLeft:
                 anim.Duration = Duration(elem.ActualWidth + Text.RenderSize.Width);
                 anim.From = transform.X = Text.RenderSize.Width;
                 anim.To = -elem.ActualWidth;
                 transform.BeginAnimation(TranslateTransform.XProperty, anim.Frozen());
                 break;
-            case Program.Effect.ScrollBarLR:
+            case Program.Effect.ScrollRight:
                 anim.Duration = Duration(elem.ActualWidth + Text.RenderSize.Width);
                 anim.From = transform.X = -elem.ActualWidth;
                 anim.To = Text.RenderSize.Width;
                 transform.BeginAnimation(TranslateTransform.XProperty, anim.Frozen());
                 break;
-            // This effect scrolls the same way as ScrollTB.
+            // This effect scrolls the same way as ScrollUp.
             case Program.Effect.TweetColorCycle:
                 anim.Duration = Duration(elem.ActualHeight + Text.RenderSize.Height);
                 anim.From = transform.Y = Text.RenderSize.Height;
@@ -176,7 +176,8 @@ internal record Text(string Content) {
             // line.
             var FormattedText = WPF.FormattedText(elem, elem.Text.Replace('\n', '\0'));
             var VisibleLines = Math.Floor(elem.ActualHeight / FormattedText.Height);
-            var TotalLines = Math.Floor(Text.RenderSize.Height / FormattedText.Height);
+            // A block shorter than one line still shows one line per page.
+            var TotalLines = Math.Max(1, Math.Floor(Text.RenderSize.Height / FormattedText.Height));
             var TotalHeight = TotalLines * FormattedText.Height;
 
             // The clip shows whole lines only, so the next page's lines stay hidden.
@@ -209,8 +210,9 @@ internal record Text(string Content) {
             int speedComp     = 40;
             const int refreshRate  = 24; // Hz
             // Speed 1 over 1000 px gives (1005 / 24) * (520 - 40) ≈ 20100 ms. Each extra Speed
-            // step takes 40 off the 520 factor, so higher speeds are shorter.
-            return TimeSpan.FromMilliseconds( (distance+ticksPerPx)/refreshRate * (secondPerTick - Speed*speedComp ));
+            // step takes 40 off the 520 factor, so higher speeds are shorter, down to a factor of
+            // 40 from speed 12 on.
+            return TimeSpan.FromMilliseconds( (distance+ticksPerPx)/refreshRate * Math.Max(secondPerTick - Speed*speedComp, speedComp));
         }
     }
 }

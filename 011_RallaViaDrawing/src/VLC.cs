@@ -12,7 +12,8 @@ using Microsoft.Win32;
 using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace RallaVia.Drawing {
-    record VLC(LibVLC Core2): Software {
+    using Media = LibVLCSharp.Shared.Media;
+    record VLC(LibVLC Core2): Software(Software.PKG.VLC) {
         public static readonly IContext.LazyLoad<VLC> Lib =new(Load);
         public static VLC Load(IContext o) {
             using var reg=Registry.LocalMachine.OpenSubKey("SOFTWARE\\VideoLAN\\VLC");
@@ -156,14 +157,14 @@ namespace RallaVia.Drawing {
                     player.TimeChanged+=onOpen;
                     view.Height=dc.Height;
                     view.Width =dc.Width;
-                    Panel.SetZIndex(view,1);
+                    System.Windows.Controls.Panel.SetZIndex(view,1);
                     // Older contents are removed only once this view is visible, so the previous
                     // item stays on screen until the first frame. Index 0 is this view, so
                     // everything after it goes, and the z-index drops back to 0.
                     view.IsVisibleChanged+=(_,e) => { //clear older contents
                         if (!view.IsVisible) return;
                         dc.Children.RemoveRange(1,dc.Children.Count-1);
-                        Panel.SetZIndex(view,0);
+                        System.Windows.Controls.Panel.SetZIndex(view,0);
                     };
                     // Inserted at index 0 but with z-index 1, so it draws above older children
                     // while it is hidden.

@@ -13,15 +13,15 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
 
     public HorizontalAlignment Horizontal { get; } = Block.Horizontal switch
     {
-        Render.Horizontal.left => HorizontalAlignment.Left,
-        Render.Horizontal.right => HorizontalAlignment.Right,
+        Render.Horizontal.Left => HorizontalAlignment.Left,
+        Render.Horizontal.Right => HorizontalAlignment.Right,
         _ => HorizontalAlignment.Center,
     };
 
     public VerticalAlignment Vertical { get; } = Block.Vertical switch
     {
-        Render.Vertical.top => VerticalAlignment.Top,
-        Render.Vertical.bottom => VerticalAlignment.Bottom,
+        Render.Vertical.Top => VerticalAlignment.Top,
+        Render.Vertical.Bottom => VerticalAlignment.Bottom,
         _ => VerticalAlignment.Center,
     };
 
@@ -30,8 +30,8 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
     /// </summary>
     public System.Windows.Media.Stretch Stretch { get; } = Block.Stretch switch
     {
-        Render.Stretch.fill => System.Windows.Media.Stretch.Fill,
-        Render.Stretch.uniform => System.Windows.Media.Stretch.Uniform,
+        Render.Stretch.Fill => System.Windows.Media.Stretch.Fill,
+        Render.Stretch.Uniform => System.Windows.Media.Stretch.Uniform,
         _ => System.Windows.Media.Stretch.Fill,
     };
 
@@ -68,7 +68,7 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
             Program.Media.Browser => new WebView.DrawContext(this, item),
             Program.Media.Url => new WebView.DrawContext(this, item),
             Program.Media.Pdf => new PDF.DrawContext(this, item),
-            Program.Media.Html => new Html.DrawContext(this, item),
+            Program.Media.Html => new HTML.DrawContext(this, item),
             Program.Media.Youtube => new Youtube.DrawContext(this, item),
             Program.Media.Stream => new Youtube.DrawContext(this, item),
             Program.Media.Vimeo => new Youtube.DrawContext(this, item),
@@ -94,7 +94,7 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
                         Width = Block.Size.w,
                     };
                     var schema = ((Program.IElement<IProgram.Skd.Block>)Block).Schema;
-                    Panel.SetZIndex(canvas, schema.zindex);
+                    System.Windows.Controls.Panel.SetZIndex(canvas, schema.zindex);
                     Canvas.SetLeft(canvas, schema.left);
                     Canvas.SetTop(canvas, schema.top);
                     layer.Children.Add(canvas);
@@ -301,7 +301,7 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
             Repeat = content.Item.play_count.GetValueOrDefault(1) - 1,
             Ssml = content.Speech,
             Rate = rate,
-        }).Wait(o);
+        }).WaitAsync(o.Cancellation());
     }
 
     public Program.Volume AudioVolume()

@@ -129,7 +129,7 @@ namespace RallaVia.Drawing {
             return new Text(item.ContentText()) {
                 Foreground = item.Foreground() ?? SystemColors.HighlightTextBrush,
                 Background = item.Background(o) ?? Brushes.Transparent,
-                Width = item.Block.Size.w, Height = item.Block.Size.h,
+                RenderSize = new(item.Block.Size.w, item.Block.Size.h),
                 TextWrapping = item.TextWrapping(), TextTrimming = System.Windows.TextTrimming.None,
                 FontStretch = System.Windows.FontStretches.Normal, FontFamily = item.Media.Font.Family(), FontWeight = item.Media.Font.Weight(), FontStyle = item.Media.Font.Style(),
                 FontSize = item.Media.Font.Size(),
@@ -141,7 +141,7 @@ namespace RallaVia.Drawing {
             return new Text(act.Schema.todo.args?.content) {
                 Foreground = block.Foreground(act) ?? SystemColors.HighlightTextBrush,
                 Background = Brushes.Transparent,
-                Width = block.Size.w, Height = block.Size.h,
+                RenderSize = new(block.Size.w, block.Size.h),
                 TextWrapping = System.Windows.TextWrapping.NoWrap, TextTrimming = System.Windows.TextTrimming.None,
                 FontStretch = System.Windows.FontStretches.Normal, FontFamily = block.Font.Family(act), FontWeight = block.Font.Weight(act), FontStyle = block.Font.Style(act),
                 FontSize = block.Font.Size(act),
@@ -153,7 +153,7 @@ namespace RallaVia.Drawing {
             return new Text(content) {
                 Foreground = block.Foreground() ?? SystemColors.HighlightTextBrush,
                 Background = Brushes.Transparent,
-                Width = block.Size.w, Height = block.Size.h,
+                RenderSize = new(block.Size.w, block.Size.h),
                 TextWrapping = System.Windows.TextWrapping.NoWrap, TextTrimming = System.Windows.TextTrimming.None,
                 FontStretch = System.Windows.FontStretches.Normal, FontFamily = block.Font.Family(), FontWeight = block.Font.Weight(), FontStyle = block.Font.Style(), FontSize = block.Font.Size(),
                 Vertical = block.Vertical(), Horizontal = block.Horizontal(),

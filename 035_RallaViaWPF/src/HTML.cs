@@ -3,27 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using IProgram;
-using IProgram.Skd;
-using IRepo;
-using V4;
-using Media = IProgram.Skd.Media;
 
-namespace RallaVia.WPF;
+namespace RallaVia.Drawing;
 
 // 天氣網頁
 record HTML {
 // 天氣網頁 繪製上下文
-public record DrawContext(View View, Playitem Play)
- : IDrawContext<Media> {
- public Task Paint(IContext o, Media media, IRepo.Media repo) {
-  var Url = WebView.Url(repo.Find(o, media).Info);
+public record DrawContext(View View, Program.IContent Play)
+ : Render.IContent<Program.IMedia> {
+ public Task Paint(IContext o, Program.IMedia media, IRepo.Media repo) {
+  var Url = WebView.Url(repo.Find(o, media.Schema).Info);
   return Paint(o, Url);
  }
- public Task Paint(IContext o, Media media) {
+ public Task Paint(IContext o, Program.IMedia media) {
   // Without the weather argument, the page URL is looked up in the media repository and shown as
   // is.
-  if (media.argument?.ContainsKey("WEATHER_ADDR_KEY") != true)
+  if (media.Schema.argument?.ContainsKey("WEATHER_ADDR_KEY") != true)
   return Paint(o, media, o.Get<IRepo.Media>());
   var T0 = media.Uri == null ? null : Common.TextRead(media.Uri.LocalPath);
   if (T0 == null) throw new NotFound(o, 404) { Detail = "HTML not found" };
@@ -61,7 +56,7 @@ public record DrawContext(View View, Playitem Play)
    // redraw.
    view.NavigationCompleted += (a, e) => {
     // 等候組織配置更新
-    View.Layer.LocationChanged.Once(e => {
+    View.Current.LocationChanged.Once(e => {
      if (o.Cancelled()) return;
      // Rebuild from the original template, because the placeholders are already gone from the
      // shown text.
@@ -73,7 +68,7 @@ public record DrawContext(View View, Playitem Play)
    Common.Draw(canvas, view);
   });
  }
-}
 // 文本格式化
 public delegate string Format(IContext o, string html);
+}
 }

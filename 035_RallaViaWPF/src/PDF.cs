@@ -3,48 +3,40 @@ using System.Text.Json.Nodes;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-namespace RallaVia.WPF
+namespace RallaVia.Drawing
 {
     internal partial record PDF
     {
-        public static Lazy<Task<PDF>> LazyLib = new();
-
-        public static Task<PDF> Lib(IContext o)
+        /// <summary>
+        /// The viewer is unpacked once per process, whatever context the first caller passes.
+        /// </summary>
+        public static readonly IContext.LazyLoad<PDF> Lib = new(o =>
         {
-            static async Task<PDF> Init(IContext o)
-            {
-                // Nothing here really awaits, so the unpacking runs on the first caller's thread.
-                await Task.CompletedTask;
-                var dirInfo = o.Home(IExpress.SRC);
-                var assembly = Assembly.GetExecutingAssembly();
-                using var stream = assembly.Stream("Component.Render.Draw.PDF.zip");
-                if (stream is not null)
-                    stream.Unzip(dirInfo);
-                // This reads VERSION even when no archive was bundled, so the directory must
-                // already hold it.
-                var version = File.ReadAllText(Path.Combine(dirInfo.FullName, "VERSION"));
-                var html = assembly.Stream("Component.Render.Draw.PDF.html")?.String() ?? string.Empty;
-                return new PDF { Version = version, Dir = dirInfo.FullName, Html = html };
-            }
-            // Once a value exists, every later call gets the same task, whatever context it
-            // passes, so the viewer is unpacked once per process.
-            if (!LazyLib.IsValueCreated)
-                LazyLib = new Lazy<Task<PDF>>(() => Init(o));
-            return LazyLib.Value;
-        }
+            var dirInfo = o.Home(IExpress.SRC);
+            var assembly = Assembly.GetExecutingAssembly();
+            using var stream = assembly.Stream("Component.Render.Draw.PDF.zip");
+            if (stream is not null)
+                stream.Unzip(dirInfo);
+            // VERSION comes with the archive; without one the viewer page has no version.
+            var version = stream is null ? null : File.ReadAllText(Path.Combine(dirInfo.FullName, "VERSION"));
+            var html = assembly.Stream("Component.Render.Draw.PDF.html")?.String() ?? string.Empty;
+            var lib = new PDF { Version = version, Dir = dirInfo.FullName, Html = html };
+            o.Emit(new SoftwareFound(lib));
+            return lib;
+        });
 
-        public record DrawContext(V4.View View, IProgram.Skd.Playitem Play) : IDrawContext<IProgram.Skd.Media>
+        public record DrawContext(View View, Program.IContent Play) : Render.IContent<Program.IMedia>
         {
-            public async Task Paint(IContext o, IProgram.Skd.Media media)
+            public async Task Paint(IContext o, Program.IMedia media)
             {
                 // Falls back to one scroll step every 10 seconds when the playitem sets no
                 // frequency.
-                var freq = TimeSpan.FromSeconds(Play.Frequency() ?? 10);
-                var file = o.Service<IRepo.Media>().Find(o, media);
+                var freq = Play.Frequency();
+                var file = o.Service<IRepo.Media>().Find(o, media.Schema);
                 var url = WebView.Url(file.Info);
-                var lib = await Lib(o);
+                var lib = Lib.Load(o);
                 // Fills the region unless stretch is 2.
-                var jsDoc = new JsonObject { { "fullfill", Play.stretch != 2 }, { "url", url.ToString() }, { "h", View.Data.height }, { "w", View.Data.width } };
+                var jsDoc = new JsonObject { { "fullfill", Play.Schema.stretch != 2 }, { "url", url.ToString() }, { "h", View.Block.Schema.height }, { "w", View.Block.Schema.width } };
                 var conn = $"open({jsDoc.ToJsonString()});";
                 void Draw(Canvas canvas)
                 {
@@ -81,7 +73,7 @@ namespace RallaVia.WPF
 
                     Task Exec(string script)
                     {
-                        return View.Layer.Render.Draw(o, async () =>
+                        return WPF.Draw(o, async () =>
                         {
                             try
                             {
@@ -97,12 +89,12 @@ namespace RallaVia.WPF
                         });
                     }
                     // Actions other than these three are left unchanged.
-                    foreach (var i in View.Data.Then)
-                        if (i.todo.action == IProgram.Skd.Interaction.PlayNextPage)
+                    foreach (var i in View.Block.Then)
+                        if (i.Schema.todo.action == "PlayNextPage")
                             i.Execute = async (o, triger) => await Exec("elem.next();");
-                        else if (i.todo.action == IProgram.Skd.Interaction.PlayPrevPage)
+                        else if (i.Schema.todo.action == "PlayPrevPage")
                             i.Execute = async (o, triger) => await Exec("elem.prev();");
-                        else if (i.todo.action == IProgram.Skd.Interaction.PlayFirstPage)
+                        else if (i.Schema.todo.action == "PlayFirstPage")
                             i.Execute = async (o, triger) => await Exec("elem.goto(0);");
                     Common.Draw(canvas, view);
                 }

@@ -1,8 +1,9 @@
 #nullable enable
-namespace RallaVia.WPF
+namespace RallaVia.Drawing
 {
-    internal partial record PDF : IRender3.LibPDFjs
+    internal partial record PDF : Software
     {
+        public PDF() : base(PKG.PDFjs) { }
         public string Html = string.Empty;
         public string Dir = string.Empty;
     }
