@@ -36,7 +36,7 @@ namespace RallaVia.Drawing
                 var url = WebView.Url(file.Info);
                 var lib = Lib.Load(o);
                 // Fills the region unless stretch is 2.
-                var jsDoc = new JsonObject { { "fullfill", Play.Schema.stretch != 2 }, { "url", url.ToString() }, { "h", View.Block.Schema.height }, { "w", View.Block.Schema.width } };
+                var jsDoc = new JsonObject { { "fullfill", Play.Schema.stretch != 2 }, { "url", url.ToString() }, { "h", View.Block.Schema.height }, { "w", View.Block.Schema.width }, { "pages", media.Schema.page_count } };
                 var conn = $"open({jsDoc.ToJsonString()});";
                 void Draw(Canvas canvas)
                 {
