@@ -8,6 +8,7 @@ public record Component : IComponent
     public void Setup(IExpress app)
     {
         Variable.Read(app);
+        app.Service<IConfig4>(Config.Component.V4);
 
         var crypto = new CryptoV1(app);
         app.Service<Crypto.ISymmetric>(crypto);
@@ -18,5 +19,6 @@ public record Component : IComponent
         app.Service<IPassedKey<MQTTPASSWORD>>(new CryptoV1.DPAPI<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
 
         app.Service<HTTP.IFetch>(Fetch.Component.V4);
+        app.Service<Security.IAM>(new IAM());
     }
 }

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using static RallaVia.Device;
+using IDesktop = RallaVia.Device.IDesktop;
 
 using ComponentEx = RallaVia.IComponent;
 
