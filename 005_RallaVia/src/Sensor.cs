@@ -7,10 +7,10 @@ namespace RallaVia;
 /// </summary>
 public interface Sensor
 {
-    public const string DeleteSensors = "/api/v3/sensors";
-    public const string UpdateSensors = "/api/v3/sensors";
-    public const string SelectSensors = "/api/v3/sensors";
-    public const string SelectSensorsRPC = "/rpc/v3/sensors";
+    public static readonly WebAPI DeleteSensors = new(nameof(DeleteSensors), "/api/v3/sensors");
+    public static readonly WebAPI UpdateSensors = new(nameof(UpdateSensors), "/api/v3/sensors");
+    public static readonly WebAPI SelectSensors = new(nameof(SelectSensors), "/api/v3/sensors");
+    public static readonly WebRPC SelectSensorsRPC = new(nameof(SelectSensorsRPC), "/rpc/v3/sensors");
 
     public record Value(string Sensor, string Output, object Data)
     {
