@@ -139,7 +139,7 @@ namespace RallaVia.Media {
         }
         else if (this.Then == Interaction.Type.CallHttp) {
           this.Execute = (o, e) => {
-            var http = new HTTP(args.method ?? "GET", args.url ?? string.Empty);
+            var http = new Device.IDesktop.HTTP(args.method ?? "GET", args.url ?? string.Empty);
 
             return o.Get<Device.IDesktop>().Launch(o, http);
           };
