@@ -93,9 +93,18 @@ internal partial record V4
             var now = DateTimeOffset.Now;
             var date = cron.Date(now);
             var slot = date?.Time(now);
-            Brightness(run, slot?.brightness ?? date?.default_brightness ?? 100);
-            var left = (slot ?? date?.Next(now))?.Left(now) ?? TimeSpan.Zero;
-            await run.Wait(left > TimeSpan.Zero ? left : now.Date.AddDays(1) - now.DateTime);
+            try
+            {
+                Brightness(run, slot?.brightness ?? date?.default_brightness ?? 100);
+            }
+            catch (Exception e)
+            {
+                // A screen without a brightness control is reported, and the schedule goes on.
+                run.Emit(e);
+            }
+
+            var left = (slot ?? date?.Next(now))?.Left(now);
+            await run.Wait(left is { } l ? Format.Max(l, TimeSpan.FromSeconds(1)) : now.Date.AddDays(1) - now.DateTime);
         });
     }
 
