@@ -40,7 +40,8 @@ internal record Control(Cache Keeper) : IControl, IComponent {
       Running?.Cancel();
       Running = o = o.Next();
     }
-    _ = o.Loop(TimeSpan.FromMinutes(1), async () => {
+    // A failed export stays first in the queue and is tried again a minute later.
+    _ = o.Loop(async () => {
       while (Queue.Peek(o, out IExporter.Job? job)) {
         await Export(o, job);
         Queue.Pop(o);
@@ -48,6 +49,9 @@ internal record Control(Cache Keeper) : IControl, IComponent {
       var next = await Keeper.Next(o);
       Queue.Push(o, next);
       Keeper.Save(o, next);
+    }, async e => {
+      o.Emit(e);
+      await o.Wait(TimeSpan.FromMinutes(1));
     });
   }
 
