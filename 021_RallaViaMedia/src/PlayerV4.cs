@@ -33,7 +33,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 			// bytes already cached (each file's Size) subtracted from the requirement.
 			var  cached = files.Aggregate((ulong)0, static (size, file) => size + file.Size);
 
-			if (!repo.Available(o, need - cached))
+			if (!repo.Available(o, need > cached ? need - cached : 0))
 				throw new NotAvailable(o, 409) { Detail = "not enough space to download program", Status = 11104 };
 		}
 
@@ -336,6 +336,8 @@ internal record PlayerV4 : IComponent, Player.IControl
 			Player.IControl.ProgramMinimize,	static (o, v) => {});
 		iam.Authorize(
 			Player.IControl.ResumePlaying,		static (o, v) => {});
+		iam.Authorize(
+			Player.IControl.ResumePlayingRPC,	static (o, v) => {});
 
 		http.Get(Player.IControl.ProgramSchedule,
 		async  (o, req, res) =>
