@@ -266,7 +266,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
                 // Only one job waits per queue. A newer durable job cancels the earlier waiter and
                 // takes its place.
                 Waiting?.Cancel();
-                Waiting = o.Context();
+                var waiting = Waiting = o.Context();
                 // The delay is the rest of the current job's lock period, read under the lock. For
                 // example, if the current event was at time T with a 30 s period and it is now
                 // T+12 s, the delay is 18 s.
@@ -276,7 +276,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
                     o.Emit(new InteractionPending(
                         Delay: delay,
                         Reason: "prevent duration"));
-                    await Waiting.Wait(delay);
+                    await waiting.Wait(delay);
                     // After waiting, the retain timeout is checked against this job's own event
                     // time. For example, with a retain timeout of 10 s and an 18 s wait, the job
                     // has expired and never runs.
