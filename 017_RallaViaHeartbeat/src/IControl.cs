@@ -11,6 +11,10 @@ public interface IControl
     Task Reply(IContext o);
     Task Reply(IContext o, Status a);
     /// <summary>
+    /// What the player is playing.
+    /// </summary>
+    Task Reply(IContext o, Program.IControl a);
+    /// <summary>
     /// A PATCH without a body, which asks the CMS for the current settings.
     /// </summary>
     Task Query(IContext o);
