@@ -23,8 +23,14 @@ public static class JSON
 
     public static readonly JsonSerializerOptions HTTP = new(TEXT);
 
+    /// <summary>
+    /// Null for a blank text or one that does not parse as T (an array read as an object ...).
+    /// </summary>
     public static T? Into<T>(string? s, JsonSerializerOptions? o = default)
-        => string.IsNullOrEmpty(s) ? default : JsonSerializer.Deserialize<T>(s, o ?? TEXT);
+    {
+        try { return string.IsNullOrEmpty(s) ? default : JsonSerializer.Deserialize<T>(s, o ?? TEXT); }
+        catch (JsonException) { return default; }
+    }
 
     public static string Into(object? v, JsonSerializerOptions? o = default)
         => JsonSerializer.Serialize(v, v?.GetType() ?? typeof(object), o ?? TEXT);

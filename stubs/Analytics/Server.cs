@@ -11,6 +11,8 @@ using System.Text.Json.Nodes;
 
 namespace RallaVia.Stubs.Analytics;
 
+using WebSocket = System.Net.WebSockets.WebSocket;
+
 public sealed class Server : IDisposable
 {
     readonly HttpListener http = new();
