@@ -328,10 +328,10 @@ record LicenseV3 :IComponent,License.IControl
             Toleration.Set(o.Next())?.Cancel();
             o.Emit(new LicensePostponed(c));
                    
-            await Toleration
+            await (Toleration
                  .Get()?
                  .Wait(t)
-                  ?? Task.CompletedTask;
+                  ?? Task.CompletedTask);
                    
             o.Emit(new LicenseRequired());
         });
@@ -484,7 +484,7 @@ record LicenseV3 :IComponent,License.IControl
             var win = env == null ? null : Format.Timeval(env); 
 
             if (win != null)
-                return Format.Max(win.Value, TimeSpan.FromDays(15));
+                return win.Value < TimeSpan.FromDays(15) ? win.Value : TimeSpan.FromDays(15);
 
             var edc = o.Cfg<IBackend4.ApiV3EdgeDevProperty>().Find(o);
             var bgp = edc?.offline_grace_period;

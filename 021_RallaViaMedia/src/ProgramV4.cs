@@ -1,15 +1,12 @@
 using RallaVia.Interaction;
 using RallaVia.Render;
-using RallaVia.Sensor;
-using RallaVia.Device;
+using static RallaVia.Sensor;
 using RallaVia.Block;
-using RallaVia.Http;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using IProgram = RallaVia.Program;
 
 #nullable enable
 
@@ -293,6 +290,13 @@ namespace RallaVia.Media
         {
             return Dict.Values;
         }
+
+        /// <summary>
+        /// A program is itself: the renderer finds its scene by it while PlayId and the bindings
+        /// change.
+        /// </summary>
+        public virtual bool Equals(ProgramV4? other) => ReferenceEquals(this, other);
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public void Deconstruct(out IProgram.Skd.Program Schema, out Program.ISource Root)
         {
