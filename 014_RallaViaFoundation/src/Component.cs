@@ -20,5 +20,8 @@ public record Component : IComponent
 
         app.Service<HTTP.IFetch>(Fetch.Component.V4);
         app.Service<Security.IAM>(new IAM());
+        app.Use(Discover.Component.V4);
+        if (OperatingSystem.IsWindows())
+            app.Use(W64.Component.V4);
     }
 }
