@@ -7,7 +7,7 @@ public record Component : IComponent
 {
     public void Setup(IExpress app)
     {
-        Variable.Read(app);
+        app.Use(Express.Component.V1);
         app.Service<IConfig4>(Config.Component.V4);
 
         var crypto = new CryptoV1(app);
