@@ -10,6 +10,9 @@ public record Component : IComponent
         Variable.Read(app);
         app.Service<IConfig4>(Config.Component.V4);
 
+        app.Use(new Log.Sink());
+        app.Service<RallaVia.Log.IExport>(new Log.Export());
+
         var crypto = new CryptoV1(app);
         app.Service<Crypto.ISymmetric>(crypto);
         app.Service(crypto.Symmetric(new Crypto.APIV3EDGEREG()));
@@ -20,5 +23,9 @@ public record Component : IComponent
 
         app.Service<HTTP.IFetch>(Fetch.Component.V4);
         app.Service<Security.IAM>(new IAM());
+        app.Service<Software.IControl>(new SoftwareV2());
+
+        app.Service<IDiscover>(Discover.Component.V4);
+        app.Service<IWeb>(Web.Component.V4);
     }
 }

@@ -1,11 +1,32 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 
 namespace RallaVia.Tests;
 
-public class FoundationTests
+/// <summary>
+/// Web.Component.V4 and Config.Component.V4 are single instances shared by every app of the
+/// process, and the settings live under Home(CNF), which these tests point at a folder of their
+/// own through XDG_DATA_HOME: so they run alone.
+/// </summary>
+[CollectionDefinition(nameof(FoundationTests), DisableParallelization = true)]
+public class FoundationCollection { }
+
+[Collection(nameof(FoundationTests))]
+public class FoundationTests : IDisposable
 {
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("foundation").FullName;
+
+    public FoundationTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Directory.Delete(temp, true);
+    }
+
     static ushort FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -96,6 +117,88 @@ public class FoundationTests
         Assert.Equal("ok", await second.Content.ReadAsStringAsync());
         never.SetResult();
         server.Stop();
+    }
+
+    /// <summary>
+    /// The app's web server on a free port, with a route allowed by its IAM rule, one with no rule,
+    /// and a failing one.
+    /// </summary>
+    static async Task<(IExpress.App, HttpClient)> Web()
+    {
+        var app = Start();
+        var port = FreePort();
+        var listening = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<WebListening>((_, e) => { if (e.Data.Port == port) listening.TrySetResult(); });
+        var iam = app.Get<Security.IAM>();
+        var http = app.Get<Web.IListen>();
+        iam.Authorize(new WebAPI("Ping", "/ping"), (o, _) => { });
+        http.Get(new WebAPI("Ping", "/ping"), async (o, req, res) =>
+        {
+            await (await req.Identity(o)).Determine(o, "Ping");
+            await res.Json(o, new { pong = req.QueryString("n") });
+        });
+        http.Delete("/secret", async (o, req, res) =>
+        {
+            await (await req.Identity(o)).Determine(o, "Secret");
+            res.Status(HttpStatusCode.NoContent);
+        });
+        app.Get<IConfig4<IWeb.Config>>().Save(app.Context(), new IWeb.Config { ListenPort = port });
+        await listening.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return (app, new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(10) });
+    }
+
+    [Fact]
+    public async Task Web_AnswersARegisteredRoute_WithItsJson_UntilDisabled()
+    {
+        var (app, client) = await Web();
+        var res = await client.GetAsync("ping?n=1");
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        Assert.Equal("{\"pong\":\"1\"}", await res.Content.ReadAsStringAsync());
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<WebClosed>((_, e) => closed.TrySetResult());
+        var conf = app.Get<IConfig4<IWeb.Config>>();
+        conf.Save(app.Context(), conf.Find(app.Context())! with { Enable = false });
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // Disabled, the server answers no further request.
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("ping"));
+    }
+
+    [Fact]
+    public async Task Web_Answers404ForAnUnknownRoute_And403WhereIAMDenies()
+    {
+        var (app, client) = await Web();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("nothing")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("secret")).StatusCode);
+        var denied = await client.DeleteAsync("secret");
+        Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+        Assert.Contains("action not supported", await denied.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task LogExport_ZipsTheDaysLog_WithWhatTheAppReported_AndTheEventLogs()
+    {
+        var app = Start();
+        var desktop = new Stubs.Desktop();
+        app.Service<Device.IDesktop>(desktop);
+        app.Emit(new InvalidOperationException("disk full"));
+        using var zip = new ZipArchive(await app.Get<Log.IExport>().Zip(app.Context(), DateTimeOffset.Now));
+        var log = Assert.Single(zip.Entries, e => e.Name.StartsWith("app."));
+        Assert.Contains("disk full", new StreamReader(log.Open()).ReadToEnd());
+        Assert.Contains(desktop.List(), a => a.With is string s && s.StartsWith("wevtutil epl System"));
+    }
+
+    [Fact]
+    public void Software_ListsWhatItsLoadersFind_AndLeavesOutAFailedOne()
+    {
+        var app = Start();
+        var errors = new List<Exception>();
+        app.ErrorEmitted += (_, e) => { lock (errors) errors.Add(e); };
+        var soft = app.Get<Software.IControl>();
+        soft.Search(Software.PKG.VLC, o => throw new NotAvailable(o) { Detail = "there is no VideoLAN" });
+        var found = soft.Search(app.Context()).ToList();
+        Assert.Contains(found, s => s.Name == Software.PKG.DOTNET && s.Version is string v && v.StartsWith(".NET"));
+        Assert.DoesNotContain(found, s => s.Name == Software.PKG.VLC);
+        Assert.Contains(errors, e => e is NotAvailable { Detail: "there is no VideoLAN" });
     }
 
     [Fact]
