@@ -1,13 +1,17 @@
+using System.Text.Json.Serialization;
+
 namespace RallaVia;
 
 /// <summary>
 /// A package found on the machine (service Software.IControl): its name, version and type, or the
-/// Code of why it is not there.
+/// Code of why it is not there; the names go into JSON as text.
 /// </summary>
 public record Software
 {
+    [JsonConverter(typeof(JsonStringEnumConverter<PKG>))]
     public enum PKG { DOTNET, CURL, Client2x, KLite, VLC, PDFjs, WebView }
 
+    [JsonConverter(typeof(JsonStringEnumConverter<Fail>))]
     public enum Fail { NotFound }
 
     public record Kind(string Key)
