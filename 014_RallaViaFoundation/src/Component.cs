@@ -26,6 +26,8 @@ public record Component : IComponent
         app.Service<Software.IControl>(new SoftwareV2());
 
         app.Service<IDiscover>(Discover.Component.V4);
+        if (OperatingSystem.IsWindows())
+            app.Use(W64.Component.V4);
         app.Service<IWeb>(Web.Component.V4);
     }
 }
