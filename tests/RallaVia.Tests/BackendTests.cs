@@ -1,0 +1,104 @@
+using System.Security.Cryptography;
+using RallaVia.Stubs;
+using RallaVia.Stubs.Cms;
+
+namespace RallaVia.Tests;
+
+/// <summary>
+/// The device against the CMS stand-in: lookup, registration, MQTT and the device commands. The
+/// settings live under Home(CNF), which these tests point at a folder of their own through
+/// XDG_DATA_HOME, so they run in the settings tests' collection, one at a time.
+/// </summary>
+[Collection("SettingsTests")]
+public class BackendTests : IAsyncLifetime
+{
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("backend").FullName;
+    readonly Cms cms = new();
+    readonly Desktop desktop = new();
+    readonly IExpress.App app = new(IExpress.Default);
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+        // The protocol keys come from the app's variables; any key of the test's own will do.
+        Environment.SetEnvironmentVariable("RALLAVIA_APIV3EDGEREG", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPWHERETOGO", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        await cms.Start();
+        app.Use(Config.Component.V4);
+        app.Use(new Foundation.Component());
+        app.Service<IPassedKey<MQTTPASSWORD>>(new LocalMachine.Cipher<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
+        app.Service<Device.IDesktop>(desktop);
+        app.Service(Repository.Component.V4);
+        app.Use(new Backend.Component());
+        app.Service<ILookup>(RallaVia.Lookup.Component.V4);
+    }
+
+    public async Task DisposeAsync()
+    {
+        app.Quit();
+        await cms.DisposeAsync();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
+    }
+
+    Task<T> Next<T>(Func<T, bool>? match = null)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<T>((_, e) => { if (match?.Invoke(e.Data) ?? true) done.TrySetResult(e.Data); });
+        return done.Task.WaitAsync(Bound);
+    }
+
+    /// <summary>
+    /// What the settings screen does in Private mode (007 App.cs model.Lookup).
+    /// </summary>
+    async Task Lookup()
+    {
+        var ctx = app.Context();
+        var lookup = ctx.Get<ILookup>();
+        var site = cms.Url;
+        Assert.StartsWith(site.ToString(), await lookup.LookupCode(ctx, site));
+        lookup.Set(ctx, site);
+        await lookup.Lookup(ctx).WaitAsync(Bound);
+        ctx.Cfg<DeviceSolution>().Save(ctx, new DeviceSolution(IExpress.Private) { PortalUrl = site });
+    }
+
+    /// <summary>
+    /// Looked up, registered, connected and online (the CMS answered 20 once, then 21).
+    /// </summary>
+    async Task Online()
+    {
+        var subscribed = Next<MQTTSubscribed>();
+        var online = Next<DeviceOnlined>();
+        await Lookup();
+        await subscribed;
+        await online;
+    }
+
+    Task Publish(string name) => cms.Publish(new { dev_command_list = new[] { new { name } } });
+
+    [Fact]
+    public async Task PrivateDevice_LooksUpAndRegisters()
+    {
+        var registered = Next<RegistrationFound>();
+        await Lookup();
+        await registered;
+        Assert.Equal(cms.Url, app.Cfg<DeviceConnection>().Find(app)!.RemoteUrl);
+        var reg = app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app)!;
+        Assert.Equal((cms.DeviceId, cms.AccessCode, cms.MqttPassword), (reg.id, reg.access_code, reg.mqtt_password));
+        Assert.Contains(cms.Received, r => r.Path == "/api/v3/edge/register");
+    }
+
+    [Fact]
+    public async Task Registration_AnsweredConflict_RaisesOccupied()
+    {
+        cms.Occupied = true;
+        var occupied = Next<RegistrationOccupied>();
+        var retrying = Next<RegistrationRetrying>();
+        await Lookup();
+        await occupied;
+        await retrying;
+        Assert.Null(app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app));
+    }
+}
