@@ -40,6 +40,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 		// The total announced is need + 1, while the loop below reports only need in all (e.g.
 		// files needing 300 and 200 give a total of 501 and reports summing to 500).
 		await a.Send(o, 0, need + 1);
+		var done = (ulong)0;
 
 		foreach
 		(
@@ -50,7 +51,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 				throw new OperationCanceledException();
 
 			await file.Fetch(o);
-			await a.Send(o, file.Need);
+			await a.Send(o, done += file.Need);
 		}
 
 		return Build(o, p);
