@@ -1,0 +1,192 @@
+using System.Reflection;
+using RallaVia;
+
+namespace RallaVia.Tests;
+
+/// <summary>
+/// The parts of 015 Generic behind the licence: playlog, play statistics, health, watchdog. Home
+/// points at a folder of their own through XDG_DATA_HOME, so they run alone.
+/// </summary>
+static class Composition
+{
+    /// <summary>
+    /// The parts Generic.Component rests on, registered in the order of 007 App.cs, with the
+    /// device stand-in in place of Windows.
+    /// </summary>
+    public static IExpress.App App()
+    {
+        var app = new IExpress.App(IExpress.Default);
+        app.Use(new Foundation.Component());
+        app.Service<Device.IDesktop>(new Stubs.Desktop());
+        // The device settings BackendV5 keeps (Backend.Component does not build yet).
+        var conf = app.Get<Config5.IControl>();
+        app.Use(conf.JSON<IBackend4.ApiV3EdgeDevAttribute>("DeviceAttribute"));
+        app.Use(conf.JSON<IBackend4.ApiV3EdgeDevProperty>("DeviceProperty"));
+        app.Use(conf.JSON<DeviceSolution>("DeviceSolution"));
+        app.Use(new Generic.Component());
+        // The local web API and discovery stay off when the client starts: nothing here uses them.
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { Enable = false });
+        app.Get<IConfig4<IDiscover.Model>>().Save(app, new() { Enable = false });
+        return app;
+    }
+}
+
+[CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
+public class GenericCollection { }
+
+[Collection(nameof(GenericTests))]
+public class GenericTests : IDisposable
+{
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
+    readonly IExpress.App app;
+
+    public GenericTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+        app = Composition.App();
+    }
+
+    public void Dispose()
+    {
+        app.Quit();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Directory.Delete(temp, true);
+    }
+
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(15);
+
+    /// <summary>
+    /// A media element of the schedule model with only the members the playlog reads.
+    /// </summary>
+    public class Fake : DispatchProxy
+    {
+        readonly Dictionary<string, object?> props = new();
+
+        public static T Of<T>(params (string, object?)[] values)
+        {
+            var f = Create<T, Fake>();
+            foreach (var (k, v) in values)
+                ((Fake)(object)f!).props[k] = v;
+            return f;
+        }
+
+        protected override object? Invoke(MethodInfo? m, object?[]? args)
+        {
+            if (m!.Name.StartsWith("set_"))
+                return props[m.Name[4..]] = args![0];
+            if (props.TryGetValue(m.Name[4..], out var v))
+                return v;
+            return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+        }
+    }
+
+    static Program.IElement Prog(ulong id) => Fake.Of<Program.IElement>(("Schema", new IProgram.Skd.Program { id = id, name = $"p{id}" }));
+
+    static CloudEvent At<T>(T data, DateTimeOffset at) => new CloudEvent<T>(data) { Time = at };
+
+    [Fact]
+    public async Task PlayedProgram_IsRecordedAndCounted_AndADisabledPlaylogRecordsNothing()
+    {
+        var recorded = new TaskCompletionSource<Playlog.Record>();
+        var counted = new TaskCompletionSource<Playlog.Count>();
+        app.On<PlaylogRecorded>((_, e) => recorded.TrySetResult(e.Data.Record));
+        app.On<PlaylogCounted>((_, e) => counted.TrySetResult(e.Data.Db));
+
+        var prog = Prog(7);
+        app.Emit(new ProgramPlayed(null!, prog, null));
+        var rec = await recorded.Task.WaitAsync(Bound);
+        Assert.Equal(Playlog.Reason.BySchedule, rec.start_reason.trigger_by);
+        Assert.Equal(1ul, (await counted.Task.WaitAsync(Bound)).play_logs);
+
+        app.Cfg<Playlog>().Save(app, new Playlog { Enabled = false });
+        app.Emit(new ProgramPlayed(null!, Prog(8), null));
+        var now = DateTimeOffset.Now;
+        var rows = await app.Get<Playlog4.IControl>().Where(now.AddHours(-1), now.AddHours(1)).Record(app);
+        Assert.Equal(7ul, Assert.Single(rows).prog_id);
+    }
+
+    [Fact]
+    public async Task ProgramEnd_ClosesItsRecord_AndAtShutdownAsAForcedEnd()
+    {
+        var ended = new List<Playlog.Record>();
+        var done = new SemaphoreSlim(0);
+        app.On<PlaylogRecorded>((_, e) => { if (e.Data.Record.end_reason is not null) { lock (ended) ended.Add(e.Data.Record); done.Release(); } });
+        var recorded = new TaskCompletionSource();
+        app.On<PlaylogRecorded>((_, e) => recorded.TrySetResult());
+
+        var (a, b) = (Prog(1), Prog(2));
+        app.Emit(new ProgramPlayed(null!, a, null));
+        await recorded.Task.WaitAsync(Bound);
+        app.Emit(new ProgramPlayed(null!, b, null));
+        app.Emit(new ProgramEnded(null!, a, null));
+        Assert.True(await done.WaitAsync(Bound));
+        app.Quit();
+        app.Emit(new ProgramEnded(null!, b, null));
+        Assert.True(await done.WaitAsync(Bound));
+
+        Assert.Equal([Playlog.Reason.ByEnd, Playlog.Reason.ByForceEnd], ended.Select(r => r.end_reason!.trigger_by));
+    }
+
+    [Fact]
+    public async Task Export_WritesYesterdaysPlaysClippedToTheDay_ThenWaitsForTheUploadTime()
+    {
+        var day = DateTimeOffset.Now.Date.AddDays(-1);
+        app.Get<IConfig4<IBackend4.ApiV3EdgeDevAttribute>>().Save(app, new() { playstats_upload_time = "02:30:00" });
+        var recorded = new SemaphoreSlim(0);
+        app.On<PlaylogRecorded>((_, e) => recorded.Release());
+        var prog = Prog(5);
+        app.Emit(At(new ProgramPlayed(null!, prog, null), day.AddMinutes(-10)));
+        Assert.True(await recorded.WaitAsync(Bound));
+        app.Emit(At(new ProgramEnded(null!, prog, null), day.AddMinutes(20)));
+        Assert.True(await recorded.WaitAsync(Bound));
+
+        var exported = new TaskCompletionSource<PlaystatsExported>();
+        var waiting = new TaskCompletionSource<PlaystatsWaiting>();
+        app.On<PlaystatsExported>((_, e) => exported.TrySetResult(e.Data));
+        app.On<PlaystatsWaiting>((_, e) => waiting.TrySetResult(e.Data));
+        app.Emit(new ClientInitializing());
+
+        var file = await exported.Task.WaitAsync(Bound);
+        Assert.Equal(day, file.Day);
+        var text = File.ReadAllText(file.File);
+        Assert.Contains("\"prog_id\":5", text);
+        Assert.Contains("\"duration\":1200", text);
+        var wait = (await waiting.Task.WaitAsync(Bound)).Wait;
+        var due = DateTimeOffset.Now.Date.AddDays(1).AddHours(2.5) - DateTimeOffset.Now;
+        Assert.InRange(wait, due - TimeSpan.FromSeconds(30), due + TimeSpan.FromSeconds(1));
+    }
+
+    [Fact]
+    public async Task Health_IsReportedWhenTheClientStarts()
+    {
+        var got = new List<string>();
+        var three = new TaskCompletionSource();
+        app.On<HealthReported>((_, e) => { lock (got) { got.Add(e.Data.Value.ToString()!); if (got.Count == 3) three.TrySetResult(); } });
+        app.Emit(new ClientInitializing());
+        await three.Task.WaitAsync(Bound);
+        Assert.Contains(got, s => s.Contains("Top5/PrivateMemorySize"));
+    }
+
+    [Fact]
+    public async Task Watchdog_IsCreatedWhenTheClientStarts_AndRemovedWhenDeactivated()
+    {
+        var desk = (Stubs.Desktop)app.Get<Device.IDesktop>();
+        var on = new TaskCompletionSource<Watchdog4Activated>();
+        var off = new TaskCompletionSource<Watchdog4Deactivated>();
+        app.On<Watchdog4Activated>((_, e) => on.TrySetResult(e.Data));
+        app.On<Watchdog4Deactivated>((_, e) => off.TrySetResult(e.Data));
+
+        app.Emit(new ClientInitializing());
+        Assert.Equal(nameof(IWatchdog4.Every1min), (await on.Task.WaitAsync(Bound)).Type);
+        var task = File.ReadAllText(Path.Combine(app.Home(IExpress.CNF).FullName, "Watchdog.xml"));
+        Assert.Contains("<Interval>PT1M</Interval>", task);
+        Assert.Contains($"<Command>{Environment.ProcessPath}</Command>", task);
+
+        await app.Get<Watchdog.IControl>().Deactive(app, "for ota");
+        Assert.Equal("for ota", (await off.Task.WaitAsync(Bound)).Reason);
+        var launched = desk.List().Where(a => a.Name == "Launch").Select(a => a.With as string).ToList();
+        Assert.StartsWith(@"schtasks /Create /XML", launched[0]);
+        Assert.StartsWith(@"schtasks /Delete /TN RallaVia\Watchdog /F", launched[1]);
+    }
+}

@@ -1,0 +1,126 @@
+using RallaVia;
+using RallaVia.Stubs;
+
+namespace RallaVia.Tests;
+
+/// <summary>
+/// 015 LicenseV3 as Generic.Component registers it, with the licence-server stand-in (which
+/// refuses) at RALLAVIA_LICSRVURL. No licence key is in the tree, so nothing here can activate.
+/// </summary>
+[Collection(nameof(GenericTests))]
+public class LicenseTests : IDisposable
+{
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("licence").FullName;
+    readonly Licence server = new();
+
+    public LicenseTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+        Environment.SetEnvironmentVariable(Variable.RALLAVIA_LICSRVURL.Name, server.Url.ToString());
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(Variable.RALLAVIA_LICSRVURL.Name, null);
+        Environment.SetEnvironmentVariable(Variable.RALLAVIA_OFFLINEGRACEPERIOD.Name, null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        server.Dispose();
+        Directory.Delete(temp, true);
+    }
+
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+
+    static IExpress.App Release()
+    {
+        var app = Composition.App();
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Release));
+        app.Get<Config5.IControl>().US4D<object>("OfflineCountdown").Drop(app);
+        return app;
+    }
+
+    [Fact]
+    public async Task KeyInTheWrongForm_Fails400_AndSendsNothing()
+    {
+        var app = Composition.App();
+        var lic = app.Get<License.IControl>();
+        var e = await Assert.ThrowsAsync<InvalidFormat>(() => lic.Activate(app, "ABCD-EFGH"));
+        Assert.Equal(400, e.Status);
+        Assert.Equal(0, server.Requests);
+        Assert.False(lic.Activated);
+    }
+
+    [Fact]
+    public async Task WellFormedKey_TrialAndFile_AllFail_AndNothingIsActivated()
+    {
+        var app = Composition.App();
+        var lic = app.Get<License.IControl>();
+        var activated = 0;
+        app.On<LicenseActivated>((_, _) => activated++);
+        var file = Path.Combine(temp, "x.lic");
+        File.WriteAllText(file, "AAAA");
+
+        await Assert.ThrowsAnyAsync<Exception>(() => lic.Activate(app, "ABCD-EFGH-IJKL-MNOP"));
+        await Assert.ThrowsAnyAsync<Exception>(() => lic.Activate(app, License.Kind.Trial));
+        var nokey = await Assert.ThrowsAsync<NotAvailable>(() => lic.Activate(app, new Uri(file)));
+        Assert.Contains(nameof(Crypto.LICENSEFILE), nokey.Detail);
+        Assert.Equal(0, server.Requests);
+        Assert.False(lic.Activated);
+        Assert.Equal(0, activated);
+    }
+
+    [Fact]
+    public async Task Premise_WaitsForALicence_BeforeMQTTAndPlayback_ReleaseDoesNot()
+    {
+        var app = Composition.App();
+        var lic = app.Get<License.IControl>();
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
+        var premise = lic.Validate(app);
+        await Task.Delay(200);
+        Assert.False(premise.IsCompleted);
+
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Release));
+        await lic.Validate(app).WaitAsync(Bound);
+    }
+
+    [Fact]
+    public async Task OfflineGrace_FromTheSetting_EndsInLicenceRequired()
+    {
+        Environment.SetEnvironmentVariable(Variable.RALLAVIA_OFFLINEGRACEPERIOD.Name, "00:00:00.300");
+        var app = Release();
+        var postponed = new TaskCompletionSource<LicensePostponed>();
+        var required = new TaskCompletionSource();
+        app.On<LicensePostponed>((_, e) => postponed.TrySetResult(e.Data));
+        app.On<LicenseRequired>((_, _) => required.TrySetResult());
+
+        var at = DateTimeOffset.Now;
+        app.Emit(new MQTTDisconnected());
+        var deadline = (await postponed.Task.WaitAsync(Bound)).Deadline;
+        Assert.InRange(deadline - at, TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(2));
+        await required.Task.WaitAsync(Bound);
+        app.Emit(new MQTTConnected());
+    }
+
+    [Fact]
+    public async Task OfflineGrace_FromTheServer_RunsOnce_AndAReconnectCancelsIt()
+    {
+        var app = Release();
+        app.Cfg<IBackend4.ApiV3EdgeDevProperty>().Save(app, new() { offline_grace_period = 5 });
+        var postponed = new List<LicensePostponed>();
+        var required = 0;
+        app.On<LicensePostponed>((_, e) => postponed.Add(e.Data));
+        app.On<LicenseRequired>((_, _) => required++);
+
+        var at = DateTimeOffset.Now;
+        app.Emit(new MQTTDisconnected());
+        app.Emit(new MQTTDisconnected());
+        Assert.InRange(Assert.Single(postponed).Deadline - at, TimeSpan.FromMinutes(4.9), TimeSpan.FromMinutes(5.1));
+
+        app.Emit(new MQTTConnected());
+        app.Emit(new MQTTDisconnected());
+        Assert.Equal(2, postponed.Count);
+        app.Emit(new MQTTConnected());
+        await Task.Delay(100);
+        Assert.Equal(0, required);
+    }
+}
