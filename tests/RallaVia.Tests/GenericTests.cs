@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Reflection;
 using RallaVia;
 
@@ -188,5 +191,34 @@ public class GenericTests : IDisposable
         var launched = desk.List().Where(a => a.Name == "Launch").Select(a => a.With as string).ToList();
         Assert.StartsWith(@"schtasks /Create /XML", launched[0]);
         Assert.StartsWith(@"schtasks /Delete /TN RallaVia\Watchdog /F", launched[1]);
+    }
+
+    record Point(string Name, string Output) : Sensor.IPoint
+    {
+        public string Key => $"{Name}({Output})";
+        public Sensor.Point Self => new(new(Name), Output);
+        public bool Hit(Sensor.Value v) => v.Sensor == Name && v.Output == Output;
+    }
+
+    [Fact]
+    public async Task SensorValues_PostedToTheWebAPI_AreCachedWhenThePlayingProgramAcceptsThem()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listening = new TaskCompletionSource();
+        app.On<WebListening>((_, e) => listening.TrySetResult());
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
+        await listening.Task.WaitAsync(Bound);
+        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+
+        var body = new object[] { new { name = "door", output = "state", value = "open" }, new { name = "fan", output = "rpm", value = 1 } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/v3/sensors", body)).StatusCode);
+        app.Emit(new ProgramPlayed(null!, Fake.Of<Program.IElement>(("Schema", new IProgram.Skd.Program { id = 3 }), ("Acceptable", new Sensor.IPoint[] { new Point("door", "state") })), null));
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsJsonAsync("api/v3/sensors", body)).StatusCode);
+
+        var cached = Assert.Single(app.Get<Sensor.ICache>().Get());
+        Assert.Equal(("door", "state", "open"), (cached.Sensor, cached.Output, cached.Data));
     }
 }
