@@ -78,6 +78,7 @@ public partial interface IBackend4
         public string? playstats_upload_time { get; init; }
         public int? playstats_retention_days { get; init; }
         public bool? disable_rendering { get; init; }
+        public bool? black_overlay_for_brightness { get; init; }
         public ApiV3EdgeDevAttributeScheduleCron? monitor_brightness_schedule { get; init; }
         public ApiV3EdgeDevAttributeSchedule? power_off_schedule { get; init; }
         public ApiV3EdgeDevAttributeSchedule? monitor_off_schedule { get; init; }

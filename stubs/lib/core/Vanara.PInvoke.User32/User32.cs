@@ -1,5 +1,5 @@
 // Stands in for the package Vanara.PInvoke.User32, which is not served here: only the functions,
-// structures and values that 032 W64 calls, each declared through DllImport to user32.dll, so
+// structures and values that 032 W64 (and 007 App.cs) call, each declared through DllImport to user32.dll, so
 // that on Windows they do the real work.
 using System.Runtime.InteropServices;
 
@@ -131,6 +131,10 @@ public static class User32
 
     [DllImport(Lib, SetLastError = true)]
     public static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
+
+    // 007 App.cs: is the player window still in the foreground?
+    [DllImport(Lib)]
+    public static extern HWND GetForegroundWindow();
 
     [DllImport(Lib, CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern HWND FindWindow(string? lpClassName, string? lpWindowName = null);
