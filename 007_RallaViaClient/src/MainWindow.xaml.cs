@@ -61,10 +61,9 @@ public partial class MainWindow : Window
     wizard.Exit += (_, _) => Welcome();
     wizard.Done += (_, _) =>
     {
-      // The premise pages set the server by hand, which only the submitted settings save; the
-      // cloud pages saved theirs through lookup.
-      if (ViewModel.Solution == IExpress.Premise)
-        ConfigurationSubmitted?.Invoke(this, ViewModel);
+      // What the wizard set (solution, premise server, kiosk defaults) is saved as the settings
+      // form's is.
+      ConfigurationSubmitted?.Invoke(this, ViewModel);
 
       Content = Home;
     };
