@@ -75,6 +75,9 @@ public class AnalyticsTests : IDisposable
     {
         var cms = new Cms();
         await cms.Start();
+        // Premise: MQTT waits for an activated licence, so the registration opens no broker link
+        // (whose failure would leave an offline countdown in the process-wide isolated storage).
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
         app.Cfg<DeviceConnection>().Save(app, new DeviceConnection(cms.Url));
         app.Cfg<IBackend4.ApiV3EdgeRegistration>().Save(app, new() { id = cms.DeviceId, access_code = cms.AccessCode });
         return cms;
