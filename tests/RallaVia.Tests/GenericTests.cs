@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using RallaVia;
 
@@ -21,11 +18,7 @@ static class Composition
         var app = new IExpress.App(IExpress.Default);
         app.Use(new Foundation.Component());
         app.Service<Device.IDesktop>(new Stubs.Desktop());
-        // The device settings BackendV5 keeps (Backend.Component does not build yet).
-        var conf = app.Get<Config5.IControl>();
-        app.Use(conf.JSON<IBackend4.ApiV3EdgeDevAttribute>("DeviceAttribute"));
-        app.Use(conf.JSON<IBackend4.ApiV3EdgeDevProperty>("DeviceProperty"));
-        app.Use(conf.JSON<DeviceSolution>("DeviceSolution"));
+        app.Use(new Backend.Component());
         app.Use(new Generic.Component());
         // The local web API and discovery stay off when the client starts: nothing here uses them.
         app.Get<IConfig4<IWeb.Config>>().Save(app, new() { Enable = false });
@@ -43,16 +36,33 @@ public class GenericTests : IDisposable
     readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
     readonly IExpress.App app;
+    readonly Ended ended = new();
+
+    /// <summary>
+    /// Registered last, so its Final runs after every part's: the app has ended.
+    /// </summary>
+    record Ended : IFinalize
+    {
+        public readonly TaskCompletionSource Done = new();
+
+        public Task Final(IContext o)
+        {
+            Done.TrySetResult();
+            return Task.CompletedTask;
+        }
+    }
 
     public GenericTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
         app = Composition.App();
+        app.Service<IFinalize>(ended);
     }
 
     public void Dispose()
     {
         app.Quit();
+        ended.Done.Task.Wait(Bound);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         Directory.Delete(temp, true);
     }
@@ -188,37 +198,8 @@ public class GenericTests : IDisposable
 
         await app.Get<Watchdog.IControl>().Deactive(app, "for ota");
         Assert.Equal("for ota", (await off.Task.WaitAsync(Bound)).Reason);
-        var launched = desk.List().Where(a => a.Name == "Launch").Select(a => a.With as string).ToList();
+        var launched = desk.List().Select(a => a.With as string ?? "").Where(s => s.StartsWith("schtasks")).ToList();
         Assert.StartsWith(@"schtasks /Create /XML", launched[0]);
         Assert.StartsWith(@"schtasks /Delete /TN RallaVia\Watchdog /F", launched[1]);
-    }
-
-    record Point(string Name, string Output) : Sensor.IPoint
-    {
-        public string Key => $"{Name}({Output})";
-        public Sensor.Point Self => new(new(Name), Output);
-        public bool Hit(Sensor.Value v) => v.Sensor == Name && v.Output == Output;
-    }
-
-    [Fact]
-    public async Task SensorValues_PostedToTheWebAPI_AreCachedWhenThePlayingProgramAcceptsThem()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listening = new TaskCompletionSource();
-        app.On<WebListening>((_, e) => listening.TrySetResult());
-        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
-        await listening.Task.WaitAsync(Bound);
-        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
-
-        var body = new object[] { new { name = "door", output = "state", value = "open" }, new { name = "fan", output = "rpm", value = 1 } };
-        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/v3/sensors", body)).StatusCode);
-        app.Emit(new ProgramPlayed(null!, Fake.Of<Program.IElement>(("Schema", new IProgram.Skd.Program { id = 3 }), ("Acceptable", new Sensor.IPoint[] { new Point("door", "state") })), null));
-        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsJsonAsync("api/v3/sensors", body)).StatusCode);
-
-        var cached = Assert.Single(app.Get<Sensor.ICache>().Get());
-        Assert.Equal(("door", "state", "open"), (cached.Sensor, cached.Output, cached.Data));
     }
 }

@@ -65,6 +65,9 @@ public class LicenseTests : IDisposable
         var nokey = await Assert.ThrowsAsync<NotAvailable>(() => lic.Activate(app, new Uri(file)));
         Assert.Contains(nameof(Crypto.LICENSEFILE), nokey.Detail);
         Assert.Equal(0, server.Requests);
+        // The licence server, asked for a licence, refuses.
+        var refused = await Assert.ThrowsAnyAsync<OperationFailed>(() => app.Get<IBackend4>().Fetch(app, new IBackend4.ApiLicenseGeneratorQuery { serialnumber = "ABCD-EFGH-IJKL-MNOP", credential = "AAAA", name = "ProductID.txt" }));
+        Assert.Equal("licence refused", refused.Detail);
         Assert.False(lic.Activated);
         Assert.Equal(0, activated);
     }
