@@ -23,20 +23,9 @@ static class Composition
         // The local web API and discovery stay off when the client starts: nothing here uses them.
         app.Get<IConfig4<IWeb.Config>>().Save(app, new() { Enable = false });
         app.Get<IConfig4<IDiscover.Model>>().Save(app, new() { Enable = false });
+        app.Service<IFinalize>(new Ended());
         return app;
     }
-}
-
-[CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
-public class GenericCollection { }
-
-[Collection(nameof(GenericTests))]
-public class GenericTests : IDisposable
-{
-    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
-    readonly IExpress.App app;
-    readonly Ended ended = new();
 
     /// <summary>
     /// Registered last, so its Final runs after every part's: the app has ended.
@@ -52,17 +41,36 @@ public class GenericTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// Quits the app and waits until every part has ended, so that nothing writes to its folders
+    /// afterwards.
+    /// </summary>
+    public static void End(IExpress.App app)
+    {
+        app.Quit();
+        app.Get<Ended>().Done.Task.Wait(TimeSpan.FromSeconds(15));
+    }
+}
+
+[CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
+public class GenericCollection { }
+
+[Collection(nameof(GenericTests))]
+public class GenericTests : IDisposable
+{
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
+    readonly IExpress.App app;
+
     public GenericTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
         app = Composition.App();
-        app.Service<IFinalize>(ended);
     }
 
     public void Dispose()
     {
-        app.Quit();
-        ended.Done.Task.Wait(Bound);
+        Composition.End(app);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         Directory.Delete(temp, true);
     }

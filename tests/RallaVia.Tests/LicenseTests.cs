@@ -73,17 +73,27 @@ public class LicenseTests : IDisposable
     }
 
     [Fact]
-    public async Task Premise_WaitsForALicence_BeforeMQTTAndPlayback_ReleaseDoesNot()
+    public async Task Premise_KeepsTheMQTTLinkWaitingForALicence_ReleaseConnects()
     {
-        var app = Composition.App();
-        var lic = app.Get<License.IControl>();
-        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
-        var premise = lic.Validate(app);
-        await Task.Delay(200);
-        Assert.False(premise.IsCompleted);
+        await using var cms = new Stubs.Cms.Cms();
+        await cms.Start();
+        var reg = new IBackend4.ApiV3EdgeRegistration { id = cms.DeviceId, mqtt_host = "127.0.0.1", mqtt_port = (ushort)cms.MqttPort, mqtt_username = cms.MqttUsername, mqtt_password = cms.MqttPassword, mqtt_topic_root = cms.TopicRoot };
+        async Task<bool> Connects(IExpress.Mode mode, TimeSpan within)
+        {
+            var app = Composition.App();
+            app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(mode));
+            var connected = new TaskCompletionSource();
+            app.On<MQTTConnected>((_, _) => connected.TrySetResult());
+            _ = app.Get<MQTT.IClient>().Connect(app.Context(), reg);
+            var done = await Task.WhenAny(connected.Task, Task.Delay(within)) == connected.Task;
+            // Premise again before the link closes, so that closing it starts no offline countdown.
+            app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
+            Composition.End(app);
+            return done;
+        }
 
-        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Release));
-        await lic.Validate(app).WaitAsync(Bound);
+        Assert.False(await Connects(IExpress.Premise, TimeSpan.FromMilliseconds(500)));
+        Assert.True(await Connects(IExpress.Release, Bound));
     }
 
     [Fact]
