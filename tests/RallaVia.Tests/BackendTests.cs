@@ -26,13 +26,14 @@ public class BackendTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("RALLAVIA_APIV3EDGEREG", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPWHERETOGO", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         await cms.Start();
-        app.Use(Config.Component.V4);
+        // As 007 App.cs composes it, with the stand-ins of DPAPI and the desktop.
         app.Use(new Foundation.Component());
         app.Service<IPassedKey<MQTTPASSWORD>>(new LocalMachine.Cipher<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
         app.Service<Device.IDesktop>(desktop);
-        app.Service(Repository.Component.V4);
         app.Use(new Backend.Component());
+        app.Use(new Generic.Component());
         app.Service<ILookup>(RallaVia.Lookup.Component.V4);
+        app.Service(Repository.Component.V4);
     }
 
     public async Task DisposeAsync()
@@ -79,15 +80,75 @@ public class BackendTests : IAsyncLifetime
     Task Publish(string name) => cms.Publish(new { dev_command_list = new[] { new { name } } });
 
     [Fact]
-    public async Task PrivateDevice_LooksUpAndRegisters()
+    public async Task PrivateDevice_LooksUpRegistersAndConnects()
     {
-        var registered = Next<RegistrationFound>();
+        var connected = Next<MQTTConnected>();
         await Lookup();
-        await registered;
+        await connected;
         Assert.Equal(cms.Url, app.Cfg<DeviceConnection>().Find(app)!.RemoteUrl);
         var reg = app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app)!;
         Assert.Equal((cms.DeviceId, cms.AccessCode, cms.MqttPassword), (reg.id, reg.access_code, reg.mqtt_password));
         Assert.Contains(cms.Received, r => r.Path == "/api/v3/edge/register");
+    }
+
+    [Fact]
+    public async Task HeartbeatCommand_PatchesTheDeviceState()
+    {
+        await Online();
+        var patched = cms.Next(r => r.Method == "PATCH" && r.Body.Contains("\"status_id\":21"));
+        var before = cms.Received.Count(r => r.Method == "PATCH");
+        var done = Next<CommandExecuted>(c => c.Name == IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
+        await Publish(IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
+        await done;
+        await patched.WaitAsync(Bound);
+        Assert.Equal(before + 1, cms.Received.Count(r => r.Method == "PATCH"));
+    }
+
+    [Fact]
+    public async Task RebootCommand_ReachesTheDevice_ButNotByBroadcast()
+    {
+        await Online();
+        var forbidden = Next<CommandForbidden>();
+        await cms.Publish($"{cms.TopicRoot}/dev", new { dev_command_list = new[] { new { name = IBackend4.ApiV3MQTTDevCommand.Reboot } } });
+        Assert.Equal(IBackend4.ApiV3MQTTDevCommand.Reboot, (await forbidden).Name);
+        Assert.DoesNotContain(desktop.List(), a => a.Name == nameof(Desktop.Reboot));
+        var done = Next<CommandExecuted>();
+        await Publish(IBackend4.ApiV3MQTTDevCommand.Reboot);
+        await done;
+        Assert.Contains(desktop.List(), a => a.Name == nameof(Desktop.Reboot));
+    }
+
+    [Fact]
+    public async Task SmallScreenshotCommand_UploadsTheImage()
+    {
+        await Online();
+        var upload = cms.Next(r => r.Method == "PUT" && r.Path == $"/api/v3/edge/dev/{cms.DeviceId}/upload");
+        await Publish(IBackend4.ApiV3MQTTDevCommand.UploadSmallScreenshot);
+        Assert.Contains("filename=small_screenshot.jpg", (await upload.WaitAsync(Bound)).Query);
+    }
+
+    [Fact]
+    public async Task UnknownCommand_IsReportedAndNotRun()
+    {
+        await Online();
+        var patches = cms.Received.Count(r => r.Method == "PATCH");
+        var done = Next<CommandExecuted>();
+        await Publish("Unknown");
+        Assert.Equal("Unknown", (await done).Name);
+        Assert.DoesNotContain(desktop.List(), a => a.Name is nameof(Desktop.Reboot) or nameof(Desktop.Shutdown));
+        Assert.Equal(patches, cms.Received.Count(r => r.Method == "PATCH"));
+    }
+
+    [Fact]
+    public async Task OtaTask_ThatFails_IsReportedProcessingThenFailed()
+    {
+        await Online();
+        var failed = cms.Next(r => r.Path == "/api/v3/edge/devtask/7" && r.Query.Contains("status_id=1001"));
+        await cms.Publish(new { devtask = new { id = 7, task_type_id = 3, url = new Uri(cms.Url, "/no/patch").ToString() } });
+        var report = await failed.WaitAsync(Bound);
+        Assert.Contains("\"code\":404", Uri.UnescapeDataString(report.Query));
+        var reports = cms.Received.Where(r => r.Path == "/api/v3/edge/devtask/7").Select(r => r.Query).ToList();
+        Assert.Contains("status_id=1005", reports.First());
     }
 
     [Fact]
@@ -100,5 +161,15 @@ public class BackendTests : IAsyncLifetime
         await occupied;
         await retrying;
         Assert.Null(app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app));
+    }
+
+    [Fact]
+    public async Task RefusedBrokerConnection_IsRetried()
+    {
+        cms.Refuse = true;
+        var reconnecting = Next<MQTTReconnecting>();
+        await Lookup();
+        await reconnecting;
+        Assert.DoesNotContain(cms.Received, r => r.Method == "PATCH");
     }
 }
