@@ -88,7 +88,7 @@ internal record Table
                     Orientation = Orientation.Horizontal,
                     Background = bgcolor
                 };
-                for (var i = 0; i < View.Block.Schema.argument.split_count; i++)
+                for (var i = 0; i < (View.Block.Schema.argument.split_count ?? 1); i++)
                 {
                     var grid = new DataGrid
                     {

@@ -150,7 +150,7 @@ namespace RallaVia.Drawing {
                     //hide the black rectangle (if any) when media is shown
                     void onOpen(object? _,MediaPlayerTimeChangedEventArgs args) {
                         player.TimeChanged-=onOpen;
-                        _=view.Dispatcher.Invoke(() => 
+                        _=view.Dispatcher.BeginInvoke(() => 
                             view.Visibility=Visibility.Visible
                         );
                     }

@@ -423,7 +423,8 @@ namespace RallaVia.Drawing {
         public static System.Windows.Media.Color? HtmlColor(this string text) {
             // Picks the parser by string length, so the hex forms must include the leading '#'. An
             // empty string gives Transparent, and any other length goes straight to
-            // ColorConverter, which also accepts named colours.
+            // ColorConverter, which also accepts named colours. A text it cannot read gives null.
+            try {
             return text.Length switch {
                 0 => System.Windows.Media.Colors.Transparent,
                 4 => text.HtmlColorTiny3(),         // #rgb
@@ -432,6 +433,7 @@ namespace RallaVia.Drawing {
                 9 => text.HtmlColorRGBA(),          // #rrggbbaa
                 _ => System.Windows.Media.ColorConverter.ConvertFromString(text) is object color ? (System.Windows.Media.Color?)(System.Windows.Media.Color)color : null,
             };
+            } catch (FormatException) { return null; }
         }
 
         public static System.Windows.Media.SolidColorBrush? HtmlColorBrush(this string text) {
