@@ -21,7 +21,7 @@ public class SettingsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Directory.Delete(temp, true);
+        try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
     }
 
     static IExpress.App App()
@@ -90,6 +90,29 @@ public class SettingsTests : IDisposable
         Assert.Equal(url, (await dropped.Task.WaitAsync(TimeSpan.FromSeconds(5))).Prev?.RemoteUrl);
         var last = App();
         Assert.Null(last.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Find(last));
+    }
+
+    [Fact]
+    public void ClientSettingMigration_RunsOnlyWhenNoFileExists_AndGivesPremiseOnlyFromPrivate()
+    {
+        var url = new Uri("http://127.0.0.1:8080/");
+        IExpress.App Start(int type)
+        {
+            var app = new IExpress.App(IExpress.Default);
+            File.WriteAllText(Path.Combine(app.Home(IExpress.CNF).FullName, "ClientSetting"), $$"""{"SolutionType":{{type}},"ServerHTTP":"{{url}}"}""");
+            app.Use(new Foundation.Component());
+            app.Use(new Backend.Component());
+            return app;
+        }
+
+        var app = Start(1);
+        Assert.Equal(IExpress.Premise.Type, app.Cfg<DeviceSolution>().Find(app)?.Type);
+        Assert.Equal(url, app.Cfg<DeviceConnection>().Find(app)?.RemoteUrl);
+        app = Start(2);
+        Assert.Equal(IExpress.Premise.Type, app.Cfg<DeviceSolution>().Find(app)?.Type);
+        File.Delete(Path.Combine(app.Home(IExpress.CNF).FullName, "DeviceSolution"));
+        app = Start(2);
+        Assert.Equal(IExpress.Release.Type, app.Cfg<DeviceSolution>().Find(app)?.Type);
     }
 
     [Fact]
