@@ -1,13 +1,14 @@
 using RallaVia.Stubs;
+using RallaVia.Stubs.Cms;
 using static RallaVia.IProgram;
 
 namespace RallaVia.Tests;
 
 /// <summary>
-/// Schedules, media downloads and playback, through the program's own parts with the file-host
-/// and renderer stand-ins. The repository and settings live under Home, which these tests point
-/// at a folder of their own through XDG_DATA_HOME, so they run with the settings tests, one at a
-/// time.
+/// Schedules, media downloads and playback, through the program's own composition (007 App.cs)
+/// with the CMS, file-host, desktop and renderer stand-ins. The repository and settings live under
+/// Home, which these tests point at a folder of their own through XDG_DATA_HOME, so they run with
+/// the settings tests, one at a time.
 /// </summary>
 [Collection(nameof(SettingsTests))]
 public class MediaTests : IAsyncLifetime
@@ -17,6 +18,8 @@ public class MediaTests : IAsyncLifetime
     readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     readonly string temp = Directory.CreateTempSubdirectory("media").FullName;
     readonly Files files = new();
+    readonly Renderer renderer = new();
+    readonly List<IExpress.App> apps = new();
 
     public Task InitializeAsync()
     {
@@ -27,22 +30,77 @@ public class MediaTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        apps.ForEach(app => app.Quit());
         await files.DisposeAsync();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Directory.Delete(temp, true);
+        try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
     }
 
     /// <summary>
-    /// The repository as App.cs joins it, on the settings stores.
+    /// The composition of 007 App.cs, with the desktop, DPAPI and renderer stand-ins; Private mode, which
+    /// plays without waiting for a licence.
     /// </summary>
-    static IExpress.App Repository()
+    IExpress.App App()
     {
         var app = new IExpress.App(IExpress.Default);
+        apps.Add(app);
         app.Use(Config.Component.V4);
-        app.Service(RallaVia.Repository.Component.V4);
+        app.Use(new Foundation.Component());
+        app.Service<IPassedKey<MQTTPASSWORD>>(new LocalMachine.Cipher<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
+        app.Service<Device.IDesktop>(new Desktop());
+        app.Use(new Backend.Component());
+        app.Use(new Generic.Component());
+        app.Use(new Media.Component());
+        app.Use<Render.IControl>(renderer);
+        app.Service(Repository.Component.V4);
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Private));
         return app;
     }
 
+    /// <summary>
+    /// An everyday slot from yesterday on.
+    /// </summary>
+    static Skd.Schedule Slot(ulong prog, TimeSpan from, TimeSpan to) => new()
+    {
+        prog_id = prog,
+        skditem_type_id = (int)Program.SkdItem.Everyday,
+        start_date = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"),
+        start_time = from.ToString(@"hh\:mm\:ss"),
+        end_time = to.ToString(@"hh\:mm\:ss"),
+    };
+
+    /// <summary>
+    /// The start of an hour around now, and of an hour three hours away, neither crossing midnight.
+    /// </summary>
+    static (TimeSpan Now, TimeSpan Later) Hours()
+    {
+        var now = DateTime.Now.TimeOfDay;
+        var at = TimeSpan.FromMinutes(Math.Clamp(now.TotalMinutes - 30, 0, 23 * 60 - 1));
+        return (at, at.TotalHours >= 12 ? at - TimeSpan.FromHours(3) : at + TimeSpan.FromHours(3));
+    }
+
+    /// <summary>
+    /// A program with one image block (id × 100) whose default playlist (id × 1000) holds the media.
+    /// </summary>
+    static Skd.Program Prog(ulong id, params ulong[] media) => new()
+    {
+        id = id,
+        name = $"P{id}",
+        prog_type_id = (int)Program.Type.Content,
+        block_list =
+        [
+            new()
+            {
+                id = id * 100,
+                block_type_id = (int)Block.Type.Image,
+                playlist_list = [new() { id = id * 1000, is_default = true, playitem_list = media.Select((m, i) => new Skd.Playitem { media_id = m, index = i, duration = 1 }).ToList() }],
+            },
+        ],
+    };
+
+    /// <summary>
+    /// A media file on the file host, with its size and checksum.
+    /// </summary>
     Skd.Media Media(ulong id, string content) => new()
     {
         id = id,
@@ -53,10 +111,57 @@ public class MediaTests : IAsyncLifetime
         md5 = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(content))),
     };
 
+    static Task<T> Next<T>(IExpress app)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<T>((_, e) => done.TrySetResult(e.Data));
+        return done.Task.WaitAsync(Bound);
+    }
+
+    static void Play(IExpress app, Skd skd)
+    {
+        var player = app.Get<Player.IControl>();
+        player.Schedule(app, player.Build(app, skd)!);
+    }
+
+    [Fact]
+    public async Task Fetch_DownloadsTheMedia_AndShowsTheProgramOfTheActiveSlot()
+    {
+        await using var cms = new Cms();
+        await cms.Start();
+        var app = App();
+        // What registration leaves: the server and the device's access code.
+        app.Cfg<DeviceConnection>().Save(app, new DeviceConnection(cms.Url));
+        app.Cfg<IBackend4.ApiV3EdgeRegistration>().Save(app, new() { id = cms.DeviceId, access_code = cms.AccessCode });
+        var (now, later) = Hours();
+        var skd = new Skd
+        {
+            media_list = [Media(11, "one"), Media(12, "two"), Media(21, "three"), Media(22, "four")],
+            prog_list = [Prog(1, 11, 12), Prog(2, 21, 22)],
+            skditem_list = [Slot(2, later, later + TimeSpan.FromHours(1)), Slot(1, now, now + TimeSpan.FromHours(1))],
+        };
+        var task = new IBackend4.ApiV3MQTTDevTask { id = 7, task_type_id = (int)Dispatch.Type.DirectoryDownload, url = files.Put("schedule.json", JSON.Into(skd)).ToString() };
+        var played = Next<ProgramPlayed>(app);
+
+        app.Emit(new MQTTReceived(new() { devtask = task }));
+
+        var p = await played;
+        Assert.Equal(1ul, p.Elem.Schema.id);
+        Assert.Equal((1ul, skd.skditem_list[1].start_time), (p.Sche.Schema.prog_id, p.Sche.Schema.start_time));
+        await renderer.Wait(s => s is { Kind: "item", Program: 1, Media: 12 }, Bound);
+        Assert.DoesNotContain(renderer.List(), s => s.Program == 2);
+        var repo = Path.Combine(app.Home(IExpress.VAR).FullName, "Media");
+        Assert.Equal("one", File.ReadAllText(Path.Combine(repo, "11.png")));
+        Assert.Equal("four", File.ReadAllText(Path.Combine(repo, "22.png")));
+        // The task's progress reaches the bytes of all the media, then it is done.
+        await cms.Next(r => r.Path.EndsWith("/devtask/7") && r.Query.Contains("downloaded_count=15&")).WaitAsync(Bound);
+        await cms.Next(r => r.Path.EndsWith("/devtask/7") && r.Query.Contains("status_id=1000")).WaitAsync(Bound);
+    }
+
     [Fact]
     public async Task Fetch_KeepsAMediaFileOfItsChecksum_AndRefusesOneWhoseChecksumDiffers()
     {
-        var app = Repository();
+        var app = App();
         var good = Media(31, "five");
         var bad = Media(32, "six");
         bad.md5 = new string('0', 32);
@@ -69,5 +174,77 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal("five", File.ReadAllText(kept.FullName));
         Assert.Equal("no more retryable", e.Detail);
         Assert.False(refused.Info.Exists);
+    }
+
+    [Fact]
+    public async Task Schedule_WithNoActiveSlot_ShowsNothing()
+    {
+        var app = App();
+        var (now, later) = Hours();
+        var skd = new Skd
+        {
+            media_list = [Media(11, "one")],
+            prog_list = [Prog(1, 11)],
+            skditem_list = [Slot(1, later, later + TimeSpan.FromHours(1)), Slot(1, now, now + TimeSpan.FromHours(1))],
+        };
+        // A slot without a start time is never active, and does not keep the others from building.
+        skd.skditem_list[1].start_time = null;
+        var pending = Next<ProgramPending>(app);
+
+        Play(app, skd);
+
+        Assert.InRange((await pending).Wait, TimeSpan.FromHours(1), TimeSpan.FromHours(4));
+        await Task.Delay(200);
+        Assert.Empty(renderer.List());
+    }
+
+    [Fact]
+    public async Task Lock_BeforeTheScheduleBegins_HoldsPlaybackUntilBack()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var skd = new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        var playing = Next<ProgramPlaying>(app);
+        app.Get<Program.IControl>().Lock(app, "license required");
+
+        Play(app, skd);
+
+        await playing;
+        await Task.Delay(200);
+        Assert.Empty(renderer.List());
+        app.Get<Program.IControl>().Back(app);
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+    }
+
+    [Fact]
+    public async Task Click_PlaysAnotherPlaylist_AndAMissingPlaylistFailsWith404()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        static Skd.Interaction Click(ulong block, ulong list) => new()
+        {
+            index = (int)block,
+            when = new() { type = Interaction.Type.Block, block_id = block },
+            on = new() { evt = Interaction.Type.BlockClicked },
+            then = new() { type = Interaction.Type.Block, block_id = block },
+            todo = new() { action = Interaction.Type.PlayPlaylist, playlist_id = list },
+        };
+        var prog = Prog(1, 11);
+        prog.block_list[0].playlist_list.Add(new() { id = 2000, name = "other", playitem_list = [new() { media_id = 12, duration = 60 }] });
+        prog.block_list.Add(Prog(2, 11).block_list[0]);
+        prog.interact_list = [Click(100, 2000), Click(200, 999)];
+        var skd = new Skd { media_list = [Media(11, "one"), Media(12, "two")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        var played = Next<ProgramPlayed>(app);
+        Play(app, skd);
+        var elem = (await played).Elem;
+        await renderer.Wait(s => s is { Kind: "item", Block: 100, Media: 11 }, Bound);
+
+        elem.Block(100)!.Click(app);
+
+        await renderer.Wait(s => s is { Kind: "item", Block: 100, Media: 12 }, Bound);
+        var missing = elem.Block(200)!.When.Single();
+        var e = await Assert.ThrowsAsync<NotFound>(() => missing.Execute!(app, new(new("click", missing), [])).WaitAsync(Bound));
+        Assert.Equal(404, e.Status);
+        Assert.Equal("/blocks/200/playlists/999", e.Instance);
     }
 }
