@@ -1,5 +1,8 @@
 using RallaVia;
 
+// The web server, the settings stores and isolated storage are one per process: collections run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RallaVia.Tests;
 
 public class FrameworkTests

@@ -45,13 +45,13 @@ public class SettingsTests : IDisposable
         var first = App();
         first.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Save(first, new DeviceConnection(url));
         first.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Save(first, new StringValue { Value = "patch" });
-        first.Get<IConfig4>().US4D<int>("OfflineCountdown").Save(first, 3);
+        first.Get<IConfig4>().US4D<int>("SettingsTests").Save(first, 3);
 
         var next = App();
         next.Use(next.Get<Config5.IControl>().JSON<DeviceConnection>("DeviceConnection"));
         Assert.Equal(url, next.Cfg<DeviceConnection>().Find(next)?.RemoteUrl);
         Assert.Equal("patch", next.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Find(next)?.Value);
-        Assert.Equal(3, next.Get<Config5.IControl>().US4D<int>("OfflineCountdown").Find(next));
+        Assert.Equal(3, next.Get<Config5.IControl>().US4D<int>("SettingsTests").Drop(next));
     }
 
     [Fact]
