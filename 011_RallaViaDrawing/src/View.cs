@@ -61,8 +61,9 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
             throw new NotFound(o, 404, null) { Detail = "media not found" };
         }
 
-        // Browser, Url, WebMedia and Google share the web view, Html and Weather the HTML page, and
-        // Youtube, Stream and Vimeo one renderer. Any other type raises 409.
+        // Browser, Url, WebMedia and Google share the web view, Html and Weather the HTML page,
+        // Youtube, Stream and Vimeo one renderer, and a Zip package shows its index page. Any other
+        // type raises 409.
         Render.IContent<Program.IMedia> mediaContent = media.Type switch
         {
             Program.Media.Browser => new WebView.DrawContext(this, item),
@@ -75,6 +76,7 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
             Program.Media.Youtube => new Youtube.DrawContext(this, item),
             Program.Media.Stream => new Youtube.DrawContext(this, item),
             Program.Media.Vimeo => new Youtube.DrawContext(this, item),
+            Program.Media.Zip => new WebView.ZipContext(this, item),
             _ => throw new NotAvailable(o, 409, null) { Detail = "not supported media type" },
         };
         return mediaContent.Paint(o, media);
