@@ -95,13 +95,13 @@ public class BackendTests : IAsyncLifetime
     public async Task HeartbeatCommand_PatchesTheDeviceState()
     {
         await Online();
-        var patched = cms.Next(r => r.Method == "PATCH" && r.Body.Contains("\"status_id\":21"));
         var before = cms.Received.Count(r => r.Method == "PATCH");
         var done = Next<CommandExecuted>(c => c.Name == IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
         await Publish(IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
         await done;
-        await patched.WaitAsync(Bound);
-        Assert.Equal(before + 1, cms.Received.Count(r => r.Method == "PATCH"));
+        var patch = cms.Received.Where(r => r.Method == "PATCH").ToList();
+        Assert.Equal(before + 1, patch.Count);
+        Assert.Contains("\"status_id\":21", patch[^1].Body);
     }
 
     [Fact]
