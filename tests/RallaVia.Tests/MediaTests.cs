@@ -58,6 +58,19 @@ public class MediaTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// A device as registration leaves it: the server and the device's access code.
+    /// </summary>
+    IExpress.App Registered(Cms cms)
+    {
+        var app = App();
+        app.Cfg<DeviceConnection>().Save(app, new DeviceConnection(cms.Url));
+        app.Cfg<IBackend4.ApiV3EdgeRegistration>().Save(app, new() { id = cms.DeviceId, access_code = cms.AccessCode });
+        return app;
+    }
+
+    static IBackend4.ApiV3MQTTDevTask DevTask(ulong id, Uri url) => new() { id = id, task_type_id = (int)Dispatch.Type.DirectoryDownload, url = url.ToString() };
+
+    /// <summary>
     /// An everyday slot from yesterday on.
     /// </summary>
     static Skd.Schedule Slot(ulong prog, TimeSpan from, TimeSpan to) => new()
@@ -129,10 +142,7 @@ public class MediaTests : IAsyncLifetime
     {
         await using var cms = new Cms();
         await cms.Start();
-        var app = App();
-        // What registration leaves: the server and the device's access code.
-        app.Cfg<DeviceConnection>().Save(app, new DeviceConnection(cms.Url));
-        app.Cfg<IBackend4.ApiV3EdgeRegistration>().Save(app, new() { id = cms.DeviceId, access_code = cms.AccessCode });
+        var app = Registered(cms);
         var (now, later) = Hours();
         var skd = new Skd
         {
@@ -140,7 +150,7 @@ public class MediaTests : IAsyncLifetime
             prog_list = [Prog(1, 11, 12), Prog(2, 21, 22)],
             skditem_list = [Slot(2, later, later + TimeSpan.FromHours(1)), Slot(1, now, now + TimeSpan.FromHours(1))],
         };
-        var task = new IBackend4.ApiV3MQTTDevTask { id = 7, task_type_id = (int)Dispatch.Type.DirectoryDownload, url = files.Put("schedule.json", JSON.Into(skd)).ToString() };
+        var task = DevTask(7, files.Put("schedule.json", JSON.Into(skd)));
         var played = Next<ProgramPlayed>(app);
 
         app.Emit(new MQTTReceived(new() { devtask = task }));
@@ -246,5 +256,44 @@ public class MediaTests : IAsyncLifetime
         var e = await Assert.ThrowsAsync<NotFound>(() => missing.Execute!(app, new(new("click", missing), [])).WaitAsync(Bound));
         Assert.Equal(404, e.Status);
         Assert.Equal("/blocks/200/playlists/999", e.Instance);
+    }
+
+    [Fact]
+    public async Task RenderDisabled_SchedulesTheBackgroundProgram_WhichRefusesProgramTasks_UntilRenderEnabled()
+    {
+        await using var cms = new Cms();
+        await cms.Start();
+        var app = Registered(cms);
+        var scheduled = Next<ProgramScheduled>(app);
+
+        app.Emit(new RenderDisabled(null));
+
+        Assert.True((await scheduled).Source.Exclusive);
+        app.Emit(new MQTTReceived(new() { devtask = DevTask(8, files.Put("schedule.json", JSON.Into(new Skd()))) }));
+        await cms.Next(r => r.Path.EndsWith("/devtask/8") && r.Query.Contains("status_id=1001") && r.Query.Contains("background")).WaitAsync(Bound);
+        var cleaned = Next<ProgramCleaned>(app);
+        app.Emit(new RenderEnabled());
+        await cleaned;
+        Assert.Null(app.Get<Player.IControl>().Skd);
+    }
+
+    [Fact]
+    public async Task ScheduleRoute_AnswersTheSavedSchedule_Or404()
+    {
+        var app = App();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listening = Next<WebListening>(app);
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
+        await listening;
+        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync(Player.IControl.ProgramSchedule)).StatusCode);
+        app.Cfg<Skd>().Save(app, new Skd { prog_list = [Prog(5)] });
+        var got = JSON.Into<Skd>(await http.GetStringAsync(Player.IControl.ProgramSchedule));
+
+        Assert.Equal(5ul, got!.prog_list.Single().id);
     }
 }
