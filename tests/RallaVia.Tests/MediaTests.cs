@@ -209,13 +209,13 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Lock_BeforeTheScheduleBegins_HoldsPlaybackUntilBack()
+    public async Task LicenseRequired_BeforeTheScheduleBegins_HoldsPlaybackUntilBack()
     {
         var app = App();
         var (now, _) = Hours();
         var skd = new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
         var playing = Next<ProgramPlaying>(app);
-        app.Get<Program.IControl>().Lock(app, "license required");
+        app.Emit(new LicenseRequired());
 
         Play(app, skd);
 
