@@ -73,27 +73,38 @@ public class LicenseTests : IDisposable
     }
 
     [Fact]
-    public async Task Premise_KeepsTheMQTTLinkWaitingForALicence_ReleaseConnects()
+    public async Task Premise_KeepsTheMQTTLinkAndPlaybackWaitingForALicence_ReleaseGoesOn()
     {
         await using var cms = new Stubs.Cms.Cms();
         await cms.Start();
         var reg = new IBackend4.ApiV3EdgeRegistration { id = cms.DeviceId, mqtt_host = "127.0.0.1", mqtt_port = (ushort)cms.MqttPort, mqtt_username = cms.MqttUsername, mqtt_password = cms.MqttPassword, mqtt_topic_root = cms.TopicRoot };
-        async Task<bool> Connects(IExpress.Mode mode, TimeSpan within)
+        var skd = new IProgram.Skd
+        {
+            prog_list = [new() { id = 1, name = "P1", prog_type_id = (int)Program.Type.Content }],
+            skditem_list = [new() { prog_id = 1, skditem_type_id = (int)Program.SkdItem.Everyday, start_date = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), start_time = "00:00:00", end_time = "23:59:59" }],
+        };
+        async Task<(bool, bool)> Runs(IExpress.Mode mode, TimeSpan within)
         {
             var app = Composition.App();
+            app.Use(new Media.Component());
+            app.Use<Render.IControl>(new Renderer());
             app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(mode));
             var connected = new TaskCompletionSource();
+            var playing = new TaskCompletionSource();
             app.On<MQTTConnected>((_, _) => connected.TrySetResult());
+            app.On<ProgramBeginning>((_, _) => playing.TrySetResult());
             _ = app.Get<MQTT.IClient>().Connect(app.Context(), reg);
-            var done = await Task.WhenAny(connected.Task, Task.Delay(within)) == connected.Task;
+            var player = app.Get<Player.IControl>();
+            player.Schedule(app, player.Build(app, skd)!);
+            await Task.WhenAny(Task.WhenAll(connected.Task, playing.Task), Task.Delay(within));
             // Premise again before the link closes, so that closing it starts no offline countdown.
             app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
             Composition.End(app);
-            return done;
+            return (connected.Task.IsCompleted, playing.Task.IsCompleted);
         }
 
-        Assert.False(await Connects(IExpress.Premise, TimeSpan.FromMilliseconds(500)));
-        Assert.True(await Connects(IExpress.Release, Bound));
+        Assert.Equal((false, false), await Runs(IExpress.Premise, TimeSpan.FromMilliseconds(500)));
+        Assert.Equal((true, true), await Runs(IExpress.Release, Bound));
     }
 
     [Fact]
