@@ -4,8 +4,7 @@ using RallaVia;
 namespace RallaVia.Tests;
 
 /// <summary>
-/// The parts of 015 Generic behind the licence: playlog, play statistics, health, watchdog. Home
-/// points at a folder of their own through XDG_DATA_HOME, so they run alone.
+/// The program's own composition for the licence and Generic tests.
 /// </summary>
 static class Composition
 {
@@ -52,6 +51,10 @@ static class Composition
     }
 }
 
+/// <summary>
+/// The parts of 015 Generic behind the licence: playlog, play statistics, health, watchdog. Home
+/// points at a folder of their own through XDG_DATA_HOME, so they run alone.
+/// </summary>
 [CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
 public class GenericCollection { }
 
@@ -96,7 +99,7 @@ public class GenericTests : IDisposable
         {
             if (m!.Name.StartsWith("set_"))
                 return props[m.Name[4..]] = args![0];
-            if (props.TryGetValue(m.Name[4..], out var v))
+            if (m.Name.StartsWith("get_") && props.TryGetValue(m.Name[4..], out var v))
                 return v;
             return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
         }
