@@ -9,7 +9,7 @@ namespace RallaVia.Repository;
 /// </summary>
 record Media : IRepo.Media, IComponent
 {
-    DirectoryInfo home = new(Path.GetTempPath());
+    DirectoryInfo home = null!;
 
     public void Setup(IExpress app)
         => home = Directory.CreateDirectory(Path.Combine(app.Home(IExpress.VAR).FullName, nameof(Media)));

@@ -9,7 +9,7 @@ namespace RallaVia.Repository;
 /// </summary>
 record OTA : IRepo.OTA, IComponent
 {
-    DirectoryInfo home = new(Path.GetTempPath());
+    DirectoryInfo home = null!;
 
     public void Setup(IExpress app) => home = app.Home(IExpress.OTA);
 
