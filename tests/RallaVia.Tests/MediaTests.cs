@@ -296,4 +296,20 @@ public class MediaTests : IAsyncLifetime
 
         Assert.Equal(5ul, got!.prog_list.Single().id);
     }
+
+    [Fact]
+    public async Task OTA_FetchesThePatchScriptOfATask_AndDownloadsItsPackage()
+    {
+        var app = App();
+        var zip = files.Put("ota/player.zip", "package");
+        var script = files.Put("ota/patch.json", $$"""{"ota_list": [{"package_name": "player", "version_code": 2, "url": "{{zip}}", "file_size": 7}]}""");
+        var ota = app.Get<IRepo.OTA>();
+
+        var patch = await ota.Fetch(app, DevTask(9, script)).WaitAsync(Bound);
+        var file = await ota.Find(app, patch.OtaList.Single()).Fetch(app).WaitAsync(Bound);
+
+        Assert.Equal(("player", 2u), (patch.OtaList[0].PackageName, patch.OtaList[0].VersionCode));
+        Assert.Equal(Path.Combine(app.Home(IExpress.OTA).FullName, "player.zip"), file.FullName);
+        Assert.Equal("package", File.ReadAllText(file.FullName));
+    }
 }
