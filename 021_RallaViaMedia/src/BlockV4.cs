@@ -385,14 +385,15 @@ internal record BlockV4 : Block.IElement
                 // back only once.
                 if (!list.Forward() && !Looping.Cancelled() && !item.Media.Corrupted())
                     Next(o, null);
+            }
 
-                // After the last item, the index wraps to the start and the pass ends, so the
-                // outer loop can apply a booked switch and re-check playability.
-                if (list.Ended())
-                {
-                    list.Move();
-                    break;
-                }
+            // After the last item, the index wraps to the start and the pass ends, so the outer
+            // loop can apply a booked switch and re-check playability (and wait when nothing
+            // plays).
+            if (list.Ended())
+            {
+                list.Move();
+                break;
             }
         }
     }
