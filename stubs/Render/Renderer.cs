@@ -14,6 +14,11 @@ public class Renderer : Render.IControl
     readonly List<Shown> shown = new();
     readonly Dictionary<Program.IElement, Scene> scenes = new(ReferenceEqualityComparer.Instance);
 
+    /// <summary>
+    /// Media it cannot show (as a renderer that fails to open them): drawing one fails.
+    /// </summary>
+    public readonly HashSet<ulong> Refused = new();
+
     public event EventHandler? VolumeChanged;
 
     /// <summary>
@@ -89,6 +94,9 @@ public class Renderer : Render.IControl
 
         public Task Draw(IContext o, Program.IContent item)
         {
+            lock (Scene.Owner.Refused)
+                if (Scene.Owner.Refused.Contains(item.Media.Schema.id))
+                    throw new OperationFailed(o, 500) { Detail = "cannot show the media" };
             Scene.Owner.Record(new("item", Scene.Prog.Schema.id, Block.Schema.id, item.Media.Schema.id));
             return Task.CompletedTask;
         }

@@ -312,4 +312,28 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal(Path.Combine(app.Home(IExpress.OTA).FullName, "player.zip"), file.FullName);
         Assert.Equal("package", File.ReadAllText(file.FullName));
     }
+
+    [Fact]
+    public async Task Playlist_WhoseItemsAllFailToShow_WaitsToRecover()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var skd = new Skd { media_list = [Media(11, "one"), Media(12, "two")], prog_list = [Prog(1, 11, 12)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        // Web pages: a failed one is tried again after a while.
+        skd.media_list.ForEach(m => m.media_type_id = (int)Program.Media.Html);
+        renderer.Refused.Add(12);
+        var recovering = Next<BlockRecovering>(app);
+        var skipped = 0;
+        app.On<MediaRecovering>((_, e) => Interlocked.Increment(ref skipped));
+
+        Play(app, skd);
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        // The first fails too while the second waits for its retry: the pass ends, the block waits.
+        lock (renderer.Refused)
+            renderer.Refused.Add(11);
+
+        Assert.Equal(100ul, (await recovering).Block.Schema.id);
+        // Each item not yet playable is passed over once, not again and again.
+        Assert.InRange(skipped, 1, 2);
+    }
 }
