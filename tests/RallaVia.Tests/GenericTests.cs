@@ -4,8 +4,7 @@ using RallaVia;
 namespace RallaVia.Tests;
 
 /// <summary>
-/// The parts of 015 Generic behind the licence: playlog, play statistics, health, watchdog. Home
-/// points at a folder of their own through XDG_DATA_HOME, so they run alone.
+/// The program's own composition for the licence and Generic tests.
 /// </summary>
 static class Composition
 {
@@ -23,20 +22,9 @@ static class Composition
         // The local web API and discovery stay off when the client starts: nothing here uses them.
         app.Get<IConfig4<IWeb.Config>>().Save(app, new() { Enable = false });
         app.Get<IConfig4<IDiscover.Model>>().Save(app, new() { Enable = false });
+        app.Service<IFinalize>(new Ended());
         return app;
     }
-}
-
-[CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
-public class GenericCollection { }
-
-[Collection(nameof(GenericTests))]
-public class GenericTests : IDisposable
-{
-    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
-    readonly IExpress.App app;
-    readonly Ended ended = new();
 
     /// <summary>
     /// Registered last, so its Final runs after every part's: the app has ended.
@@ -52,17 +40,40 @@ public class GenericTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// Quits the app and waits until every part has ended, so that nothing writes to its folders
+    /// afterwards.
+    /// </summary>
+    public static void End(IExpress.App app)
+    {
+        app.Quit();
+        app.Get<Ended>().Done.Task.Wait(TimeSpan.FromSeconds(15));
+    }
+}
+
+/// <summary>
+/// The parts of 015 Generic behind the licence: playlog, play statistics, health, watchdog. Home
+/// points at a folder of their own through XDG_DATA_HOME, so they run alone.
+/// </summary>
+[CollectionDefinition(nameof(GenericTests), DisableParallelization = true)]
+public class GenericCollection { }
+
+[Collection(nameof(GenericTests))]
+public class GenericTests : IDisposable
+{
+    readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    readonly string temp = Directory.CreateTempSubdirectory("generic").FullName;
+    readonly IExpress.App app;
+
     public GenericTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
         app = Composition.App();
-        app.Service<IFinalize>(ended);
     }
 
     public void Dispose()
     {
-        app.Quit();
-        ended.Done.Task.Wait(Bound);
+        Composition.End(app);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         Directory.Delete(temp, true);
     }
@@ -88,7 +99,7 @@ public class GenericTests : IDisposable
         {
             if (m!.Name.StartsWith("set_"))
                 return props[m.Name[4..]] = args![0];
-            if (props.TryGetValue(m.Name[4..], out var v))
+            if (m.Name.StartsWith("get_") && props.TryGetValue(m.Name[4..], out var v))
                 return v;
             return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
         }
