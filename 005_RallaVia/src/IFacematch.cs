@@ -1,12 +1,10 @@
-using System.Text.Json.Serialization;
-
 namespace RallaVia;
 
 /// <summary>
 /// The face-match service: the HTTP calls of the face-match server, the sensor values a face
 /// gives, and the websocket link its settings open (Apply) and end (Close).
 /// </summary>
-public interface IFacematch : IComponent
+public interface IFacematch : IComponent, IVideoAnalytics
 {
     public const string MergeStarted = nameof(MergeStarted);
     public const string MergeEnded = nameof(MergeEnded);
@@ -50,43 +48,6 @@ public interface IFacematch : IComponent
     public record ApiUserWebLoginQuery(Connection Conn);
     public record ApiServerInfoQuery(Connection Conn);
     public record ApiSourceAllQuery(Connection Conn);
-
-    public record ApiUserWebLoginReply
-    {
-        public string? sessionId { get; init; }
-        [JsonIgnore]
-        public SSO? SSO { get; init; }
-
-        public ApiUserWebLoginReply() { }
-        public ApiUserWebLoginReply(SSO sso) => SSO = sso;
-    }
-
-    public record ApiServerInfoReply
-    {
-        public string? text { get; set; }
-    }
-
-    public record ApiSourceAllReply
-    {
-        public bool? result { get; init; }
-        public string? message { get; init; }
-        public IEnumerable<Source> content { get; init; } = [];
-    }
-
-    public record Source
-    {
-        public string? objectId { get; init; }
-        public string? name { get; init; }
-    }
-
-    /// <summary>
-    /// A status reply of the server; a face message carries the same two fields.
-    /// </summary>
-    public record Reply
-    {
-        public int? statusCode { get; init; }
-        public string? message { get; init; }
-    }
 
     public record Person : Reply
     {

@@ -1,12 +1,10 @@
-using System.Text.Json.Serialization;
-
 namespace RallaVia;
 
 /// <summary>
 /// The object-VA service: the HTTP calls of the object-VA server, the labels it detects, and the
 /// websocket link its settings open (Apply) and end (Close).
 /// </summary>
-public interface IObjectVA : IComponent
+public interface IObjectVA : IComponent, IVideoAnalytics
 {
     public record Config
     {
@@ -25,40 +23,6 @@ public interface IObjectVA : IComponent
     public record ApiUserWebLoginQuery(Connection Conn);
     public record ApiServerInfoQuery(Connection Conn);
     public record ApiSourceAllQuery(Connection Conn);
-
-    public record ApiUserWebLoginReply
-    {
-        public string? sessionId { get; init; }
-        [JsonIgnore]
-        public SSO? SSO { get; init; }
-
-        public ApiUserWebLoginReply() { }
-        public ApiUserWebLoginReply(SSO sso) => SSO = sso;
-    }
-
-    public record ApiServerInfoReply
-    {
-        public string? text { get; set; }
-    }
-
-    public record ApiSourceAllReply
-    {
-        public bool? result { get; init; }
-        public string? message { get; init; }
-        public IEnumerable<Source> content { get; init; } = [];
-    }
-
-    public record Source
-    {
-        public string? objectId { get; init; }
-        public string? name { get; init; }
-    }
-
-    public record Reply
-    {
-        public int? statusCode { get; init; }
-        public string? message { get; init; }
-    }
 
     /// <summary>
     /// What the inference end point sends.

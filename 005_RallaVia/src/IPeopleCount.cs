@@ -1,12 +1,10 @@
-using System.Text.Json.Serialization;
-
 namespace RallaVia;
 
 /// <summary>
 /// The people-count service: the HTTP calls of the people-count server, the counts it sends, and
 /// the websocket link its settings open (Apply) and end (Close).
 /// </summary>
-public interface IPeopleCount : IComponent
+public interface IPeopleCount : IComponent, IVideoAnalytics
 {
     /// <summary>
     /// The sensor the counts feed: its type and output names.
@@ -39,21 +37,6 @@ public interface IPeopleCount : IComponent
     public record ApiServerInfoQuery(Connection Conn);
     public record ApiSourceCameraQuery(Connection Conn);
 
-    public record ApiUserWebLoginReply
-    {
-        public string? sessionId { get; init; }
-        [JsonIgnore]
-        public SSO? SSO { get; init; }
-
-        public ApiUserWebLoginReply() { }
-        public ApiUserWebLoginReply(SSO sso) => SSO = sso;
-    }
-
-    public record ApiServerInfoReply
-    {
-        public string? text { get; set; }
-    }
-
     public record ApiSourceCameraReply
     {
         public IEnumerable<Camera> results { get; init; } = [];
@@ -71,12 +54,6 @@ public interface IPeopleCount : IComponent
         public string? objectId { get; init; }
         public string? name { get; init; }
         public string? type { get; init; }
-    }
-
-    public record Reply
-    {
-        public int? statusCode { get; init; }
-        public string? message { get; init; }
     }
 
     public record ApiDNNDetection
