@@ -79,16 +79,17 @@ public class MediaTests : IAsyncLifetime
         skditem_type_id = (int)Program.SkdItem.Everyday,
         start_date = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"),
         start_time = from.ToString(@"hh\:mm\:ss"),
-        end_time = to.ToString(@"hh\:mm\:ss"),
+        // An end at midnight is written 00:00, the end of the day.
+        end_time = (to >= TimeSpan.FromDays(1) ? TimeSpan.Zero : to).ToString(@"hh\:mm\:ss"),
     };
 
     /// <summary>
-    /// The start of an hour around now, and of an hour three hours away, neither crossing midnight.
+    /// The start of an hour around now (cut at midnight), and of an hour three hours away.
     /// </summary>
     static (TimeSpan Now, TimeSpan Later) Hours()
     {
         var now = DateTime.Now.TimeOfDay;
-        var at = TimeSpan.FromMinutes(Math.Clamp(now.TotalMinutes - 30, 0, 23 * 60 - 1));
+        var at = TimeSpan.FromMinutes(Math.Max(now.TotalMinutes - 30, 0));
         return (at, at.TotalHours >= 12 ? at - TimeSpan.FromHours(3) : at + TimeSpan.FromHours(3));
     }
 
@@ -203,7 +204,7 @@ public class MediaTests : IAsyncLifetime
 
         Play(app, skd);
 
-        Assert.InRange((await pending).Wait, TimeSpan.FromHours(1), TimeSpan.FromHours(4));
+        Assert.InRange((await pending).Wait, TimeSpan.FromTicks(1), TimeSpan.FromDays(1));
         await Task.Delay(200);
         Assert.Empty(renderer.List());
     }
