@@ -2,6 +2,7 @@ namespace RallaVia;
 
 /// <summary>
 /// The printers a program can print to (service Printer.ICollect), each joined under its name.
+/// No part of the app calls the collection, so ICollect has no members.
 /// </summary>
 public interface Printer
 {
@@ -9,9 +10,5 @@ public interface Printer
 
     public interface IControl<T> { }
 
-    public interface ICollect
-    {
-        IControl<Program.IElement>? Find(Key k);
-        void Join<A>(Key k, IControl<A> v);
-    }
+    public interface ICollect { }
 }

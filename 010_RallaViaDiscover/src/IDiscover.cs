@@ -10,8 +10,6 @@ public interface IDiscover
 
     void Search(string type, Handler cb);
 
-    Task Listen(IContext o, Model conf);
-
     /// <summary>
     /// The stored setting "DiscoverConfig".
     /// </summary>
