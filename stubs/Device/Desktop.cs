@@ -15,20 +15,9 @@ public class Desktop : Device.IDesktop
     public record Asked(string Name, object? With = null);
 
     readonly List<Asked> asked = new();
-    readonly List<Action> inputs = new();
-    readonly List<Action> idles = new();
     Action<IContext, uint>? overlay;
     uint volume = 100;
     uint brightness = 100;
-
-    /// <summary>
-    /// The values the tables answer with (table name, then value name), as a test or a run puts them.
-    /// </summary>
-    public Dictionary<string, Dictionary<string, string>> Tables { get; } = new();
-
-    public int Width { get; set; } = 1920;
-
-    public int Height { get; set; } = 1080;
 
     public IReadOnlyList<Asked> List()
     {
@@ -40,22 +29,6 @@ public class Desktop : Device.IDesktop
         lock (asked) asked.Add(new(name, with));
     }
 
-    /// <summary>
-    /// Someone touched the screen: runs the callbacks of InputDetect.
-    /// </summary>
-    public void Input()
-    {
-        lock (inputs) foreach (var cb in inputs.ToList()) cb();
-    }
-
-    /// <summary>
-    /// Nobody touched the screen for long: runs the callbacks of IdleDetect.
-    /// </summary>
-    public void Idle()
-    {
-        lock (idles) foreach (var cb in idles.ToList()) cb();
-    }
-
     record Table(Dictionary<string, string> Values) : Variable.ICache
     {
         public string? Get(string key) => Values.GetValueOrDefault(key);
@@ -63,20 +36,19 @@ public class Desktop : Device.IDesktop
         public string? Get(Variable key) => Values.GetValueOrDefault(key.Name);
     }
 
-    public Variable.ICache Query(Variable table) => new Table(Tables.GetValueOrDefault(table.Name) ?? new());
+    /// <summary>
+    /// An empty table: there is no machine to read here.
+    /// </summary>
+    public Variable.ICache Query(Variable table) => new Table(new());
 
     public Device.IDesktop.HookProc ProcHook(IContext o) => (nint hwnd, int msg, nint wParam, nint lParam, ref bool handled) => 0;
 
-    public Device.IDesktop.Executable InputDetect(string name, TimeSpan delay) => (o, cb) => Detect(inputs, name, o, cb);
+    /// <summary>
+    /// Nobody touches a screen here, so the callbacks never run.
+    /// </summary>
+    public Device.IDesktop.Executable InputDetect(string name, TimeSpan delay) => (o, cb) => Ask(name);
 
-    public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit) => (o, cb) => Detect(idles, name, o, cb);
-
-    void Detect(List<Action> list, string name, IContext o, Action cb)
-    {
-        Ask(name);
-        lock (list) list.Add(cb);
-        o.Cancelled(() => { lock (list) list.Remove(cb); });
-    }
+    public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit) => (o, cb) => Ask(name);
 
     public ProcessStartInfo Command(FileInfo file, IEnumerable<string> args) => new(file.Name, string.Join(' ', args));
 
@@ -145,7 +117,7 @@ public class Desktop : Device.IDesktop
     public void ScreenOn(IContext o)
     {
         Ask(nameof(ScreenOn));
-        o.Emit(new MonitorOn(Width, Height, 1));
+        o.Emit(new MonitorOn(1920, 1080, 1));
     }
 
     public void Taskbar(IContext o, bool visible) => Ask(nameof(Taskbar), visible);
