@@ -73,14 +73,9 @@ public partial record License
     {
         bool Activated { get; }
         Task Validate(IContext o);
-        Task Validate(IContext o, IExpress.Mode mode);
         Task Activate(IContext o, string text);
-        Task Activate(IContext o, Sign sign);
-        Task Activate(IContext o, Code code);
         Task Activate(IContext o, Kind kind);
-        Task Activate(IContext o, License cert);
         Task Activate(IContext o, Uri file);
-        License Generate(IContext o);
     }
 }
 

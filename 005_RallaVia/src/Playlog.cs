@@ -1,5 +1,4 @@
 using System.Data.Common;
-using System.Text.Json.Nodes;
 
 namespace RallaVia;
 
@@ -92,26 +91,15 @@ public interface Playlog4
     public interface IControl
     {
         Task<DbConnection> Conn(IContext o);
-        Task<Playlog.Count> Usage(IContext o);
-        Task Recycle(IContext o);
-        Task Recycle(IContext o, Playlog prop);
-        Task Recycle(IContext o, Playlog.Count e);
-        Task Clear(IContext o);
         IContent Where(DateTimeOffset from, DateTimeOffset to);
     }
 
     public interface IContent
     {
         Task<IEnumerable<Playlog.Record>> Record(IContext o);
-        Task<IEnumerable<Playlog.Record<JsonNode>>> Event(IContext o);
-        Task<IEnumerable<Playlog.Record<JsonNode>>> Event(IContext o, Playlog.Event by);
-        Task<IEnumerable<Playlog.Record<JsonNode>>> Event(IContext o, IEnumerable<Playlog.Record> list);
     }
 
-    public interface IElement
-    {
-        Task Log(IContext o, Playlog.Record<object> e);
-    }
+    public interface IElement { }
 }
 
 public record PlaylogRecorded(Playlog.Record Record);
