@@ -2,7 +2,7 @@ namespace RallaVia;
 
 /// <summary>
 /// The face-match service: the HTTP calls of the face-match server, the sensor values a face
-/// gives, and the websocket link its settings open (Apply) and end (Close).
+/// gives, and the settings of its websocket link.
 /// </summary>
 public interface IFacematch : IComponent, IVideoAnalytics
 {
@@ -76,15 +76,9 @@ public interface IFacematch : IComponent, IVideoAnalytics
         public string? name { get; init; }
     }
 
-    Task<ApiUserWebLoginReply> Fetch(IContext o, ApiUserWebLoginQuery query);
-    Task<ApiServerInfoReply> Fetch(IContext o, ApiServerInfoQuery query);
     Task<ApiSourceAllReply> Fetch(IContext o, ApiSourceAllQuery query);
-    Task<string> Version(IContext o, Connection conn);
     Task<string> Token(IContext o, Connection conn);
-    IEnumerable<Sensor.Value> Build(Person person);
     IEnumerable<Sensor.Value> Build(Match person);
     Task Update(IContext o, Person person);
     Task Update(IContext o, Match person);
-    Task Apply(IContext o, Config conf);
-    Task Close(IContext o);
 }

@@ -63,10 +63,7 @@ public interface IObjectVA : IComponent, IVideoAnalytics
         public uint? traffic { get; init; }
     }
 
-    Task<ApiUserWebLoginReply> Fetch(IContext o, ApiUserWebLoginQuery query);
-    Task<ApiServerInfoReply> Fetch(IContext o, ApiServerInfoQuery query);
     Task<ApiSourceAllReply> Fetch(IContext o, ApiSourceAllQuery query);
-    Task<string> Version(IContext o, Connection conn);
     Task<string> Token(IContext o, Connection conn);
     Task Notify(IContext o, IEnumerable<Object> detected);
     Task Apply(IContext o, Config conf);

@@ -2,7 +2,7 @@ namespace RallaVia;
 
 /// <summary>
 /// The people-count service: the HTTP calls of the people-count server, the counts it sends, and
-/// the websocket link its settings open (Apply) and end (Close).
+/// the settings of its websocket link.
 /// </summary>
 public interface IPeopleCount : IComponent, IVideoAnalytics
 {
@@ -72,11 +72,6 @@ public interface IPeopleCount : IComponent, IVideoAnalytics
         public uint? traffic { get; init; }
     }
 
-    Task<ApiUserWebLoginReply> Fetch(IContext o, ApiUserWebLoginQuery query);
     Task<ApiSourceCameraReply> Fetch(IContext o, ApiSourceCameraQuery query);
-    Task<ApiServerInfoReply> Fetch(IContext o, ApiServerInfoQuery query);
-    Task<string> Version(IContext o, Connection conn);
     Task<string> Token(IContext o, Connection conn);
-    Task Apply(IContext o, Config conf);
-    Task Close(IContext o);
 }

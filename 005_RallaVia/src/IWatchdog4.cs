@@ -10,7 +10,6 @@ public interface IWatchdog4
     public record UserLogon;
 
     Task Create(IContext o, Every1min type);
-    Task Create(IContext o, UserLogon type);
     Task Remove(IContext o, string reason);
 }
 
