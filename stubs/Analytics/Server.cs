@@ -21,10 +21,10 @@ public sealed class Server : IDisposable
     readonly ConcurrentDictionary<WebSocket, Uri> sockets = new();
     readonly SemaphoreSlim opened = new(0);
 
-    public string Username { get; set; } = "admin";
-    public string Password { get; set; } = "admin";
-    public string Name { get; set; } = "Analytics";
-    public string Version { get; set; } = "1.0";
+    public string Username { get; } = "admin";
+    public string Password { get; } = "admin";
+    public string Name { get; } = "Analytics";
+    public string Version { get; } = "1.0";
 
     /// <summary>
     /// The cameras /source/all and /source/camera list: id, name and the detection areas.
