@@ -13,17 +13,14 @@ public sealed class Licence : IDisposable
     int requests;
 
     /// <summary>
-    /// Listens on 127.0.0.1 at the given port, or at a free one.
+    /// Listens on 127.0.0.1 at a free port.
     /// </summary>
-    public Licence(int port = 0)
+    public Licence()
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         Url = new Uri($"http://127.0.0.1:{port}/");
         listener.Prefixes.Add(Url.ToString());
         listener.Start();
