@@ -49,6 +49,26 @@ static class Composition
         app.Quit();
         app.Get<Ended>().Done.Task.Wait(TimeSpan.FromSeconds(15));
     }
+
+    /// <summary>
+    /// Deletes a test's home, again for a while if a handler that ran before the end still writes
+    /// into it.
+    /// </summary>
+    public static void Delete(string dir)
+    {
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                Directory.Delete(dir, true);
+                return;
+            }
+            catch (IOException) when (i < 50)
+            {
+                Thread.Sleep(20);
+            }
+        }
+    }
 }
 
 /// <summary>
@@ -75,7 +95,7 @@ public class GenericTests : IDisposable
     {
         Composition.End(app);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Directory.Delete(temp, true);
+        Composition.Delete(temp);
     }
 
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(15);

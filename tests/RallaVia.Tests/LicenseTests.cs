@@ -13,6 +13,7 @@ public class LicenseTests : IDisposable
     readonly string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     readonly string temp = Directory.CreateTempSubdirectory("licence").FullName;
     readonly Licence server = new();
+    readonly List<IExpress.App> apps = new();
 
     public LicenseTests()
     {
@@ -22,18 +23,29 @@ public class LicenseTests : IDisposable
 
     public void Dispose()
     {
+        apps.ForEach(Composition.End);
         Environment.SetEnvironmentVariable(Variable.RALLAVIA_LICSRVURL.Name, null);
         Environment.SetEnvironmentVariable(Variable.RALLAVIA_OFFLINEGRACEPERIOD.Name, null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         server.Dispose();
-        Directory.Delete(temp, true);
+        Composition.Delete(temp);
     }
 
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
 
-    static IExpress.App Release()
+    /// <summary>
+    /// The composition, ended with the test.
+    /// </summary>
+    IExpress.App App()
     {
         var app = Composition.App();
+        apps.Add(app);
+        return app;
+    }
+
+    IExpress.App Release()
+    {
+        var app = App();
         app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Release));
         app.Get<Config5.IControl>().US4D<object>("OfflineCountdown").Drop(app);
         return app;
@@ -42,7 +54,7 @@ public class LicenseTests : IDisposable
     [Fact]
     public async Task KeyInTheWrongForm_Fails400_AndSendsNothing()
     {
-        var app = Composition.App();
+        var app = App();
         var lic = app.Get<License.IControl>();
         var e = await Assert.ThrowsAsync<InvalidFormat>(() => lic.Activate(app, "ABCD-EFGH"));
         Assert.Equal(400, e.Status);
@@ -53,7 +65,7 @@ public class LicenseTests : IDisposable
     [Fact]
     public async Task WellFormedKey_TrialAndFile_AllFail_AndNothingIsActivated()
     {
-        var app = Composition.App();
+        var app = App();
         var lic = app.Get<License.IControl>();
         var activated = 0;
         app.On<LicenseActivated>((_, _) => activated++);
