@@ -46,7 +46,7 @@ public class AnalyticsTests : IDisposable
         app.Quit();
         srv.Dispose();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Directory.Delete(temp, true);
+        Composition.Delete(temp);
     }
 
     Task<T> Next<T>(Func<T, bool>? ok = null)

@@ -23,7 +23,7 @@ public class DeviceTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Directory.Delete(temp, true);
+        Composition.Delete(temp);
     }
 
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(5);
