@@ -12,7 +12,6 @@ public interface IControl
     public delegate T Callback<T>(IContext o, IRecord a);
 
     void Handle(Type e, Callback<Task> cb);
-    void Handle(Type e, Callback cb);
 }
 
 public interface IRecord
@@ -22,7 +21,6 @@ public interface IRecord
     /// The steps done so far, as last sent.
     /// </summary>
     ulong Step { get; }
-    string Name { get; }
 
     Task Send(IContext o, ulong done, ulong total);
     Task Send(IContext o, ulong done);

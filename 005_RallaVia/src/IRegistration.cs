@@ -8,5 +8,4 @@ namespace RallaVia;
 public interface IRegistration
 {
     Task<ApiV3EdgeRegistration> Register(IContext o);
-    Task<bool> Registered(IContext o);
 }

@@ -17,8 +17,4 @@ public interface IWeb
     }
 
     void Get(string pattern, Handler<Task> cb);
-    void Post(string pattern, Handler<Task> cb);
-    void Put(string pattern, Handler<Task> cb);
-    void Patch(string pattern, Handler<Task> cb);
-    void Delete(string pattern, Handler<Task> cb);
 }

@@ -8,9 +8,4 @@ namespace RallaVia.MQTT;
 public interface IClient
 {
     Task Connect(IContext o, ApiV3EdgeRegistration a);
-    /// <summary>
-    /// Connects with the stored registration.
-    /// </summary>
-    Task Connect(IContext o);
-    void Close(IContext o);
 }

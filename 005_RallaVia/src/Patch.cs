@@ -5,6 +5,4 @@ namespace RallaVia.Patch;
 /// </summary>
 public interface IControl
 {
-    Task Launch(IContext o, Dispatch.IRecord a);
-    void Cancel(IContext o);
 }

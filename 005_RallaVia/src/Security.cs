@@ -8,14 +8,8 @@ public interface Security
 {
     public interface IAM
     {
-        void Authenticate(string type, Authentication determine);
-        Authentication Authenticate(string type);
-
-        void Authorize(WebAPI action, Authorization<Task> determine);
-        void Authorize(WebAPI action, Authorization determine);
         void Authorize(WebAPI action);
         void Authorize(WebRPC action);
-        void Authorize(string action, Authorization<Task> determine);
         void Authorize(string action, Authorization determine);
 
         /// <summary>

@@ -26,14 +26,9 @@ public record Software
     public interface IControl
     {
         void Search<V>(PKG g, IContext.LazyLoad<V> cb) where V : Software;
-        void Search(PKG g, IContext.LazyLoad<Software> cb);
         void Search(PKG g, Func<IContext, Software> cb);
-        void Search(PKG g, Func<Software> cb);
         IEnumerable<Software> Search(IContext o);
-        Software? Search(IContext o, PKG g);
     }
-
-    public Software() { }
 
     public Software(PKG name) => Name = name;
 

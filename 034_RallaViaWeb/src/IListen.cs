@@ -14,7 +14,6 @@ namespace RallaVia.Web {
         void Get(WebRPC route, Handler cb);
         void Post(string route, Handler cb);
         void Post(WebAPI route, Handler cb);
-        void Delete(string route, Handler cb);
         void Delete(WebAPI route, Handler cb);
     }
 

@@ -8,7 +8,6 @@ namespace RallaVia.Web {
         void IListen.Get(WebRPC route, IListen.Handler cb) => Get(route.Path, (o, req, res) => cb(o, req, res));
         void IListen.Post(string route, IListen.Handler cb) => Post(route, (o, req, res) => cb(o, req, res));
         void IListen.Post(WebAPI route, IListen.Handler cb) => Post(route.Path, (o, req, res) => cb(o, req, res));
-        void IListen.Delete(string route, IListen.Handler cb) => Delete(route, (o, req, res) => cb(o, req, res));
         void IListen.Delete(WebAPI route, IListen.Handler cb) => Delete(route.Path, (o, req, res) => cb(o, req, res));
     }
 }

@@ -131,13 +131,13 @@ public class FoundationTests : IDisposable
         app.On<WebListening>((_, e) => { if (e.Data.Port == port) listening.TrySetResult(); });
         var iam = app.Get<Security.IAM>();
         var http = app.Get<Web.IListen>();
-        iam.Authorize(new WebAPI("Ping", "/ping"), (o, _) => { });
+        iam.Authorize(new WebAPI("Ping", "/ping"));
         http.Get(new WebAPI("Ping", "/ping"), async (o, req, res) =>
         {
             await (await req.Identity(o)).Determine(o, "Ping");
             await res.Json(o, new { pong = req.QueryString("n") });
         });
-        http.Delete("/secret", async (o, req, res) =>
+        http.Delete(new WebAPI("Secret", "/secret"), async (o, req, res) =>
         {
             await (await req.Identity(o)).Determine(o, "Secret");
             res.Status(HttpStatusCode.NoContent);
