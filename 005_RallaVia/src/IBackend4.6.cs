@@ -11,10 +11,7 @@ namespace RallaVia
         Task<ApiOperatorDeviceWhereToGoReply> Fetch(IContext o, ApiOperatorDeviceWhereToGoQuery query);
         Task<ApiOperatorDeviceOkReply> Fetch(IContext o, ApiOperatorDeviceOkQuery query);
         Task<ApiLicenseGeneratorReply> Fetch(IContext o, ApiLicenseGeneratorQuery query);
-        Task<ApiV5eisInfoReply> Fetch(IContext o, ApiV5eisInfoQuery query);
-        Task<ApiV5eisUpdateReply> Fetch(IContext o, ApiV5eisUpdateQuery query);
         Task<ApiV3EdgeRegistration> Fetch(IContext o, ApiV3EdgeRegisterQueryCert query);
-        Task<ApiV3EdgeRegisterReply> Fetch(IContext o, ApiV3EdgeRegisterQuery query);
         Task<ApiV3EdgeDevReply> Fetch(IContext o, ApiV3EdgeDevQuery query);
         Task<ApiV3EdgeDevSrpReply> Fetch(IContext o, ApiV3EdgeDevSrpQuery query);
         Task<ApiV3EdgeDevTaskReply> Fetch(IContext o, ApiV3EdgeDevTaskQuery query);
