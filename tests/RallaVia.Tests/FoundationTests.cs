@@ -120,8 +120,7 @@ public class FoundationTests : IDisposable
     }
 
     /// <summary>
-    /// The app's web server on a free port, with a route allowed by its IAM rule, one with no rule,
-    /// and a failing one.
+    /// The app's web server on a free port, with a route allowed by its IAM rule and one with no rule.
     /// </summary>
     static async Task<(IExpress.App, HttpClient)> Web()
     {
