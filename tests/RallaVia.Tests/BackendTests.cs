@@ -92,6 +92,19 @@ public class BackendTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task HeartbeatCommand_PatchesTheDeviceState()
+    {
+        await Online();
+        var before = cms.Received.Count(r => r.Method == "PATCH");
+        var done = Next<CommandExecuted>(c => c.Name == IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
+        await Publish(IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
+        await done;
+        var patch = cms.Received.Where(r => r.Method == "PATCH").ToList();
+        Assert.Equal(before + 1, patch.Count);
+        Assert.Contains("\"status_id\":21", patch[^1].Body);
+    }
+
+    [Fact]
     public async Task RebootCommand_ReachesTheDevice_ButNotByBroadcast()
     {
         await Online();
