@@ -51,18 +51,11 @@ public interface IEvaluation
 public interface IControl
 {
     IEnumerable<IEvaluation> Evaluation(Program.IElement e);
-    IEnumerable<IEvaluation> Evaluations { get; }
     IEnumerable<Sensor.IPoint> Points { get; }
     IEnumerable<Sensor.Value> Accept(IEnumerable<Sensor.Value> list);
     void Evaluate(RallaVia.IContext o, IEnumerable<Sensor.Value> data);
     void Evaluate(RallaVia.IContext o, Sensor.ICache a);
-    void Evaluate(RallaVia.IContext o, Sensor.Batch a);
     void Evaluate(RallaVia.IContext o, Sensor.Value data);
-    void Evaluate(RallaVia.IContext o);
-    void Event(RallaVia.IContext o, CloudEvent<ProgramInteracted> e);
-    void Event(RallaVia.IContext o, CloudEvent<SensorTriggered> e);
-    void Event(RallaVia.IContext o, CloudEvent<ProgramIdled> e);
-    void Event(RallaVia.IContext o, CloudEvent<BlockClicked> e);
 }
 
 /// <summary>

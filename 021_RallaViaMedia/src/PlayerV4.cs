@@ -37,8 +37,8 @@ internal record PlayerV4 : IComponent, Player.IControl
 				throw new NotAvailable(o, 409) { Detail = "not enough space to download program", Status = 11104 };
 		}
 
-		// The total announced is need + 1, while the loop below reports only need in all (e.g.
-		// files needing 300 and 200 give a total of 501 and reports summing to 500).
+		// The total announced is need + 1, while the loop below reports at most need (e.g.
+		// files needing 300 and 200 give a total of 501 and reports of 300, then 500).
 		await a.Send(o, 0, need + 1);
 		var done = (ulong)0;
 

@@ -25,7 +25,6 @@ public interface IElement
 {
     Task Draw(RallaVia.IContext o);
     IElement<Program.IContent> Find(Block.IElement block);
-    Task<Stream> Save(RallaVia.IContext o);
 }
 
 /// <summary>
@@ -48,11 +47,6 @@ public interface IContent<T>
 {
     Task Paint(RallaVia.IContext o, T item);
 }
-
-/// <summary>
-/// The context as the renderer names it.
-/// </summary>
-public interface IContext : RallaVia.IContext { }
 
 public enum Horizontal { Left, Center, Right, left = Left, center = Center, right = Right }
 

@@ -84,8 +84,6 @@ public class Renderer : Render.IControl
         }
 
         public Render.IElement<Program.IContent> Find(Block.IElement block) => new View(this, block);
-
-        public Task<Stream> Save(IContext o) => Task.FromResult<Stream>(new MemoryStream());
     }
 
     record View(Scene Scene, Block.IElement Block) : Render.IElement<Program.IContent>

@@ -10,18 +10,12 @@ public interface IControl
     IElement? Playing { get; set; }
     IElement? Current { get; set; }
 
-    void Drop(RallaVia.IContext o);
     void Lock(RallaVia.IContext o, string reason);
     void Back(RallaVia.IContext o);
-    void Hide(RallaVia.IContext o, (SensorTriggered? e, TimeSpan a) parm);
     void Hide(RallaVia.IContext o, SensorTriggered? e);
-    void Stop(RallaVia.IContext o);
     void Play(RallaVia.IContext o);
-    void Play(RallaVia.IContext o, ISchedule skditem);
     void Play(RallaVia.IContext o, (SensorTriggered? a, ulong? b) parm);
-    void Play(RallaVia.IContext o, (SensorTriggered? a, IElement b) parm);
     void Home(RallaVia.IContext o, SensorTriggered? e);
-    void Next(RallaVia.IContext o, (SensorTriggered? a, ulong? b) parm);
     void Next(RallaVia.IContext o, (SensorTriggered? a, IElement? b) parm);
     void Prev(RallaVia.IContext o, SensorTriggered? e);
     void Show(RallaVia.IContext o, (SensorTriggered? a, IElement b) parm);
@@ -45,16 +39,13 @@ public interface IElement : IElement<IProgram.Skd.Program>
     IEnumerable<Sensor.IPoint> Acceptable { get; set; }
     ICollection<Interaction.IElement> When { get; }
     ICollection<Interaction.IElement> Then { get; }
-    IEnumerable<IProgram.Skd.Interaction> Interactive();
 
     Task Play(RallaVia.IContext o, SensorTriggered e);
     Task Show(RallaVia.IContext o, SensorTriggered e);
     void Stop(RallaVia.IContext o, SensorTriggered e);
-    void Hide(RallaVia.IContext o, SensorTriggered e);
 
     IEnumerable<IElement>? Children { get; set; }
     void Child(Action<IElement> cb);
-    IElement? Child(string? id);
     IElement? Child(ulong? id);
     IElement? Home { get; set; }
     IMedia? BG { get; set; }
@@ -66,7 +57,6 @@ public interface IElement : IElement<IProgram.Skd.Program>
 
     Block.IElement? Block(ulong? id);
     Block.IElement? Block(Func<Block.IElement, bool> comp);
-    IEnumerable<R> Block<R>(Func<Block.IElement, R> each);
     IEnumerable<Block.IElement> Block();
 }
 
@@ -82,8 +72,6 @@ public interface ISource : IElement<IProgram.Skd>
     /// The active item (or null) and how long until the choice may change (null: never).
     /// </summary>
     (ISchedule?, TimeSpan?) Find(DateTimeOffset dt);
-    IEnumerable<IElement> List();
-    IElement? Element(ulong? id);
     IMedia? Media(string id);
     IMedia? Media(ulong? id);
 }
@@ -95,12 +83,10 @@ public interface ISchedule : IElement<IProgram.Skd.Schedule>
 {
     IElement Elem { get; }
     bool Expired(DateTimeOffset dt);
-    bool Enabled(DateTimeOffset dt);
     bool Actived(DateTimeOffset dt);
     TimeSpan? Arrival(DateTimeOffset dt);
     TimeSpan? Remain(DateTimeOffset dt);
     DateTimeOffset? StartAt { get; }
-    DateTimeOffset? EndAt { get; }
 }
 
 /// <summary>
@@ -126,20 +112,16 @@ public interface IMedia : IElement<IProgram.Skd.Media>
 {
     DateTimeOffset? Expiration { get; }
     IProgram.Skd.Font Font { get; }
-    TimeSpan? RetryDelay { get; }
     Media Type { get; }
     Uri? Thumb { get; }
     Uri? Uri { get; }
     Uri File { get; }
-    bool Exist { get; }
     bool Corrupted();
     bool Retryable();
-    bool Retrying();
     bool Playable(DateTimeOffset dt);
     bool Expired(DateTimeOffset dt);
     void Corrupt(OperationFailed e);
     void Corrupt(Exception e);
-    void Corrupt(TimeSpan delay);
     void Corrupt(bool flag);
 }
 
