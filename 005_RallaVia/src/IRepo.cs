@@ -49,6 +49,4 @@ public interface IFile
     ulong Need { get; }
     ulong Size { get; }
     Task<FileInfo> Fetch(IContext o);
-    void End(TimeSpan ttl);
-    void End(DateTimeOffset at);
 }

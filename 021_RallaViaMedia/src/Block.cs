@@ -23,7 +23,6 @@ public interface IElement : Program.IElement<IProgram.Skd.Block>
     Task Show(RallaVia.IContext o, Program.IContent item);
     Task Show(RallaVia.IContext o, IContent list);
     Task Show(RallaVia.IContext o);
-    Task Wait(RallaVia.IContext o);
 
     ICollection<Interaction.IElement> When { get; }
     ICollection<Interaction.IElement> Then { get; }
@@ -37,7 +36,6 @@ public interface IElement : Program.IElement<IProgram.Skd.Block>
     Program.IContent Find(IProgram.Skd.Playitem a);
 
     Program.IMedia BG { get; set; }
-    IContent Content { get; set; }
     IContent Default { get; set; }
     IElement Link { get; set; }
     IButton Btn { get; set; }

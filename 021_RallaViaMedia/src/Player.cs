@@ -13,9 +13,7 @@ public interface IControl
 
     Program.ISource? Skd { get; }
     Program.ISource? Build(RallaVia.IContext o, IProgram.Skd a);
-    Program.ISchedule? Current(Program.ISchedule? next);
     void Schedule(RallaVia.IContext o, Program.ISource a);
     void Schedule(RallaVia.IContext o);
-    void Close(RallaVia.IContext o);
     void Clear(RallaVia.IContext o);
 }
