@@ -9,17 +9,13 @@ public interface IElement : Program.IElement<IProgram.Skd.Block>
     Program.IElement PG { get; }
 
     void Stop(RallaVia.IContext o, SensorTriggered e);
-    void Play(RallaVia.IContext o, SensorTriggered e);
     void Play(RallaVia.IContext o, (SensorTriggered e, ulong? p) a);
-    void Play(RallaVia.IContext o, (SensorTriggered e, IContent list) a);
     void Home(RallaVia.IContext o, SensorTriggered e);
     void Next(RallaVia.IContext o, (SensorTriggered e, ulong? p) a);
     void Next(RallaVia.IContext o, SensorTriggered e);
     void Prev(RallaVia.IContext o, SensorTriggered e);
     void Goto(RallaVia.IContext o, (SensorTriggered, int) a);
 
-    Task Draw(RallaVia.IContext o, Program.IContent item);
-    Task Draw(RallaVia.IContext o);
     Task Show(RallaVia.IContext o, Program.IContent item);
     Task Show(RallaVia.IContext o, IContent list);
     Task Show(RallaVia.IContext o);

@@ -48,11 +48,11 @@ public interface IContent<T>
     Task Paint(RallaVia.IContext o, T item);
 }
 
-public enum Horizontal { Left, Center, Right, left = Left, center = Center, right = Right }
+public enum Horizontal { Left, Center, Right }
 
-public enum Vertical { Top, Middle, Bottom, top = Top, middle = Middle, bottom = Bottom }
+public enum Vertical { Top, Middle, Bottom }
 
-public enum Stretch { None, Fill, Uniform, UniformToFill, none = None, fill = Fill, uniform = Uniform }
+public enum Stretch { None, Fill, Uniform, UniformToFill }
 
 public record Size<T>
 {

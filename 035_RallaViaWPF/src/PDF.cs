@@ -20,9 +20,7 @@ namespace RallaVia.Drawing
             // VERSION comes with the archive; without one the viewer page has no version.
             var version = stream is null ? null : File.ReadAllText(Path.Combine(dirInfo.FullName, "VERSION"));
             var html = assembly.Stream("Component.Render.Draw.PDF.html")?.String() ?? string.Empty;
-            var lib = new PDF { Version = version, Dir = dirInfo.FullName, Html = html };
-            o.Emit(new SoftwareFound(lib));
-            return lib;
+            return new PDF { Version = version, Dir = dirInfo.FullName, Html = html };
         });
 
         public record DrawContext(View View, Program.IContent Play) : Render.IContent<Program.IMedia>

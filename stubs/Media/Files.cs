@@ -1,6 +1,6 @@
 // Stand-in for the CMS's file host: serves, on 127.0.0.1 at a port free at start, the files a
 // test or a run puts in (a schedule's JSON, media files), with the byte ranges curl asks for when
-// it resumes a download. It records the paths asked for.
+// it resumes a download.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -12,8 +12,6 @@ public class Files : IAsyncDisposable
 {
     readonly ConcurrentDictionary<string, byte[]> files = new();
     readonly HttpListener http = new();
-
-    public readonly ConcurrentQueue<string> Requested = new();
 
     public Uri Url { get; private set; } = null!;
 
@@ -57,7 +55,6 @@ public class Files : IAsyncDisposable
         try
         {
             var path = ctx.Request.Url!.AbsolutePath;
-            Requested.Enqueue(path);
             if (!files.TryGetValue(path, out var content))
             {
                 res.StatusCode = 404;

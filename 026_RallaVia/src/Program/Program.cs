@@ -186,7 +186,6 @@ public enum Media
 public enum Effect
 {
     None = 0,
-    NONE = None,
     ZoomIn = 1,
     ZoomOut = 2,
     SlideLeft = 3,
@@ -197,10 +196,6 @@ public enum Effect
     ScrollDown = 8,
     ScrollLeft = 9,
     ScrollRight = 10,
-    ScrollTB = 11,
-    ScrollBT = 12,
-    ScrollBarRL = 13,
-    ScrollBarLR = 14,
     TweetSlide = 15,
     TweetColorCycle = 16,
 }
