@@ -188,8 +188,6 @@ public interface IProgram
 
         public class Playlist
         {
-            public static readonly Playlist Empty = new();
-
             public ulong id { get; set; }
             public string name { get; set; } = string.Empty;
             public bool? is_default { get; set; }
