@@ -42,12 +42,10 @@ public interface Sensor
 
     public interface ICache
     {
-        void Update(IContext o, IDictionary<string, Value> dict);
         void Update(IContext o, IEnumerable<Value> list);
         void Reset(IContext o, IEnumerable<Value> list);
         void Clear(IContext o);
         string Text(IProgram.Skd.Interaction.Arguments a);
-        object Find(IProgram.Skd.Interaction.Arguments a);
         object Find(IProgram.Skd.Block.Variable a);
         IEnumerable<Value> Get();
     }

@@ -16,11 +16,8 @@ public interface IElement : Program.IElement<IProgram.Skd.Interaction>
     Func<RallaVia.IContext, SensorTriggered, Task>? Execute { get; set; }
 
     void MultiContent(Callback<IProgram.Skd.Block.SpeechText> cb);
-    Task MultiContent(RallaVia.IContext o);
-    object? ValueContent();
     void ValueContent(Func<object?> cb);
     void ValueChanged(Action<object> cb);
-    void ValueChanged(object? value);
     void ValueChanged();
 }
 
