@@ -64,7 +64,6 @@ public interface IProgram
             public List<Block> block_list { get; set; } = new();
             public List<Interaction> interact_list { get; set; } = new();
             public List<Item>? progitem_list { get; set; }
-            public bool? dummy { get; set; }
 
             public class Item
             {
@@ -109,8 +108,6 @@ public interface IProgram
             public double top { get; set; }
             public int zindex { get; set; }
             public int? volume { get; set; }
-            public bool? only { get; set; }
-            public bool? skip { get; set; }
             public int? mirror_block_index { get; set; }
             public string? table_name { get; set; }
             public Argument? argument { get; set; }
@@ -235,7 +232,6 @@ public interface IProgram
         public class Interaction
         {
             public int index { get; set; }
-            public bool? disable { get; set; }
             public Target when { get; set; } = new();
             public On on { get; set; } = new();
             public Target then { get; set; } = new();
