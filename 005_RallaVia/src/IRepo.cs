@@ -35,7 +35,6 @@ public partial interface IRepo
         IEnumerable<IFile> List(IContext o, IProgram.Skd skd);
         IFile Find(IContext o, IProgram.Skd.Media media);
         IFile Find(IContext o, IProgram.Skd.Media media, string url);
-        void Clear(IContext o, string group);
     }
 }
 

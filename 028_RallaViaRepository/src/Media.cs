@@ -49,12 +49,4 @@ record Media : IRepo.Media, IComponent
     }
 
     public IFile Find(IRepo.Media.Transfer item) => new File(home, item);
-
-    public void Clear(IContext o, string group)
-    {
-        var dir = new DirectoryInfo(Path.Combine(home.FullName, group));
-        if (dir.Exists)
-            dir.Delete(true);
-        o.Emit(new DownloadCleaned(group));
-    }
 }
