@@ -35,8 +35,6 @@ public partial interface IRepo
         IEnumerable<IFile> List(IContext o, IProgram.Skd skd);
         IFile Find(IContext o, IProgram.Skd.Media media);
         IFile Find(IContext o, IProgram.Skd.Media media, string url);
-        IFile Find(Transfer item);
-        void Clear(IContext o, string group);
     }
 }
 
@@ -49,6 +47,4 @@ public interface IFile
     ulong Need { get; }
     ulong Size { get; }
     Task<FileInfo> Fetch(IContext o);
-    void End(TimeSpan ttl);
-    void End(DateTimeOffset at);
 }

@@ -9,21 +9,16 @@ public interface IElement : Program.IElement<IProgram.Skd.Block>
     Program.IElement PG { get; }
 
     void Stop(RallaVia.IContext o, SensorTriggered e);
-    void Play(RallaVia.IContext o, SensorTriggered e);
     void Play(RallaVia.IContext o, (SensorTriggered e, ulong? p) a);
-    void Play(RallaVia.IContext o, (SensorTriggered e, IContent list) a);
     void Home(RallaVia.IContext o, SensorTriggered e);
     void Next(RallaVia.IContext o, (SensorTriggered e, ulong? p) a);
     void Next(RallaVia.IContext o, SensorTriggered e);
     void Prev(RallaVia.IContext o, SensorTriggered e);
     void Goto(RallaVia.IContext o, (SensorTriggered, int) a);
 
-    Task Draw(RallaVia.IContext o, Program.IContent item);
-    Task Draw(RallaVia.IContext o);
     Task Show(RallaVia.IContext o, Program.IContent item);
     Task Show(RallaVia.IContext o, IContent list);
     Task Show(RallaVia.IContext o);
-    Task Wait(RallaVia.IContext o);
 
     ICollection<Interaction.IElement> When { get; }
     ICollection<Interaction.IElement> Then { get; }
@@ -37,7 +32,6 @@ public interface IElement : Program.IElement<IProgram.Skd.Block>
     Program.IContent Find(IProgram.Skd.Playitem a);
 
     Program.IMedia BG { get; set; }
-    IContent Content { get; set; }
     IContent Default { get; set; }
     IElement Link { get; set; }
     IButton Btn { get; set; }

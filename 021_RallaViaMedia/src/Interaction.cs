@@ -16,11 +16,8 @@ public interface IElement : Program.IElement<IProgram.Skd.Interaction>
     Func<RallaVia.IContext, SensorTriggered, Task>? Execute { get; set; }
 
     void MultiContent(Callback<IProgram.Skd.Block.SpeechText> cb);
-    Task MultiContent(RallaVia.IContext o);
-    object? ValueContent();
     void ValueContent(Func<object?> cb);
     void ValueChanged(Action<object> cb);
-    void ValueChanged(object? value);
     void ValueChanged();
 }
 
@@ -51,18 +48,11 @@ public interface IEvaluation
 public interface IControl
 {
     IEnumerable<IEvaluation> Evaluation(Program.IElement e);
-    IEnumerable<IEvaluation> Evaluations { get; }
     IEnumerable<Sensor.IPoint> Points { get; }
     IEnumerable<Sensor.Value> Accept(IEnumerable<Sensor.Value> list);
     void Evaluate(RallaVia.IContext o, IEnumerable<Sensor.Value> data);
     void Evaluate(RallaVia.IContext o, Sensor.ICache a);
-    void Evaluate(RallaVia.IContext o, Sensor.Batch a);
     void Evaluate(RallaVia.IContext o, Sensor.Value data);
-    void Evaluate(RallaVia.IContext o);
-    void Event(RallaVia.IContext o, CloudEvent<ProgramInteracted> e);
-    void Event(RallaVia.IContext o, CloudEvent<SensorTriggered> e);
-    void Event(RallaVia.IContext o, CloudEvent<ProgramIdled> e);
-    void Event(RallaVia.IContext o, CloudEvent<BlockClicked> e);
 }
 
 /// <summary>
