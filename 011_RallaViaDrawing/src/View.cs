@@ -61,17 +61,22 @@ internal record View(Scene Current, Block.IElement Block) : Render.IElement<Prog
             throw new NotFound(o, 404, null) { Detail = "media not found" };
         }
 
-        // Browser and Url share the web view, and Youtube, Stream and Vimeo share one renderer.
-        // Any other type raises 409.
+        // Browser, Url, WebMedia and Google share the web view, Html and Weather the HTML page,
+        // Youtube, Stream and Vimeo one renderer, and a Zip package shows its index page. Any other
+        // type raises 409.
         Render.IContent<Program.IMedia> mediaContent = media.Type switch
         {
             Program.Media.Browser => new WebView.DrawContext(this, item),
             Program.Media.Url => new WebView.DrawContext(this, item),
+            Program.Media.WebMedia => new WebView.DrawContext(this, item),
+            Program.Media.Google => new WebView.DrawContext(this, item),
             Program.Media.Pdf => new PDF.DrawContext(this, item),
             Program.Media.Html => new HTML.DrawContext(this, item),
+            Program.Media.Weather => new HTML.DrawContext(this, item),
             Program.Media.Youtube => new Youtube.DrawContext(this, item),
             Program.Media.Stream => new Youtube.DrawContext(this, item),
             Program.Media.Vimeo => new Youtube.DrawContext(this, item),
+            Program.Media.Zip => new WebView.ZipContext(this, item),
             _ => throw new NotAvailable(o, 409, null) { Detail = "not supported media type" },
         };
         return mediaContent.Paint(o, media);

@@ -97,5 +97,22 @@ namespace RallaVia.Drawing
                 return View.Draw(o, canvas => Common.Draw(canvas, new WebView(url) { EventContext = o }));
             }
         }
+
+        /// <summary>
+        /// Zip media: an HTML package, unpacked once into a folder beside its file, whose index page
+        /// is shown.
+        /// </summary>
+        public record ZipContext(View View, Program.IContent Play) : Render.IContent<Program.IMedia>
+        {
+            public Task Paint(IContext o, Program.IMedia media)
+            {
+                var zip = new FileInfo(media.Uri?.LocalPath ?? throw new NotFound(o) { Detail = "package not found" });
+                var dir = new DirectoryInfo(Path.ChangeExtension(zip.FullName, null));
+                if (!dir.Exists) Format.Unzip(zip, dir);
+                var index = dir.EnumerateFiles("index.htm*", SearchOption.AllDirectories).FirstOrDefault()
+                    ?? throw new NotFound(o) { Detail = "no index page in the package" };
+                return View.Draw(o, canvas => Common.Draw(canvas, new WebView(Url(index)) { EventContext = o }));
+            }
+        }
     }
 }
