@@ -177,6 +177,9 @@ namespace RallaVia.UI3
                 }
             };
             model.PropertyChanged += handle;
+            // Removed again on unload, so a reloaded or dropped page leaves no handler behind.
+            this.Unloaded += Unhook;
+            void Unhook(object s, RoutedEventArgs a) { model.PropertyChanged -= handle; this.Unloaded -= Unhook; }
             // Validation errors are ignored; the screen is set up from whatever the model holds.
             try
             {

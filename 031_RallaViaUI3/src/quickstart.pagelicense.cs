@@ -130,7 +130,7 @@ public partial class PageLicense : Page
             return Validation.GetHasError(KeyEdit);
         };
         // A license that arrives later, for example from validation, re-enables Next.
-        model.PropertyChanged += (_, e) =>
+        PropertyChangedEventHandler changed = (_, e) =>
         {
             if (e.PropertyName == nameof(model.License)) {
                 if (model.License != string.Empty) {
@@ -138,6 +138,10 @@ public partial class PageLicense : Page
                 }
             }
         };
+        model.PropertyChanged += changed;
+        // Removed again on unload, so a reloaded or dropped page leaves no handler behind.
+        Unloaded += Unhook;
+        void Unhook(object sender, RoutedEventArgs e) { model.PropertyChanged -= changed; Unloaded -= Unhook; }
         // Already licensed: Next is enabled and a trial is not offered.
         if (model.License != string.Empty) {
             model.CancelWait();
