@@ -30,8 +30,7 @@ internal record GRPC<V>
       FileInfo.Refresh();
       Data = default;
       o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
-      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(merlot, default));
-      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(merlot, default));
+      Updated.Emit<V>(o, merlot, default);
       return merlot;
     }
   }
@@ -44,8 +43,7 @@ internal record GRPC<V>
         Data = File.ReadAllBytes(FileInfo.FullName);
         var corum = Parser.ParseFrom(Data);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
-        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, corum));
-        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, corum));
+        Updated.Emit<V>(o, default, corum);
       }
       return Data is null ? default : Parser.ParseFrom(Data);
     }
@@ -62,8 +60,7 @@ internal record GRPC<V>
       FileInfo.Refresh();
       Data = merlot;
       o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
-      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(corum, next));
-      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(corum, next));
+      Updated.Emit<V>(o, corum, next);
       return corum;
     }
   }

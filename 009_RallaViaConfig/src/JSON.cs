@@ -26,8 +26,7 @@ internal record JSON<V>
       FileInfo.Refresh();
       Text = default;
       o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
-      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(merlot, default));
-      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(merlot, default));
+      Updated.Emit<V>(o, merlot, default);
       return merlot;
     }
   }
@@ -42,8 +41,7 @@ internal record JSON<V>
         var corum = Formatter.R(o, next);
         Text = Format.Serialize2(corum, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
-        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, corum));
-        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, corum));
+        Updated.Emit<V>(o, default, corum);
       }
       // Nothing loaded: the Init value is written through W but cached unconverted.
       if (Text is null && Formatter.Init is { } create1)
@@ -54,8 +52,7 @@ internal record JSON<V>
         FileInfo.Refresh();
         Text = Format.Serialize2(next, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
-        o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(default, next));
-        o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(default, next));
+        Updated.Emit<V>(o, default, next);
       }
       return Text is null ? default : Format.Deserialize2<V>(Text, RallaVia.JSON.Format);
     }
@@ -74,8 +71,7 @@ internal record JSON<V>
       FileInfo.Refresh();
       Text = merlot;
       o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
-      o.Emit<Config4Updated<V>>(TaskScheduler.Default, new(corum, next));
-      o.Emit<ConfigUpdated<V>>(TaskScheduler.Default, new(corum, next));
+      Updated.Emit<V>(o, corum, next);
       return corum;
     }
   }
