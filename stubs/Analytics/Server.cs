@@ -41,10 +41,7 @@ public sealed class Server : IDisposable
 
     public Server()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = Loopback.FreePort();
         http.Prefixes.Add(Url.ToString());
         http.Start();
         _ = Task.Run(Accept);

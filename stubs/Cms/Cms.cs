@@ -4,7 +4,6 @@
 // 127.0.0.1 on ports free at start. It records what the device sent.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -44,18 +43,9 @@ public class Cms : IAsyncDisposable
     MqttServer? broker;
     int heartbeats;
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     public async Task Start()
     {
-        MqttPort = FreePort();
+        MqttPort = Loopback.FreePort();
         broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
             .WithDefaultEndpoint()
             .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
@@ -75,10 +65,7 @@ public class Cms : IAsyncDisposable
         };
         await broker.StartAsync();
 
-        Url = new Uri($"http://127.0.0.1:{FreePort()}/");
-        http.Prefixes.Add(Url.ToString());
-        http.Start();
-        _ = Task.Run(Serve);
+        Url = Loopback.Listen(http, Answer);
     }
 
     /// <summary>
@@ -116,17 +103,6 @@ public class Cms : IAsyncDisposable
     {
         Received.Enqueue(r);
         Recorded?.Invoke(r);
-    }
-
-    async Task Serve()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await http.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => Answer(ctx));
-        }
     }
 
     async Task Answer(HttpListenerContext ctx)

@@ -2,7 +2,6 @@
 // with the machine credential as the multipart field "file"). It refuses every request with the JSON error
 // body the player reads (application/json, "description"), so no licence is ever issued here.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace RallaVia.Stubs;
@@ -17,14 +16,7 @@ public sealed class Licence : IDisposable
     /// </summary>
     public Licence()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = new Uri($"http://127.0.0.1:{port}/");
-        listener.Prefixes.Add(Url.ToString());
-        listener.Start();
-        _ = Task.Run(Serve);
+        Url = Loopback.Listen(listener, Refuse);
     }
 
     /// <summary>
@@ -37,22 +29,16 @@ public sealed class Licence : IDisposable
     /// </summary>
     public int Requests => Volatile.Read(ref requests);
 
-    async Task Serve()
+    async Task Refuse(HttpListenerContext ctx)
     {
-        while (listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            using (var body = new StreamReader(ctx.Request.InputStream))
-                await body.ReadToEndAsync();
-            Interlocked.Increment(ref requests);
-            var reply = Encoding.UTF8.GetBytes("{\"result\":0,\"description\":\"licence refused\"}");
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(reply);
-            ctx.Response.Close();
-        }
+        using (var body = new StreamReader(ctx.Request.InputStream))
+            await body.ReadToEndAsync();
+        Interlocked.Increment(ref requests);
+        var reply = Encoding.UTF8.GetBytes("{\"result\":0,\"description\":\"licence refused\"}");
+        ctx.Response.StatusCode = 200;
+        ctx.Response.ContentType = "application/json";
+        await ctx.Response.OutputStream.WriteAsync(reply);
+        ctx.Response.Close();
     }
 
     public void Dispose() => listener.Close();

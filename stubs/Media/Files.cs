@@ -3,7 +3,6 @@
 // it resumes a download.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace RallaVia.Stubs;
@@ -28,25 +27,7 @@ public class Files : IAsyncDisposable
 
     public void Start()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        Url = new Uri($"http://127.0.0.1:{port}/");
-        http.Prefixes.Add(Url.ToString());
-        http.Start();
-        _ = Task.Run(Serve);
-    }
-
-    async Task Serve()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await http.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => Answer(ctx));
-        }
+        Url = Loopback.Listen(http, Answer);
     }
 
     async Task Answer(HttpListenerContext ctx)
