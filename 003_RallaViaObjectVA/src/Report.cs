@@ -10,30 +10,14 @@ record Report : IComponent
     {
         SRP.IElement srp = app.Get<SRP.IControl>().Element(new SRP(IBackend4.ApiV3EdgeDevSrpName.ObjectVA));
 
-        app.On<ObjectVAConnecting>((_, e) => srp.Report(app.Context(e), new(string.Empty)
-        {
-            status_id = IBackend4.ApiV3EdgeDevSrpState.Connecting,
-            update_time = e.Time.RFC3339()
-        }));
+        app.On<ObjectVAConnecting>((_, e) => srp.Report(app.Context(e), e, IBackend4.ApiV3EdgeDevSrpState.Connecting));
 
-        app.On<ObjectVAConnected>((_, e) => srp.Report(app.Context(e), new(string.Empty)
-        {
-            status_id = IBackend4.ApiV3EdgeDevSrpState.Connected,
-            update_time = e.Time.RFC3339()
-        }));
+        app.On<ObjectVAConnected>((_, e) => srp.Report(app.Context(e), e, IBackend4.ApiV3EdgeDevSrpState.Connected));
 
-        app.On<ObjectVAUnreachable>((_, e) => srp.Report(app.Context(e), new(string.Empty)
-        {
-            status_id = IBackend4.ApiV3EdgeDevSrpState.Failed,
-            update_time = e.Time.RFC3339(),
-            note = IBackend4.ApiV3EdgeDevSrpError.Note(IBackend4.ApiV3EdgeDevSrpError.ConnectException, "failed to connect to host")
-        }));
+        app.On<ObjectVAUnreachable>((_, e) => srp.Report(app.Context(e), e, IBackend4.ApiV3EdgeDevSrpState.Failed,
+            IBackend4.ApiV3EdgeDevSrpError.Note(IBackend4.ApiV3EdgeDevSrpError.ConnectException, "failed to connect to host")));
 
-        app.On<ObjectVAReplied>((_, e) => e.Data.Reply.statusCode < 400 ? Task.CompletedTask : srp.Report(app.Context(e), new(string.Empty)
-        {
-            status_id = IBackend4.ApiV3EdgeDevSrpState.Failed,
-            update_time = e.Time.RFC3339(),
-            note = IBackend4.ApiV3EdgeDevSrpError.Note(e.Data.Reply.statusCode ?? 0, e.Data.Reply.message ?? string.Empty)
-        }));
+        app.On<ObjectVAReplied>((_, e) => e.Data.Reply.statusCode < 400 ? Task.CompletedTask : srp.Report(app.Context(e), e, IBackend4.ApiV3EdgeDevSrpState.Failed,
+            IBackend4.ApiV3EdgeDevSrpError.Note(e.Data.Reply.statusCode ?? 0, e.Data.Reply.message ?? string.Empty)));
     }
 }

@@ -22,6 +22,12 @@ public record SRP(string Name)
         public delegate Task<ApiV3EdgeDevSrpQuery> Detection(IContext o, SRP srp);
 
         Task Report(IContext o, ApiV3EdgeDevSrpQuery a);
+
+        /// <summary>
+        /// The status of a link at the time of event e, with a note when it failed.
+        /// </summary>
+        Task Report(IContext o, CloudEvent e, int status, string? note = null)
+            => Report(o, new ApiV3EdgeDevSrpQuery(string.Empty) { status_id = status, update_time = e.Time.RFC3339(), note = note });
         Task Detect(IContext o, Detection a);
     }
 }
