@@ -110,7 +110,7 @@ public partial interface IContext
             CancellationTokenSource? c;
             lock (this)
                 c = cts;
-            return c?.IsCancellationRequested ?? parent?.Cancelled() ?? false;
+            return (c?.IsCancellationRequested ?? false) || (parent?.Cancelled() ?? false);
         }
 
         public void Cancelled(Action cb) => Cancellation().Register(cb);

@@ -217,7 +217,7 @@ record MQTTv2 : IComponent, MQTT.IClient
             {
                 // Options and client are rebuilt on each attempt, so stored device and cloud
                 // settings are read again every time.
-                IContext o = a.Next();
+                IContext o = a.Context();
                 await o.Get<License.IControl>().Validate(o);
                 var mqtt = new MqttClientFactory();
                 MqttClientOptions opts = Connection(o, mqtt);
@@ -251,7 +251,7 @@ record MQTTv2 : IComponent, MQTT.IClient
             {
                 // Cancels any earlier loop before replacing it, so only one loop runs per session.
                 Running?.Cancel();
-                Running = o = o.Context();
+                Running = o = o.Next();
                 string? value = o.Get(Variable.RALLAVIA_MQTTRETRYDELAY);
                 // Falls back to one minute when the variable is unset or does not parse.
                 TimeSpan delay = (value == null ? null : Format.Timeval(value)) ?? TimeSpan.FromMinutes(1);

@@ -129,7 +129,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 			// Cancelling the previous scheduling context ends its loop. Resetting current makes
 			// the first pass of the new loop announce its program.
 			scheduling?.Cancel();
-			scheduling	 = (o = o.Emit(new ProgramScheduled(a)));
+			scheduling	 = (o = o.Next().Emit(new ProgramScheduled(a)));
 			current		 = null;
 			root		 = a;
 		}

@@ -169,7 +169,7 @@ internal record V4 : IControl, IComponent
     {
       if (e.Data.Next != null)
       {
-        var context = app.Context(e);
+        var context = app.Next(e);
 
         await context.Service<IRegistration>().Register(context);
       }

@@ -25,6 +25,8 @@ public class BackendTests : IAsyncLifetime
         // The protocol keys come from the app's variables; any key of the test's own will do.
         Environment.SetEnvironmentVariable("RALLAVIA_APIV3EDGEREG", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPWHERETOGO", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        // A refused registration is tried again within seconds, not a minute.
+        Environment.SetEnvironmentVariable("RALLAVIA_HTTPRETRYDELAY", "0s");
         await cms.Start();
         // As 007 App.cs composes it, with the stand-ins of DPAPI and the desktop.
         app.Use(new Foundation.Component());
@@ -40,6 +42,7 @@ public class BackendTests : IAsyncLifetime
     {
         app.Quit();
         await cms.DisposeAsync();
+        Environment.SetEnvironmentVariable("RALLAVIA_HTTPRETRYDELAY", null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
     }
@@ -52,7 +55,8 @@ public class BackendTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// What the settings screen does in Private mode (007 App.cs model.Lookup).
+    /// What the settings screen does in Private mode (007 App.cs model.Lookup); its page ends the
+    /// lookup's context when it closes (model.LookupCancel).
     /// </summary>
     async Task Lookup()
     {
@@ -63,6 +67,7 @@ public class BackendTests : IAsyncLifetime
         lookup.Set(ctx, site);
         await lookup.Lookup(ctx).WaitAsync(Bound);
         ctx.Cfg<DeviceSolution>().Save(ctx, new DeviceSolution(IExpress.Private) { PortalUrl = site });
+        ctx.Cancel();
     }
 
     /// <summary>
@@ -152,7 +157,7 @@ public class BackendTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Registration_AnsweredConflict_RaisesOccupied()
+    public async Task Registration_AnsweredConflict_RaisesOccupied_AndRetriesAfterTheLookupEnds()
     {
         cms.Occupied = true;
         var occupied = Next<RegistrationOccupied>();
@@ -161,6 +166,34 @@ public class BackendTests : IAsyncLifetime
         await occupied;
         await retrying;
         Assert.Null(app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app));
+        var connected = Next<MQTTConnected>();
+        cms.Occupied = false;
+        await connected;
+        Assert.Equal(cms.DeviceId, app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app)!.id);
+    }
+
+    [Fact]
+    public async Task BrokerChange_MovesTheOneSession_WhichReconnectsAfterACut()
+    {
+        await Online();
+        await using var other = new Cms();
+        await other.Start();
+        var left = cms.Next(r => r.Method == "MQTT" && r.Path == $"{cms.TopicRoot}/dev/offline");
+        var moved = Next<MQTTSubscribed>();
+        // A heartbeat reply names another broker; the context it came on ends with its task.
+        var ctx = app.Context();
+        ctx.Emit(new HeartbeatReceived(new() { id = cms.DeviceId, status_id = 21, mqtt_conf = new() { host = "127.0.0.1", port = (ushort)other.MqttPort, username = other.MqttUsername, password = other.MqttPassword } }));
+        ctx.Cancel();
+        await left.WaitAsync(Bound);
+        await moved;
+
+        // Another client with the device's id takes its place on the broker: the link is cut.
+        var back = Next<MQTTSubscribed>();
+        using var cut = new MQTTnet.MqttClientFactory().CreateMqttClient();
+        await cut.ConnectAsync(new MQTTnet.MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", other.MqttPort)
+            .WithClientId($"{other.DeviceId}").WithCredentials(other.MqttUsername, other.MqttPassword).Build());
+        await back;
+        Assert.Equal(other.MqttPort, app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app)!.mqtt_port);
     }
 
     [Fact]

@@ -76,7 +76,11 @@ public class FrameworkTests
         Assert.False(parent.Cancelled());
         var other = parent.Context();
         var wait = other.Wait();
+        // A part that runs while the parent is still being cancelled sees its own end too.
+        bool? seen = null;
+        parent.Cancelled(() => seen = other.Context().Cancelled());
         parent.Cancel();
+        Assert.True(seen);
         Assert.True(other.Cancelled());
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => wait.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.False(app.Cancelled());

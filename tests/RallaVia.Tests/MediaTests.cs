@@ -170,6 +170,25 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Schedule_KeepsPlaying_WhenTheNextScheduleTaskFails()
+    {
+        await using var cms = new Cms();
+        await cms.Start();
+        var app = Registered(cms);
+        var (now, _) = Hours();
+        var skd = new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        app.Emit(new MQTTReceived(new() { devtask = DevTask(7, files.Put("schedule.json", JSON.Into(skd))) }));
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+
+        app.Emit(new MQTTReceived(new() { devtask = DevTask(8, files.Put("broken.json", "{oops")) }));
+        await cms.Next(r => r.Path.EndsWith("/devtask/8") && r.Query.Contains("status_id=1001")).WaitAsync(Bound);
+        var more = new TaskCompletionSource<Renderer.Shown>();
+        renderer.Drawn += s => more.TrySetResult(s);
+
+        Assert.Equal(11ul, (await more.Task.WaitAsync(Bound)).Media);
+    }
+
+    [Fact]
     public async Task Fetch_KeepsAMediaFileOfItsChecksum_AndRefusesOneWhoseChecksumDiffers()
     {
         var app = App();
