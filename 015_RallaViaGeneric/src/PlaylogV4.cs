@@ -110,6 +110,7 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
     private record Element(Config5.IElement<Playlog> Model): Playlog4.IElement, IComponent
     {
         private readonly SemaphoreSlim Lock = new(1, 1);
+        private readonly TaskScheduler Queue = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
 
         /// <inheritdoc/>
         public async Task Log(IContext o, Playlog.Record<object> e)
@@ -120,9 +121,15 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
             if (prop?.Enabled == false)
                 return;
 
-            using var cmd = Global.RecordCreate(await o.Get<Playlog4.IControl>().Conn(o), e);
+            var db = await o.Get<Playlog4.IControl>().Conn(o);
 
-            await cmd.ExecuteNonQueryAsync(o.Cancellation());
+            await Global.Transaction(db, Lock, async tx =>
+            {
+                using var cmd = Global.RecordCreate(db, e);
+
+                cmd.Transaction = tx;
+                await cmd.ExecuteNonQueryAsync(o.Cancellation());
+            });
         } /// Log()
 
         /// <inheritdoc/>
@@ -205,17 +212,20 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
 
             o = exiting ? o.Next(new()) : o; /// reset context for shutdown tasks.
 
-            var db = await o.Get<Playlog4.IControl>().Conn(o);
             // During shutdown every program end is recorded as a forced end, even when a trigger
             // is attached.
             var reason = exiting ? new Playlog.Reason(Playlog.Reason.ByForceEnd, e.Time) : (e.Data.On is not null ? (Playlog.Reason)new(Playlog.Reason.ByEventEnd, e.Time) { evt = new(e.Data.On.Base.Id) { at = e.Time, type = e.Data.On.Base.Elem.Schema.on.type ?? String.Empty, name = e.Data.On.Base.Elem.Schema.on.evt, data = e.Data.On.Value } } : new(Playlog.Reason.ByEnd, e.Time));
             var rec = new Playlog.Record(prog.PlayId) { end_reason = reason };
 
+            // Clearing the id before the first await makes a second end event for the same program
+            // stop at the empty-id guard above, and leaves the id of its next play alone. The
+            // record already holds its own copy of the id.
+            prog.PlayId = null;
+
+            var db = await o.Get<Playlog4.IControl>().Conn(o);
+
             await Global.Transaction(db, Lock, async tx =>
             {
-                // Clearing the id here makes a second end event for the same program stop at the
-                // empty-id guard above. The record already holds its own copy of the id.
-                prog.PlayId = null;  /// release lock early.
                 using var cmd1 = Global.RecordUpdate(db, rec);
 
                 cmd1.Transaction = tx;
@@ -252,19 +262,21 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
             o = e.Data.Closed ?? false ? o.Next(new()) : o; /// reset context for shutdown tasks.
 
             var item = e.Data.Item;
-            var db = await o.Get<Playlog4.IControl>().Conn(o);
             // The checks run in order: a closed item counts as a forced end, then a corrupted item
             // counts as an exception, then a trigger counts as an event end, and anything else is
             // a normal end.
             var reason = e.Data.Closed ?? false ? new Playlog.Reason(Playlog.Reason.ByForceEnd, e.Time) : e.Data.Corrupted ?? false ? new Playlog.Reason(Playlog.Reason.ByException, e.Time) : (e.Data.Event is not null ? (Playlog.Reason)new(Playlog.Reason.ByEventEnd, e.Time) { evt = new(e.Data.Event.Base.Id) { at = e.Time, type = e.Data.Event.Base.Elem.Schema.on.type ?? String.Empty, name = e.Data.Event.Base.Elem.Schema.on.evt, data = e.Data.Event.Value } } : new(Playlog.Reason.ByEnd, e.Time));
             var rec = new Playlog.Record(item.PlayId) { end_reason = reason };
 
+            // Clearing the id before the first await makes a repeated end event for the same item
+            // stop at the empty-id guard above, and leaves the id of its next play alone. The
+            // record already holds its own copy of the id.
+            item.PlayId = null;
+
+            var db = await o.Get<Playlog4.IControl>().Conn(o);
+
             await Global.Transaction(db, Lock, async tx =>
             {
-                // Clearing the id here makes a repeated end event for the same item stop at the
-                // empty-id guard above. The record already holds its own copy of the id.
-                item.PlayId = null;  /// release lock early.
-
                 using var cmd1 = Global.RecordUpdate(db, rec);
 
                 cmd1.Transaction = tx;
@@ -470,20 +482,21 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
             });
             app.On<ProgramEnded>(async (a, e) =>
             {
-                var o = app.Context(e);
+                var o = app.Next(e);
 
                 await Log(o, e);
             });
-            // Media events are handled on the default task scheduler.
-            app.On<MediaPlayed>(TaskScheduler.Default, async (a, e) =>
+            // Media events are handled off the emitter's thread, one at a time in the order they
+            // were raised, so an item's end is taken before its next play starts.
+            app.On<MediaPlayed>(Queue, async (a, e) =>
             {
                 var o = app.Context(e);
 
                 await Log(o, e);
             });
-            app.On<MediaEnded>(TaskScheduler.Default, async (a, e) =>
+            app.On<MediaEnded>(Queue, async (a, e) =>
             {
-                var o = app.Context(e);
+                var o = app.Next(e);
 
                 await Log(o, e);
             });

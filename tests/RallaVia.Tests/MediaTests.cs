@@ -189,6 +189,28 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task OneItemPlaylist_LogsEachPlayWithItsEnd()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var skd = new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        var ended = new SemaphoreSlim(0);
+        app.On<PlaylogRecorded>((_, e) => { if (e.Data.Record.end_reason is not null) ended.Release(); });
+
+        Play(app, skd);
+        Assert.True(await ended.WaitAsync(Bound));
+        Assert.True(await ended.WaitAsync(Bound));
+
+        var at = DateTimeOffset.Now;
+        var rows = (await app.Get<Playlog4.IControl>().Where(at.AddHours(-1), at.AddHours(1)).Record(app)).Where(r => r.media_id == 11).ToList();
+        // Each item shows for its second; only the one showing now is still open.
+        Assert.InRange(rows.Count(r => r.end_reason is null), 0, 1);
+        Assert.All(rows.Where(r => r.end_reason is not null), r =>
+            Assert.InRange(r.end_reason!.trigger_at - r.start_reason.trigger_at, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(2)));
+        Assert.True(rows.Count(r => r.end_reason is not null) >= 2);
+    }
+
+    [Fact]
     public async Task Fetch_KeepsAMediaFileOfItsChecksum_AndRefusesOneWhoseChecksumDiffers()
     {
         var app = App();
