@@ -1,6 +1,7 @@
 // Stand-in for the Windows desktop (Device.IDesktop, 032 W64.V4 on Windows): records what it is
 // asked to do (launch, reboot, shutdown, screen, taskbar, volume, brightness, detection) instead
-// of doing it, and raises the monitor events the desktop raises. Register it as the app would the
+// of doing it, and raises the monitor events the desktop raises. Its commands are W64's own
+// (output redirected), for callers that start them themselves. Register it as the app would the
 // real one: app.Service<Device.IDesktop>(new Desktop()).
 using System.Diagnostics;
 using System.Net.NetworkInformation;
@@ -13,6 +14,11 @@ public class Desktop : Device.IDesktop
     /// One thing asked: the member's name and what it was given.
     /// </summary>
     public record Asked(string Name, object? With = null);
+
+    /// <summary>
+    /// 032 W64's own desktop, which builds commands alike on every system.
+    /// </summary>
+    static readonly Device.IDesktop W64 = (Device.IDesktop)RallaVia.W64.Component.V4;
 
     readonly List<Asked> asked = new();
     Action<IContext, uint>? overlay;
@@ -50,11 +56,11 @@ public class Desktop : Device.IDesktop
 
     public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit) => (o, cb) => Ask(name);
 
-    public ProcessStartInfo Command(FileInfo file, IEnumerable<string> args) => new(file.Name, string.Join(' ', args));
+    public ProcessStartInfo Command(FileInfo file, IEnumerable<string> args) => W64.Command(file, args);
 
     public ProcessStartInfo Command(string name, IEnumerable<string> args) => Command(new FileInfo(name), args);
 
-    public ProcessStartInfo Command(string name, string args) => new(name, args);
+    public ProcessStartInfo Command(string name, string args) => W64.Command(name, args);
 
     public ProcessStartInfo Command(string name, params string[] args) => Command(new FileInfo(name), args);
 
