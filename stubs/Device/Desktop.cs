@@ -1,8 +1,8 @@
 // Stand-in for the Windows desktop (Device.IDesktop, 032 W64.V4 on Windows): records what it is
 // asked to do (launch, reboot, shutdown, screen, taskbar, volume, brightness, detection) instead
-// of doing it, and raises the monitor events the desktop raises. Its commands are W64's own
-// (output redirected), for callers that start them themselves. Register it as the app would the
-// real one: app.Service<Device.IDesktop>(new Desktop()).
+// of doing it, and raises the monitor and idle events the desktop raises. Its commands are W64's
+// own (output redirected), for callers that start them themselves. Register it as the app would
+// the real one: app.Service<Device.IDesktop>(new Desktop()).
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 
@@ -50,11 +50,23 @@ public class Desktop : Device.IDesktop
     public Device.IDesktop.HookProc ProcHook(IContext o) => (nint hwnd, int msg, nint wParam, nint lParam, ref bool handled) => 0;
 
     /// <summary>
-    /// Nobody touches a screen here, so the callbacks never run.
+    /// Nobody touches a screen here, so input is never detected.
     /// </summary>
     public Device.IDesktop.Executable InputDetect(string name, TimeSpan delay) => (o, cb) => Ask(name);
 
-    public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit) => (o, cb) => Ask(name);
+    /// <summary>
+    /// With nobody touching it, the device is idle once the limit has passed: it calls back then, once.
+    /// </summary>
+    public Device.IDesktop.Executable IdleDetect(string name, TimeSpan limit) => (o, cb) =>
+    {
+        Ask(name);
+        _ = o.Then(async () =>
+        {
+            await o.Wait(limit);
+            o.Emit(new DeviceIdled((long)limit.TotalMilliseconds));
+            cb();
+        });
+    };
 
     public ProcessStartInfo Command(FileInfo file, IEnumerable<string> args) => W64.Command(file, args);
 
