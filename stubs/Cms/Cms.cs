@@ -1,7 +1,8 @@
 // Stand-in for the CMS server: the HTTP paths the player calls (lookup, registration,
 // heartbeat, task reports, SRP reports, uploads), answered from its own state, and an MQTT
 // broker (MQTTnet.Server) through which it sends tasks and commands to a device. Both listen on
-// 127.0.0.1 on ports free at start. It records what the device sent.
+// 127.0.0.1 on ports free at start. It records what the device sent, and answers the heartbeat
+// with the device's record (Device).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -32,6 +33,12 @@ public class Cms : IAsyncDisposable
     public string MqttPassword { get; set; } = "device-secret";
     /// <summary>The broker refuses every connection while set.</summary>
     public bool Refuse { get; set; }
+    /// <summary>
+    /// The device's record, which the heartbeat answers (display_name, conf, org, srps,
+    /// interaction_code, mqtt_conf ...) with id DeviceId; without a status_id of its own it answers
+    /// 20 (activated) on the first heartbeat and 21 (online) after: 20 on every one would loop.
+    /// </summary>
+    public JsonObject Device { get; set; } = new();
 
     public Uri Url { get; private set; } = null!;
     public int MqttPort { get; private set; }
@@ -168,8 +175,13 @@ public class Cms : IAsyncDisposable
         if (access != AccessCode)
             return (401, null);
         if (method == "PATCH" && path == dev)
-            // Activated on the first heartbeat, online after: 20 on every one would loop.
-            return (200, new JsonObject { ["id"] = DeviceId, ["status_id"] = Interlocked.Increment(ref heartbeats) == 1 ? 20 : 21 });
+        {
+            var first = Interlocked.Increment(ref heartbeats) == 1;
+            var reply = Device.DeepClone().AsObject();
+            reply["id"] = DeviceId;
+            reply["status_id"] ??= first ? 20 : 21;
+            return (200, reply);
+        }
         if (method == "PUT" && path.StartsWith("/api/v3/edge/devtask/"))
             return (204, null);
         if (method == "POST" && path.StartsWith(dev + "/srp/"))
