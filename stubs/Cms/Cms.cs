@@ -2,7 +2,7 @@
 // heartbeat, task reports, SRP reports, uploads), answered from its own state, and an MQTT
 // broker (MQTTnet.Server) through which it sends tasks and commands to a device. Both listen on
 // 127.0.0.1 on ports free at start. It records what the device sent, and answers the heartbeat
-// with the device's record (Device).
+// with the device's record (Device). `dotnet run --project stubs` starts it (Start.cs).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
