@@ -72,7 +72,7 @@ public static class Format
     {
         if (Blank(s))
             return null;
-        if (Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == scheme || !u.IsFile || scheme == Uri.UriSchemeFile))
+        if (Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == scheme || !u.IsFile && s!.Contains("://") || scheme == Uri.UriSchemeFile))
             return u;
         return Uri.TryCreate($"{scheme}://{s!.Trim()}", UriKind.Absolute, out u) ? u : null;
     }

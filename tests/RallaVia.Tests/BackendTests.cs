@@ -92,6 +92,14 @@ public class BackendTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CloudAddressWithoutScheme_IsLookedUpOverHttps()
+    {
+        // As 007 App.cs model.Lookup reads the address typed on the lookup page.
+        var site = Format.Url($"localhost:{cms.Url.Port}", Uri.UriSchemeHttps);
+        Assert.StartsWith($"https://localhost:{cms.Url.Port}/?device_type=1", await app.Get<ILookup>().LookupCode(app, site));
+    }
+
+    [Fact]
     public async Task HeartbeatCommand_PatchesTheDeviceState()
     {
         await Online();
