@@ -431,10 +431,10 @@ public static class App
 
       model.CloudUrl = next?.PortalUrl?.ToString();
 
-      model.LookupCode = await lookup.LookupCode(ctx);
-
       // An empty solution type falls back to release mode.
       model.Solution = string.IsNullOrEmpty(next?.Type) ? IExpress.Release : new IExpress.Mode(next.Type);
+
+      model.LookupCode = await lookup.LookupCode(ctx);
     });
 
     app.On<ConfigUpdated<DevicePreference>>(main, (_, e) =>

@@ -6,13 +6,17 @@ namespace RallaVia.Lookup;
 /// </summary>
 internal record V4 : ILookup, IComponent
 {
+    /// <summary>
+    /// The lookup server chosen in this run.
+    /// </summary>
     readonly IContext.Atomic<Uri?> Site = new(null);
 
-    public void Setup(IExpress app)
-    {
-    }
+    public void Setup(IExpress app) => Site.Set(null);
 
-    public async Task<string> LookupCode(IContext o) => await LookupCode(o, await LookupUri(o));
+    /// <summary>
+    /// An empty code where no lookup server is known (a Premise device).
+    /// </summary>
+    public async Task<string> LookupCode(IContext o) => Where(o) is { } site ? await LookupCode(o, site) : string.Empty;
 
     public async Task<string> LookupCode(IContext o, Uri? site)
     {
@@ -32,14 +36,11 @@ internal record V4 : ILookup, IComponent
         return Task.FromResult(new ILookup.Cert(1, info.ClientId ?? string.Empty));
     }
 
-    public Task<Uri> LookupUri(IContext o)
-    {
-        var site = Site.Get()
-            ?? o.Cfg<DeviceSolution>().Find(o)?.PortalUrl
-            ?? Format.Url(o.Get("RALLAVIA_LOOKUPURL"), Uri.UriSchemeHttps)
-            ?? throw new NotFound(o) { Detail = "no lookup server" };
-        return Task.FromResult(site);
-    }
+    public Task<Uri> LookupUri(IContext o) => Task.FromResult(Where(o) ?? throw new NotFound(o) { Detail = "no lookup server" });
+
+    Uri? Where(IContext o)
+        => (Site.Get() ?? o.Cfg<DeviceSolution>().Find(o)?.PortalUrl)
+            ?? Format.Url(o.Get("RALLAVIA_LOOKUPURL"), Uri.UriSchemeHttps);
 
     public async Task Lookup(IContext o)
     {

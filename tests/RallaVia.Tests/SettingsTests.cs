@@ -116,6 +116,17 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public async Task PremiseDevice_HasAnEmptyLookupCode_WhereNoLookupServerIsKnown()
+    {
+        // What 007 App.cs asks on every start, before it shows the stored solution.
+        var app = Composition.App();
+        app.Service<ILookup>(Lookup.Component.V4);
+        app.Cfg<DeviceSolution>().Save(app, new DeviceSolution(IExpress.Premise));
+        Assert.Equal(string.Empty, await app.Get<ILookup>().LookupCode(app));
+        Composition.End(app);
+    }
+
+    [Fact]
     public void Variable_SetInTheEnvironment_IsWhatGetReturns_AndWhatStartSettles()
     {
         var version = Environment.GetEnvironmentVariable("RALLAVIA_VERSION");
