@@ -288,11 +288,11 @@ public static class App
         }
         else
         {
+          lookup.Set(ctx, null);
+
           model.LookupCode = await lookup.LookupCode(ctx);
           // Release mode discards any custom cloud URL.
           model.CloudUrl = null;
-
-          lookup.Set(ctx, null);
 
           await lookup.Lookup(ctx);
 

@@ -7,11 +7,12 @@ namespace RallaVia.Lookup;
 internal record V4 : ILookup, IComponent
 {
     /// <summary>
-    /// The lookup server chosen in this run.
+    /// The lookup server chosen in this run ([] while none is: the stored portal then counts);
+    /// [null] is the public one.
     /// </summary>
-    readonly IContext.Atomic<Uri?> Site = new(null);
+    readonly IContext.Atomic<Uri?[]> Site = new([]);
 
-    public void Setup(IExpress app) => Site.Set(null);
+    public void Setup(IExpress app) => Site.Set([]);
 
     /// <summary>
     /// An empty code where no lookup server is known (a Premise device).
@@ -28,7 +29,7 @@ internal record V4 : ILookup, IComponent
         return url.Uri.ToString();
     }
 
-    public void Set(IContext o, Uri? site) => Site.Set(site);
+    public void Set(IContext o, Uri? site) => Site.Set([site]);
 
     public Task<ILookup.Cert> LookupCert(IContext o)
     {
@@ -39,7 +40,7 @@ internal record V4 : ILookup, IComponent
     public Task<Uri> LookupUri(IContext o) => Task.FromResult(Where(o) ?? throw new NotFound(o) { Detail = "no lookup server" });
 
     Uri? Where(IContext o)
-        => (Site.Get() ?? o.Cfg<DeviceSolution>().Find(o)?.PortalUrl)
+        => (Site.Get() is [var set] ? set : o.Cfg<DeviceSolution>().Find(o)?.PortalUrl)
             ?? Format.Url(o.Get("RALLAVIA_LOOKUPURL"), Uri.UriSchemeHttps);
 
     public async Task Lookup(IContext o)

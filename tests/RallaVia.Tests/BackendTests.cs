@@ -26,6 +26,8 @@ public class BackendTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("RALLAVIA_APIV3EDGEREG", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPWHERETOGO", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
         await cms.Start();
+        // The CMS stand-in is the public lookup server too.
+        Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPURL", cms.Url.ToString());
         // As 007 App.cs composes it, with the stand-ins of DPAPI and the desktop.
         app.Use(new Foundation.Component());
         app.Service<IPassedKey<MQTTPASSWORD>>(new LocalMachine.Cipher<MQTTPASSWORD>(nameof(MQTTPASSWORD)));
@@ -40,6 +42,7 @@ public class BackendTests : IAsyncLifetime
     {
         app.Quit();
         await cms.DisposeAsync();
+        Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPURL", null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
     }
@@ -54,11 +57,11 @@ public class BackendTests : IAsyncLifetime
     /// <summary>
     /// What the settings screen does in Private mode (007 App.cs model.Lookup).
     /// </summary>
-    async Task Lookup()
+    async Task Lookup(Uri? portal = null)
     {
         var ctx = app.Context();
         var lookup = ctx.Get<ILookup>();
-        var site = cms.Url;
+        var site = portal ?? cms.Url;
         Assert.StartsWith(site.ToString(), await lookup.LookupCode(ctx, site));
         lookup.Set(ctx, site);
         await lookup.Lookup(ctx).WaitAsync(Bound);
@@ -89,6 +92,21 @@ public class BackendTests : IAsyncLifetime
         var reg = app.Cfg<IBackend4.ApiV3EdgeRegistration>().Find(app)!;
         Assert.Equal((cms.DeviceId, cms.AccessCode, cms.MqttPassword), (reg.id, reg.access_code, reg.mqtt_password));
         Assert.Contains(cms.Received, r => r.Path == "/api/v3/edge/register");
+    }
+
+    [Fact]
+    public async Task ReleaseAfterPrivate_LooksUpOnThePublicServer()
+    {
+        await using var portal = new Cms();
+        await portal.Start();
+        await Lookup(portal.Url);
+        // What the settings screen does in Release mode (007 App.cs model.Lookup).
+        var ctx = app.Context();
+        var lookup = ctx.Get<ILookup>();
+        lookup.Set(ctx, null);
+        Assert.StartsWith(cms.Url.ToString(), await lookup.LookupCode(ctx));
+        await lookup.Lookup(ctx).WaitAsync(Bound);
+        Assert.Equal(cms.Url, app.Cfg<DeviceConnection>().Find(app)!.RemoteUrl);
     }
 
     [Fact]
