@@ -774,7 +774,8 @@ public static class App
           return;
         }
 
-        player.Overlay ??= new BlackOverlay();
+        // Owned by the player, the overlay stays above it and closes with it.
+        player.Overlay ??= new BlackOverlay { Owner = player };
         // Opacity is 1 - percent/100, capped at 0.95 so the screen never goes fully black: 30
         // percent gives 0.7, 0 percent gives 0.95.
         player.Overlay.Opacity = Math.Min(1d - (Math.Max(percent, 0d) / 100), 0.95);
