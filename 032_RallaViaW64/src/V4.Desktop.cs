@@ -17,6 +17,11 @@ internal partial record V4
     /// </summary>
     private Action<IContext, uint>? Overlay;
 
+    /// <summary>
+    ///     The level last set, which is in force; full at start.
+    /// </summary>
+    private uint Level = 100;
+
     /// <inheritdoc />
     public ProcessStartInfo Command(string name, params string[] args)
     {
@@ -47,13 +52,16 @@ internal partial record V4
     /// <inheritdoc />
     public void Brightness(IContext o, Action<IContext, uint>? with)
     {
+        // The callback that goes is handed full brightness, which closes its overlay; the new one the level in force.
+        Overlay?.Invoke(o, 100);
         Overlay = with;
+        with?.Invoke(o, Level);
     }
 
     /// <inheritdoc />
     public void Brightness(IContext o, uint percent)
     {
-        var value = Math.Min(percent, 100);
+        var value = Level = Math.Min(percent, 100);
         if (Overlay is { } overlay)
         {
             overlay(o, value);
