@@ -59,6 +59,28 @@ namespace RallaVia.UI3
     }
 
     /// <summary>
+    /// The lookup code as a QR image (ZXing's QR writer, one pixel a module, black on white) for a
+    /// phone to scan; an empty code gives no image.
+    /// </summary>
+    public class QRcode : System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is not string text || text.Length == 0)
+                return null;
+            var bits = new QRCodeWriter().encode(text, ZXing.BarcodeFormat.QR_CODE, 0, 0);
+            var pixels = new byte[bits.Width * bits.Height];
+            for (var y = 0; y < bits.Height; y++)
+                for (var x = 0; x < bits.Width; x++)
+                    pixels[y * bits.Width + x] = bits[x, y] ? (byte)0 : (byte)255;
+            return System.Windows.Media.Imaging.BitmapSource.Create(bits.Width, bits.Height, 96, 96, PixelFormats.Gray8, null, pixels, bits.Width);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            => throw new NotSupportedException();
+    }
+
+    /// <summary>
     /// Interaction logic for ConfigurationControl.ScanQRcode.xaml
     /// </summary>
     public partial class ScanQRcode : System.Windows.Controls.UserControl
