@@ -288,11 +288,11 @@ public static class App
         }
         else
         {
+          lookup.Set(ctx, null);
+
           model.LookupCode = await lookup.LookupCode(ctx);
           // Release mode discards any custom cloud URL.
           model.CloudUrl = null;
-
-          lookup.Set(ctx, null);
 
           await lookup.Lookup(ctx);
 
@@ -431,10 +431,10 @@ public static class App
 
       model.CloudUrl = next?.PortalUrl?.ToString();
 
-      model.LookupCode = await lookup.LookupCode(ctx);
-
       // An empty solution type falls back to release mode.
       model.Solution = string.IsNullOrEmpty(next?.Type) ? IExpress.Release : new IExpress.Mode(next.Type);
+
+      model.LookupCode = await lookup.LookupCode(ctx);
     });
 
     app.On<ConfigUpdated<DevicePreference>>(main, (_, e) =>
@@ -774,7 +774,8 @@ public static class App
           return;
         }
 
-        player.Overlay ??= new BlackOverlay();
+        // Owned by the player, the overlay stays above it and closes with it.
+        player.Overlay ??= new BlackOverlay { Owner = player };
         // Opacity is 1 - percent/100, capped at 0.95 so the screen never goes fully black: 30
         // percent gives 0.7, 0 percent gives 0.95.
         player.Overlay.Opacity = Math.Min(1d - (Math.Max(percent, 0d) / 100), 0.95);

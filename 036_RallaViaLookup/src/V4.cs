@@ -6,13 +6,18 @@ namespace RallaVia.Lookup;
 /// </summary>
 internal record V4 : ILookup, IComponent
 {
-    readonly IContext.Atomic<Uri?> Site = new(null);
+    /// <summary>
+    /// The lookup server chosen in this run ([] while none is: the stored portal then counts);
+    /// [null] is the public one.
+    /// </summary>
+    readonly IContext.Atomic<Uri?[]> Site = new([]);
 
-    public void Setup(IExpress app)
-    {
-    }
+    public void Setup(IExpress app) => Site.Set([]);
 
-    public async Task<string> LookupCode(IContext o) => await LookupCode(o, await LookupUri(o));
+    /// <summary>
+    /// An empty code where no lookup server is known (a Premise device).
+    /// </summary>
+    public async Task<string> LookupCode(IContext o) => Where(o) is { } site ? await LookupCode(o, site) : string.Empty;
 
     public async Task<string> LookupCode(IContext o, Uri? site)
     {
@@ -24,7 +29,7 @@ internal record V4 : ILookup, IComponent
         return url.Uri.ToString();
     }
 
-    public void Set(IContext o, Uri? site) => Site.Set(site);
+    public void Set(IContext o, Uri? site) => Site.Set([site]);
 
     public Task<ILookup.Cert> LookupCert(IContext o)
     {
@@ -32,14 +37,11 @@ internal record V4 : ILookup, IComponent
         return Task.FromResult(new ILookup.Cert(1, info.ClientId ?? string.Empty));
     }
 
-    public Task<Uri> LookupUri(IContext o)
-    {
-        var site = Site.Get()
-            ?? o.Cfg<DeviceSolution>().Find(o)?.PortalUrl
-            ?? Format.Url(o.Get("RALLAVIA_LOOKUPURL"), Uri.UriSchemeHttps)
-            ?? throw new NotFound(o) { Detail = "no lookup server" };
-        return Task.FromResult(site);
-    }
+    public Task<Uri> LookupUri(IContext o) => Task.FromResult(Where(o) ?? throw new NotFound(o) { Detail = "no lookup server" });
+
+    Uri? Where(IContext o)
+        => (Site.Get() is [var set] ? set : o.Cfg<DeviceSolution>().Find(o)?.PortalUrl)
+            ?? Format.Url(o.Get("RALLAVIA_LOOKUPURL"), Uri.UriSchemeHttps);
 
     public async Task Lookup(IContext o)
     {
