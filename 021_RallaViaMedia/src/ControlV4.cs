@@ -54,8 +54,8 @@ internal record ControlV4: Program.IControl, IComponent
     {
         lock(this)
         {
-            // Nothing more to drop when playback never started or is already cancelled (locked).
-            if(running?.Cancelled()??true) { Schedule = null; return; }
+            // Nothing more to drop when playback never started or is already stopped (locked).
+            if((running?.Cancelled()??true) && Playing is null) { Schedule = null; return; }
 
             Stop(o);
             triggered.Set(null);
@@ -126,7 +126,8 @@ internal record ControlV4: Program.IControl, IComponent
     {
         lock(this)
         {
-            if(running?.Cancelled()??true) return;
+            // A run cancelled from outside (its schedule closed) still resets and reports.
+            if((running?.Cancelled()??true) && Playing is null) return;
 
             running?.Cancel();
 

@@ -228,6 +228,21 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ClearSchedule_StopsPlayback_AndLeavesNothingPlaying()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        var stopped = Next<ProgramStopped>(app);
+
+        app.Emit(new MQTTReceived(new() { dev_command_list = [new() { name = IBackend4.ApiV3MQTTDevCommand.ClearSchedule }] }));
+
+        await stopped;
+        Assert.Null(app.Get<Program.IControl>().Playing);
+    }
+
+    [Fact]
     public async Task Click_PlaysAnotherPlaylist_AndAMissingPlaylistFailsWith404()
     {
         var app = App();
