@@ -335,6 +335,7 @@ internal record BlockV4 : Block.IElement
         o.Emit<MediaEnded>(new(item)
         {
             Closed = Running?.Cancelled() ?? false,
+            Corrupted = item.Media.Corrupted(),
             Event = Cause.Get(),
         });
     }
