@@ -350,6 +350,14 @@ internal record PlayerV4 : IComponent, Player.IControl
 				else await res.Json(o, skd);
 			}
 		});
+		http.Post(Player.IControl.ProgramMinimize,
+		async  (o, req, res) =>
+		{
+			await (await req.Identity(o)).Determine(o, Player.IControl.ProgramMinimize);
+			{
+				o.Get<Program.IControl>().Hide(o, null);
+			}
+		});
 		http.Post(Player.IControl.ResumePlaying,
 		async  (o, req, res) =>
 		{
