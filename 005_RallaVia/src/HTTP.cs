@@ -64,7 +64,10 @@ public static class HTTP
         public NameValueCollection QueryStrings() => ctx.Request.QueryString;
 
         public async Task<JsonNode> Json(IContext o)
-            => await JsonNode.ParseAsync(ctx.Request.InputStream, cancellationToken: o.Cancellation()) ?? throw new InvalidFormat(o) { Detail = "empty json body" };
+        {
+            try { return await JsonNode.ParseAsync(ctx.Request.InputStream, cancellationToken: o.Cancellation()) ?? throw new InvalidFormat(o) { Detail = "empty json body" }; }
+            catch (System.Text.Json.JsonException) { throw new InvalidFormat(o) { Detail = "malformed json body" }; }
+        }
     }
 
     /// <summary>

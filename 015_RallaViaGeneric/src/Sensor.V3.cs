@@ -180,7 +180,8 @@ HTTPAPI()
 		private static
 		IEnumerable<Sensor.Value> Build(JsonNode json, DateTimeOffset now)
 		{
-			var list = JsonSerializer.Deserialize<HTTPAPIv3PostSensorValues[]>(json, JSON.HTTP);
+			// A body that is no list of values gives null, which the route refuses as malformed.
+			var list = JSON.Into<HTTPAPIv3PostSensorValues[]>(json.ToJsonString(), JSON.HTTP);
 			if (list is null) { return null!; }
 			// Numbers are stored as double and strings as string; objects, arrays, booleans and
 			// null are stored as raw JSON text.

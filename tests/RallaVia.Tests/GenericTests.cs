@@ -213,6 +213,25 @@ public class GenericTests : IDisposable
     }
 
     [Fact]
+    public async Task SensorRoute_RefusesAMalformedBody_With400()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listening = new TaskCompletionSource();
+        app.On<WebListening>((_, e) => listening.TrySetResult());
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
+        await listening.Task.WaitAsync(Bound);
+        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+
+        var res = await http.PostAsync(Sensor.UpdateSensors.Path, new StringContent("{oops"));
+
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, res.StatusCode);
+        Assert.Contains("malformed json body", await res.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Watchdog_IsCreatedWhenTheClientStarts_AndRemovedWhenDeactivated()
     {
         var desk = (Stubs.Desktop)app.Get<Device.IDesktop>();
