@@ -25,7 +25,7 @@ internal record GRPC<V>
     {
       // Nothing stored, so no file deletion and no events.
       if (Data is null && !FileInfo.Exists) return default;
-      var merlot = Find(o);
+      var merlot = Last(o);
       FileInfo.Delete();
       FileInfo.Refresh();
       Data = default;
@@ -33,6 +33,15 @@ internal record GRPC<V>
       Updated.Emit<V>(o, merlot, default);
       return merlot;
     }
+  }
+  /// <summary>
+  /// The stored value, or default when the file does not parse, so that a corrupt file can
+  /// still be replaced or dropped.
+  /// </summary>
+  V Last(IContext o)
+  {
+    try { return Find(o); }
+    catch (InvalidProtocolBufferException) { return default; }
   }
   public V Find(IContext o)
   {
@@ -53,7 +62,7 @@ internal record GRPC<V>
     lock (this)
     {
       var merlot = next.ToByteArray();
-      var corum = Find(o);
+      var corum = Last(o);
       // Unchanged value: no write, no events, and default is returned.
       if (Data is not null && merlot.AsSpan().SequenceEqual(Data)) return default;
       File.WriteAllBytes(FileInfo.FullName, merlot);

@@ -21,7 +21,7 @@ internal record JSON<V>
     {
       // Nothing stored, so no file deletion and no events.
       if (Text is null && !FileInfo.Exists) return default;
-      var merlot = Find(o);
+      var merlot = Last(o);
       FileInfo.Delete();
       FileInfo.Refresh();
       Text = default;
@@ -29,6 +29,15 @@ internal record JSON<V>
       Updated.Emit<V>(o, merlot, default);
       return merlot;
     }
+  }
+  /// <summary>
+  /// The stored value, or default when the file does not parse, so that a corrupt file can
+  /// still be replaced or dropped.
+  /// </summary>
+  V Last(IContext o)
+  {
+    try { return Find(o); }
+    catch (System.Text.Json.JsonException) { return default; }
   }
   public V Find(IContext o)
   {
@@ -63,7 +72,7 @@ internal record JSON<V>
     {
       var merlot = Format.Serialize2(next, RallaVia.JSON.Format);
       // Loads first so the comparison sees stored text; the lock is reentrant.
-      var corum = Find(o);
+      var corum = Last(o);
       // Unchanged value: no write, no events, and default is returned.
       if (merlot == Text) return default;
       var W = Formatter.W(o, next);

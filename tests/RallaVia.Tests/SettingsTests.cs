@@ -93,6 +93,23 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void Save_OverACorruptFile_WritesTheNewValue()
+    {
+        var url = new Uri("http://127.0.0.1:8080/");
+        var app = App();
+        var cnf = app.Home(IExpress.CNF).FullName;
+        File.WriteAllText(Path.Combine(cnf, "DeviceConnection"), "{\"RemoteUrl\": \"http:");
+        File.WriteAllBytes(Path.Combine(cnf, "PatchScript"), [0x12, 0xff]);
+
+        Assert.Null(app.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Save(app, new DeviceConnection(url)));
+        Assert.Null(app.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Save(app, new StringValue { Value = "patch" }));
+
+        var next = App();
+        Assert.Equal(url, next.Get<IConfig4>().JSON<DeviceConnection>("DeviceConnection").Find(next)?.RemoteUrl);
+        Assert.Equal("patch", next.Get<Config5.IControl>().GRPC<StringValue>("PatchScript").Find(next)?.Value);
+    }
+
+    [Fact]
     public void ClientSettingMigration_RunsOnlyWhenNoFileExists_AndGivesPremiseOnlyFromPrivate()
     {
         var url = new Uri("http://127.0.0.1:8080/");
