@@ -115,7 +115,8 @@ internal partial record HealthV2
       return Default;
     }
   }
-  static object Report<V>(ICounter<V> counter)=>new {counter.Name,value=counter.Value};
+  // The value goes as JSON text: the log, which writes the report's text, is its only reader.
+  static object Report<V>(ICounter<V> counter)=>new {counter.Name,value=JSON.Into(counter.Value)};
   static object Percentage(float value)=>$"{value:F1}";
   /// <summary>
   /// Divides by 1024 until below 1024 or the last suffix is reached; 1536 gives "1.5 KB", and

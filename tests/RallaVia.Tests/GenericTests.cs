@@ -209,7 +209,8 @@ public class GenericTests : IDisposable
         app.On<HealthReported>((_, e) => { lock (got) { got.Add(e.Data.Value.ToString()!); if (got.Count == 3) three.TrySetResult(); } });
         app.Emit(new ClientInitializing());
         await three.Task.WaitAsync(Bound);
-        Assert.Contains(got, s => s.Contains("Top5/PrivateMemorySize"));
+        // The log writes this text: it holds the sizes, not the collection's type name.
+        Assert.Matches(@"""[\d.]+ [KMGTPE]?B""", Assert.Single(got, s => s.Contains("Top5/PrivateMemorySize")));
     }
 
     [Fact]
