@@ -27,9 +27,12 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
     {
         var o = context.Emit(new DownloadStarting(FileInfo.Name));
         var curl = dl.Execute();
+        var status = 0;
 
         curl.DataReceived += (_, text) =>
         {
+            // The one bare number curl prints is the HTTP status (-w).
+            if (int.TryParse(text, out var code)) status = code;
             // Verbose curl noise lines are dropped; all other output is forwarded as progress.
             if (text.Contains("need more data")) return;
             if (text.Contains("bytes data]")) return;
@@ -72,7 +75,8 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
 
             if (curl.ExitCode != 0)
             {
-                throw new OperationFailed(o, System.Net.HttpStatusCode.InternalServerError)
+                // 22: the server answered an HTTP error (--fail), which is the failure's status.
+                throw new OperationFailed(o, curl.ExitCode == 22 ? status : 500)
                 {
                     Detail = $"curl exited with code {curl.ExitCode}",
                     Type = "https://everything.curl.dev/usingcurl/returns",
@@ -147,6 +151,10 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
             // output curl informations
             //----------
             "-v",
+            //----------
+            // an HTTP error fails (exit 22) and writes nothing; the status is printed last
+            //----------
+            "--fail", "-w", "%{http_code}",
             //----------
             // url is unsafe
             //----------

@@ -353,7 +353,7 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task OTA_FetchesThePatchScriptOfATask_AndDownloadsItsPackage()
+    public async Task OTA_FetchesThePatchScriptOfATask_AndDownloadsItsPackage_AndAMissingOneFailsWith404()
     {
         var app = App();
         var zip = files.Put("ota/player.zip", "package");
@@ -366,6 +366,9 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal(("player", 2u), (patch.OtaList[0].PackageName, patch.OtaList[0].VersionCode));
         Assert.Equal(Path.Combine(app.Home(IExpress.OTA).FullName, "player.zip"), file.FullName);
         Assert.Equal("package", File.ReadAllText(file.FullName));
+        var missing = ota.Find(app, new Uri(files.Url, "ota/missing.zip").ToString());
+        Assert.Equal(404, (await Assert.ThrowsAsync<OperationFailed>(() => missing.Fetch(app).WaitAsync(Bound))).Status);
+        Assert.False(missing.Info.Exists);
     }
 
     [Fact]
