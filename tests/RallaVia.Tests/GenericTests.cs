@@ -209,7 +209,27 @@ public class GenericTests : IDisposable
         app.On<HealthReported>((_, e) => { lock (got) { got.Add(e.Data.Value.ToString()!); if (got.Count == 3) three.TrySetResult(); } });
         app.Emit(new ClientInitializing());
         await three.Task.WaitAsync(Bound);
-        Assert.Contains(got, s => s.Contains("Top5/PrivateMemorySize"));
+        // The log writes this text: it holds the sizes, not the collection's type name.
+        Assert.Matches(@"""[\d.]+ [KMGTPE]?B""", Assert.Single(got, s => s.Contains("Top5/PrivateMemorySize")));
+    }
+
+    [Fact]
+    public async Task SensorRoute_RefusesAMalformedBody_With400()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listening = new TaskCompletionSource();
+        app.On<WebListening>((_, e) => listening.TrySetResult());
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
+        await listening.Task.WaitAsync(Bound);
+        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+
+        var res = await http.PostAsync(Sensor.UpdateSensors.Path, new StringContent("{oops"));
+
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, res.StatusCode);
+        Assert.Contains("malformed json body", await res.Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -268,6 +268,36 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ClearSchedule_StopsPlayback_AndLeavesNothingPlaying()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        var stopped = Next<ProgramStopped>(app);
+
+        app.Emit(new MQTTReceived(new() { dev_command_list = [new() { name = IBackend4.ApiV3MQTTDevCommand.ClearSchedule }] }));
+
+        await stopped;
+        Assert.Null(app.Get<Program.IControl>().Playing);
+    }
+
+    [Fact]
+    public async Task Medium_TheRendererRefuses_EndsAsCorrupted()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        renderer.Refused.Add(12);
+        var ended = new TaskCompletionSource<MediaEnded>();
+        app.On<MediaEnded>((_, e) => { if (e.Data.Item.Media.Schema.id == 12) ended.TrySetResult(e.Data); });
+
+        Play(app, new Skd { media_list = [Media(12, "two")], prog_list = [Prog(1, 12)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+
+        // The playlog closes its record ByException on this.
+        Assert.True((await ended.Task.WaitAsync(Bound)).Corrupted);
+    }
+
+    [Fact]
     public async Task Click_PlaysAnotherPlaylist_AndAMissingPlaylistFailsWith404()
     {
         var app = App();
@@ -318,10 +348,11 @@ public class MediaTests : IAsyncLifetime
         Assert.Null(app.Get<Player.IControl>().Skd);
     }
 
-    [Fact]
-    public async Task ScheduleRoute_AnswersTheSavedSchedule_Or404()
+    /// <summary>
+    /// The app's local web API on a free port, and a client of it.
+    /// </summary>
+    static async Task<HttpClient> Web(IExpress app)
     {
-        var app = App();
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
         var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
@@ -329,7 +360,14 @@ public class MediaTests : IAsyncLifetime
         var listening = Next<WebListening>(app);
         app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
         await listening;
-        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+        return new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+    }
+
+    [Fact]
+    public async Task ScheduleRoute_AnswersTheSavedSchedule_Or404()
+    {
+        var app = App();
+        using var http = await Web(app);
 
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync(Player.IControl.ProgramSchedule)).StatusCode);
         app.Cfg<Skd>().Save(app, new Skd { prog_list = [Prog(5)] });
@@ -339,7 +377,23 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task OTA_FetchesThePatchScriptOfATask_AndDownloadsItsPackage()
+    public async Task MinimizeRoute_PausesWhatPlays()
+    {
+        var app = App();
+        using var http = await Web(app);
+        var (now, _) = Hours();
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        var minimizing = Next<ProgramMinimizing>(app);
+
+        var res = await http.PostAsync(Player.IControl.ProgramMinimize, null);
+
+        Assert.Equal(System.Net.HttpStatusCode.OK, res.StatusCode);
+        Assert.Equal(TimeSpan.FromSeconds(60), (await minimizing).Duration);
+    }
+
+    [Fact]
+    public async Task OTA_FetchesThePatchScriptOfATask_AndDownloadsItsPackage_AndAMissingOneFailsWith404()
     {
         var app = App();
         var zip = files.Put("ota/player.zip", "package");
@@ -352,6 +406,9 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal(("player", 2u), (patch.OtaList[0].PackageName, patch.OtaList[0].VersionCode));
         Assert.Equal(Path.Combine(app.Home(IExpress.OTA).FullName, "player.zip"), file.FullName);
         Assert.Equal("package", File.ReadAllText(file.FullName));
+        var missing = ota.Find(app, new Uri(files.Url, "ota/missing.zip").ToString());
+        Assert.Equal(404, (await Assert.ThrowsAsync<OperationFailed>(() => missing.Fetch(app).WaitAsync(Bound))).Status);
+        Assert.False(missing.Info.Exists);
     }
 
     [Fact]
