@@ -206,10 +206,9 @@ public class BackendTests : IAsyncLifetime
         await other.Start();
         var left = cms.Next(r => r.Method == "MQTT" && r.Path == $"{cms.TopicRoot}/dev/offline");
         var moved = Next<MQTTSubscribed>();
-        // A heartbeat reply names another broker; the context it came on ends with its task.
-        var ctx = app.Context();
-        ctx.Emit(new HeartbeatReceived(new() { id = cms.DeviceId, status_id = 21, mqtt_conf = new() { host = "127.0.0.1", port = (ushort)other.MqttPort, username = other.MqttUsername, password = other.MqttPassword } }));
-        ctx.Cancel();
+        // The CMS moves the device to another broker in its heartbeat reply.
+        cms.Device["mqtt_conf"] = new System.Text.Json.Nodes.JsonObject { ["host"] = "127.0.0.1", ["port"] = other.MqttPort, ["username"] = other.MqttUsername, ["password"] = other.MqttPassword };
+        await Publish(IBackend4.ApiV3MQTTDevCommand.SendHeartbeat);
         await left.WaitAsync(Bound);
         await moved;
 

@@ -283,18 +283,17 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Medium_TheRendererRefuses_EndsAsCorrupted()
+    public async Task Medium_TheRendererRefuses_IsLoggedAsEndedByException()
     {
         var app = App();
         var (now, _) = Hours();
         renderer.Refused.Add(12);
-        var ended = new TaskCompletionSource<MediaEnded>();
-        app.On<MediaEnded>((_, e) => { if (e.Data.Item.Media.Schema.id == 12) ended.TrySetResult(e.Data); });
+        var ended = new TaskCompletionSource();
+        app.On<PlaylogRecorded>((_, e) => { if (e.Data.Record.end_reason?.trigger_by == Playlog.Reason.ByException) ended.TrySetResult(); });
 
         Play(app, new Skd { media_list = [Media(12, "two")], prog_list = [Prog(1, 12)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
 
-        // The playlog closes its record ByException on this.
-        Assert.True((await ended.Task.WaitAsync(Bound)).Corrupted);
+        await ended.Task.WaitAsync(Bound);
     }
 
     [Fact]
