@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 
 namespace RallaVia.Tests;
@@ -27,14 +26,7 @@ public class FoundationTests : IDisposable
         Directory.Delete(temp, true);
     }
 
-    static ushort FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return (ushort)port;
-    }
+    static ushort FreePort() => (ushort)Stubs.Loopback.FreePort();
 
     static IExpress.App Start()
     {

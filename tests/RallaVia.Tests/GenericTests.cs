@@ -51,6 +51,19 @@ static class Composition
     }
 
     /// <summary>
+    /// The app's local web API on a free port, and a client of it.
+    /// </summary>
+    public static async Task<HttpClient> Web(IExpress app, TimeSpan bound)
+    {
+        var port = (ushort)Stubs.Loopback.FreePort();
+        var listening = new TaskCompletionSource();
+        app.On<WebListening>((_, e) => listening.TrySetResult());
+        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
+        await listening.Task.WaitAsync(bound);
+        return new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = bound };
+    }
+
+    /// <summary>
     /// Deletes a test's home, again for a while if a handler that ran before the end still writes
     /// into it.
     /// </summary>
@@ -216,15 +229,7 @@ public class GenericTests : IDisposable
     [Fact]
     public async Task SensorRoute_RefusesAMalformedBody_With400()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listening = new TaskCompletionSource();
-        app.On<WebListening>((_, e) => listening.TrySetResult());
-        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
-        await listening.Task.WaitAsync(Bound);
-        using var http = new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
+        using var http = await Composition.Web(app, Bound);
 
         var res = await http.PostAsync(Sensor.UpdateSensors.Path, new StringContent("{oops"));
 

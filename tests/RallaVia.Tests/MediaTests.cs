@@ -347,26 +347,11 @@ public class MediaTests : IAsyncLifetime
         Assert.Null(app.Get<Player.IControl>().Skd);
     }
 
-    /// <summary>
-    /// The app's local web API on a free port, and a client of it.
-    /// </summary>
-    static async Task<HttpClient> Web(IExpress app)
-    {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listening = Next<WebListening>(app);
-        app.Get<IConfig4<IWeb.Config>>().Save(app, new() { ListenPort = port });
-        await listening;
-        return new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/"), Timeout = Bound };
-    }
-
     [Fact]
     public async Task ScheduleRoute_AnswersTheSavedSchedule_Or404()
     {
         var app = App();
-        using var http = await Web(app);
+        using var http = await Composition.Web(app, Bound);
 
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync(Player.IControl.ProgramSchedule)).StatusCode);
         app.Cfg<Skd>().Save(app, new Skd { prog_list = [Prog(5)] });
@@ -379,7 +364,7 @@ public class MediaTests : IAsyncLifetime
     public async Task MinimizeRoute_PausesWhatPlays()
     {
         var app = App();
-        using var http = await Web(app);
+        using var http = await Composition.Web(app, Bound);
         var (now, _) = Hours();
         Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
         await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
