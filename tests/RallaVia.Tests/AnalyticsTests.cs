@@ -43,7 +43,7 @@ public class AnalyticsTests : IDisposable
 
     public void Dispose()
     {
-        app.Quit();
+        Composition.End(app);
         srv.Dispose();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         Composition.Delete(temp);

@@ -42,7 +42,7 @@ public class BackendTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        app.Quit();
+        Composition.End(app);
         await cms.DisposeAsync();
         Environment.SetEnvironmentVariable("RALLAVIA_HTTPRETRYDELAY", null);
         Environment.SetEnvironmentVariable("RALLAVIA_LOOKUPURL", null);

@@ -70,7 +70,7 @@ public class DeviceTests : IDisposable
         var reply = got.Buffer.UTF8().Deserialize2<IDiscover.Reply>(JSON.Format);
         Assert.Equal(type, reply?.service_type);
         Assert.Equal((ushort)8080, reply?.service_port);
-        app.Quit();
+        Composition.End(app);
     }
 
     [Fact]

@@ -42,10 +42,14 @@ static class Composition
 
     /// <summary>
     /// Quits the app and waits until every part has ended, so that nothing writes to its folders
-    /// afterwards.
+    /// afterwards, and no late Final stops the next test's parts that are one per process (the web
+    /// server).
     /// </summary>
     public static void End(IExpress.App app)
     {
+        // An app that has not quit yet gets one now, last (one of App() that quit has its own).
+        if (!app.Exiting())
+            app.Service<IFinalize>(new Ended());
         app.Quit();
         app.Get<Ended>().Done.Task.Wait(TimeSpan.FromSeconds(15));
     }

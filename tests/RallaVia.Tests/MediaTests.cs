@@ -30,7 +30,7 @@ public class MediaTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        apps.ForEach(app => app.Quit());
+        apps.ForEach(Composition.End);
         await files.DisposeAsync();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         try { Directory.Delete(temp, true); } catch (IOException) { } // the stores may still be writing
