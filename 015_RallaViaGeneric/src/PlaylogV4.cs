@@ -490,7 +490,7 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
             // were raised, so an item's end is taken before its next play starts.
             app.On<MediaPlayed>(Queue, async (a, e) =>
             {
-                var o = app.Context(e);
+                var o = app.Next(e);
 
                 await Log(o, e);
             });

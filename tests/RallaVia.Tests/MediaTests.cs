@@ -287,13 +287,25 @@ public class MediaTests : IAsyncLifetime
     {
         var app = App();
         var (now, _) = Hours();
-        renderer.Refused.Add(12);
-        var ended = new TaskCompletionSource();
-        app.On<PlaylogRecorded>((_, e) => { if (e.Data.Record.end_reason?.trigger_by == Playlog.Reason.ByException) ended.TrySetResult(); });
+        ulong[] refused = [21, 22, 23];
+        renderer.Refused.UnionWith(refused);
+        var plays = 0;
+        app.On<MediaPlayed>((_, e) => { if (refused.Contains(e.Data.Item.Media.Schema.id)) Interlocked.Increment(ref plays); });
+        var media = new ulong[] { 11, 12, 13, 14 }.Concat(refused).Select(m => Media(m, $"m{m}")).ToList();
 
-        Play(app, new Skd { media_list = [Media(12, "two")], prog_list = [Prog(1, 12)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        // Media events are logged in the order raised, so once the last medium's row is written, so are theirs.
+        var last = new TaskCompletionSource();
+        app.On<PlaylogRecorded>((_, e) => { if (e.Data.Record.media_id == 14) last.TrySetResult(); });
 
-        await ended.Task.WaitAsync(Bound);
+        // Each refused medium ends at once, between two that draw.
+        Play(app, new Skd { media_list = media, prog_list = [Prog(1, 11, 21, 12, 22, 13, 23, 14)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await last.Task.WaitAsync(Bound);
+
+        // Every play of them has its row, ended by exception.
+        var rows = (await app.Get<Playlog4.IControl>().Where(DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddHours(1)).Record(app)).Where(r => refused.Contains(r.media_id ?? 0)).ToList();
+        Assert.Equal(refused.Length, plays);
+        Assert.Equal(plays, rows.Count);
+        Assert.All(rows, r => Assert.Equal(Playlog.Reason.ByException, r.end_reason?.trigger_by));
     }
 
     [Fact]
