@@ -20,7 +20,12 @@ static class Composition
         app.Use(new Backend.Component());
         app.Use(new Generic.Component());
         // The local web API and discovery stay off when the client starts: nothing here uses them.
+        // Updates are handled on the thread pool, so the web one is awaited: handled late, it would
+        // stop a server that the test starts.
+        var off = new TaskCompletionSource();
+        app.On<Config4Updated<IWeb.Config>>((_, e) => off.TrySetResult());
         app.Get<IConfig4<IWeb.Config>>().Save(app, new() { Enable = false });
+        off.Task.Wait(TimeSpan.FromSeconds(15));
         app.Get<IConfig4<IDiscover.Model>>().Save(app, new() { Enable = false });
         app.Service<IFinalize>(new Ended());
         return app;
