@@ -417,9 +417,9 @@ internal record V4 : IBackend4
             RequestUri = api.Uri,
             Headers = { { "access-code", conn.access_code }, },
         };
-        // The response status is never checked; an upload that fails on the server still returns
-        // an empty success reply.
         using var res = await http.Fetch(o, req);
+        if (!res.IsSuccessStatusCode)
+            throw new OperationFailed(o, (int)res.StatusCode) { Detail = await res.Content.ReadAsStringAsync(o.Cancellation()), Instance = api.Path };
         return new();
     }
     #endregion

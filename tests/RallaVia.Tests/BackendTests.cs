@@ -159,6 +159,22 @@ public class BackendTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SmallScreenshot_RefusedByTheCms_IsReportedAsAFailure()
+    {
+        await Online();
+        var errors = new List<Exception>();
+        app.ErrorEmitted += (_, e) => { lock (errors) errors.Add(e); };
+        // The CMS no longer knows the device's access code: it refuses the upload with 401.
+        cms.AccessCode = "another-access-code";
+        var done = Next<CommandExecuted>(c => c.Name == IBackend4.ApiV3MQTTDevCommand.UploadSmallScreenshot);
+        await Publish(IBackend4.ApiV3MQTTDevCommand.UploadSmallScreenshot);
+        await done;
+        Assert.Contains(cms.Received, r => r.Method == "PUT" && r.Path == $"/api/v3/edge/dev/{cms.DeviceId}/upload");
+        lock (errors)
+            Assert.Contains(errors, e => e is OperationFailed { Status: 401 } f && f.Instance == $"/api/v3/edge/dev/{cms.DeviceId}/upload");
+    }
+
+    [Fact]
     public async Task UnknownCommand_IsReportedAndNotRun()
     {
         await Online();
