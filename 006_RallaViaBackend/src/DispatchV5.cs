@@ -354,13 +354,16 @@ record DispatchV5 : IComponent, Dispatch.IControl
                 // task saved under Name.
                 if (!prev.Progress.Ended && prev.id > 0)
                 {
-                    cb = cb.ContinueWith(_ =>
+                    cb = cb.ContinueWith(t =>
                     {
+                        // A failed report is reported as an error; the next step still runs.
+                        if (t.Exception is { } x) o.Emit(x.GetBaseException());
                         return new Record(Name + ".bak") { Value = prev }.Fail(o, Dispatch.Code.ExceptionCaught, "superseded");
                     }).Unwrap();
                 }
-                return cb.ContinueWith(_ =>
+                return cb.ContinueWith(t =>
                 {
+                    if (t.Exception is { } x) o.Emit(x.GetBaseException());
                     return Emit(o);
                 }).Unwrap();
             }

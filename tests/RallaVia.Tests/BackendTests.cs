@@ -199,6 +199,32 @@ public class BackendTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task NewTask_WhileTheCmsRefusesReports_ReportsTheRefusalOfBothTasks()
+    {
+        await Online();
+        // No player in this composition takes program tasks, so task 7 stays unfinished.
+        var processing = cms.Next(r => r.Path == "/api/v3/edge/devtask/7");
+        await cms.Publish(new { devtask = new { id = 7, task_type_id = 1, url = new Uri(cms.Url, "/skd/7").ToString() } });
+        await processing.WaitAsync(Bound);
+        var paths = new HashSet<string>();
+        var refused = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.ErrorEmitted += (_, e) =>
+        {
+            lock (paths)
+                if (e is OperationFailed { Status: 401, Instance: { } path } && path.StartsWith("/api/v3/edge/devtask/") && paths.Add(path) && paths.Count == 2)
+                    refused.TrySetResult();
+        };
+        // The CMS no longer knows the device's access code: it refuses the report that task 8 is
+        // processing and the one that task 7 failed, superseded.
+        cms.AccessCode = "another-access-code";
+        await cms.Publish(new { devtask = new { id = 8, task_type_id = 1, url = new Uri(cms.Url, "/skd/8").ToString() } });
+        await refused.Task.WaitAsync(Bound);
+        Assert.Contains(cms.Received, r => r.Path == "/api/v3/edge/devtask/7" && r.Query.Contains("status_id=1001") && r.Query.Contains("superseded"));
+        lock (paths)
+            Assert.Equal(["/api/v3/edge/devtask/7", "/api/v3/edge/devtask/8"], paths.Order());
+    }
+
+    [Fact]
     public async Task Registration_AnsweredConflict_RaisesOccupied_AndRetriesAfterTheLookupEnds()
     {
         cms.Occupied = true;
