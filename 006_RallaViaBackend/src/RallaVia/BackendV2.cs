@@ -65,13 +65,19 @@ namespace RallaVia
                 {
                     var o = app.Context(e);
                     var backend = o.Service<IBackend>();
-                    // Every job still held is reported as failed before the table is emptied.
-                    foreach (var j in Dict.Values)
+                    // Every job still held is taken from the table at once, under the lock of Get
+                    // and Set, and reported as failed.
+                    IBackend.Job[] jobs;
+                    lock (this)
+                    {
+                        jobs = Dict.Values.ToArray();
+                        Dict.Clear();
+                    }
+                    foreach (var j in jobs)
                     {
                         j.Fail("device terminated");
                         await backend.Report(o, j);
                     }
-                    Dict.Clear();
                 });
                 app.On<TaskReceived>(async (_, e) =>
                 {
@@ -99,17 +105,19 @@ namespace RallaVia
         {
             // Set stores the incoming job first and hands back the one it replaced of the same
             // task_type_id, so the id comparison below is always against the previous job of that
-            // kind.
+            // kind. An older or the same id puts the previous job back and ends the incoming one.
             if (TaskService.Set(job, out var prev))
             {
                 if (job.id < prev.id)
                 {
-                    prev.Fail("task is expired"); prev.Completion.TrySetCanceled();
+                    TaskService.Set(prev);
+                    job.Fail("task is expired"); job.Completion.TrySetCanceled();
                     o.Emit(new TaskExpired(job));
                     return;
                 }
                 else if (job.id == prev.id)
                 {
+                    TaskService.Set(prev);
                     job.Fail("task is existed"); job.Completion.TrySetCanceled();
                     o.Emit(new TaskExisted(job));
                     return;
@@ -127,13 +135,14 @@ namespace RallaVia
             await job.Completion.Task.WaitAsync(o.Cancellation());
         }
 
-        public async Task Report(IContext o, IBackend4.ApiV3EdgeDevTaskQuery query)
+        public async Task<bool> Report(IContext o, IBackend4.ApiV3EdgeDevTaskQuery query)
         {
             // A cancelled fetch is dropped silently. Any other failure is emitted as an event and
-            // not thrown to the caller.
+            // not thrown to the caller. Either way the caller learns that the report was not sent.
             try
             {
                 await o.Service<IBackend4>().Fetch(o, query);
+                return true;
             }
             catch (OperationCanceledException)
             {
@@ -142,13 +151,14 @@ namespace RallaVia
             {
                 o.Emit(e);
             }
+            return false;
         }
         public async Task Report(IContext o, IBackend.Job job)
         {
             // A job is reported at most once after it reaches a non-Progress state. Closed is set
             // below, and later calls return here without contacting the server.
             if (job.Progress.Closed) return;
-            await Report(o, new()
+            var sent = await Report(o, new()
             {
                 downloaded_count = job.Progress.Done,
                 total_count = job.Progress.Total,
@@ -156,6 +166,9 @@ namespace RallaVia
                 status_id = (int)job.Progress.Type,
                 task_id = job.id
             });
+            // A report that did not reach the server leaves the job open, so it is saved unclosed
+            // and reported again on resume.
+            if (!sent) return;
             // Progress reports keep the job open so further updates can follow. Any other message
             // type is final.
             if (job.Progress.Type != IBackend.Message.Progress)
@@ -220,12 +233,13 @@ namespace RallaVia
         }
         public async Task Resume(IContext o, IBackend.Job job)
         {
-            // A job saved while still in Progress is reopened and run again through Invoke. A
+            // A job saved while still in Progress is reopened and run again through Invoke, which
+            // is not awaited: it ends only with the job, and the other kinds resume meanwhile. A
             // finished job that was never reported is only reported.
             if (job.Progress.Type == IBackend.Message.Progress)
             {
                 job.Progress.Closed = false;
-                await Invoke(o, job);
+                _ = Invoke(o, job).ContinueWith(t => o.Emit(t.Exception!.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
             }
             else if (!job.Progress.Closed)
             {
