@@ -151,7 +151,7 @@ internal partial record HeartbeatV6: IComponent {
     var ct = Cache.Get() ?? new ApiV3EdgeDevQuery();
     var q = ct with {
       status_id = ct.status_id ?? 21,
-      os_time_offset = TimeZoneInfo.Local.BaseUtcOffset.TotalHours,
+      os_time_offset = TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.Now).TotalHours,
       storage_usage = usage.TotalSize - usage.AvailableFreeSpace,
       storage_total = usage.TotalSize,
       app_name = v.Get(Variable.RALLAVIA_PROJECTNAME),
