@@ -42,6 +42,8 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
 
         return Task.Run(async () =>
         {
+            // Disposed on every way out: success, range error, failure and cancellation.
+            using var process = curl;
             try
             {
                 // Cancellation propagates, while other launch errors are only emitted, so the exit
@@ -83,9 +85,6 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
                     Instance = curl.StartInfo.Arguments,
                 };
             }
-
-            curl.Close();
-            curl.Dispose();
 
             // Checksum is verified only after a zero exit code.
             if (Corrupted())
@@ -217,7 +216,10 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
             }
             catch (System.Exception e)
             {
+                // Thrown on, so a caller that deletes in order to download again stops here
+                // rather than finding the same file again.
                 o.Emit(e);
+                throw;
             }
         }
     }
