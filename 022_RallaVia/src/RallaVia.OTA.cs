@@ -250,7 +250,6 @@ public class OTA : IPatch, IComponent
 
             // STEP 4: create + schedule
             await Schedule(o, ota);
-            await Schedule(o, patch);
             await Report(o, job, JobStep.Scheduled);
 
             // STEP 5: request a device reboot to complete
@@ -343,7 +342,9 @@ public class OTA : IPatch, IComponent
     /// <inheritdoc />
     public async Task Report(IContext o, IBackend.Job job, OperationFailed ex)
     {
-        await Task.CompletedTask;
+        // The failure closes the job, so the backend learns of it and its waiter is released.
+        job.Fail(ex);
+        await o.Service<IBackend>().Update(o, job);
     }
 
     /// <summary>generic error report goes here</summary>
