@@ -127,8 +127,8 @@ public class Player3 : IPlayer3, IComponent
         lock (this)
         {
             // Unlike a lock, a drop clears the model and schedule, so Back cannot restart
-            // playback; only a new Schedule can.
-            if (Running == null) return;
+            // playback; only a new Schedule can. A schedule stopped by a lock is dropped too.
+            if (Running == null && Value.Schedule == null) return;
             Locking?.Cancel();
             Running?.Cancel();
             Running = null;
@@ -198,18 +198,19 @@ public class Player3 : IPlayer3, IComponent
     }
     public void Play(IContext o, Schedule skditem)
     {
+        IContext running;
         lock (this)
         {
             Running?.Cancel();
-            Running = o.Context();
+            running = Running = o.Context();
             Schedule = skditem;
             Played = null;
             Blocks = Blocks.Clear();
             Play(o, Root ?? Program.Empty, null);
         }
-        // The loop runs outside the lock and on the Running context, so it ends when a later Play
-        // or Stop cancels that context.
-        Loop(Running, async (a) =>
+        // The loop runs outside the lock and on the Running context taken inside it, so it ends
+        // when a later Play or Stop cancels that context.
+        Loop(running, async (a) =>
         {
             // While a lock is active the loop waits until Locking is cancelled, which only Play(o)
             // does, and then clears it so playback resumes.
@@ -348,8 +349,7 @@ public class Player3 : IPlayer3, IComponent
         Trigger? reason = BY.Set(null);
         // Stable order by block type: a pair where only one side is type 3 puts the type-3 block
         // first, any other pair compares equal and keeps its list order.
-        IImmutableList<Block> order = prog.block_list.ToImmutableList().Sort((a, b) =>
-            a.block_type_id != 3 || b.block_type_id != 3 ? a.block_type_id != 3 || b.block_type_id == 3 ? a.block_type_id == 3 || b.block_type_id != 3 ? 0 : -1 : 1 : 0);
+        IImmutableList<Block> order = prog.block_list.OrderBy(block => block.block_type_id == 3 ? 0 : 1).ToImmutableList();
         // If any block is marked only, just the only blocks are shown and skip is ignored;
         // otherwise every block not marked skip is shown, and a null skip counts as shown.
         bool only = order.Any(block => block.only ?? false);
@@ -404,7 +404,7 @@ public class Player3 : IPlayer3, IComponent
         catch (Exception e) { o.Emit(e); }
         // Close tells listeners whether the program ended because the whole player stopped rather
         // than moved on.
-        o.Emit(new ProgramEnded(BY.Get()) { Close = Running?.Cancelled() });
+        o.Emit(new ProgramEnded(BY.Get()) { Close = Stopped() });
         // After a suspend request the program ends here and the wait holds the loop until resume
         // or the timeout.
         if (Suspending != null)
@@ -876,7 +876,7 @@ public class Player3 : IPlayer3, IComponent
             if (Loopable.Forward()) return;
             if (!item.Playable()) return;
             if (Skipped == true) return;
-            Next(o, null!);
+            Prev(o, null!);
         }
         public async Task Show(IContext o, Playitem item, Media media)
         {
@@ -926,9 +926,9 @@ public class Player3 : IPlayer3, IComponent
             Default = block.playlist_list.FirstOrDefault(playlist => playlist.is_default ?? false);
             foreach (var interaction in block.Then)
             {
-                // Setup stops at the first interaction that is not for a block, so later block
-                // interactions get no handler.
-                if (interaction.then.type != TypeBlock) return;
+                // Interactions that are not for a block are passed over; later block interactions
+                // still get their handler.
+                if (interaction.then.type != TypeBlock) continue;
                 if (interaction.todo.action == Start) interaction.Execute = (o, e) => { Play(o, e); return o.Wait(); };
                 else if (interaction.todo.action == Interaction.Stop) interaction.Execute = (o, e) => { Stop(o, e); return o.Wait(); };
             }
