@@ -88,12 +88,13 @@ namespace RallaVia
                         || interact.todo.action == IProgram.Skd.Interaction.PlayDefaultProg);
 
                     // The cast to Prog throws if any child is not a Prog. When no child has index
-                    // 0, first_child is null and every child receives the interaction.
-                    var first_child = prog.Children.FirstOrDefault(find => ((IProgram.Skd.Prog)find).index == 0);
+                    // 0, first_child is null and every child receives the interaction. A program
+                    // without a progitem list has no Children and no child receives it.
+                    var first_child = prog.Children?.FirstOrDefault(find => ((IProgram.Skd.Prog)find).index == 0);
 
                     // When skip_first_child is false every child gets the interaction; otherwise
                     // every child except first_child does.
-                    foreach (var child in prog.Children)
+                    foreach (var child in prog.Children ?? Enumerable.Empty<IProgram.Skd.Program>())
                     {
                         if (skip_first_child == false)
                         {
