@@ -183,9 +183,14 @@ namespace RallaVia.UI3
         public async Task<bool> Wait(System.Windows.Controls.Primitives.Popup pop)
         {
             pop.IsOpen = true;
-            var r = await Wait();
-            pop.IsOpen = false;
-            return r;
+            try
+            {
+                return await Wait();
+            }
+            finally
+            {
+                pop.IsOpen = false;
+            }
         }
 
         public async Task<bool> Wait()

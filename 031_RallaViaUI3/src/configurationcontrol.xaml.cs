@@ -14,8 +14,9 @@ namespace RallaVia.UI3
 
         public ConfigurationControl()
         {
-            // Dropping the DataContext on unload keeps the control from holding the view model.
-            this.Unloaded += (_, e) => { this.DataContext = null; };
+            // Clearing the DataContext on unload keeps the control from holding the view model;
+            // with no local value left, a control loaded again inherits its host's view model.
+            this.Unloaded += (_, e) => { this.ClearValue(DataContextProperty); };
             this.Loaded += (_, e) =>
             {
                 var datactx = this.DataContext<ViewModel>();

@@ -37,6 +37,7 @@ public partial class PageLookupSettings : Page
         };
         if (dialog.ShowDialog() is true) {
             var dc = this.DataContext<ViewModel>();
+            var url = dc.CloudUrl;
             // Cleared first, so the final assignment always raises a change, even for the same
             // URL.
             dc.CloudUrl = null;
@@ -47,8 +48,9 @@ public partial class PageLookupSettings : Page
             var hostname = model?.spHost;
             // A missing port falls back to 443, even when the scheme is HTTP.
             var port = (int)(model?.spPort ?? 443);
-            // A null host from a failed parse is passed as is, so UriBuilder gets no host name.
-            dc.CloudUrl = new UriBuilder(scheme, hostname, port).Uri.ToString();
+            // A file that fails to parse or names no host gives no host name; the address then
+            // stays as it was.
+            dc.CloudUrl = string.IsNullOrEmpty(hostname) ? url : new UriBuilder(scheme, hostname, port).Uri.ToString();
         }
     }
 

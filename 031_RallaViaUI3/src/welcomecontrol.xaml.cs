@@ -38,6 +38,9 @@ namespace RallaVia.UI3
              */
             this.Loaded += async(_, e) =>
             {
+                // A control loaded again after unloading gets a fresh Loop, so the slides cycle
+                // again.
+                if (Loop.IsCancellationRequested) Loop = new CancellationTokenSource();
                 // OnInit runs before OnLoop so the hidden options are collapsed and the language
                 // is selected before the first slide change.
                 OnInit(this, e);
@@ -77,9 +80,8 @@ namespace RallaVia.UI3
                 },
             });
 
-            // Each pass waits 2.5 seconds and stops once Unloaded has cancelled Loop. Because Loop
-            // is never replaced, a control that is loaded again after unloading does not restart
-            // the cycle.
+            // Each pass waits 2.5 seconds and stops once Unloaded has cancelled Loop; the next
+            // Loaded starts the cycle again on a fresh Loop.
             while (!await WaitAsync(Loop, TimeSpan.FromSeconds(2.5)))
             {
                 // Moving the front action to the back makes the three slides cycle forever: 2, 3,
