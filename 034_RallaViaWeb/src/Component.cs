@@ -43,14 +43,15 @@ namespace RallaVia.Web {
             }
         }
         public Task Listen(IContext o, IWeb.Config conf) {
+            IContext running;
             lock(this) {
                 // Cancelling the previous context first means a settings change restarts the
                 // server on the new port.
                 Running?.Cancel();
-                Running = o.Context();
+                running = Running = o.Context();
             }
             // Loop reruns the listener body after a failure until the context is cancelled.
-            return Loop(Running, async (o) => {
+            return Loop(running, async (o) => {
                 ushort port = conf.ListenPort;
                 using var listen = new HttpListener();
                 listen.Prefixes.Add($"http://+:{port}/");

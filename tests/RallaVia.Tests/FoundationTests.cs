@@ -155,6 +155,26 @@ public class FoundationTests : IDisposable
     }
 
     [Fact]
+    public async Task Web_ReenabledOnTheSamePort_ListensAgain_AndAnswers()
+    {
+        var (app, client) = await Web();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("ping?n=1")).StatusCode);
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<WebClosed>((_, e) => closed.TrySetResult());
+        var conf = app.Get<IConfig4<IWeb.Config>>();
+        conf.Save(app.Context(), conf.Find(app.Context())! with { Enable = false });
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var listening = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<WebListening>((_, e) => listening.TrySetResult());
+        conf.Save(app.Context(), conf.Find(app.Context())! with { Enable = true });
+        // The stopped listener freed the port while it waited for a request, so the new one binds it.
+        await listening.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var res = await client.GetAsync("ping?n=2");
+        Assert.Equal("{\"pong\":\"2\"}", await res.Content.ReadAsStringAsync());
+        Composition.End(app);
+    }
+
+    [Fact]
     public async Task Web_Answers404ForAnUnknownRoute_And403WhereIAMDenies()
     {
         var (app, client) = await Web();
