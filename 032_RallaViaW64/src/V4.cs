@@ -28,11 +28,17 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     /// </summary>
     private static Task<IEnumerable<object>> QueryingWUA = Task.FromResult(Enumerable.Empty<object>());
 
+    /// <summary>
+    /// Held while QueryingWUA is checked and replaced, so calls at the same moment start one search.
+    /// </summary>
+    private static readonly object QueryingWUALock = new();
+
     /// <inheritdoc />
     public Task<IEnumerable<object>> QueryWUA(IContext o, string criteria)
     {
         // A new search starts only after the previous one has finished. A call made meanwhile
         // receives the earlier result, even if its criteria differ.
+        lock (QueryingWUALock)
         if (QueryingWUA.IsCompleted)
         {
             QueryingWUA = Task.Run<IEnumerable<object>>(() =>
@@ -222,6 +228,8 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
         finally
         {
             process.Kill();
+            // Kill only asks the process to end; the exit code can be read once it has.
+            process.WaitForExit();
         }
 
         o.Emit(new DeviceNotified(process.StartInfo.FileName, new { process.ExitCode }));
@@ -383,6 +391,8 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
             screenshot.Save(stream, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat(mime).Guid), args);
         }
         else screenshot.Save(stream, ImageFormat(mime));
+        // The encoded image is in the stream, so the bitmap is released here.
+        screenshot.Dispose();
 #pragma warning restore CA1416
         // Rewound so readers start at the first byte.
         stream.Seek(0, SeekOrigin.Begin);
@@ -497,7 +507,9 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     /// </summary>
     private static MMDevice Audio()
     {
-        MMDevice dev = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        // The device is its own COM object, so the enumerator is released at once.
+        using var enumerator = new MMDeviceEnumerator();
+        MMDevice dev = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         return dev;
     }
 
