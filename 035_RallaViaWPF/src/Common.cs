@@ -46,7 +46,7 @@ internal static class Common
         // the new view goes back to the normal Z-order.
         animate.Completed += (_, e) =>
         {
-            canvas.Children.RemoveRange(1, canvas.Children.Count);
+            canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
             Panel.SetZIndex(view, 0);
         };
 
@@ -144,7 +144,7 @@ internal static class Common
         // it has loaded, so the region never shows a blank frame.
         elem.Loaded += (_, e) =>
         {
-            canvas.Children.RemoveRange(1, canvas.Children.Count);
+            canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
             Panel.SetZIndex(elem, 0);
         };
 
@@ -165,7 +165,7 @@ internal static class Common
         // visible while the page loads.
         elem.NavigationCompleted += (_, e) =>
         {
-            canvas.Children.RemoveRange(1, canvas.Children.Count);
+            canvas.Children.RemoveRange(1, canvas.Children.Count - 1);
             Panel.SetZIndex(elem, 0);
         };
 
@@ -814,7 +814,7 @@ internal static class Common
         // OnLoad reads the whole file during EndInit, so the file is not held open afterwards.
         // Freeze then lets the bitmap be used from any thread.
         cover.CacheOption = BitmapCacheOption.OnLoad;
-        cover.DecodePixelWidth = Math.Min((int)data.Width, view.w * 2);
+        cover.DecodePixelWidth = Math.Min(data.PixelWidth, view.w * 2);
         // Orientation values follow the EXIF tag, and the enum names describe how the stored
         // picture is turned, so the clockwise correction goes the other way: Rotate270 (6) maps to
         // Rotate90 and Rotate90 (8) to Rotate270. Flip and transpose values keep the default

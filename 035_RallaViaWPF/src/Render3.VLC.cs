@@ -30,10 +30,11 @@ namespace RallaVia.WPF
                         };
                     // Runs before any LibVLC is created, pointing it at the installed VLC.
                     Core.Initialize(path as string);
-                    var args = new List<string> {
-                        o.Get(IExpress.RALLAVIA_LIBVLCOPTIONS) ?? String.Empty,
-                    };
-                    var lib = new LibVLCSharp.Shared.LibVLC(String.Join(' ', args));
+                    // The setting holds space-separated options, each passed as its own argument.
+                    var args = new List<string>(
+                        (o.Get(IExpress.RALLAVIA_LIBVLCOPTIONS) ?? String.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    );
+                    var lib = new LibVLCSharp.Shared.LibVLC(args.ToArray());
                     return new VLC(lib)
                     {
                         Version = lib.Version!
@@ -51,7 +52,9 @@ namespace RallaVia.WPF
 
         public MediaPlayer Play(Uri uri)
         {
-            return new MediaPlayer(Open(uri))
+            // The player keeps its own reference to the media, so this one is released here.
+            using var media = Open(uri);
+            return new MediaPlayer(media)
             {
                 EnableHardwareDecoding = true,
                 EnableMouseInput = false,
@@ -77,8 +80,12 @@ namespace RallaVia.WPF
             player.Volume = block.volume ?? 100;
             // Stretch 1 forces the block's shape, e.g. "1920:1080". Null keeps the source aspect.
             player.AspectRatio = item.stretch == 1 ? $"{block.width}:{block.height}" : null;
+            // A seek before playback starts is ignored, so the start position goes with the media.
             if (item.position != null)
-                player.SeekTo(TimeSpan.FromSeconds((double)item.position));
+            {
+                using var start = player.Media;
+                start?.AddOption(FormattableString.Invariant($":start-time={(double)item.position}"));
+            }
             return player;
         }
 
