@@ -67,11 +67,11 @@ internal record ScheduleV4 : Program.ISchedule
     EndTime.Value == TimeSpan.Zero || dt.TimeOfDay < EndTime ?
     dt.TimeOfDay >= StartTime : false;
   /// <summary>
-  /// If today's start has already passed, this is the time until midnight. For example, at 22:00
-  /// with an 08:00 start it gives 2h.
+  /// If today's start has already passed, or there is no start time (TimeSpan.MaxValue), this is
+  /// the time until midnight. For example, at 22:00 with an 08:00 start it gives 2h.
   /// </summary>
   public TimeSpan? Arrival(DateTimeOffset dt) =>
-    StartTime > dt.TimeOfDay ?
+    StartTime > dt.TimeOfDay && StartTime != TimeSpan.MaxValue ?
     StartTime - dt.TimeOfDay :
     (DateTimeOffset)dt.Date.AddDays(1) - dt;
 

@@ -250,6 +250,23 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Schedule_WhoseSlotsLackAStartTimeOrDate_BuildsAndWaitsForTheNextDay()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Skd.Schedule[] slots = [Slot(1, now, now + TimeSpan.FromHours(1)), Slot(1, now, now + TimeSpan.FromHours(1))];
+        slots[0].start_time = null;
+        slots[1].start_date = null;
+        var pending = Next<ProgramPending>(app);
+
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [.. slots] });
+
+        // Neither slot ever starts, so the schedule is looked at again at midnight, and nothing plays.
+        Assert.InRange((await pending).Wait, TimeSpan.FromTicks(1), TimeSpan.FromDays(1));
+        Assert.Empty(renderer.List());
+    }
+
+    [Fact]
     public async Task LicenseRequired_BeforeTheScheduleBegins_HoldsPlaybackUntilBack()
     {
         var app = App();
