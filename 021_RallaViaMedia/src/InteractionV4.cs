@@ -97,6 +97,26 @@ namespace RallaVia.Media {
         proj.Child(prog => prog.When.Add(this));
       }
 
+      // 如果有沒有找到更新怎麼辦呢
+      // Set before the then-bindings below, so an on-finished wrapper wraps the update or speech.
+      if (
+        new string[] { Interaction.Type.DisplayImage.Key
+          , Interaction.Type.ChangeStyle.Key
+          , Interaction.Type.ShowFormat.Key
+          , Interaction.Type.ShowValue.Key
+          , Interaction.Type.ShowImage.Key
+        }.Contains(this.Then) && Execute == null
+      ) {
+        this.Execute = (o, e) => {
+          this.ValueChanged();
+          return Task.CompletedTask;
+        };
+      }
+      // Speech is queued only if a SpeechText block set up speechQueue during binding.
+      if (this.Then == Interaction.Type.SpeakContents && Execute == null) {
+        this.Execute = (o, e) => this.MultiContent(o);
+      }
+
       // 必須要先查清楚來自哪個播放清單
       if (this.Schema.then.block_id != null) {
         // The block overload assigns Execute for playlist actions first. The Signage branch below
@@ -197,25 +217,6 @@ namespace RallaVia.Media {
             };
           }
         }
-      }
-
-      // 如果有沒有找到更新怎麼辦呢
-      if (
-        new string[] { Interaction.Type.DisplayImage.Key
-          , Interaction.Type.ChangeStyle.Key
-          , Interaction.Type.ShowFormat.Key
-          , Interaction.Type.ShowValue.Key
-          , Interaction.Type.ShowImage.Key
-        }.Contains(this.Then) && Execute == null
-      ) {
-        this.Execute = (o, e) => {
-          this.ValueChanged();
-          return Task.CompletedTask;
-        };
-      }
-      // Speech is queued only if a SpeechText block set up speechQueue during binding.
-      if (this.Then == Interaction.Type.SpeakContents && Execute == null) {
-        this.Execute = (o, e) => this.MultiContent(o);
       }
     }
 

@@ -358,6 +358,39 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Click_ShowsAValue_AndSpeaks_WhenTheInteractionAlsoGoesBackToTheDefaultPlaylist()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        static Skd.Interaction Click(ulong block, string action, string? content = null) => new()
+        {
+            index = (int)block,
+            when = new() { type = Interaction.Type.Block, block_id = block },
+            on = new() { evt = Interaction.Type.BlockClicked },
+            then = new() { type = Interaction.Type.Block, block_id = block },
+            todo = new() { action = action, args = new() { content = content, on_finished = Interaction.Type.PlayDefaultPlaylist } },
+        };
+        var prog = Prog(1, 11);
+        prog.block_list.Add(Prog(2, 11).block_list[0]);
+        prog.block_list[1].argument = new() { block_type = Block.Key.Speech, content_list = [new() { is_tts_play = true, speech_format = "hello", speech_format_variable_list = [] }] };
+        prog.interact_list = [Click(100, Interaction.Type.ShowValue, "42"), Click(200, Interaction.Type.SpeakContents)];
+        var played = Next<ProgramPlayed>(app);
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        var elem = (await played).Elem;
+        // The renderer hands each interaction the callbacks that show its value and say its speech.
+        var shown = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var said = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        elem.Block(100)!.When.Single().ValueChanged(v => shown.TrySetResult(v));
+        elem.Block(200)!.When.Single().MultiContent((_, c) => { said.TrySetResult(c.Speech); return Task.CompletedTask; });
+
+        elem.Block(100)!.Click(app);
+        elem.Block(200)!.Click(app);
+
+        Assert.Equal("42", await shown.Task.WaitAsync(Bound));
+        Assert.Equal("hello", await said.Task.WaitAsync(Bound));
+    }
+
+    [Fact]
     public async Task RenderDisabled_SchedulesTheBackgroundProgram_WhichRefusesProgramTasks_UntilRenderEnabled()
     {
         await using var cms = new Cms();
