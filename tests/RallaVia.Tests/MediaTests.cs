@@ -285,6 +285,27 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ProgramCleaned_WhilePlaybackIsLocked_LeavesNothingForBackToResume()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        var control = app.Get<Program.IControl>();
+        var stopped = Next<ProgramStopped>(app);
+        control.Lock(app, "user stopped");
+        await stopped;
+
+        app.Emit(new ProgramCleaned());
+        var playing = Next<ProgramPlaying>(app);
+        control.Back(app);
+
+        // The cleaned schedule stays dropped: nothing starts playing again.
+        await Assert.ThrowsAsync<TimeoutException>(() => playing.WaitAsync(TimeSpan.FromMilliseconds(500)));
+        Assert.Null(control.Schedule);
+    }
+
+    [Fact]
     public async Task ClearSchedule_StopsPlayback_AndLeavesNothingPlaying()
     {
         var app = App();
@@ -479,5 +500,32 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal(100ul, (await recovering).Block.Schema.id);
         // Each item not yet playable is passed over once, not again and again.
         Assert.InRange(skipped, 1, 2);
+    }
+
+    [Fact]
+    public async Task Playlist_WhoseLastItemWaitsToRecover_TakesABookedSwitchAfterThePass()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var prog = Prog(1, 11, 12);
+        prog.block_list[0].playlist_list.Add(new() { id = 2000, name = "other", playitem_list = [new() { media_id = 13, duration = 60 }] });
+        var skd = new Skd { media_list = [Media(11, "one"), Media(12, "two"), Media(13, "three")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        // The last item, a web page, fails and waits five seconds for its retry.
+        skd.media_list[1].media_type_id = (int)Program.Media.Html;
+        renderer.Refused.Add(12);
+        var failed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<MediaEnded>((_, e) => { if (e.Data is { Corrupted: true, Item.Media.Schema.id: 12 }) failed.TrySetResult(); });
+        var played = Next<ProgramPlayed>(app);
+        Play(app, skd);
+        var block = (await played).Elem.Block(100)!;
+        await failed.Task.WaitAsync(Bound);
+        var again = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        renderer.Drawn += s => { if (s.Media == 11) again.TrySetResult(); };
+        await again.Task.WaitAsync(Bound);
+
+        block.Next(app, (null!, 2000));
+
+        // The pass ends after the first item's second, with the last item passed over, and the switch follows.
+        await renderer.Wait(s => s is { Kind: "item", Media: 13 }, TimeSpan.FromSeconds(3));
     }
 }
