@@ -166,13 +166,18 @@ internal record BlockV4 : Block.IElement
     {
         // This only books the switch and cancels nothing, so it takes effect when the current pass
         // ends. An unknown id keeps the current playlist but still emits BlockSwitching.
-        Book.Set(() =>
+        Action book = () =>
         {
             Content = List.FirstOrDefault(x => x.Schema.id == a.p) ?? Content;
             Cause.Set(a.e);
 
             o.Emit<BlockSwitching>(new(this) { List = Content?.Schema.name });
-        });
+        };
+
+        // A switch still pending, such as the playlist an interaction has just asked for, is
+        // applied first, and this one once that playlist's pass ends.
+        lock (this)
+            Book.Set(Book.Get() is { } pending ? () => { pending(); Book.Set(book); } : book);
     }
 
     public void Next(IContext o, SensorTriggered e)

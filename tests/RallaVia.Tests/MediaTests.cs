@@ -412,6 +412,37 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Click_PlaysAnotherPlaylist_ThenTheDefaultOne_WhenTheInteractionGoesBackToIt()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var prog = Prog(1, 11);
+        prog.block_list[0].playlist_list.Add(new() { id = 2000, name = "other", playitem_list = [new() { media_id = 12, duration = 1 }] });
+        prog.interact_list =
+        [
+            new()
+            {
+                when = new() { type = Interaction.Type.Block, block_id = 100 },
+                on = new() { evt = Interaction.Type.BlockClicked },
+                then = new() { type = Interaction.Type.Block, block_id = 100 },
+                todo = new() { action = Interaction.Type.PlayPlaylist, playlist_id = 2000, args = new() { on_finished = Interaction.Type.PlayDefaultPlaylist } },
+            },
+        ];
+        var played = Next<ProgramPlayed>(app);
+        Play(app, new Skd { media_list = [Media(11, "one"), Media(12, "two")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        var block = (await played).Elem.Block(100)!;
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+
+        block.Click(app);
+
+        // The playlist asked for plays its pass first; the default one follows.
+        await renderer.Wait(s => s is { Kind: "item", Media: 12 }, Bound);
+        var back = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        renderer.Drawn += s => { if (s.Media == 11) back.TrySetResult(); };
+        await back.Task.WaitAsync(Bound);
+    }
+
+    [Fact]
     public async Task RenderDisabled_SchedulesTheBackgroundProgram_WhichRefusesProgramTasks_UntilRenderEnabled()
     {
         await using var cms = new Cms();
