@@ -339,7 +339,8 @@ internal record BlockV4 : Block.IElement
 
         o.Emit<MediaEnded>(new(item)
         {
-            Closed = Running?.Cancelled() ?? false,
+            // Stop clears Running, so no run left means the block was stopped.
+            Closed = Running?.Cancelled() ?? true,
             Corrupted = item.Media.Corrupted(),
             Event = Cause.Get(),
         });
@@ -731,8 +732,14 @@ internal record BlockV4 : Block.IElement
         public void Drop(Program.IContent a)
         {
             var list = List.ToList();
+            var i = list.IndexOf(a);
             list.Remove(a);
             List = list;
+
+            // The items after the dropped one move back by one. The index follows them, so the next
+            // forward step does not skip the item that took the dropped one's place.
+            if (i >= 0 && (i < Index || (i == Index && Step == 1)))
+                Index = Count == 0 ? 0 : (Index - 1 + Count) % Count;
         }
     }
 }

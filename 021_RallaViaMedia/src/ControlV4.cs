@@ -294,12 +294,14 @@ internal record ControlV4: Program.IControl, IComponent
     public void Show(IContext o,
                      (SensorTriggered? a, Program.IElement b) parm)
     {
+        Program.ISchedule schedule;
         lock(this)
         {
             // An overlay is shown only while an item is drawing.
             if(drawing?.Cancelled()??true) return;
             if(Schedule is null) return;
 
+            schedule = Schedule;
             o = o.Next(drawing!);
             o = IContext.Emit(o, new ProgramShowed(Schedule, parm.b,
                                                    parm.a));
@@ -307,8 +309,9 @@ internal record ControlV4: Program.IControl, IComponent
 
         parm.b.Show(o, parm.a).ContinueWith(_ =>
         {
-            // Dialog marks this end as belonging to the overlay, not to a scheduled item.
-            o.Emit(new ProgramEnded(Schedule!,
+            // Dialog marks this end as belonging to the overlay, not to a scheduled item. The
+            // schedule is the one it was shown in, even if a drop has cleared it since.
+            o.Emit(new ProgramEnded(schedule,
                                     parm.b,
                                     triggered.Get())
                    { Dialog = true });
@@ -432,6 +435,7 @@ internal record ControlV4: Program.IControl, IComponent
         {
             if(Schedule is null) return Task.CompletedTask;
 
+            var schedule = Schedule;
             var trigger = triggered.Set(null);
 
             // The previously drawn item is kept so Prev can return to it.
@@ -445,9 +449,10 @@ internal record ControlV4: Program.IControl, IComponent
             // While a jump target is queued, this item is bounded by its Duration.
             if(next is not null) o.Cancel(prog.Duration);
 
+            // The end names the schedule the item was played in, even if a drop has cleared it since.
             return Current.Play(o, trigger).ContinueWith(_ =>
             {
-                o.Emit(new ProgramEnded(Schedule!, prog,
+                o.Emit(new ProgramEnded(schedule, prog,
                                         triggered.Get()));
             });
         }

@@ -574,8 +574,12 @@ namespace RallaVia.Media {
               o.Emit(new SpeechUnfocused());
             }
 
-            this.running?.Cancel();
-            this.running = null;
+            // A newer push may already have replaced running; only this speech's own context is
+            // released, so the newer speech goes on.
+            o.Cancel();
+            if (this.running == o) {
+              this.running = null;
+            }
           }
         }, o.Cancellation()); // 這個機制很重要，不然會發生內存泄漏；用來繞過 o.Cancel 時不關掉新的上下文物件（下一個）
       }
