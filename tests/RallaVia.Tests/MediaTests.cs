@@ -250,6 +250,23 @@ public class MediaTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Schedule_WhoseSlotsLackAStartTimeOrDate_BuildsAndWaitsForTheNextDay()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Skd.Schedule[] slots = [Slot(1, now, now + TimeSpan.FromHours(1)), Slot(1, now, now + TimeSpan.FromHours(1))];
+        slots[0].start_time = null;
+        slots[1].start_date = null;
+        var pending = Next<ProgramPending>(app);
+
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [.. slots] });
+
+        // Neither slot ever starts, so the schedule is looked at again at midnight, and nothing plays.
+        Assert.InRange((await pending).Wait, TimeSpan.FromTicks(1), TimeSpan.FromDays(1));
+        Assert.Empty(renderer.List());
+    }
+
+    [Fact]
     public async Task LicenseRequired_BeforeTheScheduleBegins_HoldsPlaybackUntilBack()
     {
         var app = App();
@@ -265,6 +282,27 @@ public class MediaTests : IAsyncLifetime
         Assert.Empty(renderer.List());
         app.Get<Program.IControl>().Back(app);
         await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+    }
+
+    [Fact]
+    public async Task ProgramCleaned_WhilePlaybackIsLocked_LeavesNothingForBackToResume()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [Prog(1, 11)], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+        var control = app.Get<Program.IControl>();
+        var stopped = Next<ProgramStopped>(app);
+        control.Lock(app, "user stopped");
+        await stopped;
+
+        app.Emit(new ProgramCleaned());
+        var playing = Next<ProgramPlaying>(app);
+        control.Back(app);
+
+        // The cleaned schedule stays dropped: nothing starts playing again.
+        await Assert.ThrowsAsync<TimeoutException>(() => playing.WaitAsync(TimeSpan.FromMilliseconds(500)));
+        Assert.Null(control.Schedule);
     }
 
     [Fact]
@@ -338,6 +376,70 @@ public class MediaTests : IAsyncLifetime
         var e = await Assert.ThrowsAsync<NotFound>(() => missing.Execute!(app, new(new("click", missing), [])).WaitAsync(Bound));
         Assert.Equal(404, e.Status);
         Assert.Equal("/blocks/200/playlists/999", e.Instance);
+    }
+
+    [Fact]
+    public async Task Click_ShowsAValue_AndSpeaks_WhenTheInteractionAlsoGoesBackToTheDefaultPlaylist()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        static Skd.Interaction Click(ulong block, string action, string? content = null) => new()
+        {
+            index = (int)block,
+            when = new() { type = Interaction.Type.Block, block_id = block },
+            on = new() { evt = Interaction.Type.BlockClicked },
+            then = new() { type = Interaction.Type.Block, block_id = block },
+            todo = new() { action = action, args = new() { content = content, on_finished = Interaction.Type.PlayDefaultPlaylist } },
+        };
+        var prog = Prog(1, 11);
+        prog.block_list.Add(Prog(2, 11).block_list[0]);
+        prog.block_list[1].argument = new() { block_type = Block.Key.Speech, content_list = [new() { is_tts_play = true, speech_format = "hello", speech_format_variable_list = [] }] };
+        prog.interact_list = [Click(100, Interaction.Type.ShowValue, "42"), Click(200, Interaction.Type.SpeakContents)];
+        var played = Next<ProgramPlayed>(app);
+        Play(app, new Skd { media_list = [Media(11, "one")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        var elem = (await played).Elem;
+        // The renderer hands each interaction the callbacks that show its value and say its speech.
+        var shown = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var said = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        elem.Block(100)!.When.Single().ValueChanged(v => shown.TrySetResult(v));
+        elem.Block(200)!.When.Single().MultiContent((_, c) => { said.TrySetResult(c.Speech); return Task.CompletedTask; });
+
+        elem.Block(100)!.Click(app);
+        elem.Block(200)!.Click(app);
+
+        Assert.Equal("42", await shown.Task.WaitAsync(Bound));
+        Assert.Equal("hello", await said.Task.WaitAsync(Bound));
+    }
+
+    [Fact]
+    public async Task Click_PlaysAnotherPlaylist_ThenTheDefaultOne_WhenTheInteractionGoesBackToIt()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var prog = Prog(1, 11);
+        prog.block_list[0].playlist_list.Add(new() { id = 2000, name = "other", playitem_list = [new() { media_id = 12, duration = 1 }] });
+        prog.interact_list =
+        [
+            new()
+            {
+                when = new() { type = Interaction.Type.Block, block_id = 100 },
+                on = new() { evt = Interaction.Type.BlockClicked },
+                then = new() { type = Interaction.Type.Block, block_id = 100 },
+                todo = new() { action = Interaction.Type.PlayPlaylist, playlist_id = 2000, args = new() { on_finished = Interaction.Type.PlayDefaultPlaylist } },
+            },
+        ];
+        var played = Next<ProgramPlayed>(app);
+        Play(app, new Skd { media_list = [Media(11, "one"), Media(12, "two")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] });
+        var block = (await played).Elem.Block(100)!;
+        await renderer.Wait(s => s is { Kind: "item", Media: 11 }, Bound);
+
+        block.Click(app);
+
+        // The playlist asked for plays its pass first; the default one follows.
+        await renderer.Wait(s => s is { Kind: "item", Media: 12 }, Bound);
+        var back = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        renderer.Drawn += s => { if (s.Media == 11) back.TrySetResult(); };
+        await back.Task.WaitAsync(Bound);
     }
 
     [Fact]
@@ -429,5 +531,32 @@ public class MediaTests : IAsyncLifetime
         Assert.Equal(100ul, (await recovering).Block.Schema.id);
         // Each item not yet playable is passed over once, not again and again.
         Assert.InRange(skipped, 1, 2);
+    }
+
+    [Fact]
+    public async Task Playlist_WhoseLastItemWaitsToRecover_TakesABookedSwitchAfterThePass()
+    {
+        var app = App();
+        var (now, _) = Hours();
+        var prog = Prog(1, 11, 12);
+        prog.block_list[0].playlist_list.Add(new() { id = 2000, name = "other", playitem_list = [new() { media_id = 13, duration = 60 }] });
+        var skd = new Skd { media_list = [Media(11, "one"), Media(12, "two"), Media(13, "three")], prog_list = [prog], skditem_list = [Slot(1, now, now + TimeSpan.FromHours(1))] };
+        // The last item, a web page, fails and waits five seconds for its retry.
+        skd.media_list[1].media_type_id = (int)Program.Media.Html;
+        renderer.Refused.Add(12);
+        var failed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        app.On<MediaEnded>((_, e) => { if (e.Data is { Corrupted: true, Item.Media.Schema.id: 12 }) failed.TrySetResult(); });
+        var played = Next<ProgramPlayed>(app);
+        Play(app, skd);
+        var block = (await played).Elem.Block(100)!;
+        await failed.Task.WaitAsync(Bound);
+        var again = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        renderer.Drawn += s => { if (s.Media == 11) again.TrySetResult(); };
+        await again.Task.WaitAsync(Bound);
+
+        block.Next(app, (null!, 2000));
+
+        // The pass ends after the first item's second, with the last item passed over, and the switch follows.
+        await renderer.Wait(s => s is { Kind: "item", Media: 13 }, TimeSpan.FromSeconds(3));
     }
 }
