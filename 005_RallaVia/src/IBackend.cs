@@ -57,9 +57,9 @@ public interface IBackend
             if (Progress.Type != Domain.Progress.Processing)
                 return;
 
-            Progress.Error = reason;
+            Progress.Error = reason ?? string.Empty;
             // Type still reports Fail after Total is zeroed, because Error is checked before the
-            // counts.
+            // counts; a null reason is stored as an empty one for that reason.
             Progress.Total = 0;
         }
 

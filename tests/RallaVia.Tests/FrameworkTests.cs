@@ -85,4 +85,15 @@ public class FrameworkTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => wait.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.False(app.Cancelled());
     }
+
+    [Fact]
+    public void Job_FailedWithoutAReason_ReportsFail()
+    {
+        // A job two of three steps in, as a backend job reports its progress.
+        var job = new IBackend.JobOTA { Progress = { Total = 3, Done = 2 } };
+        job.Fail((string?)null);
+        Assert.Equal(Domain.Progress.Fail, job.Progress.Type);
+        job.Fail("later");
+        Assert.Equal(string.Empty, job.Progress.Error);
+    }
 }
