@@ -24,17 +24,18 @@ internal record V4: IDiscover, IComponent, IFinalize
     }
     public Task Listen(IContext o, IDiscover.Model conf)
     {
+        IContext running;
         lock (this)
         {
             // Cancels the previous listener first, so a config change restarts listening rather
             // than stacking listeners.
             Running?.Cancel();
-            Running = o.Context();
+            running = Running = o.Context();
         }
 
         // Loop reruns the body after any failure, binding a fresh UdpClient each round until
-        // Running is cancelled.
-        return Loop(Running, async o => {
+        // the context made here is cancelled.
+        return Loop(running, async o => {
             var port = conf.ListenPort;
             var udp = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             try
