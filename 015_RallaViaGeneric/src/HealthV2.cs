@@ -107,7 +107,7 @@ internal partial record HealthV2
       // Any failure creating the counters falls back to the process-list-only defaults.
       try
       {
-        var proc=Process.GetCurrentProcess();
+        using var proc=Process.GetCurrentProcess();
         return Build(proc);
       }
       catch

@@ -51,7 +51,7 @@ record SensorV3 : IComponent, Sensor.ICache
 	}
 	public
 	void Update(IContext o, IEnumerable<Sensor.Value> list)
-		=> this.Update(o, list.ToDictionary(Key));
+		=> this.Update(o, list.GroupBy(Key).ToDictionary(g => g.Key, g => g.OrderBy(v => v.At).Last()));
 
 	public
 	void Reset(IContext o, IEnumerable<Sensor.Value> list)
