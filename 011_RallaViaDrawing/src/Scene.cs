@@ -42,7 +42,7 @@ namespace RallaVia.Drawing {
 			if (!Elem.IsValueCreated)
 				Elem = new(() => new Canvas());
 
-			cb(Elem.Value);
+			return cb(Elem.Value);
 		});
 
 		public virtual Task Draw(IContext o, Action<Canvas> cb) => Draw(o, (Canvas ui) => {

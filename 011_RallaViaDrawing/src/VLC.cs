@@ -47,7 +47,9 @@ namespace RallaVia.Drawing {
             return new Media(Core2,uri.ToString(),FromType.FromLocation);
         }
         public MediaPlayer Play(Uri uri) {
-            return new MediaPlayer(Open(uri)){
+            // The player holds its own reference to the media, so this one is released here.
+            using var media=Open(uri);
+            return new MediaPlayer(media){
                 EnableHardwareDecoding=true,
                 EnableMouseInput=false,
                 EnableKeyInput=false
@@ -90,7 +92,14 @@ namespace RallaVia.Drawing {
                 player.Mute  =
                     datactx.Mute||
                     datactx.Audio?.Muted is true;
-                player.SeekTo(datactx.Position);
+                // Seeking before playback starts has no effect, so the position is sought once the
+                // first play has begun; a looped replay starts from the beginning.
+                void seek(object? _,EventArgs e) {
+                    player.Playing-=seek;
+                    o.Then(() => player.SeekTo(datactx.Position));
+                }
+                if (datactx.Position>TimeSpan.Zero)
+                    player.Playing+=seek;
                 player.EncounteredError+=(_,e) => {
                     o.Cancel(new OperationFailed(o,500,"OperationFailed",null){
                         Detail=e.ToString()??e.GetType().Name,
@@ -106,8 +115,10 @@ namespace RallaVia.Drawing {
                 if (datactx.PlayLoop)
                     player.EndReached+=(_,e) => o.Then(() => {
                         if (o.Cancelled()) return;
-                        if (player.Media is null) return;
-                        if (!player.Play(player.Media))
+                        // Each read of player.Media holds a reference of its own, released here.
+                        using var media=player.Media;
+                        if (media is null) return;
+                        if (!player.Play(media))
                             o.Cancel(new OperationFailed(o,500,"OperationFailed",null){
                                 Detail="failed to play media in VLC",
                             });
@@ -145,8 +156,9 @@ namespace RallaVia.Drawing {
                     };
                     // Streams are shown at once, with the thumbnail background, instead of waiting
                     // for the first time change.
-                    if (player.Media?.Type is MediaType.Stream)
-                        view.Visibility=Visibility.Visible;
+                    using (var media=player.Media)
+                        if (media?.Type is MediaType.Stream)
+                            view.Visibility=Visibility.Visible;
                     //hide the black rectangle (if any) when media is shown
                     void onOpen(object? _,MediaPlayerTimeChangedEventArgs args) {
                         player.TimeChanged-=onOpen;
@@ -159,11 +171,13 @@ namespace RallaVia.Drawing {
                     view.Width =dc.Width;
                     System.Windows.Controls.Panel.SetZIndex(view,1);
                     // Older contents are removed only once this view is visible, so the previous
-                    // item stays on screen until the first frame. Index 0 is this view, so
-                    // everything after it goes, and the z-index drops back to 0.
+                    // item stays on screen until the first frame. Everything after this view goes
+                    // (a newer item may have been inserted before it meanwhile), and the z-index
+                    // drops back to 0.
                     view.IsVisibleChanged+=(_,e) => { //clear older contents
                         if (!view.IsVisible) return;
-                        dc.Children.RemoveRange(1,dc.Children.Count-1);
+                        var at=dc.Children.IndexOf(view);
+                        dc.Children.RemoveRange(at+1,dc.Children.Count-at-1);
                         System.Windows.Controls.Panel.SetZIndex(view,0);
                     };
                     // Inserted at index 0 but with z-index 1, so it draws above older children

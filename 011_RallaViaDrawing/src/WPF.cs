@@ -422,15 +422,16 @@ namespace RallaVia.Drawing {
 
         public static System.Windows.Media.Color? HtmlColor(this string text) {
             // Picks the parser by string length, so the hex forms must include the leading '#'. An
-            // empty string gives Transparent, and any other length goes straight to
-            // ColorConverter, which also accepts named colours. A text it cannot read gives null.
+            // empty string gives Transparent, and any other text, such as a colour name of five or
+            // nine letters, goes straight to ColorConverter, which also accepts named colours. A
+            // text it cannot read gives null.
             try {
             return text.Length switch {
                 0 => System.Windows.Media.Colors.Transparent,
                 4 => text.HtmlColorTiny3(),         // #rgb
-                5 => text.HtmlColorTiny4(),         // #rgba
+                5 when text[0] == '#' => text.HtmlColorTiny4(), // #rgba
                 7 => text.HtmlColorRGB(),           // #rrggbb
-                9 => text.HtmlColorRGBA(),          // #rrggbbaa
+                9 when text[0] == '#' => text.HtmlColorRGBA(),  // #rrggbbaa
                 _ => System.Windows.Media.ColorConverter.ConvertFromString(text) is object color ? (System.Windows.Media.Color?)(System.Windows.Media.Color)color : null,
             };
             } catch (FormatException) { return null; }
