@@ -213,10 +213,10 @@ public static class App
       var prog = e.Data.Sche.Elem.Schema;
 
       var st0 = new[] { sche.start_date, sche.start_time };
-      var st1 = string.Join(' ', st0);
+      var st1 = string.Join(' ', st0.Where(part => !string.IsNullOrEmpty(part)));
 
       var et0 = new[] { sche.end_date, sche.end_time };
-      var et1 = string.Join(' ', et0);
+      var et1 = string.Join(' ', et0.Where(part => !string.IsNullOrEmpty(part)));
 
       model.Play = main.FindResource("ec_nav_menu_client_status_playing") as string ?? string.Empty;
 
