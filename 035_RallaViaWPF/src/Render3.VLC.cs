@@ -80,11 +80,16 @@ namespace RallaVia.WPF
             player.Volume = block.volume ?? 100;
             // Stretch 1 forces the block's shape, e.g. "1920:1080". Null keeps the source aspect.
             player.AspectRatio = item.stretch == 1 ? $"{block.width}:{block.height}" : null;
-            // A seek before playback starts is ignored, so the start position goes with the media.
+            // A seek before playback starts is ignored, so it runs once the first play has begun, on
+            // another task as LibVLC event handlers must not call back into LibVLC.
             if (item.position != null)
             {
-                using var start = player.Media;
-                start?.AddOption(FormattableString.Invariant($":start-time={(double)item.position}"));
+                void seek(object? _, EventArgs e)
+                {
+                    player.Playing -= seek;
+                    _ = Task.Run(() => player.SeekTo(TimeSpan.FromSeconds((double)item.position)));
+                }
+                player.Playing += seek;
             }
             return player;
         }
