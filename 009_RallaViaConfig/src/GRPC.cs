@@ -25,13 +25,13 @@ internal record GRPC<V>
     {
       // Nothing stored, so no file deletion and no events.
       if (Data is null && !FileInfo.Exists) return default;
-      var merlot = Last(o);
+      var prev = Last(o);
       FileInfo.Delete();
       FileInfo.Refresh();
       Data = default;
       o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
-      Updated.Emit<V>(o, merlot, default);
-      return merlot;
+      Updated.Emit<V>(o, prev, default);
+      return prev;
     }
   }
   /// <summary>
@@ -50,9 +50,9 @@ internal record GRPC<V>
       if (Data is null && FileInfo.Exists)
       {
         Data = File.ReadAllBytes(FileInfo.FullName);
-        var corum = Parser.ParseFrom(Data);
+        var value = Parser.ParseFrom(Data);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
-        Updated.Emit<V>(o, default, corum);
+        Updated.Emit<V>(o, default, value);
       }
       return Data is null ? default : Parser.ParseFrom(Data);
     }
@@ -61,16 +61,16 @@ internal record GRPC<V>
   {
     lock (this)
     {
-      var merlot = next.ToByteArray();
-      var corum = Last(o);
+      var bytes = next.ToByteArray();
+      var prev = Last(o);
       // Unchanged value: no write, no events, and default is returned.
-      if (Data is not null && merlot.AsSpan().SequenceEqual(Data)) return default;
-      File.WriteAllBytes(FileInfo.FullName, merlot);
+      if (Data is not null && bytes.AsSpan().SequenceEqual(Data)) return default;
+      File.WriteAllBytes(FileInfo.FullName, bytes);
       FileInfo.Refresh();
-      Data = merlot;
+      Data = bytes;
       o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
-      Updated.Emit<V>(o, corum, next);
-      return corum;
+      Updated.Emit<V>(o, prev, next);
+      return prev;
     }
   }
 }

@@ -21,13 +21,13 @@ internal record JSON<V>
     {
       // Nothing stored, so no file deletion and no events.
       if (Text is null && !FileInfo.Exists) return default;
-      var merlot = Last(o);
+      var prev = Last(o);
       FileInfo.Delete();
       FileInfo.Refresh();
       Text = default;
       o.Emit<Config4Dropped<V>>(TaskScheduler.Default, new());
-      Updated.Emit<V>(o, merlot, default);
-      return merlot;
+      Updated.Emit<V>(o, prev, default);
+      return prev;
     }
   }
   /// <summary>
@@ -47,17 +47,17 @@ internal record JSON<V>
       {
         // A file holding JSON null gives default without caching.
         if (Format.Deserialize2<V>(File.ReadAllText(FileInfo.FullName), RallaVia.JSON.Format) is not { } next) return default;
-        var corum = Formatter.R(o, next);
-        Text = Format.Serialize2(corum, RallaVia.JSON.Format);
+        var value = Formatter.R(o, next);
+        Text = Format.Serialize2(value, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
-        Updated.Emit<V>(o, default, corum);
+        Updated.Emit<V>(o, default, value);
       }
       // Nothing loaded: the Init value is written through W but cached unconverted.
-      if (Text is null && Formatter.Init is { } create1)
+      if (Text is null && Formatter.Init is { } init)
       {
-        var next = create1(o);
-        var corum = Formatter.W(o, next);
-        File.WriteAllText(FileInfo.FullName, Format.Serialize2(corum, RallaVia.JSON.Pretty));
+        var next = init(o);
+        var written = Formatter.W(o, next);
+        File.WriteAllText(FileInfo.FullName, Format.Serialize2(written, RallaVia.JSON.Pretty));
         FileInfo.Refresh();
         Text = Format.Serialize2(next, RallaVia.JSON.Format);
         o.Emit<Config4Loaded<V>>(TaskScheduler.Default, new());
@@ -70,18 +70,18 @@ internal record JSON<V>
   {
     lock (this)
     {
-      var merlot = Format.Serialize2(next, RallaVia.JSON.Format);
+      var text = Format.Serialize2(next, RallaVia.JSON.Format);
       // Loads first so the comparison sees stored text; the lock is reentrant.
-      var corum = Last(o);
+      var prev = Last(o);
       // Unchanged value: no write, no events, and default is returned.
-      if (merlot == Text) return default;
+      if (text == Text) return default;
       var W = Formatter.W(o, next);
       File.WriteAllText(FileInfo.FullName, Format.Serialize2(W, RallaVia.JSON.Pretty));
       FileInfo.Refresh();
-      Text = merlot;
+      Text = text;
       o.Emit<Config4Saved<V>>(TaskScheduler.Default, new());
-      Updated.Emit<V>(o, corum, next);
-      return corum;
+      Updated.Emit<V>(o, prev, next);
+      return prev;
     }
   }
 }

@@ -14,9 +14,9 @@ internal record US4D<V>(string Name)
     {
       using var Storage = IsolatedStorageFile.GetUserStoreForDomain();
       // Read before deleting so the removed value can be returned; no events are emitted.
-      var merlot = Find(o);
+      var prev = Find(o);
       if (Storage.FileExists(File)) Storage.DeleteFile(File);
-      return merlot;
+      return prev;
     }
   }
   public V Find(IContext o)
@@ -28,9 +28,9 @@ internal record US4D<V>(string Name)
       if (!Storage.FileExists(File)) return default;
       using var FileStream = Storage.OpenFile(File, FileMode.Open , FileAccess.ReadWrite, FileShare.ReadWrite);
       using var StreamReader = new StreamReader(FileStream);
-      var corum = StreamReader.ReadToEnd();
+      var text = StreamReader.ReadToEnd();
       FileStream.Close();
-      return Format.Deserialize2<V>(corum, RallaVia.JSON.Format);
+      return Format.Deserialize2<V>(text, RallaVia.JSON.Format);
     }
   }
   /// <summary>
@@ -42,13 +42,13 @@ internal record US4D<V>(string Name)
     lock (this)
     {
       // Previous value is read before FileMode.Create truncates the file.
-      var merlot = Find(o);
+      var prev = Find(o);
       using var Storage = IsolatedStorageFile.GetUserStoreForDomain();
       using var FileStream = Storage.OpenFile(File, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
       using var StreamWriter = new StreamWriter(FileStream);
       StreamWriter.Write(text);
       StreamWriter.Flush();
-      return merlot;
+      return prev;
     }
   }
 }
