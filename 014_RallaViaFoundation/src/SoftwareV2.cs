@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using IDesktop = RallaVia.Device.IDesktop;
 
-using ComponentEx = RallaVia.IComponent;
-
 namespace RallaVia.Foundation;
 using PKG = Software.PKG;
 
@@ -15,7 +13,7 @@ using LazyLoad = IContext.LazyLoad<Software>;
 /// Registry of per-package loaders; a later Search for the same package replaces the earlier entry,
 /// since each one is removed before it is added.
 /// </summary>
-record SoftwareV2 : ComponentEx, Software.IControl
+record SoftwareV2 : IComponent, Software.IControl
 {
     Dictionary<PKG, LazyLoad> Dict = new(4);
 
