@@ -124,9 +124,7 @@ internal record IAM : Security.IAM, IComponent
             else if(!System.Net.IPAddress.IsLoopback(addr.Address))
                 throw new Forbidden(o, 403).OP("only localhost is allowed");
 
-            var r = new Approval("localhost", cred);
-
-            return await Task.FromResult(r);
+            return await Task.FromResult(new Approval("localhost", cred));
         }
 
         public static async Task<Security.Approval>
@@ -147,8 +145,7 @@ internal record IAM : Security.IAM, IComponent
         public static async Task<Security.Approval>
         APIKEY(IContext o, Security.Credential cred)
         {
-            var r = await ACCESS(o, cred);
-            return r;
+            return await ACCESS(o, cred);
         }
 
         public static async Task<Security.Approval>
@@ -167,8 +164,7 @@ internal record IAM : Security.IAM, IComponent
                 if(passwd != prop?.interaction_code)
                     throw new Unauthorized(o, 401).OP("secret mismatch");
             }
-            var r = new Approval(user??String.Empty, cred);
-            return await Task.FromResult(r);
+            return await Task.FromResult(new Approval(user??String.Empty, cred));
         }
 
         public static async Task<Security.Approval>
@@ -183,8 +179,7 @@ internal record IAM : Security.IAM, IComponent
                 throw new Forbidden(o, 403).OP("secret mismatch");
             else mtx.Dispose();
 
-            var r = new Approval(cred.Content, cred);
-            return await Task.FromResult(r);
+            return await Task.FromResult(new Approval(cred.Content, cred));
         }
     }
 
