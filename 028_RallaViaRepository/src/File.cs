@@ -236,18 +236,15 @@ record File(System.IO.DirectoryInfo Home, IRepo.Media.Transfer ItemInfo) : IFile
     public void End(System.TimeSpan ttl)
     {
         // Local now plus ttl: a two-hour ttl ends two hours from now.
-        var at = System.DateTimeOffset.Now;
-        var end = at.Add(ttl);
-
-        End(end);
+        End(System.DateTimeOffset.Now.Add(ttl));
     }
 
     public void End(System.DateTimeOffset at)
     {
-        var o = FileInfo.PropertyWrite();
+        var writer = FileInfo.PropertyWrite();
         // A null property writer means no end date is recorded.
-        if (o is null) return;
-        o.EndDate(at);
+        if (writer is null) return;
+        writer.EndDate(at);
     }
 
     public System.IO.FileInfo Info => FileInfo;
