@@ -25,10 +25,10 @@ internal record V4 : IBackend4
         // Both operator calls use the LOOKUPWHERETOGO key, and only the device id is encrypted
         // into the token; device_type goes in plain text.
         var sec = o.Get<Crypto.ISymmetric<Crypto.LOOKUPWHERETOGO>>();
-        var ldap = o.Service<ILookup>();
+        var lookup = o.Service<ILookup>();
         var http = o.Service<HTTP.IFetch>();
-        var cert = await ldap.LookupCert(o);
-        var inst = await ldap.LookupUri(o);
+        var cert = await lookup.LookupCert(o);
+        var inst = await lookup.LookupUri(o);
         var api = new UriBuilder(inst) { Path = "/api/operator/device/wheretogo" };
         using var req = new HttpRequestMessage
         {
@@ -71,10 +71,10 @@ internal record V4 : IBackend4
         Fetch(IContext o, IBackend4.ApiOperatorDeviceOkQuery query)
     {
         var sec = o.Get<Crypto.ISymmetric<Crypto.LOOKUPWHERETOGO>>();
-        var ldap = o.Service<ILookup>();
+        var lookup = o.Service<ILookup>();
         var http = o.Service<HTTP.IFetch>();
-        var cert = await ldap.LookupCert(o);
-        var inst = await ldap.LookupUri(o);
+        var cert = await lookup.LookupCert(o);
+        var inst = await lookup.LookupUri(o);
         var api = new UriBuilder(inst) { Path = "/api/operator/device/ok" };
         using var req = new HttpRequestMessage
         {
@@ -276,10 +276,9 @@ internal record V4 : IBackend4
         }
         if (!res.IsSuccessStatusCode)
             throw new OperationFailed(o, (int)res.StatusCode) { Detail = bin };
-        var json =
+        return
             JSON.Into<IBackend4.ApiV3EdgeRegisterReply>(bin, JSON.TEXT)
             ?? throw new InvalidFormat(o) { Detail = "fail to parse body as json" };
-        return json;
     }
     /// <summary>
     /// lookup device status information on cloud such as pause, resume, replaced etc.
@@ -463,13 +462,12 @@ internal record V4 : IBackend4
         // access code, id and name as empty strings.
         if (server?.RemoteUrl is null)
             throw new NotFound(o) { Detail = "server url is not found" };
-        IBackend4.ApiV3EdgeConnection conn = new(server.RemoteUrl)
+        return new(server.RemoteUrl)
         {
             access_code = reply?.access_code ?? string.Empty,
             device_id = reply?.id.ToString() ?? string.Empty,
             device_name = device?.ClientName ?? string.Empty,
         };
-        return conn;
     }
     public void Setup(IExpress app)
     {
