@@ -164,11 +164,11 @@ internal record BackendV5 : IComponent
         app.On<HeartbeatReceived>((_, e) =>
         {
             var ctx = app.Context(e);
-            var cfgprob = ctx.Cfg<DeviceInformation>();
-            var prev = cfgprob.Find(ctx) ?? new();
+            var cfginfo = ctx.Cfg<DeviceInformation>();
+            var prev = cfginfo.Find(ctx) ?? new();
 
             // A null display_name keeps the stored name.
-            cfgprob.Save(ctx, prev with { ClientName = e.Data.Reply.display_name ?? prev.ClientName });
+            cfginfo.Save(ctx, prev with { ClientName = e.Data.Reply.display_name ?? prev.ClientName });
         });
 
         app.On<ConfigUpdated<IBackend4.ApiV3EdgeDevAttribute>>((_, e) =>
@@ -176,10 +176,10 @@ internal record BackendV5 : IComponent
             var ctx = app.Context(e);
             var next = e.Data.Next;
 
-            var cfgattr = ctx.Cfg<DevicePreference>();
-            var prev = cfgattr.Find(ctx) is var p && p is null ? new DevicePreference() : p;
+            var cfgpref = ctx.Cfg<DevicePreference>();
+            var prev = cfgpref.Find(ctx) is var p && p is null ? new DevicePreference() : p;
 
-            cfgattr.Save(ctx, new DevicePreference
+            cfgpref.Save(ctx, new DevicePreference
             {
                 ShowTopmost = next?.topmost ?? prev.ShowTopmost,
                 HideCursor = next?.hide_cursor ?? prev.HideCursor,
