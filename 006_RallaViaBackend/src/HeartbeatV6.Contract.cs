@@ -58,20 +58,20 @@ internal partial record HeartbeatV6: IComponent {
   public Task Reply(IContext o, Program.IControl a) {
     var sk = a.Schedule?.Elem;
     var pg = a.Playing;
-    var dpg = pg is null;
-    var vpg = pg?.Virtual is true;
+    var idle = pg is null;
+    var isVirtual = pg?.Virtual is true;
     // A virtual playing item reports as idle (20) with no ids, the same as when nothing is
     // playing.
-    return Reply(o, vpg switch {
+    return Reply(o, isVirtual switch {
       false => new ApiV3EdgeDevCurrentPlaying {
-        skd_status_id = dpg switch { false => 40, true => 20},
+        skd_status_id = idle switch { false => 40, true => 20},
         skd_id = a.Schedule?.Schema.source_skd_id,
-        prog1_id = dpg switch { false => a.Current?.Schema.id, true => null },
-        prog3_id = dpg switch {
+        prog1_id = idle switch { false => a.Current?.Schema.id, true => null },
+        prog3_id = idle switch {
           false => sk switch { { Type: Program.Type.Asset } => sk?.Schema.id, _ => null},
           true => null
         },
-        prog2_id = dpg switch {
+        prog2_id = idle switch {
           false => sk switch {
             null => null,
             { Type: Program.Type.Advertising } => sk?.Schema.id,
