@@ -133,8 +133,7 @@ internal record PatchV3 : IComponent, Patch.IControl
 		await o.Get<Watchdog.IControl>().Deactive(o, "for ota");
 		o.Emit(new PatchRebooting());
 		await o.Get<Device.IDesktop>().Reboot(o, "RallaVia\\OTA");
-		TimeSpan delay = TimeSpan.FromMinutes(3);
-		await o.Wait(delay);
+		await o.Wait(TimeSpan.FromMinutes(3));
 	}
 
 	public async Task Launch(IContext o, Dispatch.IRecord a)
@@ -205,8 +204,7 @@ internal record PatchV3 : IComponent, Patch.IControl
 			app.Get<Dispatch.IControl>().Handle(Dispatch.Type.PATCH_UPDATEV2, (o, a) => Launch(o, a));
 			app.On<DeviceTerminated>((_, e) =>
 			{
-				IContext<DeviceTerminated> o = app.Context<DeviceTerminated>(e);
-				Cancel(o);
+				Cancel(app.Context<DeviceTerminated>(e));
 			});
 	}
 }
