@@ -212,11 +212,11 @@ public static class App
       var sche = e.Data.Sche.Schema;
       var prog = e.Data.Sche.Elem.Schema;
 
-      var st0 = new[] { sche.start_date, sche.start_time };
-      var st1 = string.Join(' ', st0.Where(part => !string.IsNullOrEmpty(part)));
+      var startParts = new[] { sche.start_date, sche.start_time };
+      var start = string.Join(' ', startParts.Where(part => !string.IsNullOrEmpty(part)));
 
-      var et0 = new[] { sche.end_date, sche.end_time };
-      var et1 = string.Join(' ', et0.Where(part => !string.IsNullOrEmpty(part)));
+      var endParts = new[] { sche.end_date, sche.end_time };
+      var end = string.Join(' ', endParts.Where(part => !string.IsNullOrEmpty(part)));
 
       model.Play = main.FindResource("ec_nav_menu_client_status_playing") as string ?? string.Empty;
 
@@ -224,12 +224,12 @@ public static class App
 
       // Empty start or end parts are skipped, so a schedule with only a start shows no trailing
       // dash.
-      model.Period = string.Join(" - ", new[] { st1, et1 }.Where(time => !string.IsNullOrEmpty(time)));
+      model.Period = string.Join(" - ", new[] { start, end }.Where(time => !string.IsNullOrEmpty(time)));
 
       // The inner program name is added only when it differs from the outer element, giving
       // "outer/inner" or just "outer".
-      var tt = new[] { e.Data.Elem.Schema.name, prog.id != e.Data.Elem.Schema.id ? prog.name : null };
-      model.Program = string.Join('/', tt.Where(name => !string.IsNullOrEmpty(name)));
+      var names = new[] { e.Data.Elem.Schema.name, prog.id != e.Data.Elem.Schema.id ? prog.name : null };
+      model.Program = string.Join('/', names.Where(name => !string.IsNullOrEmpty(name)));
     });
 
     app.On<ProgramClosed>(main, (_, e) =>
@@ -465,9 +465,9 @@ public static class App
 
       // Only premise mode shows the real host; other modes show "Cloud", for example
       // "Cloud/443/HTTPS".
-      var hostport = model.Solution == IExpress.Premise ? model.Server.Host : "Cloud";
+      var host = model.Solution == IExpress.Premise ? model.Server.Host : "Cloud";
 
-      model.Conninfo = $"{hostport}/{port}";
+      model.Conninfo = $"{host}/{port}";
 
       if (port == 443)
         model.Conninfo += "/HTTPS";
@@ -630,17 +630,17 @@ public static class App
       var ctx = app.Context();
 
       var info = ctx.Cfg<DeviceInformation>();
-      var server = info.Find(ctx) ?? new DeviceInformation();
+      var prevInfo = info.Find(ctx) ?? new DeviceInformation();
 
-      info.Save(ctx, new(server)
+      info.Save(ctx, new(prevInfo)
       {
         ClientName = model.DeviceName
       });
 
       var pref = ctx.Cfg<DevicePreference>();
-      var system = pref.Find(ctx) ?? new DevicePreference();
+      var prevPref = pref.Find(ctx) ?? new DevicePreference();
 
-      pref.Save(ctx, new(system)
+      pref.Save(ctx, new(prevPref)
       {
         ShowTopmost = model.Topmost,
         HideCursor = model.HideCursor,
