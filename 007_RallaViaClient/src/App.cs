@@ -133,7 +133,7 @@ public static class App
     // reports it through the app instead.
     main.DispatcherUnhandledException += (_, e) =>
     {
-      _ = e.Handled = true;
+      e.Handled = true;
 
       app.Emit(e.Exception);
     };
@@ -839,14 +839,14 @@ public static class App
 
     main.Setup(ThreadPriority.Highest);
 
-    main.Setup((IExpress)app);
+    main.Setup(app);
 
-    main.Setup((IExpress)app, player.ViewModel);
+    main.Setup(app, player.ViewModel);
 
-    main.Setup((IExpress)app, player);
+    main.Setup(app, player);
 
     // The caller's callback runs last, after all wiring is in place.
-    cb((IExpress)app);
+    cb(app);
 
     return true;
   }
