@@ -195,8 +195,7 @@ namespace RallaVia.UI3
 
         public async Task<bool> Wait()
         {
-            var r = await Completion.Task;
-            return r;
+            return await Completion.Task;
         }
 
         /// <summary>

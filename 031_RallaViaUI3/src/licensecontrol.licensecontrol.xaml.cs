@@ -228,7 +228,7 @@ namespace RallaVia.UI3
             catch (OperationFailed ex)
             {
                 TrialButton.IsEnabled = true;
-                Show((OperationFailed)ex);
+                Show(ex);
             }
             catch (Exception ex)
             {
