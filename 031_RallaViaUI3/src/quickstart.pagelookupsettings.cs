@@ -42,12 +42,12 @@ public partial class PageLookupSettings : Page
             // URL.
             dc.CloudUrl = null;
             var json = File.ReadAllText(dialog.FileName);
-            var model = JSON.Into<ViewModel.PrivateServerInfo>(json, JSON.TEXT);
+            var info = JSON.Into<ViewModel.PrivateServerInfo>(json, JSON.TEXT);
             // Only an explicit false gives HTTP; a missing flag or a failed parse gives HTTPS.
-            var scheme = model?.spHttps is false ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
-            var hostname = model?.spHost;
+            var scheme = info?.spHttps is false ? Uri.UriSchemeHttp : Uri.UriSchemeHttps;
+            var hostname = info?.spHost;
             // A missing port falls back to 443, even when the scheme is HTTP.
-            var port = (int)(model?.spPort ?? 443);
+            var port = info?.spPort ?? 443;
             // A file that fails to parse or names no host gives no host name; the address then
             // stays as it was.
             dc.CloudUrl = string.IsNullOrEmpty(hostname) ? url : new UriBuilder(scheme, hostname, port).Uri.ToString();
