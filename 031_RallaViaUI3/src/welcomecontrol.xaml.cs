@@ -58,7 +58,7 @@ namespace RallaVia.UI3
 
             // The queue starts at slide 2 because the XAML already shows slide 1 with Radio1
             // checked; the first tick after 2.5 seconds shows slide 2.
-            Queue<Action> list = new Queue<Action>(new Action[]
+            Queue<Action> slides = new Queue<Action>(new Action[]
             {
                 () =>
                 {
@@ -86,9 +86,9 @@ namespace RallaVia.UI3
             {
                 // Moving the front action to the back makes the three slides cycle forever: 2, 3,
                 // 1, 2...
-                Action task = list.Dequeue();
-                list.Enqueue(task);
-                task();
+                Action slide = slides.Dequeue();
+                slides.Enqueue(slide);
+                slide();
             }
         }
 
