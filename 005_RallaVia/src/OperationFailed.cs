@@ -29,7 +29,7 @@ public class OperationFailed : Exception
     public string Type { get => type ?? GetType().Name; set => type = value; }
     string? type;
 
-    public OperationFailed OP(string? detail = null)
+    public OperationFailed WithDetail(string? detail = null)
     {
         Detail = detail;
         return this;

@@ -33,7 +33,7 @@ internal record IAM : Security.IAM, IComponent
         // called.
         if(An.TryGetValue(type.ToLower(), out var v)) return v;
         else return (x, y)=>
-                    { throw new Unauthorized(x, 401, default).OP("authentication type not supported");};
+                    { throw new Unauthorized(x, 401, default).WithDetail("authentication type not supported");};
     }
 
     public void
@@ -63,7 +63,7 @@ internal record IAM : Security.IAM, IComponent
     {
         // An action with no registered rule is denied with 403 whenever it is checked.
         if(Az.TryGetValue(action.ToLower(), out var v)) return v;
-        else return (x, op)=> throw new Forbidden(x, 403, default).OP("action not supported");
+        else return (x, op)=> throw new Forbidden(x, 403, default).WithDetail("action not supported");
     }
 
     public async Task<Security.Identity>
@@ -94,7 +94,7 @@ internal record IAM : Security.IAM, IComponent
             }
             catch
             {
-                throw new InvalidFormat(o, 400).OP("fail to parse basic authorization");
+                throw new InvalidFormat(o, 400).WithDetail("fail to parse basic authorization");
             }
         }
 
@@ -120,9 +120,9 @@ internal record IAM : Security.IAM, IComponent
         {
             var ep = cred.Domain;
             if(!System.Net.IPEndPoint.TryParse(ep ?? String.Empty, out var addr))
-                throw new Forbidden(o, 403).OP("only localhost is allowed");
+                throw new Forbidden(o, 403).WithDetail("only localhost is allowed");
             else if(!System.Net.IPAddress.IsLoopback(addr.Address))
-                throw new Forbidden(o, 403).OP("only localhost is allowed");
+                throw new Forbidden(o, 403).WithDetail("only localhost is allowed");
 
             var r = new Approval("localhost", cred);
 
@@ -135,11 +135,11 @@ internal record IAM : Security.IAM, IComponent
             if(o.Cfg<IBackend4.ApiV3EdgeDevProperty>().Find(o) is var prop)
             {
                 if(String.IsNullOrEmpty(prop?.interaction_code))
-                    throw new NotAvailable(o, 409).OP("not activate yet");
+                    throw new NotAvailable(o, 409).WithDetail("not activate yet");
             }
 
             if(cred.Content != prop?.interaction_code)
-                throw new Unauthorized(o, 401).OP("secret mismatch");
+                throw new Unauthorized(o, 401).WithDetail("secret mismatch");
 
             return await Task.FromResult(new Approval("access", cred));
         }
@@ -161,11 +161,11 @@ internal record IAM : Security.IAM, IComponent
             if(o.Cfg<IBackend4.ApiV3EdgeDevProperty>().Find(o) is var prop)
             {
                 if(String.IsNullOrEmpty(user))
-                    throw new Unauthorized(o, 401).OP("user not found");
+                    throw new Unauthorized(o, 401).WithDetail("user not found");
                 if(String.IsNullOrEmpty(prop?.interaction_code))
-                    throw new NotAvailable(o, 409).OP("not activate yet");
+                    throw new NotAvailable(o, 409).WithDetail("not activate yet");
                 if(passwd != prop?.interaction_code)
-                    throw new Unauthorized(o, 401).OP("secret mismatch");
+                    throw new Unauthorized(o, 401).WithDetail("secret mismatch");
             }
             var r = new Approval(user??String.Empty, cred);
             return await Task.FromResult(r);
@@ -176,11 +176,11 @@ internal record IAM : Security.IAM, IComponent
         {
             var ep = cred.Domain;
             if(!System.Net.IPEndPoint.TryParse(ep ?? String.Empty, out var addr))
-                throw new Forbidden(o, 403).OP("only localhost is allowed");
+                throw new Forbidden(o, 403).WithDetail("only localhost is allowed");
             else if(!System.Net.IPAddress.IsLoopback(addr.Address))
-                throw new Forbidden(o, 403).OP("only localhost is allowed");
+                throw new Forbidden(o, 403).WithDetail("only localhost is allowed");
             else if(!System.Threading.Mutex.TryOpenExisting(cred.Content, out var mtx))
-                throw new Forbidden(o, 403).OP("secret mismatch");
+                throw new Forbidden(o, 403).WithDetail("secret mismatch");
             else mtx.Dispose();
 
             var r = new Approval(cred.Content, cred);

@@ -133,8 +133,8 @@ internal record V4 : IControl, IComponent
       return cert;
     }
 
-    var info = o.Cfg<DeviceInformation>().Find(o) ?? throw new NotFound(o).OP(detail: "unable to find device information");
-    var sol = o.Cfg<DeviceSolution>().Find(o) ?? throw new NotFound(o).OP(detail: "unable to find device solution");
+    var info = o.Cfg<DeviceInformation>().Find(o) ?? throw new NotFound(o).WithDetail(detail: "unable to find device information");
+    var sol = o.Cfg<DeviceSolution>().Find(o) ?? throw new NotFound(o).WithDetail(detail: "unable to find device solution");
 
     if (sol.Use(Premise))
     {
