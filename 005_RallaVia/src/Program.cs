@@ -37,7 +37,7 @@ public interface IProgram4
         protected CMS(CMS original)
             => _schema = original._schema;
 
-        public abstract (IEnumerable<Schedule> _ing, IEnumerable<Schedule> _ed) List(DateTimeOffset dt);
+        public abstract (IEnumerable<Schedule> active, IEnumerable<Schedule> pending) List(DateTimeOffset dt);
         public abstract (Schedule playing, TimeSpan? nextActive) Find(DateTimeOffset dt);
         public abstract bool? Exclusive { get; }
 
