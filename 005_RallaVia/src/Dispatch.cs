@@ -3,7 +3,7 @@ using static RallaVia.IBackend4;
 namespace RallaVia.Dispatch;
 
 /// <summary>
-/// The device tasks the CMS sends (006 Backend.DispatchV5): a handler per task type, and the
+/// The device tasks the CMS sends (Backend.DispatchV5): a handler per task type, and the
 /// record through which it reports progress and the end.
 /// </summary>
 public interface IControl

@@ -3,7 +3,7 @@ namespace RallaVia
     using System.Collections.Generic;
 
     /// <summary>
-    /// The cloud calls (006 Backend.V4) and the models of registration, tasks, uploads, SRP
+    /// The cloud calls (Backend.V4) and the models of registration, tasks, uploads, SRP
     /// reports and MQTT notifications.
     /// </summary>
     public partial interface IBackend4

@@ -3,7 +3,7 @@ using static RallaVia.IBackend4;
 namespace RallaVia;
 
 /// <summary>
-/// Registers the device at the CMS (027 Registration.V4).
+/// Registers the device at the CMS (Registration.V4).
 /// </summary>
 public interface IRegistration
 {

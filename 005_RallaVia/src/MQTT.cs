@@ -3,7 +3,7 @@ using static RallaVia.IBackend4;
 namespace RallaVia.MQTT;
 
 /// <summary>
-/// The device's MQTT session with the CMS broker (006 Backend.MQTTv2).
+/// The device's MQTT session with the CMS broker (Backend.MQTTv2).
 /// </summary>
 public interface IClient
 {

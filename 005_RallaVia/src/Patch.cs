@@ -1,7 +1,7 @@
 namespace RallaVia.Patch;
 
 /// <summary>
-/// Installs an update package from an OTA task (006 Backend.PatchV3).
+/// Installs an update package from an OTA task (Backend.PatchV3).
 /// </summary>
 public interface IControl
 {

@@ -10,7 +10,7 @@ public record SRP(string Name)
     public static readonly SRP PeopleVision = new("peoplecapacity");
 
     /// <summary>
-    /// The reports of each SRP (006 Backend.SRPv1).
+    /// The reports of each SRP (Backend.SRPv1).
     /// </summary>
     public interface IControl
     {

@@ -108,7 +108,7 @@ public static class WS
 
         /// <summary>
         /// Keeps the websocket open until Close: each pass logs in again and reconnects after a
-        /// failure (015 WebSocket loop).
+        /// failure (WebSocket loop).
         /// </summary>
         public Task Connect(IContext o)
         {
