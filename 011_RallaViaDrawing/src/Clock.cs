@@ -15,9 +15,9 @@ record Clock
 
             void draw(Canvas dc)
             {
-                var elemnt = text.Element;
+                var elem = text.Element;
 
-                elemnt.Text = DateTime.Now.ToString(format);
+                elem.Text = DateTime.Now.ToString(format);
 
                 var timer = new DispatcherTimer();
 
@@ -26,15 +26,15 @@ record Clock
                     // After the aligned first tick, later ticks use the full period length.
                     timer.Interval = period.Interval;
 
-                    elemnt.Text = DateTime.Now.ToString(format);
+                    elem.Text = DateTime.Now.ToString(format);
                 };
 
-                elemnt.Unloaded += (_, e) =>
+                elem.Unloaded += (_, e) =>
                 {
                     timer.Stop();
                 };
 
-                elemnt.Loaded += (_, e) =>
+                elem.Loaded += (_, e) =>
                 {
                     // Alignment is recomputed on every load, since unloading stops the timer.
                     var now = DateTime.Now;
@@ -46,10 +46,10 @@ record Clock
                     timer.Interval = next - now;
                     timer.Start();
 
-                    elemnt.Text = now.ToString(format);
+                    elem.Text = now.ToString(format);
                 };
 
-                Common.Draw(dc, new Border { Padding = WPF.Padding, Child = elemnt });
+                Common.Draw(dc, new Border { Padding = WPF.Padding, Child = elem });
             }
 
             return View.Draw(o, draw);
@@ -65,28 +65,28 @@ record Clock
 
             void draw(Canvas canvas)
             {
-                var elemnt = text.Element;
+                var elem = text.Element;
 
-                elemnt.Text = DateTime.Now.ToString(format);
+                elem.Text = DateTime.Now.ToString(format);
 
                 var timer = new DispatcherTimer { Interval = delay };
 
                 timer.Tick += (_, e) =>
                 {
-                    elemnt.Text = DateTime.Now.ToString(format);
+                    elem.Text = DateTime.Now.ToString(format);
                 };
 
-                elemnt.Unloaded += (_, e) =>
+                elem.Unloaded += (_, e) =>
                 {
                     timer.Stop();
                 };
 
-                elemnt.Loaded += (_, e) =>
+                elem.Loaded += (_, e) =>
                 {
                     timer.Start();
                 };
 
-                Common.Draw(canvas, new Border { Padding = WPF.Padding, Child = elemnt });
+                Common.Draw(canvas, new Border { Padding = WPF.Padding, Child = elem });
             }
 
             return View.Draw(o, draw);

@@ -230,10 +230,10 @@ namespace RallaVia.Drawing
                 var coreEnv = await wlib.Core.Load(o);
                 // A controller on the main window is created only to reach its profile, which
                 // holds the browsing data being cleared, and is closed once it is cleared.
-                var coreCtx = coreEnv.CreateCoreWebView2ControllerOptions();
+                var coreOptions = coreEnv.CreateCoreWebView2ControllerOptions();
 
                 var interop = new System.Windows.Interop.WindowInteropHelper(Self!.MainWindow);
-                var coreCtl = await coreEnv.CreateCoreWebView2ControllerAsync(interop.Handle, coreCtx);
+                var coreCtl = await coreEnv.CreateCoreWebView2ControllerAsync(interop.Handle, coreOptions);
 
                 await coreCtl.CoreWebView2.Profile.ClearBrowsingDataAsync();
                 coreCtl.Close();

@@ -34,9 +34,9 @@ internal record KLite : Software {
     if(regkey?.GetValue("installdir") is null)
       throw new NotAvailable(o, 404, null) { Detail = "there is no K-Lite" };
 
-    KLite ctx = new(){ Version = version, Type = type };
-    o.Emit(new SoftwareFound(ctx));
-    return ctx;
+    KLite lib = new(){ Version = version, Type = type };
+    o.Emit(new SoftwareFound(lib));
+    return lib;
   } // Load()
 
   public record DrawContext(View View) : Render.IContent<Program.IContent>{
@@ -83,12 +83,12 @@ internal record KLite : Software {
            elem.MediaFailed += (a, e) => {
              // An existing file is treated as a playback error retried after 1 s; a missing one as
              // not found.
-             OperationFailed retry = File.Exists(datactx.Source.LocalPath)
+             OperationFailed failure = File.Exists(datactx.Source.LocalPath)
                ? new HRESULT(o, e.ErrorException){
                    Retrydelay = TimeSpan.FromSeconds(1)
                  }
                : new NotFound(o, 404, null){ Detail = "media not found" };
-             o.Cancel(retry);
+             o.Cancel(failure);
            };
            elem.MediaOpened += (a, e) => {
              // Audio-only media is rejected, since this draws video.

@@ -175,13 +175,13 @@ internal record Text(string Content) {
             // Without newlines the text measures as one line, so Height is the height of a single
             // line.
             var FormattedText = WPF.FormattedText(elem, elem.Text.Replace('\n', '\0'));
-            var VisibleLines = Math.Floor(elem.ActualHeight / FormattedText.Height);
+            var TextLines = Math.Floor(elem.ActualHeight / FormattedText.Height);
             // A block shorter than one line still shows one line per page.
-            var TotalLines = Math.Max(1, Math.Floor(Text.RenderSize.Height / FormattedText.Height));
-            var TotalHeight = TotalLines * FormattedText.Height;
+            var PageLines = Math.Max(1, Math.Floor(Text.RenderSize.Height / FormattedText.Height));
+            var PageHeight = PageLines * FormattedText.Height;
 
             // The clip shows whole lines only, so the next page's lines stay hidden.
-            view.Clip = new RectangleGeometry(new(0, 0, elem.ActualWidth, TotalHeight));
+            view.Clip = new RectangleGeometry(new(0, 0, elem.ActualWidth, PageHeight));
             var transform = new TranslateTransform();
             elem.RenderTransform = transform;
             elem.Unloaded += (_, e) => transform.BeginAnimation(TranslateTransform.YProperty, null);
@@ -192,11 +192,11 @@ internal record Text(string Content) {
                 anim.Completed += (_, e) => o.Cancel();
             // Pages needed, from text lines per block lines. With 10 text lines and 4 per block,
             // that is 3 frames, at offsets 0, -4 and -8 line heights.
-            var frames = Math.Ceiling(VisibleLines / TotalLines);
+            var frames = Math.Ceiling(TextLines / PageLines);
             for (var i = 0; i < frames; ++i) {
                 anim.KeyFrames.Add(new DiscreteDoubleKeyFrame {
                     KeyTime = KeyTime.FromPercent(i / frames),
-                    Value = -i * TotalHeight,
+                    Value = -i * PageHeight,
                 });
             }
             var dist = elem.ActualHeight + Text.RenderSize.Height;

@@ -13,7 +13,7 @@ using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace RallaVia.Drawing {
     using Media = LibVLCSharp.Shared.Media;
-    record VLC(LibVLC Core2): Software(Software.PKG.VLC) {
+    record VLC(LibVLC LibVLC): Software(Software.PKG.VLC) {
         public static readonly IContext.LazyLoad<VLC> Lib =new(Load);
         public static VLC Load(IContext o) {
             using var reg=Registry.LocalMachine.OpenSubKey("SOFTWARE\\VideoLAN\\VLC");
@@ -26,25 +26,25 @@ namespace RallaVia.Drawing {
             Core.Initialize(path as string);
             // Options are split on every space, so no option value may contain one. An unset
             // variable gives no options.
-            var self=new LibVLC(o.Get(Variable.RALLAVIA_LIBVLCOPTIONS)?.Split(' ').ToArray()??Array.Empty<string>());
+            var libVLC=new LibVLC(o.Get(Variable.RALLAVIA_LIBVLCOPTIONS)?.Split(' ').ToArray()??Array.Empty<string>());
             if (o.Get(Variable.RALLAVIA_LIBVLCLOGEVENT) is {} logEvent && Format.Bool(logEvent)) {                
                 // An unset or unparsed level falls back to Error. Messages below the level are
                 // dropped.
                 var level=(o.Get(Variable.RALLAVIA_LIBVLCLOGLEVEL) is {} logLevel?Format.Enum<LogLevel>(logLevel):null)??LogLevel.Error;
-                self.Log+=(_,e) => {
+                libVLC.Log+=(_,e) => {
                     if (e.Level<level) return;
                     o.Emit<RenderNotified>(new(e.Message));
                 };
             }
-            var lib=new VLC(self){
+            var lib=new VLC(libVLC){
                 Arch=Software.Kind.X64.Key,
-                Version=self.Version
+                Version=libVLC.Version
             };
             o.Emit<SoftwareFound>(new SoftwareFound(lib));
             return lib;
         }
         public Media Open(Uri uri) {
-            return new Media(Core2,uri.ToString(),FromType.FromLocation);
+            return new Media(LibVLC,uri.ToString(),FromType.FromLocation);
         }
         public MediaPlayer Play(Uri uri) {
             // The player holds its own reference to the media, so this one is released here.
