@@ -61,10 +61,10 @@ internal record Table
             var rowheight = View.Block.Schema.height / (View.Block.Schema.argument.row ?? 1);
             var fontsize = Common.FontSize(View.Block.Schema);
             var interval = View.Block.Schema.argument.page_interval ?? 3;
-            var bg = View.Block.Schema.argument.variable_list?.OrderBy(va => va.index).Select(va => Column(va));
+            var columns = View.Block.Schema.argument.variable_list?.OrderBy(va => va.index).Select(va => Column(va));
             // This fires only when variable_list is absent. An empty list passes and yields grids
             // with no columns.
-            if (bg == null)
+            if (columns == null)
             {
                 throw new InvalidFormat(o)
                 {
@@ -74,8 +74,6 @@ internal record Table
 
             // columns stays a lazy query, so each grid's foreach calls Column again and gets its
             // own column instances. A DataGrid column cannot belong to two grids at once.
-            var columns = bg;
-
             return View.Draw(o, dc =>
             {
                 var flip = new DispatcherTimer
@@ -270,7 +268,7 @@ internal record Table
 
         public void Load(IEnumerable<Row> data)
         {
-            var o = data.Select(row => new Row(row.Dict.ToDictionary(item => item.Key, item =>
+            var rows = data.Select(row => new Row(row.Dict.ToDictionary(item => item.Key, item =>
             {
                 var icon = Icon.FirstOrDefault(va => va.variable_key == item.Key);
                 if (icon != null && item.Value is string val)
@@ -287,12 +285,12 @@ internal record Table
 
                 return item.Value;
             })));
-            Load(o, Block.Schema.argument?.row ?? 1);
+            Load(rows, Block.Schema.argument?.row ?? 1);
         }
 
         public void Load(IEnumerable<IDictionary<string, object>> data)
         {
-            var o = data.Select(row => new Row(row.ToDictionary(item => item.Key, item =>
+            var rows = data.Select(row => new Row(row.ToDictionary(item => item.Key, item =>
             {
                 switch (item.Value)
                 {
@@ -312,7 +310,7 @@ internal record Table
                         return item.Value;
                 }
             })));
-            Load(o);
+            Load(rows);
         }
 
         public void Load(object? data)
