@@ -63,19 +63,19 @@ namespace RallaVia.Drawing
                 // SlideLeft starts one canvas width to the right and moves left into place.
                 // SlideRight does the reverse.
                 animate.From = +canvas.Width;
-                animate.To = 000;
+                animate.To = 0;
                 elem.RenderTransform.BeginAnimation(TranslateTransform.XProperty, animate);
             }
             else if (item.Effect == Program.Effect.SlideRight)
             {
                 animate.From = -canvas.Width;
-                animate.To = 0000;
+                animate.To = 0;
                 elem.RenderTransform.BeginAnimation(TranslateTransform.XProperty, animate);
             }
             else if (item.Effect == Program.Effect.Fade)
             {
-                animate.From = 00000;
-                animate.To = 000001;
+                animate.From = 0;
+                animate.To = 1;
                 elem.BeginAnimation(UIElement.OpacityProperty, animate);
             }
 
@@ -171,7 +171,7 @@ namespace RallaVia.Drawing
             => block.font_prop is IProgram.Skd.Font pp ? WPF.Style(pp) : WPF.Style(block);
         public static System.Windows.Controls.TextBlock TextBlock(this IProgram.Skd.Block block, double fontsize)
         {
-            TextBlock text = new System.Windows.Controls.TextBlock
+            return new System.Windows.Controls.TextBlock
             {
                 Foreground = block.Foreground() ?? System.Windows.SystemColors.HighlightTextBrush,
                 Background = Brushes.Transparent,
@@ -195,14 +195,13 @@ namespace RallaVia.Drawing
                     _ => HorizontalAlignment.Center,
                 },
             };
-            return text;
         }
 
         public static double FontSize(this IProgram.Skd.Block block)
         {
-            var stretch = block.font_prop is IProgram.Skd.Font pp ? WPF.Size(pp) : block is { } pb ? WPF.Size(pb) : WPF.Size(new());
+            var size = block.font_prop is IProgram.Skd.Font pp ? WPF.Size(pp) : block is { } pb ? WPF.Size(pb) : WPF.Size(new());
             // A size of 0 means automatic: the size is derived from the block's box.
-            if (stretch != 0) return stretch;
+            if (size != 0) return size;
             return block.AutoSize();
         }
 
@@ -217,8 +216,7 @@ namespace RallaVia.Drawing
             var elem = TextBlock(block, 1);
             // Empty text is measured as "A" so the width used as a divisor is never zero.
             FormattedText ft = new(text == string.Empty ? "A" : text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(elem.FontFamily, elem.FontStyle, elem.FontWeight, elem.FontStretch), elem.FontSize, elem.Foreground, VisualTreeHelper.GetDpi(elem).PixelsPerDip);
-            var rfs = Math.Min(block.width / ft.Width, block.height / ft.Height);
-            return rfs;
+            return Math.Min(block.width / ft.Width, block.height / ft.Height);
         }
 
         public static string? ContentRead(this IProgram.Skd.Block block)
