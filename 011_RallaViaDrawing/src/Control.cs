@@ -30,7 +30,7 @@ namespace RallaVia.Drawing
         /// <summary>
         /// Null until the first speech event; PlayerKind stays null until device attributes arrive.
         /// </summary>
-        public readonly IContext.Atomic<Volume> AudioVolume = new(null as Volume);
+        public readonly IContext.Atomic<Volume> AudioVolume = new(null);
         public readonly IContext.Atomic<string> PlayerKind = new IContext.Atomic<string>(null);
         public readonly IList<Scene> List = new List<Scene>();
         public readonly Dictionary<int, Scene> Dict = new Dictionary<int, Scene>(2);

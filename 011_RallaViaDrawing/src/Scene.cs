@@ -75,7 +75,7 @@ namespace RallaVia.Drawing {
 
 				// A layout with no blocks yields an empty stream, not a JPEG.
 				if (Dict.Count == 0)
-					return (Stream)new MemoryStream();
+					return new MemoryStream();
 
 				var container = Elem.Value;
 				// This canvas is not hosted in a window, so layout is forced before rendering.

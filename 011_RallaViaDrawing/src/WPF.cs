@@ -63,15 +63,13 @@ namespace RallaVia.Drawing {
         public static FormattedText FormattedText(this System.Windows.Controls.TextBlock elem, double size) {
             // An empty text is measured as "A" so that Width and Height are never zero. AutoSize
             // divides by them.
-            FormattedText ret = new(string.IsNullOrEmpty(elem.Text) ? "A" : elem.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            return new FormattedText(string.IsNullOrEmpty(elem.Text) ? "A" : elem.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                                     new Typeface(elem.FontFamily, elem.FontStyle, elem.FontWeight, elem.FontStretch), size, elem.Foreground, VisualTreeHelper.GetDpi(elem).PixelsPerDip);
-            return ret;
         }
 
         public static FormattedText FormattedText(this System.Windows.Controls.TextBlock elem, string text) {
-            FormattedText ret = new(string.IsNullOrEmpty(text) ? "A" : text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            return new FormattedText(string.IsNullOrEmpty(text) ? "A" : text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                                     new Typeface(elem.FontFamily, elem.FontStyle, elem.FontWeight, elem.FontStretch), elem.FontSize, elem.Foreground, VisualTreeHelper.GetDpi(elem).PixelsPerDip);
-            return ret;
         }
 
         public static FormattedText FormattedText(this System.Windows.Controls.TextBlock elem) {
@@ -100,7 +98,7 @@ namespace RallaVia.Drawing {
                 // means one cycle, and a count below 1 repeats forever. Example: a count of 3 runs
                 // for 3 s.
                 var anim = new System.Windows.Media.Animation.ObjectAnimationUsingKeyFrames() {
-                    RepeatBehavior = (act.Schema.todo.args.flicker_count ?? 1) < 1 ? System.Windows.Media.Animation.RepeatBehavior.Forever : new System.Windows.Media.Animation.RepeatBehavior((double)(act.Schema.todo.args.flicker_count ?? 1d))
+                    RepeatBehavior = (act.Schema.todo.args.flicker_count ?? 1) < 1 ? System.Windows.Media.Animation.RepeatBehavior.Forever : new System.Windows.Media.Animation.RepeatBehavior(act.Schema.todo.args.flicker_count ?? 1d)
                 };
                 anim.KeyFrames.Add(new System.Windows.Media.Animation.DiscreteObjectKeyFrame() { KeyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0d)), Value = System.Windows.Visibility.Visible });
                 anim.KeyFrames.Add(new System.Windows.Media.Animation.DiscreteObjectKeyFrame() { KeyTime = System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.5d)), Value = System.Windows.Visibility.Hidden });
@@ -406,7 +404,7 @@ namespace RallaVia.Drawing {
             // ColorConverter reads four hex digits as #argb, so the channels are rotated the same
             // way as in HtmlColorRGBA. Example: "#1234" parses as A=11, R=22, G=33, B=44 and
             // becomes alpha 44 over red 11, green 22, blue 33.
-            return System.Windows.Media.ColorConverter.ConvertFromString(text) is not object color ? null : ((Func<System.Windows.Media.Color?>)(() => { var temp = (System.Windows.Media.Color)color; return System.Windows.Media.Color.FromArgb(temp.B, temp.A, temp.R, temp.G); })).Invoke();
+            return System.Windows.Media.ColorConverter.ConvertFromString(text) is not System.Windows.Media.Color color ? null : System.Windows.Media.Color.FromArgb(color.B, color.A, color.R, color.G);
         }
 
         public static System.Windows.Media.Color? HtmlColorRGB(this string text) { // #rrggbb
@@ -417,7 +415,7 @@ namespace RallaVia.Drawing {
             // ColorConverter reads eight hex digits as #aarrggbb, so for #rrggbbaa the parsed
             // channels are shifted by one place and are rotated back here. Example: "#11223344"
             // parses as A=11, R=22, G=33, B=44 and becomes A=44, R=11, G=22, B=33.
-            return System.Windows.Media.ColorConverter.ConvertFromString(text) is not object color ? null : ((Func<System.Windows.Media.Color?>)(() => { var temp = (System.Windows.Media.Color)color; return System.Windows.Media.Color.FromArgb(temp.B, temp.A, temp.R, temp.G); })).Invoke();
+            return System.Windows.Media.ColorConverter.ConvertFromString(text) is not System.Windows.Media.Color color ? null : System.Windows.Media.Color.FromArgb(color.B, color.A, color.R, color.G);
         }
 
         public static System.Windows.Media.Color? HtmlColor(this string text) {
@@ -548,12 +546,9 @@ namespace RallaVia.Drawing {
 
         public static Photo.Orientation Orientation(this System.Windows.Media.Imaging.BitmapMetadata metadata) { // Metadata > Orientation (int) code
             const string tag = "System.Photo.Orientation";
-            return (((Func<object?>)(() =>
-            {
-                // The tag is optional in image metadata. Querying only when it is present avoids
-                // asking for an absent path.
-                return metadata.ContainsQuery(tag) ? metadata.GetQuery(tag) : null;
-            }))()) is not Object code ? Photo.Orientation.Unknown : (Photo.Orientation)(ushort)code;
+            // The tag is optional in image metadata. Querying only when it is present avoids
+            // asking for an absent path.
+            return (metadata.ContainsQuery(tag) ? metadata.GetQuery(tag) : null) is not Object code ? Photo.Orientation.Unknown : (Photo.Orientation)(ushort)code;
         }
     }
 }
