@@ -36,7 +36,7 @@ record V4 : IFetch
 		using var    c  = new HttpClient(h,disposeHandler:false){ Timeout = Timeout(o,query) };
 
 		if (!query.Headers.Contains("X-Request-ID"))
-			query.Headers.Add("X-Request-ID", ((CloudEvent)o.Event).Id.ToString());
+			query.Headers.Add("X-Request-ID", o.Event.Id.ToString());
 
 		if (query.Options.TryGetValue(IFetch.Job,out var i))
 			lock (this)
@@ -53,7 +53,7 @@ record V4 : IFetch
 
 			var r = await c.SendAsync(j,HttpCompletionOption.ResponseHeadersRead,o.Cancellation());
 
-			o.Emit<HTTPReceived>(new (r.StatusCode, DateTimeOffset.Now - ((CloudEvent)o.Event).Time));
+			o.Emit<HTTPReceived>(new (r.StatusCode, DateTimeOffset.Now - o.Event.Time));
 
 			return r;
 		}

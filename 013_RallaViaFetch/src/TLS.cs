@@ -9,14 +9,11 @@ namespace RallaVia.Fetch;
 
 record TLS
 {
-	public  TLS() {}
-	protected TLS(TLS original) {}
-
 	public static Func<HttpRequestMessage,X509Certificate2,X509Chain,System.Net.Security.SslPolicyErrors,bool> CertificateValidator(IContext o)
 	{
 		return (req,cer,chain,err)=>
 		{
-			if (err != 0) o.Emit<HTTPUntrusted>(new HTTPUntrusted(err.ToString(),new { Chain = chain?.ChainStatus.Select(s => s.Status.ToString()) }));
+			if (err != System.Net.Security.SslPolicyErrors.None) o.Emit<HTTPUntrusted>(new HTTPUntrusted(err.ToString(),new { Chain = chain?.ChainStatus.Select(s => s.Status.ToString()) }));
 
 			return true;
 		};
