@@ -13,8 +13,6 @@ namespace RallaVia.Fetch;
 
 public record Component
 {
-	public        Component() {}
-	protected     Component(Component original) {}
 	public static readonly IComponent V4 = new V4();
 }
 
@@ -22,8 +20,6 @@ record V4 : IFetch
 {
 	public readonly Dictionary<string,IContext> JobQueue = new();
 
-	public        V4() {}
-	protected     V4(V4 original) => JobQueue = original.JobQueue;
 	public async  Task<HttpResponseMessage> Fetch(IContext a, HttpRequestMessage query)
 	{
 		var          o  = IContext.Emit<HTTPSending>(a,new HTTPSending(query.Method.ToString(),query.RequestUri?.ToString() ?? "/"));
