@@ -12,10 +12,8 @@ using Channel = IBackend4.ApiV3EdgeDevSrpChannel;
 using ChArea = IBackend4.ApiV3EdgeDevSrpChannelArea;
 using ChGrp = IBackend4.ApiV3EdgeDevSrpChannelAreaGroup;
 using DevCommand = IBackend4.ApiV3MQTTDevCommand;
-using Identification = Proto.Scms.V3.Vision.Sense.SourceCamera;
 using Mode = IBackend4.ApiV3EdgeDevAttributePeopleVision;
 using Sensor = RallaVia.PeopleVision.Sensor;
-using Release = Proto.Scms.V3.Vision.Sense.ServerInfoReply;
 using Report = IBackend4.ApiV3EdgeDevSrpQuery;
 using Sense = Proto.Scms.V3.Vision.Sense;
 using State = IBackend4.ApiV3EdgeDevSrpState;
@@ -103,7 +101,7 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
         ? e.Data.List
         : e.Data.List.Where((item) => item.AreaGroupId == e.Data.Conn.AreaGroup);
 
-      var reports = list.Aggregate(
+      var sum = list.Aggregate(
         new Sense.EntryGroup
         {
           TotalMinusInOut = 0,
@@ -123,7 +121,7 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
 
       if (list.Any()) app
         .Next(e)
-        .Emit(new PeopleVisionCounted(e.Data.Conn, reports));
+        .Emit(new PeopleVisionCounted(e.Data.Conn, sum));
     });
 
     app.On<PeopleVisionCounted>((_, e) =>
@@ -131,8 +129,7 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
       IEnumerable<Sensor.Value> val = Sensor
         .Value(e.Data.With, e.Time);
 
-      IContext<PeopleVisionCounted> ctx = app.Next(e);
-      act.Evaluate(ctx, val);
+      act.Evaluate(app.Next(e), val);
     });
   }
 
@@ -141,14 +138,12 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
   {
     app.On<DeviceTerminated>((_, e) =>
     {
-      IContext<DeviceTerminated> ctx = app.Next(e);
-      conf.Drop(ctx);
+      conf.Drop(app.Next(e));
     });
 
     app.On<ProgramScheduled>((_, e) =>
     {
-      IContext<ProgramScheduled> ctx = app.Next(e);
-      conf.Find(ctx);
+      conf.Find(app.Next(e));
     });
 
     app.On<HeartbeatReceived>((_, e) =>
@@ -321,7 +316,7 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
   static PeopleVision PeopleVision(Mode prop)
   {
     string http, ws;
-    int port, port2;
+    int ssoPort, defaultPort;
     string host;
 
     bool secure;
@@ -330,20 +325,20 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
     http = secure ? "https" : "http";
     ws = secure ? "wss" : "ws";
 
-    port = 60001;
-    port2 = secure ? 4458 : 6089;
+    ssoPort = 60001;
+    defaultPort = secure ? 4458 : 6089;
 
     host = string.IsNullOrEmpty(prop.host)
       ? "127.0.0.1"
       : new UriBuilder(prop.host).Uri.Host;
 
     return new PeopleVision(new UriBuilder(http, host,
-      prop.port ?? port2).Uri)
+      prop.port ?? defaultPort).Uri)
     {
       RetryDelay = TimeSpan.FromSeconds(60),
 
-      WebSocket = new UriBuilder(ws, host, prop.ws_port ?? prop.port ?? port2).Uri,
-      ServerSSO = new UriBuilder(http, host, port).Uri,
+      WebSocket = new UriBuilder(ws, host, prop.ws_port ?? prop.port ?? defaultPort).Uri,
+      ServerSSO = new UriBuilder(http, host, ssoPort).Uri,
 
       Username = prop.username,
       Password = prop.password,
