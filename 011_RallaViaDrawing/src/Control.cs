@@ -30,7 +30,7 @@ namespace RallaVia.Drawing
         /// <summary>
         /// Null until the first speech event; PlayerKind stays null until device attributes arrive.
         /// </summary>
-        public readonly IContext.Atomic<Volume> AudioVolume = new(null as Volume);
+        public readonly IContext.Atomic<Volume> AudioVolume = new(null);
         public readonly IContext.Atomic<string> PlayerKind = new IContext.Atomic<string>(null);
         public readonly IList<Scene> List = new List<Scene>();
         public readonly Dictionary<int, Scene> Dict = new Dictionary<int, Scene>(2);
@@ -230,10 +230,10 @@ namespace RallaVia.Drawing
                 var coreEnv = await wlib.Core.Load(o);
                 // A controller on the main window is created only to reach its profile, which
                 // holds the browsing data being cleared, and is closed once it is cleared.
-                var coreCtx = coreEnv.CreateCoreWebView2ControllerOptions();
+                var coreOptions = coreEnv.CreateCoreWebView2ControllerOptions();
 
                 var interop = new System.Windows.Interop.WindowInteropHelper(Self!.MainWindow);
-                var coreCtl = await coreEnv.CreateCoreWebView2ControllerAsync(interop.Handle, coreCtx);
+                var coreCtl = await coreEnv.CreateCoreWebView2ControllerAsync(interop.Handle, coreOptions);
 
                 await coreCtl.CoreWebView2.Profile.ClearBrowsingDataAsync();
                 coreCtl.Close();

@@ -13,8 +13,6 @@ namespace RallaVia.Fetch;
 
 public record Component
 {
-	public        Component() {}
-	protected     Component(Component original) {}
 	public static readonly IComponent V4 = new V4();
 }
 
@@ -22,8 +20,6 @@ record V4 : IFetch
 {
 	public readonly Dictionary<string,IContext> JobQueue = new();
 
-	public        V4() {}
-	protected     V4(V4 original) => JobQueue = original.JobQueue;
 	public async  Task<HttpResponseMessage> Fetch(IContext a, HttpRequestMessage query)
 	{
 		var          o  = IContext.Emit<HTTPSending>(a,new HTTPSending(query.Method.ToString(),query.RequestUri?.ToString() ?? "/"));
@@ -36,7 +32,7 @@ record V4 : IFetch
 		using var    c  = new HttpClient(h,disposeHandler:false){ Timeout = Timeout(o,query) };
 
 		if (!query.Headers.Contains("X-Request-ID"))
-			query.Headers.Add("X-Request-ID", ((CloudEvent)o.Event).Id.ToString());
+			query.Headers.Add("X-Request-ID", o.Event.Id.ToString());
 
 		if (query.Options.TryGetValue(IFetch.Job,out var i))
 			lock (this)
@@ -53,7 +49,7 @@ record V4 : IFetch
 
 			var r = await c.SendAsync(j,HttpCompletionOption.ResponseHeadersRead,o.Cancellation());
 
-			o.Emit<HTTPReceived>(new (r.StatusCode, DateTimeOffset.Now - ((CloudEvent)o.Event).Time));
+			o.Emit<HTTPReceived>(new (r.StatusCode, DateTimeOffset.Now - o.Event.Time));
 
 			return r;
 		}
