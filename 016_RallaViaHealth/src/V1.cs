@@ -31,9 +31,7 @@ namespace RallaVia.Health
 
             o.Loop(async () =>
             {
-                var @object = Counter.Next();
-
-                o.Emit(new HealthReported(@object));
+                o.Emit(new HealthReported(Counter.Next()));
 
                 // Waiting last sends the first reading at once, then one each minute.
                 await o.Wait(FromSeconds(60));
@@ -44,9 +42,7 @@ namespace RallaVia.Health
         {
             app.On<ClientInitializing>(TaskScheduler.Default, (_, e) =>
             {
-                var cx = ((IContext)app).Context(e);
-
-                Enable(cx!);
+                Enable(app.Context(e));
             });
         }
     }
