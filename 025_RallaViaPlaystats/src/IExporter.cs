@@ -78,8 +78,8 @@ internal interface IExporter {
     public bool Peek(IContext o, [MaybeNullWhen(false)] out FileInfo info) {
       lock (this) {
         var files = Directory(o).EnumerateFiles();
-        var sort1 = files.OrderBy(e => e.Name);
-        info = sort1.FirstOrDefault();
+        var sorted = files.OrderBy(e => e.Name);
+        info = sorted.FirstOrDefault();
         return info != null;
       }
     }
@@ -131,16 +131,16 @@ internal interface IExporter {
     public Job? Find(IContext o) {
       lock (this) {
         var value = Open(o).Find(o);
-        var nowd = DateTimeOffset.Now.Date;  // today's first instant
+        var today = DateTimeOffset.Now.Date;  // today's first instant
         // With nothing saved, the job is yesterday: from its first instant to one millisecond
         // before today's first instant.
         if (value == null) {
-          var begn = nowd.Date.AddDays(-1);
-          return new() { Begin = begn, End = begn.AddDays(1).AddMilliseconds(-1) };
+          var begin = today.Date.AddDays(-1);
+          return new() { Begin = begin, End = begin.AddDays(1).AddMilliseconds(-1) };
         }
-        else if (value.Last.Begin.AddDays(1) < nowd) {
-          var begn = value.Last.Begin.Date.AddDays(1);
-          return new() { Begin = begn, End = begn.AddDays(1).AddMilliseconds(-1) };
+        else if (value.Last.Begin.AddDays(1) < today) {
+          var begin = value.Last.Begin.Date.AddDays(1);
+          return new() { Begin = begin, End = begin.AddDays(1).AddMilliseconds(-1) };
         }
         return null;
       }
@@ -149,10 +149,9 @@ internal interface IExporter {
     /// <summary>Remembers the last exported day.</summary>
     public Job? Save(IContext o, Job next) {
       lock (this) {
-        var last = DateTimeOffset.Now.Date;  // today's first instant
-        var val2 = new JobModel { Last = next };
-        var val1 = Open(o).Save(o, val2);
-        return val1?.Last;
+        var model = new JobModel { Last = next };
+        var saved = Open(o).Save(o, model);
+        return saved?.Last;
       }
     }
 
@@ -161,10 +160,10 @@ internal interface IExporter {
         var time = o.Service<IConfig4<IBackend4.ApiV3EdgeDevAttribute>>().Find(o)?.playstats_upload_time;
         // Without a configured upload time, the wait ends one minute past midnight.
         var span = (time != null ? Format.Timeval(time) : default(TimeSpan?)) ?? TimeSpan.FromMinutes(1);
-        var next = DateTimeOffset.Now;  // now
-        var morn = next.Date.AddDays(1);  // tomorrow's first instant
+        var now = DateTimeOffset.Now;
+        var morn = now.Date.AddDays(1);  // tomorrow's first instant
         // For example, at 22:00 with an upload time of 02:30, the wait is 4.5 hours.
-        var wait = morn.Add(span) - next;  // from now until the upload time
+        var wait = morn.Add(span) - now;  // from now until the upload time
         o.Emit(new PlaystatsWaiting(wait, "next time to export"));
         return o.Wait(wait);
       }
