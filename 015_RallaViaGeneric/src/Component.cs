@@ -11,7 +11,7 @@ public record Component : IComponent
     public void Setup(IExpress app)
     {
         // Fetched from the context for the playstats export settings read below.
-        var control = ((IContext)app).Get<Config5.IControl>();
+        var control = app.Get<Config5.IControl>();
         app.Use<License.IControl>(new LicenseV3());
         app.Use<Interaction.IControl>(new InteractionV3());
         app.Use<RallaVia.Watchdog.IControl>(Watchdog.Component.V4);

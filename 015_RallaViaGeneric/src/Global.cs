@@ -506,7 +506,7 @@ namespace RallaVia.Generic
         public static DateTimeOffset? GetDateTimeOffsetOr(this DbDataReader cursor, string name)
         {
             return cursor.IsDBNull(name) == true ? null :
-                cursor.GetDateTimeOffset(name) as DateTimeOffset?;
+                cursor.GetDateTimeOffset(name);
         }
 
         /// <summary>
@@ -515,9 +515,8 @@ namespace RallaVia.Generic
         /// </summary>
         public static DateTimeOffset GetDateTimeOffset(this DbDataReader cursor, string name)
         {
-            var value = Format.RFC3339(cursor.GetString(name)) ??
+            return Format.RFC3339(cursor.GetString(name)) ??
                 throw new InvalidDataException("fail to parse TIMESTAMPZ field to RFC3339");
-            return (DateTimeOffset)value;
         }
 
         public static string? GetStringOr(this DbDataReader cursor, string name)

@@ -84,7 +84,7 @@ internal partial record HealthV2
       .Select(p=>new ProcessUsage(p))
       .OrderByDescending(p=>p.Size)
       .Take(5)
-      .ToDictionary(p=>p.Name,p=>(object)Byte(p.Size)));
+      .ToDictionary(p=>p.Name,p=>Byte(p.Size)));
   }
   [SupportedOSPlatform("windows")]record CounterWin64:CounterBased
   {
@@ -92,15 +92,13 @@ internal partial record HealthV2
     {
       // The instance name is the process name, so with several processes of the same name the
       // counter may read a sibling instance rather than this one.
-      var value=new PerformanceCounter("Process","Working Set - Private",proc.ProcessName);
+      var workingSet=new PerformanceCounter("Process","Working Set - Private",proc.ProcessName);
       var cpu=new PerformanceCounter("Process","% Processor Time",proc.ProcessName);
-      var ret=new CounterWin64
+      return new CounterWin64
       {
-        CurrentPrivateWorkingSet=new CounterValue(Default.CurrentPrivateWorkingSet.Name,()=>Byte(value.NextValue())),
+        CurrentPrivateWorkingSet=new CounterValue(Default.CurrentPrivateWorkingSet.Name,()=>Byte(workingSet.NextValue())),
         CurrentCPU=new CounterValue(Default.CurrentCPU.Name,()=>Percentage(cpu.NextValue())),
       };
-
-      return ret;
     }
     public static ICounter Build()
     {

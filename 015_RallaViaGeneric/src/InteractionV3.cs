@@ -367,8 +367,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
         {
             var now = DateTimeOffset.Now;
             // The result is negative once the period has passed.
-            var time = Event.Time + duration - now;
-            return time;
+            return Event.Time + duration - now;
         }
 
         public bool End(IContext o)
@@ -657,7 +656,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
                 var list = Enumerable.Empty<SensorPoint>();
 
                 var blk = elem.Block(Self.Schema.then.block_id);
-                var lsb = blk?.Schema.argument
+                var points = blk?.Schema.argument
                     ?.content_list
                     ?.SelectMany(item =>
                         item.speech_format_variable_list?.Select(va => new SensorPoint(va))
@@ -667,7 +666,7 @@ internal record InteractionV3 : IComponent, Interaction.IControl
                         list)
                     .DistinctBy(pt => pt.Key);
 
-                Pts = lsb ?? Pts;
+                Pts = points ?? Pts;
             }
 
             // When no variables are found, the sensor and output named in the action arguments

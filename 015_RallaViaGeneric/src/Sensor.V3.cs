@@ -40,8 +40,8 @@ record SensorV3 : IComponent, Sensor.ICache
 			{
 				// Keeps the entry with the newer timestamp; on equal timestamps the incoming value
 				// replaces the stored one, and older incoming values are ignored.
-				if (!this.Dict.TryGetValue(i.Key, out var k)) { this.Dict.TryAdd(i.Key, i.Value); }
-				else if (k.At <= i.Value.At) { this.Dict[i.Key] = i.Value; }
+				if (!this.Dict.TryGetValue(i.Key, out var stored)) { this.Dict.TryAdd(i.Key, i.Value); }
+				else if (stored.At <= i.Value.At) { this.Dict[i.Key] = i.Value; }
 			}
 		}
 
@@ -222,8 +222,7 @@ HTTPAPI()
 				IEnumerable<Sensor.Value> data;
 				{
 					var json = await req.Json(o);
-					var tmp = Build(json, o.Event.Time) ?? throw new InvalidFormat(o) { Detail = "malformed json body" };
-					data = tmp;
+					data = Build(json, o.Event.Time) ?? throw new InvalidFormat(o) { Detail = "malformed json body" };
 				}
 				var control = o.Get<RallaVia.Interaction.IControl>();
 				// Accept filters the values; if it rejects them all, the request fails and the
@@ -243,7 +242,7 @@ HTTPAPI()
 				await (await req.Identity(o)).Determine(o, Sensor.SelectSensors);
 
 				var list = o.Get<Sensor.ICache>().Get();
-				await res.Json(o, list.Select(item => new { item.At, item.Sensor, item.Output, Data = (object)item.Data }));
+				await res.Json(o, list.Select(item => new { item.At, item.Sensor, item.Output, Data = item.Data }));
 			});
 			http.Get(Sensor.SelectSensorsRPC, static async (IContext o, Web.IQuery req, Web.IReply res) =>
 			{
