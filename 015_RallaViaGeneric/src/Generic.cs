@@ -28,10 +28,10 @@ internal static class PlaystatsExtensions
 		end = end > job.End ? job.End : end;
 		var begin = log.start_reason.trigger_at;
 		begin = begin < job.Begin ? job.Begin : begin;
-		var cral = end - begin;
+		var overlap = end - begin;
 		// Clipped to the job window; zero or negative overlap yields null, e.g. played 09:50-10:20
 		// with job from 10:00 gives 20 minutes.
-		return cral > TimeSpan.Zero ? cral : default(TimeSpan?);
+		return overlap > TimeSpan.Zero ? overlap : default(TimeSpan?);
 	}
 }
 internal record PrinterV1 : IComponent, Printer.ICollect

@@ -85,8 +85,8 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
 
             return await reader.Select(() => new Playlog.Record(reader.GetString("log_id"))
             {
-                start_reason = new(reader.GetString("start_by"), reader.GetDateTimeOffset("start_at")) { evt = reader.GetStringOr("evt_sid") is string xsid ? new Playlog.Record<object>(xsid) : null },
-                end_reason = (reader.GetDateTimeOffsetOr("end_at"), reader.GetStringOr("end_by")) is (DateTimeOffset xdt, string xby) ? new(xby, xdt) { evt = reader.GetStringOr("evt_eid") is string xeid ? new Playlog.Record<object>(xeid) : null } : null,
+                start_reason = new(reader.GetString("start_by"), reader.GetDateTimeOffset("start_at")) { evt = reader.GetStringOr("evt_sid") is string startEventId ? new Playlog.Record<object>(startEventId) : null },
+                end_reason = (reader.GetDateTimeOffsetOr("end_at"), reader.GetStringOr("end_by")) is (DateTimeOffset endAt, string endBy) ? new(endBy, endAt) { evt = reader.GetStringOr("evt_eid") is string endEventId ? new Playlog.Record<object>(endEventId) : null } : null,
                 correlation_id = reader.GetStringOr("correlation_id"),
                 prog_id = reader.GetUInt64Or("prog_id"),
                 prog_name = reader.GetStringOr("prog_name"),
@@ -520,15 +520,15 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
         // configuration. Inside this block prop is therefore non-null.
         if (e.event_data > prop?.TimedataMaxCount)
         {
-            const ulong X = 10;
+            const ulong Divisor = 10;
             // A tenth of the limit is removed per pass, with a minimum of 1. For example, a limit
             // of 5000 removes 500, and a limit of 5 removes 1.
-            var max = Math.Max(prop.TimedataMaxCount / X, 1ul);
+            var max = Math.Max(prop.TimedataMaxCount / Divisor, 1ul);
 
             using (var cmd = Global.RecordRecycle<object>(db, max))
             {
-                var xee = await cmd.ExecuteNonQueryAsync(o.Cancellation());
-                o.Emit(new PlaylogCleaned(xee, "event_data") { Reason = "too many records" });
+                var count = await cmd.ExecuteNonQueryAsync(o.Cancellation());
+                o.Emit(new PlaylogCleaned(count, "event_data") { Reason = "too many records" });
             } /// using
         } /// if
     } /// Recycle()
@@ -552,8 +552,8 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
 
         using (var cmd = Global.RecordRecycle<object>(db, to))
         {
-            var xee = await cmd.ExecuteNonQueryAsync(o.Cancellation());
-            o.Emit(new PlaylogCleaned(xee, "event_data") { To = to });
+            var count = await cmd.ExecuteNonQueryAsync(o.Cancellation());
+            o.Emit(new PlaylogCleaned(count, "event_data") { To = to });
         } /// using
 
         // Play logs use their own retention, RecordRecycle, measured from the same now, so both
@@ -562,8 +562,8 @@ internal record PlaylogV4: Playlog4.IControl, IComponent
 
         using (var cmd = Global.RecordRecycle(db, to))
         {
-            var xee = await cmd.ExecuteNonQueryAsync(o.Cancellation());
-            o.Emit(new PlaylogCleaned(xee, "play_logs") { To = to });
+            var count = await cmd.ExecuteNonQueryAsync(o.Cancellation());
+            o.Emit(new PlaylogCleaned(count, "play_logs") { To = to });
         } /// using
 
         #pragma warning restore IDE0037
