@@ -203,7 +203,7 @@ internal record PlayerV4 : IComponent, Player.IControl
 		Setup(app, app.Get<Web.IListen>());
 
 		app.Get<Dispatch.IControl>().Handle(
-		(Dispatch.Type)1,
+		Dispatch.Type.DirectoryDownload,
 		async (o, a) =>
 		{
 			// While a background-mode source is scheduled, dispatched program jobs are refused.
