@@ -217,14 +217,11 @@ internal record ControlV4: Program.IControl, IComponent
         {
             if(running?.Cancelled()??true) return;
 
-            var id1 = ((Program.IElement<IProgram.Skd.Program>?)Current)?
-                      .Schema.id;
-            var id2 = ((Program.IElement<IProgram.Skd.Program>)parm.b)
-                      .Schema.id;
+            var id1 = Current?.Schema.id;
+            var id2 = parm.b.Schema.id;
             // Jumping to the item already on screen is ignored unless the trigger's interaction
             // sets replay.
-            if(id1 == id2 && !(((Program.IElement<IProgram.Skd.Interaction>?)
-                                parm.a?.Base.Elem)?.Schema.todo
+            if(id1 == id2 && !(parm.a?.Base.Elem?.Schema.todo
                                .args.replay??false))
                 return;
 
@@ -374,8 +371,7 @@ internal record ControlV4: Program.IControl, IComponent
         app.On<ProgramPlayed>(TaskScheduler.Default,
                 (_, e) =>
                 {
-                    var id = ((Program.IElement<IProgram.Skd.Program>)
-                              e.Data.Elem).Schema.id;
+                    var id = e.Data.Elem.Schema.id;
                     // Consecutive plays of the same item are reported only once.
                     if(reported.Set(id, out var last) && last == id)
                         return Task.CompletedTask;

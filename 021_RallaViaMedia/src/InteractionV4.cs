@@ -54,7 +54,7 @@ namespace RallaVia.Media {
       // 找到事件對接
       {
         // Matches on both name and type. Stays null when no event matches.
-        this.Event = ((Program.IElement<IProgram.Skd>)proj.Root).Schema.event_list.FirstOrDefault(find
+        this.Event = proj.Root.Schema.event_list.FirstOrDefault(find
           => this.Schema.on.evt == find.name
           && this.Schema.on.type == find.type);
       }

@@ -41,8 +41,8 @@ namespace RallaVia.Media
             then        =  new List<Interaction.IElement>();
             type        =  (Program.Type)Schema.prog_type_id;
             size        =  new Render.Size<int>() { h = Schema.height, w = Schema.width };
-            // The schema duration is read in seconds from the Prog view of the schema.
-            duration    =  TimeSpan.FromSeconds(((IProgram.Skd.Prog)Schema).duration);
+            // The schema duration is in seconds.
+            duration    =  TimeSpan.FromSeconds(Schema.duration);
             // A 1x1 program with id 1 is treated as virtual.
             isVirtual   =  Schema.id == 1 && Schema.height == 1 && Schema.width == 1;
         }

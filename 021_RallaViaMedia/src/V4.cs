@@ -73,7 +73,7 @@ internal record ScheduleV4 : Program.ISchedule
   public TimeSpan? Arrival(DateTimeOffset dt) =>
     StartTime > dt.TimeOfDay && StartTime != TimeSpan.MaxValue ?
     StartTime - dt.TimeOfDay :
-    (DateTimeOffset)dt.Date.AddDays(1) - dt;
+    dt.Date.AddDays(1) - dt;
 
   /// <summary>
   /// Null when the schedule has no end time or ends at midnight, because it then runs to the end of
