@@ -121,10 +121,10 @@ namespace RallaVia.Media {
       if (this.Schema.then.block_id != null) {
         // The block overload assigns Execute for playlist actions first. The Signage branch below
         // may replace it.
-        var sched = proj.Block(this.Schema.then.block_id);
-        sched?.Then.Add(this);
-        if (sched != null) {
-          Bind(o, sched);
+        var block = proj.Block(this.Schema.then.block_id);
+        block?.Then.Add(this);
+        if (block != null) {
+          Bind(o, block);
         }
       }
       if (this.Schema.then.prog_id != null) {
@@ -469,8 +469,7 @@ namespace RallaVia.Media {
       private Task Pop(
         Interaction.IElement.Callback<IProgram.Skd.Block.SpeechText> cb) {
         lock (this) {
-          var pop = this.queue.FirstOrDefault();
-          var (o, contents) = pop;
+          var (o, contents) = this.queue.FirstOrDefault();
 
           // An empty queue yields the default tuple, with both parts null. The chain ends here,
           // unfocusing and cancelling the last running context.

@@ -191,18 +191,18 @@ namespace RallaVia.Media
             }
 
             // Program-level interactions are bound in index order.
-            foreach (var give in Schema.interact_list.OrderBy(i => i.index))
+            foreach (var interact in Schema.interact_list.OrderBy(i => i.index))
             {
-                var g = new InteractionV4(give);
-                g.Bind(o, this);
+                var interaction = new InteractionV4(interact);
+                interaction.Bind(o, this);
             }
 
             // Block-level interactions are bound after the program-level ones. This must stay
             // after Dict is built, because Interactive() reads its blocks.
-            foreach (var give in Interactive())
+            foreach (var interact in Interactive())
             {
-                var g = new InteractionV4(give);
-                g.Bind(o, this);
+                var interaction = new InteractionV4(interact);
+                interaction.Bind(o, this);
             }
         }
         public void Bind(IContext o)
