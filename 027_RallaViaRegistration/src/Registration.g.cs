@@ -18,7 +18,7 @@ internal record Config : IComponent
   public void Setup(IExpress app)
   {
     var cfg4 = app.Service<IConfig4>();
-    var origin = app.Service<IPassedKey<MQTTPASSWORD>>();
+    var cipher = app.Service<IPassedKey<MQTTPASSWORD>>();
 
     app.Use<ApiV3EdgeRegistration>(
         cfg4.JSON<ApiV3EdgeRegistration>(
@@ -27,13 +27,13 @@ internal record Config : IComponent
           {
             R = (o, prop) =>
             {
-              var password = origin.Decrypt(prop.mqtt_password ?? string.Empty);
+              var password = cipher.Decrypt(prop.mqtt_password ?? string.Empty);
 
               return prop with { mqtt_password = password };
             },
             W = (o, prop) =>
             {
-              var password = origin.Encrypt(prop.mqtt_password ?? string.Empty);
+              var password = cipher.Encrypt(prop.mqtt_password ?? string.Empty);
 
               return prop with { mqtt_password = password };
             }
@@ -81,9 +81,7 @@ internal record V4 : IControl, IComponent
   {
     while (true) try
     {
-      var cert = await Register(o, info);
-
-      return cert;
+      return await Register(o, info);
     }
     catch (OperationCanceledException)
     {
@@ -103,7 +101,7 @@ internal record V4 : IControl, IComponent
 
   private static async Task<ApiV3EdgeRegistration> Register(IContext o, DeviceInformation info)
   {
-    var cert = await o.Service<IBackend4>().Fetch(
+    return await o.Service<IBackend4>().Fetch(
       o,
       new ApiV3EdgeRegisterQueryCert()
       {
@@ -118,8 +116,6 @@ internal record V4 : IControl, IComponent
         app_flavor = o.Get(IExpress.RALLAVIA_APPFLAVOR)
       }
     );
-
-    return cert;
   }
 
   public async Task<ApiV3EdgeRegistration> Register(IContext o)
