@@ -139,8 +139,8 @@ internal record PlayerV4 : IComponent, Player.IControl
 		{
 			await o.Get<License.IControl>().Validate(o);
 
-			var	current		= DateTimeOffset.Now;
-			var (n, wait)	= a.Find(current);
+			var	now			= DateTimeOffset.Now;
+			var (n, wait)	= a.Find(now);
 
 			if (Current(n) is {} program)
 				o.Emit(new ProgramBeginning(program));

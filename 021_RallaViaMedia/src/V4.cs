@@ -194,21 +194,21 @@ internal record SourceV4 : Program.ISource
   {
     var (scheduled, scheduling) = List(dt);
     Program.ISchedule?
-      first_schedul = scheduled.FirstOrDefault(),
+      first_scheduled = scheduled.FirstOrDefault(),
       first_scheduling = scheduling.FirstOrDefault();
     TimeSpan?
-      remain = first_schedul?.Remain(dt),
+      remain = first_scheduled?.Remain(dt),
       arrival = first_scheduling?.Arrival(dt);
 
     // Returns the active schedule, or null, with the smaller of its remaining time and the next
     // arrival. A tie goes to arrival. With neither, it waits until midnight.
     return (remain, arrival) switch
     {
-      (null, null) => (first_schedul, dt.Date.AddDays(1) - dt),
-      ({ } _, null) => (first_schedul, remain),
-      (null, { } _) => (first_schedul, arrival),
+      (null, null) => (first_scheduled, dt.Date.AddDays(1) - dt),
+      ({ } _, null) => (first_scheduled, remain),
+      (null, { } _) => (first_scheduled, arrival),
       ({ } r, { } a) =>
-        r < a ? (first_schedul, remain) : (first_schedul, arrival),
+        r < a ? (first_scheduled, remain) : (first_scheduled, arrival),
     };
   }
 
