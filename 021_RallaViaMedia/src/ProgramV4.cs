@@ -41,8 +41,8 @@ namespace RallaVia.Media
             then        =  new List<Interaction.IElement>();
             type        =  (Program.Type)Schema.prog_type_id;
             size        =  new Render.Size<int>() { h = Schema.height, w = Schema.width };
-            // The schema duration is read in seconds from the Prog view of the schema.
-            duration    =  TimeSpan.FromSeconds(((IProgram.Skd.Prog)Schema).duration);
+            // The schema duration is in seconds.
+            duration    =  TimeSpan.FromSeconds(Schema.duration);
             // A 1x1 program with id 1 is treated as virtual.
             isVirtual   =  Schema.id == 1 && Schema.height == 1 && Schema.width == 1;
         }
@@ -191,18 +191,18 @@ namespace RallaVia.Media
             }
 
             // Program-level interactions are bound in index order.
-            foreach (var give in Schema.interact_list.OrderBy(i => i.index))
+            foreach (var interact in Schema.interact_list.OrderBy(i => i.index))
             {
-                var g = new InteractionV4(give);
-                g.Bind(o, this);
+                var interaction = new InteractionV4(interact);
+                interaction.Bind(o, this);
             }
 
             // Block-level interactions are bound after the program-level ones. This must stay
             // after Dict is built, because Interactive() reads its blocks.
-            foreach (var give in Interactive())
+            foreach (var interact in Interactive())
             {
-                var g = new InteractionV4(give);
-                g.Bind(o, this);
+                var interaction = new InteractionV4(interact);
+                interaction.Bind(o, this);
             }
         }
         public void Bind(IContext o)
