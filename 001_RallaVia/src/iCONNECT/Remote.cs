@@ -60,15 +60,15 @@ public record Remote: IRemote, IComponent {
     var plist = await ApiPlaylist(o, query);
     var fd = o.Service<HTTP.IFetch>();
     var L = new List<ApiPlaylistReplyItem>();
-    foreach (var tem in plist.List) {
+    foreach (var item in plist.List) {
       // One HEAD request per item, sent one after another, so the item's file is not downloaded to
       // learn its size.
-      using var req = new HttpRequestMessage(HttpMethod.Head, tem.filePath);
+      using var req = new HttpRequestMessage(HttpMethod.Head, item.filePath);
       using var res = await fd.Fetch(o, req);
       // A failed request or missing Content-Length keeps the server's fileSize; a reply of 1048576
       // bytes replaces it with 1048576.
-      if (!res.IsSuccessStatusCode) L.Add(tem);
-      else L.Add(tem with { fileSize = res.Content.Headers.ContentLength ?? tem.fileSize });
+      if (!res.IsSuccessStatusCode) L.Add(item);
+      else L.Add(item with { fileSize = res.Content.Headers.ContentLength ?? item.fileSize });
     }
     return new(L);
   }

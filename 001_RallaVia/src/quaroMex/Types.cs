@@ -136,9 +136,9 @@ public record Playitem(ApiPlaylistReplyItem Got) {
                     TimeToLive = v.TimeToLive,
                     GroupName = "quaroMex",
                     CheckSum = stream => {
-                        using MD5 mD5 = MD5.Create();
+                        using MD5 md5 = MD5.Create();
                         // The hex digest and the expected MD5 are compared case-insensitively.
-                        return Format.HEX(mD5.ComputeHash(stream)).ToLower() == Got.md5.ToLower();
+                        return Format.HEX(md5.ComputeHash(stream)).ToLower() == Got.md5.ToLower();
                     }
                 };
                 var file = media.Find(x);
