@@ -118,13 +118,13 @@ namespace RallaVia.Web {
         }
         static async Task<string> FQDN(IContext o) {
             var name = Dns.GetHostName();
-            var ip = await Dns.GetHostEntryAsync(name, o.Cancellation());
-            return ip.HostName;
+            var entry = await Dns.GetHostEntryAsync(name, o.Cancellation());
+            return entry.HostName;
         }
         static async Task<string> HOST(IContext o) {
             var name = Dns.GetHostName();
-            var ip = await Dns.GetHostEntryAsync(name, o.Cancellation());
-            var v4 = ip.AddressList.Where(
+            var entry = await Dns.GetHostEntryAsync(name, o.Cancellation());
+            var v4 = entry.AddressList.Where(
                 addr => addr.AddressFamily == AddressFamily.InterNetwork
             ).FirstOrDefault();
             // Without an IPv4 address, the bare host name is returned.
