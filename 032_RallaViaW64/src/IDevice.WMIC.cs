@@ -11,12 +11,12 @@ namespace RallaVia.W64 {
                     // The input has the form "yyyyMMddHHmmss.ffffff±UUU". In ".123456+060", the
                     // six digits are microseconds and "+060" is the offset in minutes, with its
                     // sign.
-                    var item = ((string)value).Split('.');
-                    long subsecond = long.Parse(item[1][..6]);
-                    int timeZoneOffset = int.Parse(item[1][6..]);
+                    var parts = ((string)value).Split('.');
+                    long subsecond = long.Parse(parts[1][..6]);
+                    int timeZoneOffset = int.Parse(parts[1][6..]);
                     return RallaVia.Format.RFC3339(
                         new DateTimeOffset(
-                            DateTime.ParseExact(item[0], "yyyyMMddHHmmss", null)
+                            DateTime.ParseExact(parts[0], "yyyyMMddHHmmss", null)
                             .AddTicks(subsecond * 10),
                             TimeSpan.FromMinutes(timeZoneOffset))
                     );
