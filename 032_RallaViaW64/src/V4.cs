@@ -44,10 +44,10 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
             QueryingWUA = Task.Run<IEnumerable<object>>(() =>
             {
                 var ret = new List<object>();
-                var uses = new UpdateSession();
-                var downloader = uses.CreateUpdateDownloader();
-                var installer = uses.CreateUpdateInstaller();
-                var searcher = uses.CreateUpdateSearcher();
+                var session = new UpdateSession();
+                var downloader = session.CreateUpdateDownloader();
+                var installer = session.CreateUpdateInstaller();
+                var searcher = session.CreateUpdateSearcher();
 
                 // Entries from the downloader and installer carry a Status field. Search results
                 // below carry only a Title.
@@ -165,8 +165,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     /// <inheritdoc />
     public ProcessStartInfo Command(string name, IEnumerable<string> args)
     {
-        var file = new FileInfo(name);
-        return Command(file, args);
+        return Command(new FileInfo(name), args);
     }
 
     /// <inheritdoc />
@@ -387,7 +386,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
         if (with?.Quality is int quality and > 0)
         {
             using var args = new EncoderParameters(1);
-            args.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+            args.Param[0] = new EncoderParameter(Encoder.Quality, quality);
             screenshot.Save(stream, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat(mime).Guid), args);
         }
         else screenshot.Save(stream, ImageFormat(mime));
@@ -467,8 +466,8 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     [SupportedOSPlatform("windows")]
     public async Task<Stream> Favicon(IContext o)
     {
-        var proc = Process.GetCurrentProcess().MainModule?.FileName;
-        using Icon ico = Icon.ExtractAssociatedIcon(proc ?? string.Empty);
+        var path = Process.GetCurrentProcess().MainModule?.FileName;
+        using Icon ico = Icon.ExtractAssociatedIcon(path ?? string.Empty);
 
         var stream = new MemoryStream();
         await Task.CompletedTask;
@@ -509,8 +508,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     {
         // The device is its own COM object, so the enumerator is released at once.
         using var enumerator = new MMDeviceEnumerator();
-        MMDevice dev = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        return dev;
+        return enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
     }
 
     /// <inheritdoc />
@@ -626,23 +624,21 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
         app.On<DeviceTerminated>(async (_, e) =>
         {
             var ctx = app.Context(e);
-            var dev = this;
             // All four scheduled jobs are removed when the device terminates.
-            await dev.Find(CRON.MonitorOff).Remove(ctx);
-            await dev.Find(CRON.MonitorOn).Remove(ctx);
-            await dev.Find(CRON.Reboot).Remove(ctx);
-            await dev.Find(CRON.PowerOff).Remove(ctx);
+            await Find(CRON.MonitorOff).Remove(ctx);
+            await Find(CRON.MonitorOn).Remove(ctx);
+            await Find(CRON.Reboot).Remove(ctx);
+            await Find(CRON.PowerOff).Remove(ctx);
         });
         app.On<Config4Updated<IBackend4.ApiV3EdgeDevAttribute>>(async (_, e) =>
         {
             var ctx = app.Context(e);
-            var dev = this;
             var attr = e.Data.Next;
             // A null attribute set passes null schedules to every Update.
-            await dev.Find(CRON.MonitorOff).Update(ctx, attr?.monitor_off_schedule);
-            await dev.Find(CRON.MonitorOn).Update(ctx, attr?.monitor_on_schedule);
-            await dev.Find(CRON.Reboot).Update(ctx, attr?.reboot_schedule);
-            await dev.Find(CRON.PowerOff).Update(ctx, attr?.power_off_schedule);
+            await Find(CRON.MonitorOff).Update(ctx, attr?.monitor_off_schedule);
+            await Find(CRON.MonitorOn).Update(ctx, attr?.monitor_on_schedule);
+            await Find(CRON.Reboot).Update(ctx, attr?.reboot_schedule);
+            await Find(CRON.PowerOff).Update(ctx, attr?.power_off_schedule);
         });
         app.On<Config4Updated<IBackend4.ApiV3EdgeDevAttribute>>((_, e) =>
         {
