@@ -12,34 +12,32 @@ record HTML {
 public record DrawContext(View View, Program.IContent Play)
  : Render.IContent<Program.IMedia> {
  public Task Paint(IContext o, Program.IMedia media, IRepo.Media repo) {
-  var Url = WebView.Url(repo.Find(o, media.Schema).Info);
-  return Paint(o, Url);
+  return Paint(o, WebView.Url(repo.Find(o, media.Schema).Info));
  }
  public Task Paint(IContext o, Program.IMedia media) {
   // Without the weather argument, the page URL is looked up in the media repository and shown as
   // is.
   if (media.Schema.argument?.ContainsKey("WEATHER_ADDR_KEY") != true)
   return Paint(o, media, o.Get<IRepo.Media>());
-  var T0 = media.Uri == null ? null : Common.TextRead(media.Uri.LocalPath);
-  if (T0 == null) throw new NotFound(o, 404) { Detail = "HTML not found" };
-  var T = T0;
+  var template = media.Uri == null ? null : Common.TextRead(media.Uri.LocalPath);
+  if (template == null) throw new NotFound(o, 404) { Detail = "HTML not found" };
   // Files lacking the address placeholder also fall back to the repository URL.
-  if (!T.Contains("$WEATHER_ADDRESS$")) return Paint(o, media, o.Get<IRepo.Media>());
+  if (!template.Contains("$WEATHER_ADDRESS$")) return Paint(o, media, o.Get<IRepo.Media>());
   // 替換文本
-  var L = new List<Format> {
-   (o, temp) => {
+  var formats = new List<Format> {
+   (o, html) => {
     // Settings are read on every formatting pass, so a redraw picks up changed values. A null
     // config removes the placeholders.
     var config =
      o.Service<IConfig4<IBackend4.ApiV3EdgeDevOrganization>>().Find(o);
-    return temp          //
+    return html          //
      .Replace("$WEATHER_ADDRESS$", config?.weather_address) //
      .Replace("$ORG_NAME$", config?.name) //
      .Replace("$LATITUDE$", config?.latitude.ToString()) //
      .Replace("$LONGITUDE$", config?.longitude.ToString());
    }
   };
-  return Paint(o, T, L);
+  return Paint(o, template, formats);
  }
  // 以網址顯示於 WebView
  public Task Paint(IContext o, Uri url) => View.Draw(o, canvas => {
@@ -48,8 +46,8 @@ public record DrawContext(View View, Program.IContent Play)
   Common.Draw(canvas, view);
  });
  // 替換文本並顯示於 WebView
- public Task Paint(IContext o, string temp, IEnumerable<Format> list) {
-  var prev = list.Aggregate(temp, (html, format) => format(o, html));
+ public Task Paint(IContext o, string template, IEnumerable<Format> list) {
+  var prev = list.Aggregate(template, (html, format) => format(o, html));
   return View.Draw(o, canvas => {
    var view = new WebView(prev) { EventContext = o, };
    // Each completed navigation subscribes once more, so every settings change causes exactly one
@@ -60,7 +58,7 @@ public record DrawContext(View View, Program.IContent Play)
      if (o.Cancelled()) return;
      // Rebuild from the original template, because the placeholders are already gone from the
      // shown text.
-     var next = list.Aggregate(temp, (html, format) => format(o, html));
+     var next = list.Aggregate(template, (html, format) => format(o, html));
      // WebView must be touched on its own dispatcher thread.
      view.Dispatcher.Invoke(() => view.NavigateToString(next));
     });

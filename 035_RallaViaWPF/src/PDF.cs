@@ -35,7 +35,7 @@ namespace RallaVia.Drawing
                 var lib = Lib.Load(o);
                 // Fills the region unless stretch is 2.
                 var jsDoc = new JsonObject { { "fullfill", Play.Schema.stretch != 2 }, { "url", url.ToString() }, { "h", View.Block.Schema.height }, { "w", View.Block.Schema.width }, { "pages", media.Schema.page_count } };
-                var conn = $"open({jsDoc.ToJsonString()});";
+                var open = $"open({jsDoc.ToJsonString()});";
                 void Draw(Canvas canvas)
                 {
                     var view = new WebView(lib.Html) { EventContext = o };
@@ -43,7 +43,7 @@ namespace RallaVia.Drawing
                     {
                         try
                         {
-                            await view.ExecuteScriptAsync(conn);
+                            await view.ExecuteScriptAsync(open);
                         }
                         catch (OperationCanceledException) { o.Cancel(); }
                         catch (Exception ex) { o.Cancel(ex); }
