@@ -241,7 +241,7 @@ internal static class Common
         canvas.MouseUp += (a, e) =>
         {
             // Emitting runs on the thread pool so the handlers do not hold up the UI thread.
-            a = Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 // One cookie is shared by all triggers fired from the same click.
                 var cookie = Nanoid.Alphabet(12);
@@ -316,7 +316,7 @@ internal static class Common
 
     public static TextBlock TextBlock(this Block block, double fontsize)
     {
-        var elem = new TextBlock()
+        return new TextBlock()
         {
             Foreground = block.Foreground() ?? SystemColors.HighlightTextBrush,
             Background = Brushes.Transparent,
@@ -330,7 +330,6 @@ internal static class Common
             VerticalAlignment = block.Vertical(),
             HorizontalAlignment = block.Horizontal()
         };
-        return elem;
     }
 
     public static TextBlock TextBlock(this Block block) => block.TextBlock(block.FontSize());
@@ -349,13 +348,13 @@ internal static class Common
         // is built with an explicit size rather than FontSize(), which would recurse back here.
         var elem = block.TextBlock(1.0);
         var face = new Typeface(elem.FontFamily, elem.FontStyle, elem.FontWeight, elem.FontStretch);
-        var pixe = VisualTreeHelper.GetDpi(elem);
-        var temp = new FormattedText(text == String.Empty ? "A" : text, CultureInfo.CurrentCulture,
-                FlowDirection.LeftToRight, face, elem.FontSize, elem.Foreground, pixe.PixelsPerDip);
+        var dpi = VisualTreeHelper.GetDpi(elem);
+        var formatted = new FormattedText(text == String.Empty ? "A" : text, CultureInfo.CurrentCulture,
+                FlowDirection.LeftToRight, face, elem.FontSize, elem.Foreground, dpi.PixelsPerDip);
         // Text measuring 20×1.33 at size 1 in a 400×100 block gives min(20, 75) = 20. The
         // measurement is one unwrapped line, and empty text is measured as "A" so neither divisor
         // is zero.
-        return Math.Min(block.width / temp.Width, block.height / temp.Height);
+        return Math.Min(block.width / formatted.Width, block.height / formatted.Height);
     }
 
     public static FileSystemWatcher? ContentWatch(this Block block)
@@ -426,16 +425,16 @@ internal static class Common
     public static void Apply(this TextBlock elem, IContext a, FileSystemWatcher watch)
     {
         // The watcher lives as long as the text block and is disposed when the block unloads.
-        elem.Unloaded += fm;
+        elem.Unloaded += OnUnloaded;
         watch.BeginInit();
-        watch.Changed += fl;
-        watch.Created += fl;
-        watch.Deleted += fl;
-        watch.Renamed += fl;
+        watch.Changed += OnFileChanged;
+        watch.Created += OnFileChanged;
+        watch.Deleted += OnFileChanged;
+        watch.Renamed += OnFileChanged;
         watch.EnableRaisingEvents = true;
         watch.EndInit();
 
-        void fl(object a, FileSystemEventArgs e)
+        void OnFileChanged(object a, FileSystemEventArgs e)
         {
             // Watcher events arrive on a thread-pool thread, so the file is read there and the
             // text is set on the UI thread. A deleted file reads as null.
@@ -443,7 +442,7 @@ internal static class Common
             elem.Dispatcher.Invoke(() => elem.Text = text);
         }
 
-        void fm(object a, RoutedEventArgs e)
+        void OnUnloaded(object a, RoutedEventArgs e)
         {
             watch.Dispose();
         }
