@@ -35,10 +35,10 @@ record Audio
                 };
                 elem.MediaFailed += delegate (object _, System.Windows.ExceptionRoutedEventArgs e)
                 {
-                    var retrydelay = Vanara.PInvoke.HRESULT.FromException(e.ErrorException);
+                    var hr = Vanara.PInvoke.HRESULT.FromException(e.ErrorException);
                     // Every playback failure cancels with a one-second retry delay; the HRESULT
                     // text loses its trailing line breaks.
-                    o.Cancel(new OperationFailed(o) { Detail = $"{retrydelay}".Trim('\r', '\n'), Retrydelay = TimeSpan.FromSeconds(1) });
+                    o.Cancel(new OperationFailed(o) { Detail = $"{hr}".Trim('\r', '\n'), Retrydelay = TimeSpan.FromSeconds(1) });
                 };
 
                 elem.MediaOpened += delegate (object _, System.Windows.RoutedEventArgs e)

@@ -50,7 +50,7 @@ record Button
         elem.Padding = new System.Windows.Thickness(style.Padding.left, style.Padding.top, style.Padding.right, style.Padding.bottom);
       }
 
-      if ((elem.Child as System.Windows.Controls.TextBlock) is System.Windows.Controls.TextBlock target)
+      if (elem.Child is System.Windows.Controls.TextBlock target)
       {
         int left, right, top, bottom;
         if (style != null)

@@ -13,7 +13,7 @@ namespace RallaVia.WPF
         {
             public record Clock(TimeSpan Interval, Func<DateTime, DateTime> Next);
 
-            private static readonly Clock EveryMintue = new (
+            private static readonly Clock EveryMinute = new (
                 TimeSpan.FromMinutes(1), now => new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(1));
 
             private static readonly Clock EveryHour = new(
@@ -36,7 +36,7 @@ namespace RallaVia.WPF
                 }
                 else if (format.Contains(":mm"))
                 {
-                    return Paint(o, format, EveryMintue);
+                    return Paint(o, format, EveryMinute);
                 }
                 else if (format.Contains("HH"))
                 {

@@ -34,7 +34,7 @@ namespace RallaVia.WPF {
 					elem.RenderTransform = transform;
 					elem.Text = text;
 					Common.Then( View.Data, o, elem );
-					TimeSpan I( double distance ) {
+					TimeSpan ScrollTime( double distance ) {
 						const int K = 5;
 						const int K1 = 520;
 						const int K2 = 40;
@@ -62,18 +62,17 @@ namespace RallaVia.WPF {
 							new System.Windows.Media.Animation.RepeatBehavior( 1 );
 						// Clearing the animations on unload stops them from driving the transform
 						// after the element leaves the tree.
-						elem.Unloaded += ( _, @is ) => {
+						elem.Unloaded += ( _, _ ) => {
 							transform.BeginAnimation( TranslateTransform.XProperty, null );
 							transform.BeginAnimation( TranslateTransform.YProperty, null );
 						};
 						if ( Play.duration == 0 ) {
-							animation.Completed += (_,@or) => o.Cancel( );
+							animation.Completed += (_, _) => o.Cancel( );
 						}
 
 						if ( Play.effect == 1 ) { // top
 							var distance = elem.ActualHeight + View.Data.height;
-							var duration = I( distance );
-							animation.Duration = duration;
+							animation.Duration = ScrollTime( distance );
 							// Setting the transform as well as From makes the guard above see a
 							// nonzero offset and places the text outside the area before the first
 							// frame.
@@ -82,22 +81,19 @@ namespace RallaVia.WPF {
 							transform.BeginAnimation( TranslateTransform.YProperty, animation );
 						} else if ( Play.effect == 2 ) { // bottom
 							var distance = elem.ActualHeight + View.Data.height;
-							var duration = I( distance );
-							animation.Duration = duration;
+							animation.Duration = ScrollTime( distance );
 							animation.From = transform.Y = -elem.ActualHeight;
 							animation.To = View.Data.height;
 							transform.BeginAnimation( TranslateTransform.YProperty, animation );
 						} else if ( Play.effect == 3 ) { // left
 							var distance = elem.ActualWidth + View.Data.width;
-							var duration = I( distance );
-							animation.Duration = duration;
+							animation.Duration = ScrollTime( distance );
 							animation.From = transform.X = View.Data.width;
 							animation.To = -elem.ActualWidth;
 							transform.BeginAnimation( TranslateTransform.XProperty, animation );
 						} else if ( Play.effect == 4 ) { // right
 							var distance = elem.ActualWidth + View.Data.width;
-							var duration = I( distance );
-							animation.Duration = duration;
+							animation.Duration = ScrollTime( distance );
 							animation.From = transform.X = -elem.ActualWidth;
 							animation.To = View.Data.width;
 							transform.BeginAnimation( TranslateTransform.XProperty, animation );

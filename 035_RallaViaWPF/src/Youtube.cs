@@ -41,7 +41,7 @@ public JsonObject Connection(IContext o, IProgram.Skd.Media media)
   var queries = HttpUtility.ParseQueryString(urlinfo.Query);
   // Falls back to the last path segment, so "host/abc" and "watch?v=abc" both give "abc".
   var videoId = queries.Get("v") ?? Path.GetFileName(urlinfo.Path);
-  var playlistId = queries.Get("list") as string;
+  var playlistId = queries.Get("list");
   var result = new JsonObject
   {
     {"video", videoId},

@@ -15,9 +15,8 @@ public record DrawContext(View View, Playitem Play) : IDrawContext<Media> {
  public async Task Paint(IContext o, Media _) {
   // Returns the shared engine request; only the first caller creates one.
   var core = View.Layer.Render.iCONNECT.Play(o); // 呼叫 iCONNECT 廣告引擎輪詢廣告
-  var next = await o.Service<RallaVia.Advertise.IPlayer<RallaVia.Advertise.IProvider.iCONNECT>>()
-   .Next(core, Play); // 要求下一則廣告
-  var media = next; // 可能要播出的廣告
+  var media = await o.Service<RallaVia.Advertise.IPlayer<RallaVia.Advertise.IProvider.iCONNECT>>()
+   .Next(core, Play); // 要求下一則廣告 (可能要播出的廣告)
   if (media == null)
    o.Cancel(new NotReady(o, 102) { Detail = "no item to play" }); // 無廣告可播
   else {
