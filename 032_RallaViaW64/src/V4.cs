@@ -317,7 +317,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     public bool RebootRequired(IContext o)
     {
         // True when the registry key lists any entries at all.
-        return new HKML(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired").List().Any();
+        return new HKLM(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired").List().Any();
     }
 
     /// <inheritdoc />
@@ -559,7 +559,7 @@ internal partial record V4 : Device.IDesktop, IComponent, IFinalize
     /// <inheritdoc />
     public Variable.ICache Query(Variable table)
     {
-        if (table == Device.CurrentVersion) return new HKML(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        if (table == Device.CurrentVersion) return new HKLM(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
         return new WMIC(Tables[table]);
     }
 

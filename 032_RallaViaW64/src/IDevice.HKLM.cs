@@ -6,8 +6,8 @@ namespace RallaVia.W64 {
     /// <summary>
     /// Reads from the machine-wide registry hive, with Name as the subkey path.
     /// </summary>
-    internal record HKML : Cursor {
-        public HKML (string Name) : base(Name) { }
+    internal record HKLM : Cursor {
+        public HKLM (string Name) : base(Name) { }
 
         public override IReadOnlyDictionary<string, object> List () {
             using RegistryKey key = Registry.LocalMachine.OpenSubKey(Name);
