@@ -8,7 +8,7 @@ using V4 = IProgram.Skd.View4;
 
 namespace RallaVia.WPF
 {
-    internal record VLC(LibVLCSharp.Shared.LibVLC Core2) : IRender3.LibVLC
+    internal record VLC(LibVLCSharp.Shared.LibVLC LibVLC) : IRender3.LibVLC
     {
         // start singleton
 
@@ -47,7 +47,7 @@ namespace RallaVia.WPF
 
         public Media Open(Uri uri)
         {
-            return new Media(Core2, uri.ToString(), FromType.FromLocation);
+            return new Media(LibVLC, uri.ToString(), FromType.FromLocation);
         }
 
         public MediaPlayer Play(Uri uri)
