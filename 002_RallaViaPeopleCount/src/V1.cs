@@ -162,8 +162,8 @@ internal record V1 : IPeopleCount
             }),
         };
 
-        HTTP.IFetch ht = o.Service<HTTP.IFetch>();
-        using HttpResponseMessage rep = await ht.Fetch(o, req);
+        HTTP.IFetch http = o.Service<HTTP.IFetch>();
+        using HttpResponseMessage rep = await http.Fetch(o, req);
 
         string res = await rep.Content.ReadAsStringAsync(o.Cancellation());
         // A 423 reply switches to SSO login only when an SSO server is set; otherwise it falls
@@ -216,8 +216,8 @@ internal record V1 : IPeopleCount
             RequestUri = path.Uri,
         };
 
-        HTTP.IFetch ht = o.Service<HTTP.IFetch>();
-        using HttpResponseMessage rep = await ht.Fetch(o, req);
+        HTTP.IFetch http = o.Service<HTTP.IFetch>();
+        using HttpResponseMessage rep = await http.Fetch(o, req);
 
         string res = await rep.Content.ReadAsStringAsync(o.Cancellation());
         if (!rep.IsSuccessStatusCode)
@@ -249,8 +249,8 @@ internal record V1 : IPeopleCount
             RequestUri = path.Uri,
         };
 
-        HTTP.IFetch ht = o.Service<HTTP.IFetch>();
-        using HttpResponseMessage rep = await ht.Fetch(o, req);
+        HTTP.IFetch http = o.Service<HTTP.IFetch>();
+        using HttpResponseMessage rep = await http.Fetch(o, req);
 
         // A failed status is not thrown; text stays null and callers fall back to their own
         // default.
@@ -270,9 +270,9 @@ internal record V1 : IPeopleCount
     {
         IPeopleCount.ApiServerInfoReply info = await Fetch(o, new IPeopleCount.ApiServerInfoQuery(conn));
         o.Emit(new PeopleCountDiscovered(info.text ?? "unknown"));
-        IPeopleCount.ApiUserWebLoginReply ut = await Fetch(o, new IPeopleCount.ApiUserWebLoginQuery(conn));
+        IPeopleCount.ApiUserWebLoginReply reply = await Fetch(o, new IPeopleCount.ApiUserWebLoginQuery(conn));
         // Uses the SSO token when login returned one, else the session id, else an empty string.
-        return await (ut.SSO?.Token(o) ?? Task.FromResult(ut.sessionId ?? string.Empty));
+        return await (reply.SSO?.Token(o) ?? Task.FromResult(reply.sessionId ?? string.Empty));
     }
     #endregion
 
@@ -327,9 +327,9 @@ internal record V1 : IPeopleCount
                     app.Context(e).Emit<PeopleCountThrottled>(new PeopleCountThrottled());
                     return;
                 }
-                IContext<PeopleCountCounted> ote = app.Context(e);
-                ote.Get<Interaction.IControl>().Evaluate(
-                    ote,
+                IContext<PeopleCountCounted> ctx = app.Context(e);
+                ctx.Get<Interaction.IControl>().Evaluate(
+                    ctx,
                     new Sensor.Value(
                         IPeopleCount.Sensor.TypeName,
                         IPeopleCount.Sensor.Traffic.Output,
@@ -350,13 +350,13 @@ internal record V1 : IPeopleCount
                 }
                 if (JSON.Into<IEnumerable<IPeopleCount.ApiDNNDetection>>(e.Data.Content, JSON.TEXT) is IEnumerable<IPeopleCount.ApiDNNDetection> dets)
                 {
-                    IContext<PeopleCountReceived> ote = app.Context(e);
+                    IContext<PeopleCountReceived> ctx = app.Context(e);
                     foreach (IPeopleCount.ApiDNNDetection det in dets)
                         if (det.areas is not null)
                             foreach (IPeopleCount.ApiDNNDetectionArea area in det.areas)
                                 if (area.count?.traffic is not null)
                                 {
-                                    ote.Emit<PeopleCountCounted>(new PeopleCountCounted(area.name ?? string.Empty, area.count.traffic.Value));
+                                    ctx.Emit<PeopleCountCounted>(new PeopleCountCounted(area.name ?? string.Empty, area.count.traffic.Value));
                                 }
                 }
             }
@@ -365,9 +365,9 @@ internal record V1 : IPeopleCount
         app.On<ConfigUpdated<IPeopleCount.Config>>(
             (o, e) =>
             {
-                IContext<ConfigUpdated<IPeopleCount.Config>> ote = app.Context(e);
+                IContext<ConfigUpdated<IPeopleCount.Config>> ctx = app.Context(e);
                 // A null Next config closes the client instead of applying.
-                return e.Data.Next is { } conf ? Apply(ote, conf) : Close(ote);
+                return e.Data.Next is { } conf ? Apply(ctx, conf) : Close(ctx);
             }
         );
 
