@@ -14,7 +14,7 @@ record Config() {
     {
       var crypto = app.Get<Crypto.ISymmetric>();
       // Only Primary.Password passes through this cipher; every other field is stored as given.
-      var wordy  = crypto.Symmetric(new Crypto.WIN64DPAPILM( "ObjectVA" ));
+      var cipher = crypto.Symmetric(new Crypto.WIN64DPAPILM( "ObjectVA" ));
            // Reads decrypt and writes encrypt, so callers see plain text; a null Primary stays
            // null.
            app.Use(
@@ -24,7 +24,7 @@ record Config() {
               Primary = prop.Primary is null
                       ? null
                       : prop.Primary with {
-                        Password = wordy.Decrypt( prop.Primary.Password ),
+                        Password = cipher.Decrypt( prop.Primary.Password ),
                       }
             }),
           W = (o, prop) =>
@@ -32,7 +32,7 @@ record Config() {
               Primary = prop.Primary is null
                       ? null
                       : prop.Primary with {
-                        Password = wordy.Encrypt( prop.Primary.Password ),
+                        Password = cipher.Encrypt( prop.Primary.Password ),
                       }
             })
         })
@@ -40,21 +40,21 @@ record Config() {
     }
 
     app.On<DeviceTerminated>(( _, e ) => {
-      var cloud = app.Context( e );
-      cloud.Cfg<IObjectVA.Config>().Drop( cloud );
+      var ctx = app.Context( e );
+      ctx.Cfg<IObjectVA.Config>().Drop( ctx );
     });
 
     app.On<HeartbeatReceived>(( _, e ) => {
-      var cloud = app.Context( e );
-      var cfg = cloud.Cfg<IObjectVA.Config>();
+      var ctx = app.Context( e );
+      var cfg = ctx.Cfg<IObjectVA.Config>();
       // A reply without objectva means the service is no longer assigned, so stored settings are
       // discarded.
       if (e.Data.Reply.srps?.objectva is null) {
-        cfg.Drop( cloud );
+        cfg.Drop( ctx );
       } else {
         // Each heartbeat replaces stored settings with the reply's connection.
         cfg.Save( 
-          cloud,
+          ctx,
           new IObjectVA.Config() {
             Primary    = WS.Connection( e.Data.Reply.srps.objectva ),
           }
@@ -62,8 +62,8 @@ record Config() {
       }
     });
     app.On<ProgramScheduled>(( _, e ) => {
-      var cloud = app.Context( e );
-      cloud.Cfg<IObjectVA.Config>().Find( cloud );
+      var ctx = app.Context( e );
+      ctx.Cfg<IObjectVA.Config>().Find( ctx );
     });
     
   }

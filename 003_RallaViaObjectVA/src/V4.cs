@@ -146,7 +146,7 @@ namespace RallaVia.ObjectVA
             // carries the version. That costs one extra request per login.
             var info = await Fetch(o, new IObjectVA.ApiServerInfoQuery(conn));
 
-            o.Emit(new ObjectVADiscovered($"{info.text ?? "unknown"}"));
+            o.Emit(new ObjectVADiscovered(info.text ?? "unknown"));
 
             var reply = await Fetch(o, new IObjectVA.ApiUserWebLoginQuery(conn));
 
@@ -283,7 +283,7 @@ namespace RallaVia.ObjectVA
                 await ObjectVA.Notify(o, e.Data.List);
             });
 
-            ((IContext)app).Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.DetectSRPs, async (o, cmd) =>
+            app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.DetectSRPs, async (o, cmd) =>
             {
                 // Without ObjectVA properties the command gets no reply at all.
                 if (cmd.detect_srps?.objectva != null)
@@ -302,9 +302,7 @@ namespace RallaVia.ObjectVA
             // connection from prop therefore land here as "invalid parameters".
             try
             {
-                var t = await Detect(o, WS.Connection(prop));
-
-                return t;
+                return await Detect(o, WS.Connection(prop));
             }
             catch (Exception e)
             {
