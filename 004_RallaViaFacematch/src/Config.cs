@@ -23,10 +23,10 @@ record Config
     {
         IConfig4 config = app.Service<IConfig4>();
         {
-            ISymmetric by = app.Get<ISymmetric>();
+            ISymmetric crypto = app.Get<ISymmetric>();
             // Both handlers share this one instance, so what W encrypts, R can decrypt.
             ISymmetric<WIN64DPAPILM> algo =
-                by.Symmetric(
+                crypto.Symmetric(
                     new WIN64DPAPILM("Protected")
                 );
             app.Use(config.JSON<IFacematch.Config>(

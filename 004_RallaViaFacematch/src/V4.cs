@@ -80,17 +80,17 @@ namespace RallaVia.Facematch
 
             using var response = await http.Fetch(o, request);
 
-            var iface = new IFacematch.ApiServerInfoReply();
+            var reply = new IFacematch.ApiServerInfoReply();
 
             // Server info never throws on an HTTP error status; a non-success reply leaves text
             // null. Version turns that into "unable to determine" and Token into "unknown".
             if (response.IsSuccessStatusCode) {
-                iface.text = await response.Content.ReadAsStringAsync(o.Cancellation());
+                reply.text = await response.Content.ReadAsStringAsync(o.Cancellation());
             } else {
-                iface.text = null;
+                reply.text = null;
             };
 
-            return iface;
+            return reply;
         }
 
         public async Task<IFacematch.ApiSourceAllReply> Fetch(IContext o, IFacematch.ApiSourceAllQuery query)
@@ -165,7 +165,7 @@ namespace RallaVia.Facematch
             }
             else
             {
-                return await Task.FromResult(reply.sessionId ?? String.Empty);
+                return reply.sessionId ?? String.Empty;
             }
         }
 
@@ -255,16 +255,16 @@ namespace RallaVia.Facematch
 
             app.On<FacematchDetected>(async (object? o, CloudEvent<FacematchDetected> e) =>
             {
-                var e_ = app.Context(e);
+                var ctx = app.Context(e);
 
-                await e_.Service<IFacematch>().Update(e_, e.Data.Person);
+                await ctx.Service<IFacematch>().Update(ctx, e.Data.Person);
             });
 
             app.On<FacematchRecognized>(async (object? o, CloudEvent<FacematchRecognized> e) =>
             {
-                var e_ = app.Context(e);
+                var ctx = app.Context(e);
 
-                await e_.Service<IFacematch>().Update(e_, e.Data.Person);
+                await ctx.Service<IFacematch>().Update(ctx, e.Data.Person);
             });
 
             app.On<FacematchReceived>((object? o, CloudEvent<FacematchReceived> e) =>
@@ -302,26 +302,26 @@ namespace RallaVia.Facematch
 
             app.On<ConfigUpdated<IFacematch.Config>>(async (object? o, CloudEvent<ConfigUpdated<IFacematch.Config>> e) =>
             {
-                var e_ = app.Context(e);
+                var ctx = app.Context(e);
                 // A null Next config means Facematch is switched off, so the connection is closed
                 // rather than reconfigured.
                 IFacematch.Config? next = e.Data.Next;
 
                 if (next is not null)
                 {
-                    await Apply(e_, next);
+                    await Apply(ctx, next);
                 }
                 else
                 {
-                    await Close(e_);
+                    await Close(ctx);
                 }
             });
 
             app.On<ProgramScheduled>((object? o, CloudEvent<ProgramScheduled> e) =>
             {
-                var e_ = app.Context(e);
+                var ctx = app.Context(e);
 
-                e_.Cfg<IFacematch.Config>().Find(e_);
+                ctx.Cfg<IFacematch.Config>().Find(ctx);
             });
 
             app.Get<Command.IControl>().Handle(IBackend4.ApiV3MQTTDevCommand.DetectSRPs, async delegate (IContext o, IBackend4.ApiV3MQTTDevCommand cmd)
