@@ -20,7 +20,7 @@ public class OTA : IPatch, IComponent
             if (e.Data.Job.task_type_id != 3)
                 return;
 
-            IContext<TaskLaunched> context = ((IContext)app).Context<TaskLaunched>(e);
+            IContext<TaskLaunched> context = app.Context<TaskLaunched>(e);
             await context.Service<IPatch>().Launch(context, e.Data.Job);
         });
 
@@ -79,8 +79,7 @@ public class OTA : IPatch, IComponent
     /// <returns>xml file</returns>
     public async Task<XDocument> Extract(IContext o, DirectoryInfo dir)
     {
-        DirectoryInfo content = dir;
-        string path = Path.Combine(content.FullName, ".appmanifest");
+        string path = Path.Combine(dir.FullName, ".appmanifest");
         return await Task.FromResult(XDocument.Load(path));
     }
 
@@ -416,7 +415,7 @@ public class OTA : IPatch, IComponent
         await Task.CompletedTask;
 
         // return action result
-        return await device.Query(o, installer.FullName, $"{TaskName}",
+        return await device.Query(o, installer.FullName, TaskName,
             xml.Replace("__INSTALLER__", installer.FullName)
                       .Replace("__WORK_DIR__", installer.DirectoryName ?? "."));
     }
