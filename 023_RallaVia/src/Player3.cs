@@ -160,14 +160,14 @@ public class Player3 : IPlayer3, IComponent
             // Suspend happens only once until the suspend context is cleared at the end of Draw.
             if (Suspending == null)
             {
-                TimeSpan weaken = a.Duration;
-                o.Emit(new ProgramSuspending(weaken));
+                TimeSpan duration = a.Duration;
+                o.Emit(new ProgramSuspending(duration));
                 // Suspending is derived from Looping and is cancelled after the given duration,
                 // which ends the suspension on its own; Back cancels it early.
                 Suspending = Looping?.Context();
                 // Ending the current drawing lets Draw reach its suspend step and wait there.
                 Drawing?.Cancel();
-                Suspending?.Cancel(weaken);
+                Suspending?.Cancel(duration);
             }
         }
     }
@@ -246,12 +246,12 @@ public class Player3 : IPlayer3, IComponent
         {
             // Programs can't be changed while suspended.
             if (Suspending != null) return;
-            Program? skd = Children?.FirstOrDefault(child => child.id == prog);
-            if (skd == null) return;
+            Program? program = Children?.FirstOrDefault(child => child.id == prog);
+            if (program == null) return;
             // Re-requesting the current program is ignored unless Replay is set; Prev always sets
             // it.
             if (options.Replay != true && Current?.id == prog) return;
-            Play(o, skd, by);
+            Play(o, program, by);
         }
     }
     public void Play(IContext o, Program prog, Trigger? by)
@@ -275,16 +275,16 @@ public class Player3 : IPlayer3, IComponent
     }
     public void Next(IContext o, ulong prog)
     {
-        Program? skd = Children?.FirstOrDefault(child => child.id == prog);
-        if (skd == null) return;
+        Program? program = Children?.FirstOrDefault(child => child.id == prog);
+        if (program == null) return;
         lock (this)
         {
             // The booked program starts once the current one has run its full duration; with no
             // current program dx is zero and the switch is immediate.
             TimeSpan dx = TimeSpan.FromSeconds(Current?.duration ?? 0);
-            Booking = skd;
+            Booking = program;
             Drawing?.Cancel(dx);
-            o.Emit(new ProgramBooking(dx, skd));
+            o.Emit(new ProgramBooking(dx, program));
         }
     }
     public void Next(IContext o)
