@@ -27,7 +27,7 @@ internal partial record CMS : IProgram4.CMS
     public override List_ List(DateTimeOffset dt)
     {
         var actived_schedules = new List<IProgram4.CMS.Schedule>();
-        var exclusive_schedules = new List<IProgram4.CMS.Schedule>();
+        var pending_schedules = new List<IProgram4.CMS.Schedule>();
 
         foreach (var skd in Schedules)
         {
@@ -47,12 +47,12 @@ internal partial record CMS : IProgram4.CMS
             }
             else
             {
-                exclusive_schedules.Add(skd);
+                pending_schedules.Add(skd);
             }
         }
 
         return (actived_schedules.OrderByDescending(skd => skd.Schema.skditem_type_id),
-                exclusive_schedules
+                pending_schedules
                 .OrderBy(skd => skd.Arrival(dt))
                 .ThenBy(skd => skd.Schema.skditem_type_id));
     }
@@ -65,13 +65,13 @@ internal partial record CMS : IProgram4.CMS
     /// </summary>
     public override Tuple_ Find(DateTimeOffset dt)
     {
-        var (actived_schedules, exclusive_schedules) = List(dt);
+        var (actived_schedules, pending_schedules) = List(dt);
 
         var active_schedule = actived_schedules.FirstOrDefault();
-        var exclusive_schedule = exclusive_schedules.FirstOrDefault();
+        var pending_schedule = pending_schedules.FirstOrDefault();
 
         var remain = active_schedule?.Remain(dt);
-        var arrival = exclusive_schedule?.Arrival(dt);
+        var arrival = pending_schedule?.Arrival(dt);
 
         if (remain == null && arrival == null)
         {
