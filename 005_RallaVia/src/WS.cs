@@ -118,7 +118,7 @@ public static class WS
                 o = running = o.Next();
             }
 
-            return o.Then(() => o.Get<WebSocket.IContrl>().Client(new WebSocket(RetryDelay)
+            return o.Then(() => o.Get<WebSocket.IControl>().Client(new WebSocket(RetryDelay)
             {
                 Unexpected = ex => o.Emit(ex),
                 Unreached = ex => On.Unreachable(o),

@@ -2,7 +2,7 @@ namespace RallaVia;
 
 /// <summary>
 /// A websocket client's settings: how long to wait before reconnecting and what to call on each
-/// step of its life. IContrl makes the client (ISimple) that loops over connections.
+/// step of its life. IControl makes the client (ISimple) that loops over connections.
 /// </summary>
 public record WebSocket(TimeSpan RetryDelay)
 {
@@ -16,7 +16,7 @@ public record WebSocket(TimeSpan RetryDelay)
     public Action<OperationFailed>? Failed { get; init; }
     public Action<Exception>? Unexpected { get; init; }
 
-    public interface IContrl
+    public interface IControl
     {
         ISimple Client(WebSocket a);
     }

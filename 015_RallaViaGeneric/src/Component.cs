@@ -21,7 +21,7 @@ public record Component : IComponent
         app.Use<Printer.ICollect>(new PrinterV1());
         app.Service<IDatabase.SQLite>(new SQLite());
         app.Use<Playlog4.IControl>(new PlaylogV4());
-        app.Use<WebSocket.IContrl>(new WebSocketV1());
+        app.Use<WebSocket.IControl>(new WebSocketV1());
         // Export job settings are read once here from "PlaystatsExport" and passed into the cache
         // the control wraps.
         app.Use<RallaVia.Playstats.IControl>(new Playstats.Control(new Playstats.Cache(control.JSON<Playstats.IExporter.JobModel>("PlaystatsExport"))));

@@ -2,7 +2,7 @@ namespace RallaVia.Generic;
 
 using Socket = System.Net.WebSockets.ClientWebSocket;
 
-internal record WebSocketV1 : WebSocket.IContrl {
+internal record WebSocketV1 : WebSocket.IControl {
     private record SimpleClient(WebSocket Self) : WebSocket.ISimple {
         private static async Task<Stream> Read(Socket ws, CancellationToken o) {
             // Messages longer than 1024 bytes arrive in several reads, each appended until

@@ -34,7 +34,7 @@ internal record PeopleVisionV1 : PeopleVision.IControl, IComponent
 
     return o.Then(() =>
     {
-      var act = o.Get<WS.IContrl>();
+      var act = o.Get<WS.IControl>();
       var cli = act.Client(new WS(a.RetryDelay ?? TimeSpan.FromSeconds(60))
       {
         Unexpected = (ex) => o.Emit(ex),
